@@ -1,0 +1,17 @@
+namespace EvteFen
+{
+    using System;
+
+    /// <summary>
+    /// Flags, so a plugin may report both capabilities together.
+    /// </summary>
+    [Flags]
+    public enum RemotePluginCapabilities
+    {
+        None = 0x00,
+
+        HasApplication = 0x01,
+
+        ActivatesApplication = 0x02,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Zalbevan.SeldeMex.POCOs
+{
+    /// <summary>
+    /// Used for Anonymous Identity flow - to get the number of licenses per a serial number
+    /// </summary>
+    internal class UnclaimedLicenesPerSerialNumber
+    {
+        public string SerialNumber { get; set; }
+         
+        public int NumberOfUnclaimedLicenses { get; set; }
+    }
+}
