@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds every project of the solution and runs all the tests under Mono (and Xvfb, for the forms).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build Zalbevan.sln -nologo -v q
+MONO_IOMAP=all xvfb-run -a mono tests/bin/xunit.console.exe tests/bin/Zalbevan.Tests.dll -noshadow -parallel none
