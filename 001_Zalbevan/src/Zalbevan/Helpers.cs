@@ -151,10 +151,10 @@ namespace Zalbevan
         //#######################################################################
 
         /// <summary>
-        /// Returns the data directory: the ZALBEVAN_DATA_DIRECTORY environment variable if set, otherwise "Zalbevan" in the local application data folder.
+        /// Returns the data directory: "Zalbevan" in the local application data folder.
         /// </summary>
         public static String GetZalbevanDataDirectory()
-            => Environment.GetEnvironmentVariable("ZALBEVAN_DATA_DIRECTORY") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalbevan");
+            => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalbevan");
 
         /// <summary>
         /// Returns the temporary folder in the data directory.

@@ -133,14 +133,14 @@ namespace AuroraPlugin
             }
 
             // Reached only when ConnectToServer did not throw.
-            this.NativeGui.ShowBalloonTip(name: "Connect to App", text: this.Name, balloonTipIcon: BalloonTipIcon.Info);
+            this.NativeGui.ShowBalloonTip(title: "Connect to App", text: this.Name, balloonTipIcon: BalloonTipIcon.Info);
         }
 
         private void Disconnect()
         {
             if(this.isSockedConnected())
             {
-                this.NativeGui.ShowBalloonTip(name: "Disconnected", text: this.Name, balloonTipIcon: BalloonTipIcon.Info);
+                this.NativeGui.ShowBalloonTip(title: "Disconnected", text: this.Name, balloonTipIcon: BalloonTipIcon.Info);
                 this.socketClient.Disconnect();
             }
         }

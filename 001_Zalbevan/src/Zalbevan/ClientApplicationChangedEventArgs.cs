@@ -1,0 +1,20 @@
+namespace Zalbevan
+{
+    using System;
+
+    /// <summary>
+    /// Whether the client application is active and runs after the change.
+    /// </summary>
+    public class ClientApplicationChangedEventArgs : EventArgs
+    {
+        public Boolean ApplicationActive { get; }
+
+        public Boolean ApplicationRunning { get; }
+
+        public ClientApplicationChangedEventArgs(Boolean applicationActive, Boolean applicationRunning)
+        {
+            this.ApplicationActive = applicationActive;
+            this.ApplicationRunning = applicationRunning;
+        }
+    }
+}

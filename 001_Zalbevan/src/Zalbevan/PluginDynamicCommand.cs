@@ -1,0 +1,45 @@
+namespace Zalbevan
+{
+    using System;
+
+    /// <summary>
+    /// A command that a plug-in declares as a class of its assembly; the plug-in finds it on load
+    /// and offers it in Plugin.Actions under the class name.
+    /// </summary>
+    public abstract class PluginDynamicCommand
+    {
+        public String Name => this.GetType().Name;
+
+        public String DisplayName { get; set; }
+
+        public String GroupName { get; set; }
+
+        public String Description { get; set; }
+
+        public Plugin Plugin { get; internal set; }
+
+        /// <summary>
+        /// True once MakeProfileAction has made it an action that runs with a parameter.
+        /// </summary>
+        public Boolean HasParameter { get; private set; }
+
+        /// <summary>
+        /// Makes the command one whose parameter the user picks (from a "list" or a "tree").
+        /// </summary>
+        protected void MakeProfileAction(String profileActionType) => this.HasParameter = true;
+
+        protected virtual Boolean OnLoad() => true;
+
+        protected virtual Boolean OnUnload() => true;
+
+        protected virtual void RunCommand(String actionParameter)
+        {
+        }
+
+        internal Boolean Load() => this.OnLoad();
+
+        internal Boolean Unload() => this.OnUnload();
+
+        internal void Run(String actionParameter) => this.RunCommand(actionParameter);
+    }
+}
