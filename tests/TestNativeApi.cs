@@ -30,6 +30,61 @@ namespace Zalbevan.Tests
         {
         }
 
+        public void Start()
+        {
+        }
+
+        public void Stop()
+        {
+        }
+
+        public INativeUsbEvents GetNativeUsbEvents() => null;
+
+        public INativeSystemEvents GetNativeSystemEvents() => null;
+
+        public Midi.IZalbevanMidiDevices GetZalbevanMidiDevices() => null;
+
+        public Midi.IMidiDevice GetMidiDevice() => null;
+
+        public void OpenConfigurationWindow()
+        {
+        }
+
+        public void StopZalbevan()
+        {
+        }
+
+        public void SendKeyboardShortcut(Char c, ModifierKey modifierKeys = ModifierKey.None)
+        {
+        }
+
+        public void SendKeyboardEvent(Boolean isPressed, VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
+        {
+        }
+
+        public void MediaPlayPause()
+        {
+        }
+
+        public void MediaStop()
+        {
+        }
+
+        public void MediaNextTrack()
+        {
+        }
+
+        public void MediaPrevTrack()
+        {
+        }
+
+        public Int32 ShellExecute(String commandLine, out String output, out String error)
+        {
+            output = "";
+            error = "";
+            return -1;
+        }
+
         public event EventHandler<ProcessWatcherEventArgs> ProcessStarted;
 
         public event EventHandler<ProcessWatcherEventArgs> ProcessExited;

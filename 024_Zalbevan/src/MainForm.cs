@@ -559,9 +559,14 @@ namespace Zalbevan
             this.notifyIcon.Visible = true;
         }
 
+        public void StopZalbevan()
+        {
+            this.CloseFromAnyThread();
+        }
+
         public int GetDoubleClickTime()
         {
-            return SystemInformation.DoubleClickTime;
+            return System.Windows.Forms.SystemInformation.DoubleClickTime;
         }
 
         private void showAllActionsToolStripMenuItem_Click(object sender, EventArgs e)

@@ -249,5 +249,74 @@ namespace Zalbevan
             _inputSender.AddMouseMove(dx, dy);
             _inputSender.Send();
         }
+
+        // The media keys' virtual-key codes.
+        public void MediaPlayPause() => SendKeyboardShortcut((VirtualKeyCode)0xB3);
+
+        public void MediaStop() => SendKeyboardShortcut((VirtualKeyCode)0xB2);
+
+        public void MediaNextTrack() => SendKeyboardShortcut((VirtualKeyCode)0xB0);
+
+        public void MediaPrevTrack() => SendKeyboardShortcut((VirtualKeyCode)0xB1);
+
+        /// <summary>
+        /// Runs the command line through cmd.exe on Windows and /bin/sh elsewhere, and waits for it.
+        /// </summary>
+        public int ShellExecute(string commandLine, out string output, out string error)
+        {
+            output = "";
+            error = "";
+            try
+            {
+                var startInfo = Helpers.IsWindows()
+                    ? new ProcessStartInfo("cmd.exe", $"/s /c \"{commandLine}\"")
+                    : new ProcessStartInfo("/bin/sh", $"-c \"{commandLine.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"");
+                startInfo.UseShellExecute = false;
+                startInfo.CreateNoWindow = true;
+                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardError = true;
+
+                using (var process = Process.Start(startInfo))
+                {
+                    // Both streams are read at once, so a full error pipe cannot stall the command.
+                    var errorTask = process.StandardError.ReadToEndAsync();
+                    output = process.StandardOutput.ReadToEnd();
+                    error = errorTask.Result;
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            }
+            catch (Exception e)
+            {
+                Tracer.Trace($"Cannot run '{commandLine}'", e);
+                return -1;
+            }
+        }
+
+        private static readonly string[] BrowserProcessNames = { "chrome", "msedge", "firefox", "opera", "brave", "vivaldi", "iexplore" };
+
+        /// <summary>
+        /// Brings to the front the first browser main window whose title holds the page title. False
+        /// when there is none.
+        /// </summary>
+        public bool ActivateBrowserProcessWithPageTitle(string pageTitle)
+        {
+            foreach (var process in Process.GetProcesses().Where(p => BrowserProcessNames.ContainsNoCase(p.ProcessName)))
+            {
+                try
+                {
+                    if (process.MainWindowHandle != IntPtr.Zero && process.MainWindowTitle.ContainsNoCase(pageTitle))
+                    {
+                        return SetForegroundWindow(process.MainWindowHandle);
+                    }
+                }
+                catch
+                {
+                    // The process has exited meanwhile.
+                }
+            }
+
+            return false;
+        }
     }
 }

@@ -83,7 +83,9 @@ namespace Zalbevan
             }
 
             // Polls the screen saver state every 5 seconds, with the first check after 5 seconds.
-            _screenSaverTimer = new System.Threading.Timer(OnScreenSaverTimerEvent, null, 5000, 5000);
+            // Only on Windows: elsewhere the user32 call would throw on the timer thread and end the
+            // program.
+            _screenSaverTimer = Helpers.IsWindows() ? new System.Threading.Timer(OnScreenSaverTimerEvent, null, 5000, 5000) : null;
 
             try
             {

@@ -99,6 +99,13 @@ namespace Zalbevan
         {
             // Stop clears the known processes, so every Start rebuilds the list from scratch.
             this.Stop();
+            if (!Helpers.IsWindows())
+            {
+                // The Toolhelp snapshot is Windows-only: polling elsewhere would only fail every second.
+                Tracer.Warning("Process watcher not started: it needs Windows");
+                return;
+            }
+
             try
             {
                 // The first fill raises no events, so programs already running are not reported as

@@ -5,10 +5,25 @@ namespace Zalbevan
     /// </summary>
     public interface INativeApi
     {
+        /// <summary>
+        /// Starts the process and foreground watchers whose events GetNativeEvents hands out.
+        /// </summary>
+        void Start();
+
+        void Stop();
+
         INativeMethods GetNativeMethods();
 
         INativeEvents GetNativeEvents();
 
         INativeGui GetNativeGui();
+
+        INativeUsbEvents GetNativeUsbEvents();
+
+        INativeSystemEvents GetNativeSystemEvents();
+
+        Midi.IZalbevanMidiDevices GetZalbevanMidiDevices();
+
+        Midi.IMidiDevice GetMidiDevice();
     }
 }

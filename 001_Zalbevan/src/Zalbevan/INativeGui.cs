@@ -8,5 +8,15 @@ namespace Zalbevan
     public interface INativeGui
     {
         void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon);
+
+        /// <summary>
+        /// Starts the configuration program.
+        /// </summary>
+        void OpenConfigurationWindow();
+
+        /// <summary>
+        /// Ends the service program.
+        /// </summary>
+        void StopZalbevan();
     }
 }

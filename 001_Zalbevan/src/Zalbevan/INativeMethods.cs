@@ -3,7 +3,7 @@ namespace Zalbevan
     using System;
 
     /// <summary>
-    /// Process and keyboard calls of the native layer.
+    /// Process, keyboard, media-key and shell calls of the native layer.
     /// </summary>
     public interface INativeMethods
     {
@@ -17,5 +17,29 @@ namespace Zalbevan
         void ActivateProcess(Int32 processId);
 
         void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = 0x00);
+
+        /// <summary>
+        /// Presses the key that gives the character on the current keyboard layout.
+        /// </summary>
+        void SendKeyboardShortcut(Char c, ModifierKey modifierKeys = 0x00);
+
+        /// <summary>
+        /// Presses or releases one key.
+        /// </summary>
+        void SendKeyboardEvent(Boolean isPressed, VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = 0x00);
+
+        void MediaPlayPause();
+
+        void MediaStop();
+
+        void MediaNextTrack();
+
+        void MediaPrevTrack();
+
+        /// <summary>
+        /// Runs a command line through the shell and waits for it. Returns its exit code, or -1 when
+        /// it cannot be started.
+        /// </summary>
+        Int32 ShellExecute(String commandLine, out String output, out String error);
     }
 }

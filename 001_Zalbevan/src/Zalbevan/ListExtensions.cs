@@ -17,5 +17,13 @@ namespace Zalbevan
             list[index1] = list[index2];
             list[index2] = item;
         }
+
+        /// <summary>
+        /// The item as a sequence of one.
+        /// </summary>
+        public static IEnumerable<T> Yield<T>(this T item)
+        {
+            yield return item;
+        }
     }
 }

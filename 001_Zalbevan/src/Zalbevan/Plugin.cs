@@ -108,6 +108,25 @@ namespace Zalbevan
         /// </summary>
         public virtual PluginActionParameter[] GetActionParameterValues(String actionName) => new PluginActionParameter[0];
 
+        /// <summary>
+        /// The groups of the action's parameter values, in first-seen order.
+        /// </summary>
+        public String[] GetActionParameterGroups(String actionName)
+            => this.GetActionParameterValues(actionName).Select(p => p.GroupName).Distinct().ToArray();
+
+        public PluginActionParameter[] GetActionParameterValues(String actionName, String groupName)
+            => this.GetActionParameterValues(actionName).Where(p => p.GroupName.EqualsNoCase(groupName)).ToArray();
+
+        /// <summary>
+        /// The parameter values that the modes' default layouts give the action.
+        /// </summary>
+        public PluginActionParameter[] FindActionParameterValues(String actionName)
+            => this.Modes.SelectMany(m => m.GetSubModes().Concat(new[] { m }))
+                   .SelectMany(m => m.GetLayoutItems(DeviceControlType.Button).Concat(m.GetLayoutItems(DeviceControlType.Encoder)))
+                   .Where(i => i.ActionParameter != null && i.ActionName.EqualsNoCase(actionName))
+                   .Select(i => i.ActionParameter).Distinct()
+                   .Select(v => new PluginActionParameter(v, v, null)).ToArray();
+
         //#######################################################################
 
         public Boolean IsRunning() => this.ClientApplication?.IsRunning() ?? false;
@@ -190,7 +209,7 @@ namespace Zalbevan
                     if (adjustment.Load())
                     {
                         this._dynamicAdjustments[adjustment.Name] = adjustment;
-                        actions.Add(new PluginAction(adjustment.Name, adjustment.DisplayName, adjustment.Description, adjustment.GroupName, adjustment.HasParameter));
+                        actions.Add(new PluginAction(adjustment.Name, adjustment.DisplayName, adjustment.Description, adjustment.GroupName, adjustment.HasParameter, adjustment.HasReset));
                     }
                 }
             }

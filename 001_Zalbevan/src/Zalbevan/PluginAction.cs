@@ -10,7 +10,7 @@ namespace Zalbevan
     {
         public String Name { get; }
 
-        public String DisplayName { get; }
+        public String DisplayName { get; set; }
 
         public String Description { get; }
 
@@ -21,13 +21,24 @@ namespace Zalbevan
         /// </summary>
         public Boolean HasParameter { get; }
 
-        public PluginAction(String name, String displayName, String description, String groupName, Boolean hasParameter = false)
+        /// <summary>
+        /// True for an adjustment whose value the button of the same control resets.
+        /// </summary>
+        public Boolean HasReset { get; }
+
+        public PluginAction(String name, String displayName, String description, String groupName, Boolean hasParameter = false, Boolean hasReset = false)
         {
             this.Name = name;
             this.DisplayName = displayName ?? name;
             this.Description = description;
             this.GroupName = groupName;
             this.HasParameter = hasParameter;
+            this.HasReset = hasReset;
         }
+
+        /// <summary>
+        /// The command that resets the adjustment, e.g. "ResetExposure".
+        /// </summary>
+        public String GetResetActionName() => "Reset" + this.Name;
     }
 }

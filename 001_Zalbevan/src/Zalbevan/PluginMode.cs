@@ -23,6 +23,20 @@ namespace Zalbevan
 
         public Boolean HasSubModes => this.SubModes.Length > 0;
 
+        /// <summary>
+        /// The only controls that may be customized; null for no such restriction.
+        /// </summary>
+        public DeviceControlCode[] CustomizableControls { get; set; }
+
+        /// <summary>
+        /// The controls that may not be customized; null for none.
+        /// </summary>
+        public DeviceControlCode[] NonCustomizableControls { get; set; }
+
+        public DeviceControlCode[] GetCustomizableControls() => this.CustomizableControls;
+
+        public DeviceControlCode[] GetNonCustomizableControls() => this.NonCustomizableControls;
+
         public PluginMode(String name, String displayName)
         {
             this.Name = name;

@@ -1,6 +1,5 @@
 namespace Zalbevan
 {
-    using Zalbevan.Extensions;
     using Nancy;
     using Nancy.Extensions;
 

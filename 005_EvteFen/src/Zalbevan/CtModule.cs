@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Nancy;
 using Nancy.ModelBinding;
-using Tracer = EvteFen.Tracer;
+using Tracer = Zalbevan.Tracer;
 using DeviceType = Zalbevan.DeviceType;
 
 namespace Zalbevan

@@ -27,7 +27,7 @@ namespace Zalbevan
 			return section + "/" + key;
 		}
 
-		public string Get(string key, string defaultValue, string section = "Zalbevan")
+		public string Get(string key, string defaultValue = null, string section = "Zalbevan")
 		{
 			key = FixKey(key, section);
 			if (_settings.ContainsKey(key) == false)
@@ -36,11 +36,30 @@ namespace Zalbevan
 			return _settings[key];
 		}
 
+		/// <summary>
+		/// Reads a flag stored as "True"/"False"; a missing or unreadable value gives defaultValue.
+		/// </summary>
+		public bool Get(string key, bool defaultValue, string section = "Zalbevan")
+		{
+			return Boolean.TryParse(Get(key, null, section), out var value) ? value : defaultValue;
+		}
+
 		public void Set(string key, string value, string section = "Zalbevan")
 		{
 			key = FixKey(key, section);
 			_settings[key] = value;
 			Save();
+		}
+
+		public void Set(string key, bool value, string section = "Zalbevan")
+		{
+			Set(key, value.ToString(), section);
+		}
+
+		// Whether the encoder page stays on the device's screen.
+		public bool GetAlwaysShowEncoderPage()
+		{
+			return Get("AlwaysShowEncoderPage", false);
 		}
 
 		public void Load()

@@ -4,11 +4,14 @@ using System.Text;
 
 namespace Zalbevan
 {
-    public class OnlineReportingHashAlgorithm
+    /// <summary>
+    /// SHA-1 digests as uppercase hex text; the online reporting and the installation id (012) both use it.
+    /// </summary>
+    public class Sha1HashAlgorithm
     {
         private HashAlgorithm _hashAlgorithm;
 
-        public OnlineReportingHashAlgorithm()
+        public Sha1HashAlgorithm()
         {
             _hashAlgorithm = SHA1.Create();
         }
@@ -52,6 +55,14 @@ namespace Zalbevan
         {
             var hash = GetHash(str);
             return MakeString(hash);
+        }
+
+        /// <summary>
+        /// The first 16 hex characters (8 bytes) of the digest of the UTF-8 text.
+        /// </summary>
+        public string GetHashString16(string str)
+        {
+            return GetHashString(str).Substring(0, 16);
         }
 
         private string MakeString(byte[] buffer)

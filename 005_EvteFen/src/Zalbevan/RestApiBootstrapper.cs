@@ -3,7 +3,6 @@ namespace Zalbevan
     using System;
     using System.IO;
     using System.Text;
-    using Zalbevan.Extensions;
     using Nancy;
     using Nancy.Bootstrapper;
     using Nancy.Json;

@@ -1,10 +1,11 @@
 namespace Zalbevan
 {
     using System;
-    using EvteFen;
-    using EvteFen.Devices.Zalbevan1Devices;
-    using EvteFen.Devices.RalvivioDevices;
-    using EvteFen.Devices.Zalbevan3Devices;
+    using global::EvteFen;
+    using global::EvteFen.Devices;
+    using global::EvteFen.Devices.Zalbevan1Devices;
+    using global::EvteFen.Devices.RalvivioDevices;
+    using global::EvteFen.Devices.Zalbevan3Devices;
 
     /// <summary>
     /// Telemetry helpers that build and send device events; every public entry point logs its own
@@ -152,6 +153,61 @@ namespace Zalbevan
             // This reads from the static Instance, not from the zalbevanTelemetry argument.
             telemetryEvent.AddProperty("SerialNumber", ZalbevanTelemetry.Instance.GetSerialNumberString(device));
             return telemetryEvent;
+        }
+
+        /// <summary>
+        /// A serial number is considered personal data. It has to be hashed unless Zalbevan customer has explicitly
+        /// given us the permission to collect it.
+        /// </summary>
+        public static string GetSerialNumberString(this ZalbevanTelemetry zalbevanTelemetry, DeviceInfo device)
+        {
+            // Without consent the raw serial is returned only when it is all zeros; any other
+            // value is hashed or rewritten.
+            if (!zalbevanTelemetry.PersonalDataConsent)
+            {
+                // Determine whether the serial number consists of zeros only
+                var identical = true;
+                // A null serial throws here on Length, before the null-conditional check below;
+                // the outer catch in TrackDeviceEvent then drops the event.
+                var serial = device.SerialNumberString;
+
+                for (var i = 0; i < serial.Length; i += 1)
+                {
+                    if (serial[i] != '0')
+                    {
+                        identical = false;
+                        break;
+                    }
+                }
+
+                // An empty serial also counts as all zeros and is returned as is.
+                if (identical)
+                {
+                    return device.SerialNumberString;
+                }
+
+                // For a 24-character serial starting with "00010000", characters 8 to 12 are
+                // replaced by "00000002", giving 27 characters, and it is sent unhashed.
+                if (device.SerialNumberString?.Length == 24 && device.SerialNumberString.StartsWithNoCase("00010000"))
+                {
+                    var str = new System.Text.StringBuilder(device.SerialNumberString);
+
+                    str.Remove(8, 5);
+                    str.Insert(8, "00000002");
+
+                    return str.ToString();
+                }
+                else
+                {
+                    // The salted hash keeps the same serial mapping to the same value within this
+                    // instance while hiding the raw number.
+                    return InstanceUniqueId.Instance.GetSaltedHash(device.SerialNumberString);
+                }
+            }
+            else
+            {
+                return device.SerialNumberString;
+            }
         }
 
         /// <summary>

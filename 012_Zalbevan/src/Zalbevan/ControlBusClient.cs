@@ -7,6 +7,22 @@ namespace Zalbevan
 
     public class ControlBusClient : SimpleWebSocketClient
     {
+        // Second words of ControlBusServer's commands (005), as its help text lists them.
+        public const String CONTROL_COMMAND_OPEN = "open";
+        public const String CONTROL_COMMAND_CLOSE = "close";
+        public const String CONTROL_COMMAND_REFRESH = "refresh";
+        public const String CONTROL_INFO_VERSION = "version";
+        public const String CONTROL_INFO_OPERATING_SYSTEM = "os";
+        public const String CONTROL_INFO_VALIDATION = "validation";
+        public const String CONTROL_PLUGIN_LIST = "list";
+        public const String CONTROL_PLUGIN_UNLOAD = "unload";
+        public const String CONTROL_PLUGIN_PLUGIN_INSTALLATION_EVENT = "installevent";
+        public const String CONTROL_PLUGIN_LOAD_PLUGIN = "load";
+        public const String CONTROL_PLUGIN_INSTALL_FROM_MARKETPLACE = "install";
+        public const String CONTROL_PACKAGE_INSTALL = "install";
+        public const String CONTROL_PACKAGE_INSTALL_SHOW_RESULT = "installshowresult";
+        public const String CONTROL_PACKAGE_UNINSTALL = "uninstall";
+
         public static String GetPortFileName()
         {
             return Path.Combine(Helpers.GetZalbevanDataDirectory(), "SystemCore", ControlBus.SharedConstants.PortFileName);
@@ -31,8 +47,9 @@ namespace Zalbevan
                 return false;
             }
 
-            // Always connects to the local host on the port read from the file.
-            if (!base.Connect($"ws://{ControlBus.SharedConstants.WebSocketLocalhost}:{port}/"))
+            // Always connects to the local host on the port read from the file, at the path
+            // ControlBusServer listens on.
+            if (!base.Connect($"ws://{ControlBus.SharedConstants.WebSocketLocalhost}:{port}/service/control"))
             {
                 Tracer.Error("ControlBusClient failed to connect to Tcp port.");
 
@@ -47,9 +64,26 @@ namespace Zalbevan
             this.Send(ControlBus.SharedConstants.StopCommand);
         }
 
-        public void OpenConfigurationWindow()
+        /// <summary>
+        /// Asks the running service to open its configuration window; false when no service answered OK.
+        /// </summary>
+        public static Boolean OpenConfigurationWindow()
         {
-            this.Send(ControlBus.SharedConstants.ShowConfigurationCommand);
+            using (var client = new ControlBusClient())
+            {
+                return client.Connect() && client.SendAndReceiveOk(ControlBus.SharedConstants.ShowConfigurationCommand);
+            }
+        }
+
+        /// <summary>
+        /// Asks the running service to close its configuration window; false when no service answered OK.
+        /// </summary>
+        public static Boolean CloseConfigurationWindow()
+        {
+            using (var client = new ControlBusClient())
+            {
+                return client.Connect() && client.SendAndReceiveOk("config " + CONTROL_COMMAND_CLOSE);
+            }
         }
     }
 }

@@ -479,5 +479,6 @@ namespace Zalbevan
         ConfigUiError = 11,
         FirmwareUpdate = 12,
         PluginDailyUsage = 13,
+        ConnectBackoffActivated = 14,
     }
 }

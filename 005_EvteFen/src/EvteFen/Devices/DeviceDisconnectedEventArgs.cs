@@ -1,0 +1,23 @@
+namespace EvteFen.Devices
+{
+    using System;
+
+    /// <summary>
+    /// A device was disconnected: its index (-1 for the first console, which has none), type and id.
+    /// </summary>
+    public class DeviceDisconnectedEventArgs : EventArgs
+    {
+        public Int32 DeviceIndex { get; }
+
+        public DeviceType DeviceType { get; }
+
+        public String DeviceId { get; }
+
+        public DeviceDisconnectedEventArgs(Int32 deviceIndex, DeviceType deviceType, String deviceId)
+        {
+            this.DeviceIndex = deviceIndex;
+            this.DeviceType = deviceType;
+            this.DeviceId = deviceId;
+        }
+    }
+}
