@@ -6,4 +6,4 @@ dotnet build Zalbevan.sln -nologo -v q
 # The tests keep their data (settings, layouts, logs) in a folder of their own.
 data=$(mktemp -d)
 trap 'rm -rf "$data"' EXIT
-XDG_DATA_HOME="$data" MONO_IOMAP=all xvfb-run -a mono tests/bin/xunit.console.exe tests/bin/Zalbevan.Tests.dll -noshadow -parallel none
+XDG_DATA_HOME="$data" MONO_IOMAP=all xvfb-run -a mono tests/bin/xunit.console.exe tests/bin/Zalbevan.Tests.dll -noshadow -noappdomain -parallel none

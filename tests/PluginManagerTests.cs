@@ -51,7 +51,7 @@ namespace Zalbevan.Tests
             Assert.Equal(new[] { "Aurora" }, this._pluginManager.Plugins.Select(p => p.Name));
             var aurora = this._pluginManager.GetPlugin("aurora");
             Assert.Same(aurora, this._pluginManager.CurrentPlugin);
-            Assert.Equal(new[] { "Undo", "Redo", "Exposure", "Contrast" }, aurora.Actions.Select(a => a.Name));
+            Assert.Equal(new[] { "Undo", "Redo", "Exposure", "Contrast", "@None" }, aurora.Actions.Take(5).Select(a => a.Name));
             Assert.Equal("Edit", aurora.CurrentMode.Name);
             Assert.Contains("Connect to App: Aurora", this._nativeApi.BalloonTips);
 

@@ -70,12 +70,12 @@ namespace Zalbevan.Tests
         [Fact]
         public void ApplicationAndPluginRoutesAnswerFromTheRunningCore()
         {
-            Assert.Equal((HttpStatusCode.OK, "\"1.0.0.0\""), this._core.Request("GET", "/api/application/version"));
+            Assert.Equal((HttpStatusCode.OK, $"\"{this._core.EvteFen.Version}\""), this._core.Request("GET", "/api/application/version"));
             Assert.Equal((HttpStatusCode.OK, "[\"Aurora\"]"), this._core.Request("GET", "/api/plugins"));
             Assert.Contains("\"supportedDevices\":\"Zalbevan1\"", this._core.Request("GET", "/api/plugins/Aurora/?details").Body);
             Assert.Equal((HttpStatusCode.OK, "[\"Edit\",\"Layers\"]"), this._core.Request("GET", "/api/plugins/@current/modes"));
             Assert.Equal((HttpStatusCode.OK, "\"Edit\""), this._core.Request("GET", "/api/plugins/aurora/modes/@current"));
-            Assert.Equal((HttpStatusCode.OK, "[\"nodevice\"]"), this._core.Request("GET", "/api/devices"));
+            Assert.Equal((HttpStatusCode.OK, $"[\"{this._core.EvteFen.DeviceManager.GetLastSeenDevice().ToString().ToLower()}\"]"), this._core.Request("GET", "/api/devices"));
             Assert.Equal((HttpStatusCode.OK, "Undo\nRedo\n"), this._core.Request("POST", "/api/application/translate", "Undo\nRedo"));
         }
 

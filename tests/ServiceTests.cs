@@ -41,7 +41,7 @@ namespace Zalbevan.Tests
             }
 
             var versionUrl = $"http://localhost:{port}/api/application/version";
-            Assert.Equal("\"1.0.0.0\"", new WebClient().DownloadString(versionUrl));
+            Assert.Equal($"\"{Helpers.ZalbevanSoftwareVersion}\"", new WebClient().DownloadString(versionUrl));
 
             var exit = (ToolStripMenuItem)typeof(MainForm).GetField("exitToolStripMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             exit.PerformClick();

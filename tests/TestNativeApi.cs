@@ -78,6 +78,18 @@ namespace Zalbevan.Tests
         {
         }
 
+        public void MouseButtonDown()
+        {
+        }
+
+        public void MouseButtonUp()
+        {
+        }
+
+        public void MouseMove(Int32 dx, Int32 dy)
+        {
+        }
+
         public Int32 ShellExecute(String commandLine, out String output, out String error)
         {
             output = "";

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Threading;
 
 namespace Zalbevan
 {
@@ -18,9 +19,15 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Runs until the process ends; a failed connection is traced and the next one is served.
+        /// Serves on a background thread of its own until the process ends; a failed connection is
+        /// traced and the next one is served.
         /// </summary>
         public void Run(Action<string, StreamReader, StreamWriter> handleCommand)
+        {
+            new Thread(() => Serve(handleCommand)) { IsBackground = true, Name = "NamedPipeServer" }.Start();
+        }
+
+        private void Serve(Action<string, StreamReader, StreamWriter> handleCommand)
         {
             while (true)
             {

@@ -6,7 +6,7 @@ namespace Zalbevan
     /// <summary>
     /// Owns the two watchers that every NativeEvents it hands out shares. The other getters build a
     /// new object per call, except GetNativeGui, which returns the instance given to the
-    /// constructor.
+    /// constructor. Elsewhere than Windows, USB events and MIDI come from Linux's device directories.
     /// </summary>
     public class NativeApi : INativeApi, IDisposable
     {
@@ -40,12 +40,12 @@ namespace Zalbevan
 
         public IZalbevanMidiDevices GetZalbevanMidiDevices()
         {
-            return new ZalbevanMidiDevices();
+            return Helpers.IsWindows() ? new ZalbevanMidiDevices() : new AlsaMidiDevices();
         }
 
         public IMidiDevice GetMidiDevice()
         {
-            return new MidiDevice();
+            return Helpers.IsWindows() ? new MidiDevice() : new AlsaMidiDevice();
         }
 
         public INativeMethods GetNativeMethods()
@@ -60,7 +60,7 @@ namespace Zalbevan
 
         public INativeUsbEvents GetNativeUsbEvents()
         {
-            return new NativeUsbEvents();
+            return Helpers.IsWindows() ? new NativeUsbEvents() : new LinuxUsbEvents();
         }
 
         public INativeSystemEvents GetNativeSystemEvents()

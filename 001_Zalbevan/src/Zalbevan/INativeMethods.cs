@@ -41,5 +41,11 @@ namespace Zalbevan
         /// it cannot be started.
         /// </summary>
         Int32 ShellExecute(String commandLine, out String output, out String error);
+
+        void MouseButtonDown();
+
+        void MouseButtonUp();
+
+        void MouseMove(Int32 dx, Int32 dy);
     }
 }

@@ -214,8 +214,24 @@ namespace Zalbevan
                 }
             }
 
+            actions.AddRange(GenericActions);
             this.Actions = actions.ToArray();
         }
+
+        /// <summary>
+        /// The actions that the service itself runs for every plug-in; their names start with '@'.
+        /// </summary>
+        private static readonly PluginAction[] GenericActions =
+        {
+            new PluginAction("@None", "None", null, null),
+            new PluginAction("@ActivateZalbevanConfiguration", "Open configuration", null, null),
+            new PluginAction("@ActivateClientApplication", "Activate application", null, null),
+            new PluginAction("@ActivateAnyClientApplication", "Activate any application", null, null),
+            new PluginAction("@ToggleKeyboardMode", "Toggle keyboard mode", null, null),
+            new PluginAction("@MouseDoubleClick", "Mouse double click", null, null),
+            new PluginAction("@MouseDragAndDropHorizontally", "Drag horizontally", null, null),
+            new PluginAction("@MouseDragAndDropVertically", "Drag vertically", null, null),
+        };
 
         protected virtual void LoadConfiguration2()
         {

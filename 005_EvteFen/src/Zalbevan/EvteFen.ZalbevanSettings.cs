@@ -44,11 +44,15 @@ namespace Zalbevan
 			return Boolean.TryParse(Get(key, null, section), out var value) ? value : defaultValue;
 		}
 
+		// Raised after a value is set, with its "section/key".
+		public event EventHandler<ZalbevanSettingsChangedEventArgs> SettingChanged;
+
 		public void Set(string key, string value, string section = "Zalbevan")
 		{
 			key = FixKey(key, section);
 			_settings[key] = value;
 			Save();
+			SettingChanged?.Invoke(this, new ZalbevanSettingsChangedEventArgs(key));
 		}
 
 		public void Set(string key, bool value, string section = "Zalbevan")

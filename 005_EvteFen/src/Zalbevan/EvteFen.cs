@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using EvteFen.Devices;
 using EvteFen.Devices.Zalbevan1Devices;
 
 namespace Zalbevan
@@ -82,6 +83,13 @@ namespace Zalbevan
 			LayoutManager.Load();
 
 			DeviceManager = new ZalbevanDevice1Manager(_nativeApi);
+			DeviceManager.ButtonEvent += OnButtonEvent;
+			DeviceManager.EncoderEvent += OnEncoderEvent;
+			PluginManager.CurrentPluginChanged += (s, e) => SwitchModeLeds();
+			foreach (var plugin in PluginManager.Plugins)
+			{
+				plugin.ModeChanged += (s, e) => SwitchModeLeds();
+			}
 			DeviceManager.Start();
 
 			_restApiManager = new RestApiManager(new RestApiContext(this, PluginManager, LayoutManager, DeviceManager));
@@ -97,8 +105,132 @@ namespace Zalbevan
 			Tracer.Trace("Stopping Zalbevan core");
 			_restApiManager?.Stop();
 			DeviceManager?.Dispose();
+			_deviceEventQueue.Dispose();
 			PluginManager?.UnloadPlugins();
 			Tracer.Trace("Zalbevan core stopped");
+		}
+
+		// Runs a plugin action as a device control would: a command when diff is 0, else an
+		// adjustment by diff. The '@' actions are the service's own.
+		public void SendAction(string pluginName, string actionName, string actionParameter, int diff)
+		{
+			Tracer.Trace($"Action '{pluginName}' '{actionName}' '{actionParameter}' {diff}");
+			var plugin = PluginManager.GetPlugin(pluginName);
+			if (plugin == null)
+			{
+				Tracer.Warning($"No plugin '{pluginName}'");
+			}
+			else if (actionName.StartsWith("@"))
+			{
+				RunGenericAction(plugin, actionName, diff);
+			}
+			else if (diff == 0)
+			{
+				plugin.RunCommand(actionName, actionParameter);
+			}
+			else
+			{
+				plugin.ApplyAdjustment(actionName, actionParameter, diff);
+			}
+		}
+
+		private void RunGenericAction(Plugin plugin, string actionName, int diff)
+		{
+			var nativeMethods = _nativeApi.GetNativeMethods();
+			switch (actionName.ToLowerInvariant())
+			{
+				case "@activatezalbevanconfiguration":
+					_nativeApi.GetNativeGui().OpenConfigurationWindow();
+					break;
+				case "@activateclientapplication":
+					plugin.ClientApplication.Activate();
+					break;
+				case "@activateanyclientapplication":
+					PluginManager.Plugins.FirstOrDefault(p => p.IsRunning())?.ClientApplication.Activate();
+					break;
+				case "@togglekeyboardmode":
+					KeyboardMode = !KeyboardMode;
+					break;
+				case "@mousedoubleclick":
+					for (var i = 0; i < 2; i++)
+					{
+						nativeMethods.MouseButtonDown();
+						nativeMethods.MouseButtonUp();
+					}
+					break;
+				case "@mousedraganddrophorizontally":
+				case "@mousedraganddropvertically":
+					var horizontally = actionName.EqualsNoCase("@MouseDragAndDropHorizontally");
+					nativeMethods.MouseButtonDown();
+					nativeMethods.MouseMove(horizontally ? diff : 0, horizontally ? 0 : diff);
+					nativeMethods.MouseButtonUp();
+					break;
+			}
+		}
+
+		private readonly DeviceEventQueue _deviceEventQueue = new DeviceEventQueue();
+		private readonly object _deviceEventLock = new object();
+		private bool _secondaryFunctionButtonPressed;
+
+		// While the secondary function button is held, the other controls carry its modifier.
+		private DeviceControlModifier DeviceControlModifiers => _secondaryFunctionButtonPressed ? DeviceControlModifier.SecondaryControls : DeviceControlModifier.None;
+
+		private void OnButtonEvent(object sender, DeviceButtonEventArgs e)
+		{
+			var controlCode = (DeviceControlCode)e.ControlId;
+			if (controlCode != DeviceControlCode.None && controlCode == SecondaryFunctionButton)
+			{
+				_secondaryFunctionButtonPressed = e.IsPressed;
+			}
+			else if (e.IsPressed)
+			{
+				RunLayoutAction(new DeviceControl(controlCode, DeviceControlModifiers, DeviceControlType.Button), 0);
+			}
+		}
+
+		// Turns are queued, so the clicks that arrive while an action runs merge into one adjustment.
+		private void OnEncoderEvent(object sender, DeviceEncoderEventArgs e)
+		{
+			_deviceEventQueue.EnqueueOrUpdate(e, DeviceControlModifiers);
+			Task.Factory.StartNew(() =>
+			{
+				lock (_deviceEventLock)
+				{
+					for (var item = _deviceEventQueue.Dequeue(); item != null; item = _deviceEventQueue.Dequeue())
+					{
+						if (item.Clicks != 0)
+						{
+							RunLayoutAction(new DeviceControl(item.ControlCode, item.ControlModifiers, DeviceControlType.Encoder), item.Clicks);
+						}
+					}
+				}
+			});
+		}
+
+		// Runs the action that the layout of the current plugin, mode and sub-mode gives the control.
+		private void RunLayoutAction(DeviceControl deviceControl, int diff)
+		{
+			var plugin = PluginManager.CurrentPlugin;
+			var deviceType = DeviceManager.GetZalbevan1ConnectedDevice()?.Type ?? DeviceType.Zalbevan1;
+			var layoutItem = plugin == null ? null : LayoutManager.GetActionForControl(deviceType, plugin.Name, plugin.CurrentMode?.Name, plugin.CurrentSubMode?.Name, deviceControl);
+			if (layoutItem == null)
+			{
+				Tracer.Trace($"No action for {deviceControl.ControlType} {deviceControl.Code} {deviceControl.Modifiers}");
+				return;
+			}
+
+			SendAction(plugin.Name, layoutItem.ActionName, layoutItem.ActionParameter, diff);
+		}
+
+		// The LED named as the current plugin's sub-mode or mode is on, the others are off.
+		private void SwitchModeLeds()
+		{
+			var plugin = PluginManager.CurrentPlugin;
+			foreach (Zalbevan1Led led in Enum.GetValues(typeof(Zalbevan1Led)))
+			{
+				var name = led.ToString();
+				DeviceManager.SwitchZalbevan1DeviceLed(led, name.EqualsNoCase(plugin?.CurrentSubMode?.Name) || name.EqualsNoCase(plugin?.CurrentMode?.Name));
+			}
 		}
 
 		// The device emulator is the stand-in device program beside the service, announced as a Ralvivio device.
