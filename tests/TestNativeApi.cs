@@ -50,6 +50,10 @@ namespace Zalbevan.Tests
         {
         }
 
+        public void CloseConfigurationWindow()
+        {
+        }
+
         public void StopZalbevan()
         {
         }

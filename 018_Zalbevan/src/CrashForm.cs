@@ -18,7 +18,7 @@ namespace Zalbevan
             }
 
             // Restart Zalbevan Service
-            ZalbevanTool.StartService();
+            LoupeTool.StartZalbevan();
 
             this.Close();
         }

@@ -5,7 +5,7 @@ namespace Zalbevan
     using System.Windows.Forms;
     
 
-    using static EvteFen.ZalbevanTool;
+    using static Zalbevan.LoupeTool;
 
     public partial class MainForm : Form
     {
@@ -46,7 +46,7 @@ namespace Zalbevan
         private void createScreenshotToolStripMenuItem_Click(Object sender, EventArgs e)
         {
             // No owner form is passed for the screenshot.
-            new LogFileCollector((Form)null).SaveScreenshot();
+            new LogFileCollector().SaveScreenshot();
         }
 
         private void exitToolStripMenuItem_Click(Object sender, EventArgs e)
@@ -208,7 +208,7 @@ namespace Zalbevan
 
         private void buttonStartRalvivioService_Click(Object sender, EventArgs e)
         {
-            StartService();
+            StartZalbevan();
             // Re-reads the marker files and stats so the checkboxes show what is on disk after the
             // service call.
             this.ReadFileOptions();
@@ -216,29 +216,29 @@ namespace Zalbevan
 
         private void buttonStopRalvivioService_Click(Object sender, EventArgs e)
         {
-            StopService();
+            ExitZalbevan();
             this.ReadFileOptions();
         }
 
         private void buttonRestartRalvivioService_Click(Object sender, EventArgs e)
         {
-            RestartService();
+            RestartZalbevan();
             this.ReadFileOptions();
         }
 
         private void buttonIsRalvivioServiceRunning_Click(Object sender, EventArgs e)
         {
-            this.textBoxIsRalvivioServiceRunning.Text = IsServiceRunning().ToString();
+            this.textBoxIsRalvivioServiceRunning.Text = IsZalbevanRunning().ToString();
         }
 
         private void buttonStartConfigUI_Click(Object sender, EventArgs e)
         {
-            Service.ControlBusClient.OpenConfigurationWindow();
+            ControlBusClient.OpenConfigurationWindow();
         }
 
         private void buttonStopConfigUI_Click(Object sender, EventArgs e)
         {
-            Service.ControlBusClient.CloseConfigurationWindow();
+            ControlBusClient.CloseConfigurationWindow();
         }
     }
 }

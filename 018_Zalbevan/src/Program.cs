@@ -44,6 +44,7 @@ namespace Zalbevan
                     Application.Run(new MainForm());
                     break;
 
+                case "ex":
                 case "-crash":
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
@@ -53,21 +54,22 @@ namespace Zalbevan
                 case "-stop":
                     // Service commands return -1 on failure so callers can tell it apart from an
                     // unknown option (-22).
-                    if (!ZalbevanTool.StopService())
+                    if (!LoupeTool.ExitZalbevan())
                     {
                         return -1;
                     }
                     break;
 
                 case "-start":
-                    if (!ZalbevanTool.StartService(String.Empty))
+                    if (!LoupeTool.StartZalbevan(String.Empty))
                     {
                         return -1;
                     }
                     break;
 
+                case "restart":
                 case "-restart":
-                    if (!ZalbevanTool.RestartService())
+                    if (!LoupeTool.RestartZalbevan())
                     {
                         return -1;
                     }
@@ -80,7 +82,7 @@ namespace Zalbevan
                     {
                         if (ControlBusClient.OpenConfigurationWindow() == false)
                         {
-                            if (ZalbevanTool.StartService(cmd) == false)
+                            if (LoupeTool.StartZalbevan("config") == false)
                             {
                                 return -1;
                             }

@@ -163,7 +163,7 @@ namespace Zalbevan
             return content;
         }
 
-        private string SaveScreenshot()
+        public string SaveScreenshot()
         {
             var path = Path.Combine(_logsDirectory, "Screenshot-" + DateTime.Now.ToString("yyyyMMddTHHmmss") + ".png");
 

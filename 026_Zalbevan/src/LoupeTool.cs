@@ -5,6 +5,7 @@ namespace Zalbevan
     using System.Diagnostics;
     using System.IO;
     using System.IO.Pipes;
+    using System.Linq;
     using System.Reflection;
     using System.Threading;
 
@@ -22,7 +23,8 @@ namespace Zalbevan
         {
             Process[] GetProcessesByName(String processName)
             {
-                var namedProcesses = Process.GetProcessesByName(processName);
+                // Under Mono elsewhere than Windows every program's process is named "mono": its command line names the program.
+                var namedProcesses = Helpers.IsWindows() ? Process.GetProcessesByName(processName) : Process.GetProcesses().Where(p => RunsExecutable(p, processName + ".exe")).ToArray();
                 Tracer.Trace($"{namedProcesses.Length} '{processName}' process(es)");
                 return namedProcesses;
             }
@@ -57,12 +59,26 @@ namespace Zalbevan
             eventWaitHandle.Set();
             Tracer.Trace("Waiting for process(es) to exit");
 
+            // Mono's named events do not reach other processes: elsewhere than Windows the control bus asks the service to stop.
+            // Its connection stays open until this method returns, so the request is not dropped with a closing connection.
+            using var controlBusClient = new ControlBusClient();
+            if (!Helpers.IsWindows() && controlBusClient.Connect())
+            {
+                controlBusClient.StopZalbevan();
+            }
+
             // Wait for exit
             foreach (var proc in processes)
             {
                 try
                 {
                     proc.WaitForExit(30000);
+
+                    // Mono does not wait for a process that is not its own child: elsewhere than Windows its end is polled, as long.
+                    for (var polls = 0; !Helpers.IsWindows() && !proc.HasExited && (polls < 300); polls++)
+                    {
+                        Thread.Sleep(100);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -80,27 +96,27 @@ namespace Zalbevan
         /// <summary>
         /// Looks in the entry assembly's folder first, then in a fixed folder under
         /// Win32Helpers.GetProgramFiles32(). If neither holds an executable, nothing is started and
-        /// no error is reported.
+        /// no error is reported. Returns true when an executable was started.
         /// </summary>
-        public static void StartZalbevan(String arguments = "")
+        public static Boolean StartZalbevan(String arguments = "")
         {
             var loupeToolInfo = new LoupeToolInfo() { arguments = arguments };
 
             loupeToolInfo.path = Assembly.GetEntryAssembly().GetFilePath();
             if (StartProcess(ref loupeToolInfo))
             {
-                return;
+                return true;
             }
 
             // This is a folder path; TryStartProcess appends each executable name to it.
             loupeToolInfo.path = Path.Combine(Win32Helpers.GetProgramFiles32(), "Zalbevan", RalvivioProcessName);
-            StartProcess(ref loupeToolInfo);
+            return StartProcess(ref loupeToolInfo);
         }
 
-        public static void RestartZalbevan()
+        public static Boolean RestartZalbevan()
         {
             ExitZalbevan();
-            StartZalbevan("");
+            return StartZalbevan("");
         }
 
         public static void EnableZalbevan1()
@@ -192,6 +208,19 @@ namespace Zalbevan
         }
 
         // -------------------------------------------------------------------------------------------------------------
+
+        private static Boolean RunsExecutable(Process process, String fileName)
+        {
+            try
+            {
+                return File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0').Any(argument => Path.GetFileName(argument).EqualsNoCase(fileName));
+            }
+            catch (Exception)
+            {
+                // The process has ended, or the system keeps no /proc.
+                return false;
+            }
+        }
 
         private static Boolean StartProcess(ref LoupeToolInfo loupeToolInfo)
         {

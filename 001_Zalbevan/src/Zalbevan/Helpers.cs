@@ -148,6 +148,11 @@ namespace Zalbevan
         /// </summary>
         public static Version ZalbevanSoftwareVersion => (Assembly.GetEntryAssembly() ?? typeof(Helpers).Assembly).GetName().Version;
 
+        /// <summary>
+        /// Kind of the running program: the service hosts plug-ins of both API generations.
+        /// </summary>
+        public static ZalbevanSoftwareType ZalbevanSoftwareType => ZalbevanSoftwareType.PluginApiV2;
+
         //#######################################################################
 
         /// <summary>

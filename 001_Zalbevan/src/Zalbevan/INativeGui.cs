@@ -15,6 +15,11 @@ namespace Zalbevan
         void OpenConfigurationWindow();
 
         /// <summary>
+        /// Ends the configuration program.
+        /// </summary>
+        void CloseConfigurationWindow();
+
+        /// <summary>
         /// Ends the service program.
         /// </summary>
         void StopZalbevan();

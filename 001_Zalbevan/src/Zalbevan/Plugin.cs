@@ -23,7 +23,7 @@ namespace Zalbevan
             this.Info = new PluginInfo { DisplayName = this.Name, Version = this.Assembly.GetName().Version.ToString() };
         }
 
-        public String Name { get; }
+        public String Name { get; protected set; }
 
         public PluginInfo Info { get; }
 

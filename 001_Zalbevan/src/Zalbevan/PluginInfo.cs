@@ -12,5 +12,13 @@ namespace Zalbevan
         public String Version { get; set; }
 
         public String SupportedDevices { get; set; }
+
+        public BitmapImage Icon16x16 { get; set; }
+
+        public BitmapImage Icon32x32 { get; set; }
+
+        public BitmapImage Icon48x48 { get; set; }
+
+        public BitmapImage Icon256x256 { get; set; }
     }
 }

@@ -29,6 +29,11 @@ namespace Zalbevan
         /// </summary>
         public static void Trace(Exception exception, String message) => Write("TRACE", message, exception);
 
+        /// <summary>
+        /// Writes an exception at the level of the given method, e.g. Trace(Tracer.Warning, ex), with its message as the text.
+        /// </summary>
+        public static void Trace(Action<Exception, String> level, Exception exception) => level(exception, exception.Message);
+
         //#######################################################################
 
         /// <summary>

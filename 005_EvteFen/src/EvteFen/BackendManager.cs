@@ -4,6 +4,8 @@ using Zalbevan;
 
 namespace EvteFen
 {
+    using EvteFen = Zalbevan.EvteFen;
+
     // *****************************************************************************
 
     public class BackendAccountStatusChangedEventArgs : EventArgs

@@ -4,6 +4,8 @@ using Zalbevan.ServiceWebSocket;
 
 namespace EvteFen
 {
+    using EvteFen = Zalbevan.EvteFen;
+
     class ControlBusServer : ServiceWebSocketServer
     {
         private const String SuccessMessage = "OK";
@@ -59,6 +61,33 @@ namespace EvteFen
             var result = this.ProcessOneMessage(request);
             Tracer.Trace("ControlBusServer: OnMessage result = " + result);
             return result;
+        }
+
+        // Dispatches a request by its first word to the handler of that command, with the rest of the request
+        private String ProcessOneMessage(String request)
+        {
+            var (command, parameters) = this.SplitByFirstSpace(request.Trim());
+            switch (command.ToLower())
+            {
+                case "help":
+                    return this.OnHelpCommand(parameters);
+                case "config":
+                    return this.OnConfigCommand(parameters);
+                case "info":
+                    return this.OnInfoCommand(parameters);
+                case "installplugin":
+                    return this.OnInstallPluginCommand(parameters);
+                case "plugin":
+                    return this.OnPluginCommand(parameters);
+                case "pkg":
+                    return this.OnPackageCommand(parameters);
+                case "url":
+                    return this.OnUrlCommand(parameters);
+                case "exec":
+                    return this.OnExecCommand(parameters);
+                default:
+                    return this.OnUnknownCommand(request);
+            }
         }
 
         // Handles help command request
@@ -127,6 +156,9 @@ namespace EvteFen
             {
                 case "version":
                     return string.Format("Ralvivio Service version {0} ({1})", Helpers.ZalbevanSoftwareVersion, Helpers.ZalbevanSoftwareType);
+
+                case "operatingsystem":
+                    return Environment.OSVersion.ToString();
 
                 case "validation":
                     return $"LIB {(Helpers.IsBetaVersion ? "BETA" : Helpers.IsTestAddinsEnabled ? "ALPHA" : "RELEASE")}\n" +

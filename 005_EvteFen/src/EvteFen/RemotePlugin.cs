@@ -1,7 +1,25 @@
+using System.IO;
+
 namespace EvteFen
 {
     public sealed class RemotePlugin : Plugin
     {
+        private readonly RemotePluginWebSocketServer _webSocketServer;
+
+        /// <summary>
+        /// A plugin that runs as a program of its own and talks to the service through its path
+        /// on the websocket server.
+        /// </summary>
+        public RemotePlugin(RemotePluginInfo remotePluginInfo, RemotePluginWebSocketServer webSocketServer)
+        {
+            this.RemotePluginInfo = remotePluginInfo;
+            this.DirectoryPath = remotePluginInfo.PluginDirectory.FullName;
+            this.Name = remotePluginInfo.Name;
+            this.Info.DisplayName = remotePluginInfo.DisplayName ?? remotePluginInfo.Name;
+            this.Info.Version = remotePluginInfo.Version.ToString();
+            this._webSocketServer = webSocketServer;
+        }
+
         private bool _hasNoApplication;
 
         private bool _usesApplicationApiOnly;
@@ -22,7 +40,8 @@ namespace EvteFen
         {
             BitmapImage GetPluginIcon(string pluginIconName)
             {
-                return null;
+                var iconFilePath = Path.Combine(this.DirectoryPath, pluginIconName);
+                return File.Exists(iconFilePath) ? BitmapImage.FromArray(File.ReadAllBytes(iconFilePath)) : null;
             }
 
             Tracer.Trace($"Plugin {this.Name} getting info");
@@ -53,14 +72,24 @@ namespace EvteFen
 
         public override void RunCommand(string actionName, string actionParameter)
         {
+            this.SendEvent("RunCommand", actionName, actionParameter, 0);
         }
 
         public override void ApplyAdjustment(string actionName, string actionParameter, int diff)
         {
+            this.SendEvent("ApplyAdjustment", actionName, actionParameter, diff);
         }
 
         public void OnMessageReceived(RemotePluginWebSocketMessage message)
         {
+            Tracer.Trace($"Plugin {this.Name} received message '{message.MessageName}' action '{message.ActionName}'");
+            this._webSocketServer.OnMessageReceived(this, message);
+        }
+
+        // Every remote plugin gets every event and keeps those with its own PluginName.
+        private void SendEvent(string eventName, string actionName, string actionParameter, int diff)
+        {
+            this._webSocketServer.SendEvent(JsonHelpers.SerializeObject(new RemotePluginWebSocketEvent { PluginName = this.Name, EventName = eventName, ActionName = actionName, ActionParameter = actionParameter, Diff = diff }));
         }
     }
 }

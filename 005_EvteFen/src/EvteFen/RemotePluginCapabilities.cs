@@ -13,5 +13,9 @@ namespace EvteFen
         HasApplication = 0x01,
 
         ActivatesApplication = 0x02,
+
+        UsesApplicationApiOnly = 0x04,
+
+        HasNoApplication = 0x08,
     }
 }

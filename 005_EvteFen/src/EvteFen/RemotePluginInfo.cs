@@ -53,11 +53,9 @@ namespace EvteFen
             String json = IoHelpers.ReadTextFile(filePath);
             if (!String.IsNullOrEmpty(json))
             {
-                if (RemotePluginInfo.TryReadFromJsonString(json, out remotePluginInfo))
+                // ReadFilePath resolves the file paths against PluginDirectory while parsing.
+                if (RemotePluginInfo.TryReadFromJsonString(json, out remotePluginInfo, new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(filePath)))))
                 {
-                    // Set only after parsing succeeds, but ReadFilePath needs PluginDirectory
-                    // while parsing, so this order leaves it unset when it is used.
-                    remotePluginInfo.PluginDirectory = new DirectoryInfo(Path.GetDirectoryName(filePath));
                     return true;
                 }
             }
@@ -65,14 +63,14 @@ namespace EvteFen
             return false;
         }
 
-        public static bool TryReadFromJsonString(String jsonString, out RemotePluginInfo remotePluginInfo)
+        public static bool TryReadFromJsonString(String jsonString, out RemotePluginInfo remotePluginInfo, DirectoryInfo pluginDirectory = null)
         {
             remotePluginInfo = null;
             try
             {
                 Tracer.Trace("RemotePluginInfo.TryReadFromJsonString() jsonString=" + jsonString.GetExtract() + ".");
                 JObject root = JObject.Parse(jsonString);
-                var remote = new RemotePluginInfo();
+                var remote = new RemotePluginInfo { PluginDirectory = pluginDirectory };
                 remote.Name = ReadString(root, "Name");
                 if (String.IsNullOrWhiteSpace(remote.Name))
                 {
@@ -118,6 +116,9 @@ namespace EvteFen
                 remote.SupportPageUrl = ReadString(root, "SupportPageUrl");
                 remote.License = ReadString(root, "License");
                 remote.LicenseUrl = ReadString(root, "LicenseUrl");
+                // Flag names, comma-separated; none when missing.
+                Enum.TryParse(ReadString(root, "PluginCapabilities"), true, out RemotePluginCapabilities capabilities);
+                remote.PluginCapabilities = capabilities;
 
                 // The out value is assigned only once every required check has passed, so callers
                 // never see a half-filled object.

@@ -99,6 +99,9 @@ namespace EvteFen
 
     public class RemotePluginWebSocketMessageReceivedEventArgs : EventArgs
     {
+        public RemotePluginWebSocketMessageReceivedEventArgs(RemotePluginWebSocketMessage message) => this.Message = message;
+
+        public RemotePluginWebSocketMessage Message { get; }
     }
 
     // *****************************************************************************
@@ -108,5 +111,7 @@ namespace EvteFen
         public String PluginName { get; set; }
         public String ActionName { get; set; }
         public String EventName { get; set; }
+        public String ActionParameter { get; set; }
+        public Int32 Diff { get; set; }
     }
 }

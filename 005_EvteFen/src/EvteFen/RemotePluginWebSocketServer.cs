@@ -97,7 +97,12 @@ namespace EvteFen
             this._webSocketServer.RemoveWebSocketService(path);
         }
 
-        private string GetPluginHandlePath(string pluginName) => "/zalbevan/plugins/" + pluginName;
+        internal string GetPluginHandlePath(string pluginName) => "/zalbevan/plugins/" + pluginName;
+
+        internal void OnMessageReceived(RemotePlugin remotePlugin, RemotePluginWebSocketMessage message)
+        {
+            this.MessageReceived?.Invoke(remotePlugin, new RemotePluginWebSocketMessageReceivedEventArgs(message));
+        }
 
         /// <summary>
         /// Broadcasts to every session on every plugin endpoint; an exception from one session ends

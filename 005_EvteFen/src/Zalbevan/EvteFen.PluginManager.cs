@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using EvteFen;
 
 namespace Zalbevan
 {
@@ -12,9 +14,15 @@ namespace Zalbevan
 		public PluginManager(INativeApi nativeApi)
 		{
 			_nativeApi = nativeApi;
+			PluginInstaller = new PluginInstallationManager(nativeApi, this);
+			LibraryPackageManager = new LibraryPackageManager(nativeApi, this);
 		}
 
 		private INativeApi _nativeApi;
+
+		public PluginInstallationManager PluginInstaller { get; }
+
+		public LibraryPackageManager LibraryPackageManager { get; }
 
 		public void LoadPlugins()
 		{
@@ -24,6 +32,13 @@ namespace Zalbevan
 
 			var directoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalbevan", "Plugins");
 			LoadPluginFromDirectory(directoryPath);
+
+			// Installed plugin packages: a folder each, whose metadata names the plugin file
+			foreach (var packageDirectoryPath in Directory.Exists(directoryPath) ? Directory.GetDirectories(directoryPath) : new string[0])
+			{
+				if (LibraryPackageMetadata.TryReadFromDirectory<PluginLibraryPackageMetadata>(packageDirectoryPath, out var metadata) && metadata.GetPluginFilePath(packageDirectoryPath) is string filePath)
+					AddLoaded(LoadPlugin(filePath));
+			}
 
 			directoryPath = Assembly.GetExecutingAssembly().GetFilePath();
 			LoadPluginFromDirectory(directoryPath);
@@ -36,13 +51,7 @@ namespace Zalbevan
 			UpdateCurrentPlugin();
 
 			foreach (var plugin in Plugins)
-			{
-				plugin.ClientApplication.ApplicationStarted += (s, e) => UpdateCurrentPlugin();
-				plugin.ClientApplication.ApplicationStopped += (s, e) => UpdateCurrentPlugin();
-				plugin.ClientApplication.ApplicationActivated += (s, e) => UpdateCurrentPlugin();
-				plugin.ClientApplication.ApplicationDeactivated += (s, e) => UpdateCurrentPlugin();  // Find new ACTIVE plugin
-				plugin.ModeChanged += (s, e) => UpdateCurrentPlugin();
-			}
+				FollowPlugin(plugin);
 
 			Tracer.Trace($"Finished loading {Plugins.Length} plugins");
 
@@ -58,25 +67,205 @@ namespace Zalbevan
 
 				var fileInfos = directoryInfo.GetFiles("*Plugin.dll");
 				foreach (var fileInfo in fileInfos)
+					AddLoaded(LoadPlugin(fileInfo.FullName));
+			}
+
+			void AddLoaded(Plugin plugin)
+			{
+				if (plugin != null)
+					plugins.Add(plugin);
+			}
+		}
+
+		// Creates and loads the plugin of the file; null when it cannot be created or refuses to load.
+		internal Plugin LoadPlugin(string filePath)
+		{
+			var plugin = PluginLoader.Load(filePath, _nativeApi);
+			if (plugin == null)
+				Tracer.Trace("Plugin not created");
+			else if (plugin.CanLoad() == false)
+				Tracer.Trace("Plugin not loaded because CanLoad() returned false");
+			else
+			{
+				plugin.Load();
+				Tracer.Trace("Plugin loaded: '" + plugin.Name + "' version '" + plugin.Info.Version + "'");
+				return plugin;
+			}
+			return null;
+		}
+
+		private void FollowPlugin(Plugin plugin)
+		{
+			plugin.ClientApplication.ApplicationStarted += (s, e) => UpdateCurrentPlugin();
+			plugin.ClientApplication.ApplicationStopped += (s, e) => UpdateCurrentPlugin();
+			plugin.ClientApplication.ApplicationActivated += (s, e) => UpdateCurrentPlugin();
+			plugin.ClientApplication.ApplicationDeactivated += (s, e) => UpdateCurrentPlugin();  // Find new ACTIVE plugin
+			plugin.ModeChanged += (s, e) => UpdateCurrentPlugin();
+		}
+
+		// Joins a plugin loaded while the service runs to the others; false when one of its name is there.
+		internal bool AddPlugin(Plugin plugin)
+		{
+			lock (_remotePlugins)
+			{
+				if (GetPlugin(plugin.Name) != null)
 				{
-					var plugin = PluginLoader.Load(fileInfo.FullName, _nativeApi);
-					if (plugin == null)
-						Tracer.Trace("Plugin not created");
-					else if (plugin.CanLoad() == false)
-						Tracer.Trace("Plugin not loaded because CanLoad() returned false");
-					else
-					{
-						plugin.Load();
-						Tracer.Trace("Plugin loaded: '" + plugin.Name + "' version '" + plugin.Info.Version + "'");
-						plugins.Add(plugin);
-					}
+					Tracer.Warning($"Plugin '{plugin.Name}' is already loaded");
+					return false;
 				}
+				Plugins = (Plugins ?? new Plugin[0]).Concat(new[] { plugin }).OrderBy(p => p.Info.DisplayName).ToArray();
+			}
+			FollowPlugin(plugin);
+			UpdateCurrentPlugin();
+			return true;
+		}
+
+		// Unloads a plugin and takes it out of the others.
+		internal void RemovePlugin(Plugin plugin)
+		{
+			Tracer.Trace($"Started unloading plugin '{plugin.Name}'");
+			try { plugin.Unload(); }
+			catch (Exception exc) { Tracer.Trace($"Cannot unload plugin", exc); }
+			lock (_remotePlugins)
+				Plugins = Plugins.Where(p => p != plugin).ToArray();
+			if (ActivePlugin == plugin)
+				ActivePlugin = null;
+			if (CurrentPlugin == plugin)
+				ChangeCurrentPlugin(Plugins.FirstOrDefault());
+			UpdateCurrentPlugin();
+		}
+
+		// Remote plugins: programs of their own, each described by a PluginInfo.json, that talk to the
+		// service through their path on the remote plugin websocket server.
+		private readonly List<RemotePlugin> _remotePlugins = new List<RemotePlugin>();
+
+		public RemotePluginWebSocketServer RemotePluginWebSocketServer { get; } = new RemotePluginWebSocketServer();
+
+		public int RemotePluginsCount
+		{
+			get { lock (_remotePlugins) return _remotePlugins.Count; }
+		}
+
+		public RemotePlugin[] RemotePlugins
+		{
+			get { lock (_remotePlugins) return _remotePlugins.ToArray(); }
+		}
+
+		// Loads the remote plugin that the PluginInfo.json file (or the folder holding it) describes: its
+		// path on the websocket server answers, and its program is started with the path's address.
+		public bool LoadRemotePlugin(string manifestPath)
+		{
+			Tracer.Trace("Loading remote plugin from '" + manifestPath + "'");
+			RemotePluginInfo info;
+			if (!(Directory.Exists(manifestPath) ? RemotePluginInfo.TryReadFromDirectory(manifestPath, out info) : RemotePluginInfo.TryReadFromFile(manifestPath, out info)))
+				return false;
+
+			lock (_remotePlugins)
+			{
+				if (GetPlugin(info.Name) != null)
+				{
+					Tracer.Warning($"Plugin '{info.Name}' is already loaded");
+					return false;
+				}
+				if (RemotePluginWebSocketServer.Port == 0 && RemotePluginWebSocketServer.Start() == false)
+					return false;
+
+				var plugin = new RemotePlugin(info, RemotePluginWebSocketServer);
+				plugin.Initialize(new RemotePluginClientApplication(), _nativeApi);
+				RemotePluginWebSocketServer.AddPluginHandler(plugin);
+				if (StartRemotePluginProcess(plugin) == false)
+				{
+					RemotePluginWebSocketServer.RemovePluginHandler(plugin);
+					return false;
+				}
+				plugin.Load();
+				_remotePlugins.Add(plugin);
+				AddPlugin(plugin);
+			}
+			Tracer.Trace($"Remote plugin '{info.Name}' loaded from '{info.PluginDirectory.FullName}'");
+			return true;
+		}
+
+		// Finds a remote plugin by its name or by the PluginInfo.json file (or folder) it was loaded from.
+		public bool TryGetRemotePlugin(string nameOrManifestPath, out RemotePlugin remotePlugin)
+		{
+			var directoryPath = GetManifestDirectoryPath(nameOrManifestPath);
+			lock (_remotePlugins)
+				remotePlugin = _remotePlugins.FirstOrDefault(p => p.Name.EqualsNoCase(nameOrManifestPath) || p.DirectoryPath == directoryPath);
+			return remotePlugin != null;
+		}
+
+		// Unloads the remote plugin of that name (or PluginInfo.json): its path stops answering and its program is ended.
+		public bool UnloadRemotePlugin(string nameOrManifestPath)
+		{
+			lock (_remotePlugins)
+			{
+				if (TryGetRemotePlugin(nameOrManifestPath, out var plugin) == false)
+				{
+					Tracer.Warning($"No remote plugin '{nameOrManifestPath}'");
+					return false;
+				}
+				_remotePlugins.Remove(plugin);
+				RemotePluginWebSocketServer.RemovePluginHandler(plugin);
+				StopRemotePluginProcess(plugin);
+				RemovePlugin(plugin);
+			}
+			return true;
+		}
+
+		// The folder of an existing PluginInfo.json file or folder; null for anything else.
+		private static string GetManifestDirectoryPath(string manifestPath)
+		{
+			try
+			{
+				var path = Path.GetFullPath(manifestPath).TrimEnd(Path.DirectorySeparatorChar);
+				return Directory.Exists(path) ? path : File.Exists(path) ? Path.GetDirectoryName(path) : null;
+			}
+			catch (Exception exc) when (exc is ArgumentException || exc is NotSupportedException || exc is PathTooLongException)
+			{
+				return null;
+			}
+		}
+
+		private bool StartRemotePluginProcess(RemotePlugin plugin)
+		{
+			var address = $"ws://localhost:{RemotePluginWebSocketServer.Port}{RemotePluginWebSocketServer.GetPluginHandlePath(plugin.Name)}";
+			try
+			{
+				var process = Process.Start(new ProcessStartInfo(plugin.RemotePluginInfo.PluginFilePath, address) { UseShellExecute = false, WorkingDirectory = plugin.DirectoryPath });
+				plugin.ProcessId = process.Id;
+				try { plugin.ProcesssName = process.ProcessName; }
+				catch (InvalidOperationException) { }  // It has ended already
+				Tracer.Trace($"Remote plugin '{plugin.Name}' program started: process {plugin.ProcessId} '{plugin.ProcesssName}' with '{address}'");
+				return true;
+			}
+			catch (Exception exc)
+			{
+				Tracer.Error($"Cannot start remote plugin program '{plugin.RemotePluginInfo.PluginFilePath}'", exc);
+				return false;
+			}
+		}
+
+		private static void StopRemotePluginProcess(RemotePlugin plugin)
+		{
+			try
+			{
+				var process = Process.GetProcessById(plugin.ProcessId);
+				if (plugin.ProcesssName != null && process.ProcessName == plugin.ProcesssName)
+					process.Kill();
+			}
+			catch (Exception exc)
+			{
+				Tracer.Trace($"Remote plugin '{plugin.Name}' program has ended", exc);
 			}
 		}
 
 		public void UnloadPlugins()
 		{
 			Tracer.Trace("Started unloading plugins");
+			foreach (var remotePlugin in RemotePlugins)
+				UnloadRemotePlugin(remotePlugin.Name);
+			RemotePluginWebSocketServer.Stop();
 			if (Plugins != null)
 			{
 				foreach (var plugin in Plugins)

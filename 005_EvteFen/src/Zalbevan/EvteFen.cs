@@ -1,26 +1,37 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
+using EvteFen;
 using EvteFen.Devices;
 using EvteFen.Devices.Zalbevan1Devices;
 
 namespace Zalbevan
 {
 	// The service core: brings up the settings, the localisation, the plugins, the layouts, the
-	// devices and the REST host on Start, and takes them down on Stop.
+	// devices, the REST host and the control bus on Start, and takes them down on Stop.
 	public class EvteFen
 	{
 		public EvteFen(INativeApi nativeApi)
 		{
 			_nativeApi = nativeApi;
+			ConfigurationWindow = new ConfigurationWindow(nativeApi);
+			UrlProtocolHandler = new UrlProtocolHandler(new ZalbevanBackendManager(nativeApi, this));
 		}
 
 		private readonly INativeApi _nativeApi;
 		private RestApiManager _restApiManager;
+		private ControlBusServer _controlBusServer;
+
+		public ConfigurationWindow ConfigurationWindow { get; }
+
+		public UrlProtocolHandler UrlProtocolHandler { get; }
 
 		public LocalizationManager LocalizationManager { get; private set; }
 
 		public PluginManager PluginManager { get; private set; }
+
+		public LibraryPackageManager LibraryPackageManager => PluginManager?.LibraryPackageManager;
 
 		public LayoutManager LayoutManager { get; private set; }
 
@@ -29,6 +40,19 @@ namespace Zalbevan
 		public CloudManager CloudManager { get; } = new CloudManager();
 
 		public int RestApiPort => _restApiManager?.RestApiPort ?? 0;
+
+		// The control bus port.
+		public int WebSocketPort => _controlBusServer?.Port ?? 0;
+
+		// The licence validation: at start the licence server (setting Cloud/BaseUrl) is asked for the
+		// licences; the service is validated only when it grants them.
+		public bool IsValidated2() => Validator1 != null;
+
+		// The date on which the licence server granted the licences.
+		public string Validator1 { get; private set; }
+
+		// When the licence server last answered.
+		public DateTime? Validator2 { get; private set; }
 
 		// This service hosts plugins of both API generations.
 		public ZalbevanSoftwareType SoftwareType => ZalbevanSoftwareType.PluginApiV2;
@@ -95,6 +119,10 @@ namespace Zalbevan
 			_restApiManager = new RestApiManager(new RestApiContext(this, PluginManager, LayoutManager, DeviceManager));
 			_restApiManager.Start();
 
+			_controlBusServer = new ControlBusServer(_nativeApi, this);
+			_controlBusServer.Start();
+
+			Task.Factory.StartNew(Validate);
 			Task.Factory.StartNew(() => _updateCheckResult = _updateChecker.IsUpdateAvailable(SoftwareType, Version.ToString()));
 
 			Tracer.Trace("Zalbevan core started");
@@ -103,11 +131,38 @@ namespace Zalbevan
 		public void Stop()
 		{
 			Tracer.Trace("Stopping Zalbevan core");
+			_controlBusServer?.Stop();
+			if (ConfigurationWindow.CloseOnStop)
+			{
+				ConfigurationWindow.Close();
+			}
 			_restApiManager?.Stop();
 			DeviceManager?.Dispose();
 			_deviceEventQueue.Dispose();
 			PluginManager?.UnloadPlugins();
 			Tracer.Trace("Zalbevan core stopped");
+		}
+
+		private void Validate()
+		{
+			try
+			{
+				using (var client = new WebClient())
+				{
+					client.DownloadString(new Uri(new Uri(ZalbevanSettings.Instance.Get("BaseUrl", null, "Cloud")), "api/licenses"));
+					Validator1 = client.ResponseHeaders[HttpResponseHeader.Date] ?? "";
+				}
+				Validator2 = DateTime.Now;
+			}
+			catch (WebException ex) when (ex.Response != null)
+			{
+				Validator2 = DateTime.Now;
+				Tracer.Warning($"The licence server refused the licences: {ex.Message}");
+			}
+			catch (Exception ex)
+			{
+				Tracer.Warning(ex, "The licence server cannot be reached (setting Cloud/BaseUrl)");
+			}
 		}
 
 		// Runs a plugin action as a device control would: a command when diff is 0, else an

@@ -12,7 +12,7 @@ namespace Zalbevan
         public const String CONTROL_COMMAND_CLOSE = "close";
         public const String CONTROL_COMMAND_REFRESH = "refresh";
         public const String CONTROL_INFO_VERSION = "version";
-        public const String CONTROL_INFO_OPERATING_SYSTEM = "os";
+        public const String CONTROL_INFO_OPERATING_SYSTEM = "operatingsystem";
         public const String CONTROL_INFO_VALIDATION = "validation";
         public const String CONTROL_PLUGIN_LIST = "list";
         public const String CONTROL_PLUGIN_UNLOAD = "unload";
