@@ -168,7 +168,7 @@ namespace Zalbevan.Midi
             }
         }
 
-        private static Int32 FindInput(String productName)
+        internal static Int32 FindInput(String productName)
         {
             var count = midiInGetNumDevs();
             for (UInt32 i = 0; i < count; i++)
