@@ -156,7 +156,18 @@ namespace Zalbevan
             var inputs = this._inputs.ToArray();
             this._inputs.Clear();
 
-            var sent = SendInput((UInt32)inputs.Length, inputs, Marshal.SizeOf(typeof(INPUT)));
+            UInt32 sent;
+            try
+            {
+                sent = SendInput((UInt32)inputs.Length, inputs, Marshal.SizeOf(typeof(INPUT)));
+            }
+            catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+            {
+                // No user32 here (Linux): the keys were traced as they were added.
+                Tracer.Trace($"SendInput is missing: sent 0 of {inputs.Length} inputs");
+                return;
+            }
+
             if (sent != inputs.Length)
             {
                 Tracer.Warning($"SendInput sent {sent} of {inputs.Length} inputs: error {Marshal.GetLastWin32Error()}");

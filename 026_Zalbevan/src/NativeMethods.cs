@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Zalnenor.IpHelperDotNet;
@@ -151,6 +152,15 @@ namespace Zalbevan
 
         public void SendKeyboardShortcut(char c, ModifierKey modifierKeys = 0x00)
         {
+            if (!Helpers.IsWindows())
+            {
+                // No keyboard layout to ask elsewhere: a letter or digit gives its key as
+                // KeyboardShortcut maps it, either case without Shift.
+                var keyboardKey = new KeyboardShortcut(c, modifierKeys).KeyboardKey1;
+                this.SendKeyboardShortcut(keyboardKey.VirtualKeyCode, keyboardKey.ModifierKey);
+                return;
+            }
+
             // Lowercasing first means an uppercase letter adds no Shift from the layout. Shift
             // then comes only from modifierKeys or from characters that need it on this layout.
             c = char.ToLower(c);
@@ -192,6 +202,8 @@ namespace Zalbevan
         /// </summary>
         public void AddKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = 0x00)
         {
+            Tracer.Trace($"Key {GetKeyName(virtualKeyCode, modifierKeys)}");
+
             void AddModKey(ModifierKey modifierKey, bool isKeyUp)
             {
                 if (modifierKey == (modifierKeys & modifierKey))
@@ -227,9 +239,23 @@ namespace Zalbevan
 
         public void SendKeyboardEvent(bool isPressed, VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = 0x00)
         {
+            Tracer.Trace($"Key {GetKeyName(virtualKeyCode, modifierKeys)} {(isPressed ? "down" : "up")}");
             // AddKey takes a key-up flag, hence the negation.
             _inputSender.AddKey(virtualKeyCode, !isPressed, false);
             _inputSender.Send();
+        }
+
+        private static readonly String[] ModifierNames = { "Control", "Alt", "Shift", "Meta", "RightAlt", "CapsLock" };
+
+        /// <summary>
+        /// The key as traced, its modifiers first, e.g. "Control+Shift+VK_Z": the key by the first name
+        /// VirtualKeyCode declares for it, or by its number when it has none, e.g. "0xB3".
+        /// </summary>
+        private static String GetKeyName(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys)
+        {
+            var keyName = typeof(VirtualKeyCode).GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(field => (VirtualKeyCode)field.GetValue(null) == virtualKeyCode)?.Name;
+            var modifiers = ModifierNames.Where(name => modifierKeys.HasFlag((ModifierKey)Enum.Parse(typeof(ModifierKey), name)));
+            return String.Join("+", modifiers.Concat(new[] { keyName ?? $"0x{(Int32)virtualKeyCode:X2}" }));
         }
 
         public void MouseButtonDown()

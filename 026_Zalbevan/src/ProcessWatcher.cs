@@ -2,6 +2,8 @@ namespace Zalbevan
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Linq;
     using System.Runtime.InteropServices;
     using System.Text;
 
@@ -99,13 +101,6 @@ namespace Zalbevan
         {
             // Stop clears the known processes, so every Start rebuilds the list from scratch.
             this.Stop();
-            if (!Helpers.IsWindows())
-            {
-                // The Toolhelp snapshot is Windows-only: polling elsewhere would only fail every second.
-                Tracer.Warning("Process watcher not started: it needs Windows");
-                return;
-            }
-
             try
             {
                 // The first fill raises no events, so programs already running are not reported as
@@ -165,6 +160,12 @@ namespace Zalbevan
 
         private void UpdateProcessList(Boolean raiseEvent)
         {
+            if (!Helpers.IsWindows())
+            {
+                this.UpdateProcessListFromProcesses(raiseEvent);
+                return;
+            }
+
             // Shared with GetProcessName, so overlapping timer ticks and lookups update the
             // dictionary one at a time.
             lock (_processes)
@@ -257,6 +258,55 @@ namespace Zalbevan
                     {
                         CloseHandle(snapshotPtr);
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Elsewhere than Windows, where there is no Toolhelp snapshot: the processes that
+        /// Process.GetProcesses gives, each named by its ProcessName, as NativeMethods.GetProcessId
+        /// finds it (under Mono the full file name of its executable, e.g. "mono-sgen").
+        /// </summary>
+        private void UpdateProcessListFromProcesses(Boolean raiseEvent)
+        {
+            lock (_processes)
+            {
+                try
+                {
+                    var updatedProcesses = new Dictionary<UInt32, String>();
+                    foreach (var process in Process.GetProcesses())
+                    {
+                        using (process)
+                        {
+                            try
+                            {
+                                updatedProcesses[(UInt32)process.Id] = process.ProcessName;
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                // The process has exited meanwhile.
+                            }
+                        }
+                    }
+
+                    foreach (var process in updatedProcesses.Where(p => !_processes.ContainsKey(p.Key)))
+                    {
+                        _processes[process.Key] = process.Value;
+                        if (raiseEvent)
+                        {
+                            ProcessStarted?.Invoke(this, new ProcessWatcherEventArgs(process.Key, process.Value));
+                        }
+                    }
+
+                    foreach (var process in _processes.Where(p => !updatedProcesses.ContainsKey(p.Key)).ToList())
+                    {
+                        _processes.Remove(process.Key);
+                        ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(process.Key, process.Value));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Tracer.Warning("Error updating process list", ex);
                 }
             }
         }
