@@ -2,6 +2,8 @@ namespace Zalbevan.Tests
 {
     using System;
     using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Linq;
     using System.Threading;
     using WebSocketSharp;
@@ -85,6 +87,47 @@ namespace Zalbevan.Tests
             Assert.Equal("Action sent", this._core.Send("exec Zalbevan.Plugins.Aurora.Exposure 2"));
             ControlBusCore.WaitFor(() => this._core.Editor.GetReceivedLines().Length >= 2);
             Assert.Equal(new[] { "{\"type\":\"command\",\"name\":\"Undo\"}", "{\"type\":\"adjustments\",\"name\":\"Exposure\",\"deltaValue\":\"2\"}" }, this._core.Editor.GetReceivedLines().Take(2));
+        }
+
+        [Fact]
+        public void ExecReachesADynamicCommandBeforeThePluginsOwnAndSendsKeys()
+        {
+            var lines = new List<String>();
+            var listener = new LineTraceListener(lines);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Assert.Equal("Action sent", this._core.Send("exec Zalbevan.Plugins.RoutingTest.Greet;you"));
+                Assert.Equal("Action sent", this._core.Send("exec Zalbevan.Plugins.RoutingTest.Keys"));
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            Assert.Contains(lines, l => l.EndsWith("RoutingTest dynamic command Greet you"));
+            Assert.DoesNotContain(lines, l => l.EndsWith("RoutingTest own command Greet"));
+            Assert.Contains(lines, l => l.EndsWith("RoutingTest own command Keys"));
+            Assert.Contains(lines, l => l.EndsWith("Key Control+Shift+VK_Z"));
+        }
+
+        private sealed class LineTraceListener : TraceListener
+        {
+            private readonly List<String> _lines;
+
+            public LineTraceListener(List<String> lines) => this._lines = lines;
+
+            public override void Write(String message)
+            {
+            }
+
+            public override void WriteLine(String message)
+            {
+                lock (this._lines)
+                {
+                    this._lines.Add(message);
+                }
+            }
         }
 
         [Fact]

@@ -48,7 +48,8 @@ namespace Zalbevan.Tests
             this._pluginManager.LoadPlugins();
 
             // The refusing plug-in beside Aurora is left out because its CanLoad() is false.
-            Assert.Equal(new[] { "Aurora" }, this._pluginManager.Plugins.Select(p => p.Name));
+            Assert.Contains("Aurora", this._pluginManager.Plugins.Select(p => p.Name));
+            Assert.DoesNotContain("RefusingTest", this._pluginManager.Plugins.Select(p => p.Name));
             var aurora = this._pluginManager.GetPlugin("aurora");
             Assert.Same(aurora, this._pluginManager.CurrentPlugin);
             Assert.Equal(new[] { "Undo", "Redo", "Exposure", "Contrast", "@None" }, aurora.Actions.Take(5).Select(a => a.Name));

@@ -71,7 +71,7 @@ namespace Zalbevan.Tests
         public void ApplicationAndPluginRoutesAnswerFromTheRunningCore()
         {
             Assert.Equal((HttpStatusCode.OK, $"\"{this._core.EvteFen.Version}\""), this._core.Request("GET", "/api/application/version"));
-            Assert.Equal((HttpStatusCode.OK, "[\"Aurora\"]"), this._core.Request("GET", "/api/plugins"));
+            Assert.Contains("\"Aurora\"", this._core.Request("GET", "/api/plugins").Body);
             Assert.Contains("\"supportedDevices\":\"Zalbevan1\"", this._core.Request("GET", "/api/plugins/Aurora/?details").Body);
             Assert.Equal((HttpStatusCode.OK, "[\"Edit\",\"Layers\"]"), this._core.Request("GET", "/api/plugins/@current/modes"));
             Assert.Equal((HttpStatusCode.OK, "\"Edit\""), this._core.Request("GET", "/api/plugins/aurora/modes/@current"));

@@ -52,6 +52,13 @@ namespace Zalbevan
 
         protected virtual String[] GetBundleNames() => this.GetBundleName() is String name ? new[] { name } : new String[0];
 
+        /// <summary>
+        /// The path of the application's executable, to start it; null when unknown.
+        /// </summary>
+        protected virtual String GetExecutablePath() => null;
+
+        public virtual ClientApplicationStatus GetApplicationStatus() => this.IsRunning() ? ClientApplicationStatus.Running : ClientApplicationStatus.Installed;
+
         //#######################################################################
 
         public Boolean IsRunning() => this.GetProcessId() > 0;
@@ -63,18 +70,15 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Brings the application to the front; false when it does not run.
+        /// Brings the application to the front, when it runs.
         /// </summary>
-        public Boolean Activate()
+        public virtual void Activate()
         {
             var processId = this.GetProcessId();
-            if (processId <= 0)
+            if (processId > 0)
             {
-                return false;
+                this.NativeApi.GetNativeMethods().ActivateProcess(processId);
             }
-
-            this.NativeApi.GetNativeMethods().ActivateProcess(processId);
-            return true;
         }
 
         public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
@@ -82,6 +86,16 @@ namespace Zalbevan
 
         public void SendKeyboardShortcut(KeyboardKey keyboardKey)
             => this.SendKeyboardShortcut(keyboardKey.VirtualKeyCode, keyboardKey.ModifierKey);
+
+        public void SendKeyboardShortcut(KeyboardShortcut keyboardShortcut) => this.SendKeyboardShortcut(keyboardShortcut.KeyboardKey1);
+
+        /// <summary>
+        /// Presses the key that gives the character on the current keyboard layout.
+        /// </summary>
+        public void SendKeyboardShortcut(Char c, ModifierKey modifierKeys = ModifierKey.None)
+            => this.NativeApi.GetNativeMethods().SendKeyboardShortcut(c, modifierKeys);
+
+        public void SendKey(Char keyChar, ModifierKey modifierKeys = ModifierKey.None) => this.SendKeyboardShortcut(keyChar, modifierKeys);
 
         //#######################################################################
 

@@ -48,9 +48,17 @@ namespace Zalbevan
         /// Returns the bytes of the resource, or null when there is none.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Byte[] ReadBinaryFile(String fileName)
+        public static Byte[] ReadBinaryFile(String fileName) => ReadBinaryFile(Assembly.GetCallingAssembly(), fileName);
+
+        /// <summary>
+        /// Returns the image of the resource, or null when there is none.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static BitmapImage ReadImage(String fileName) => ReadBinaryFile(Assembly.GetCallingAssembly(), fileName) is Byte[] bytes ? BitmapImage.FromArray(bytes) : null;
+
+        internal static Byte[] ReadBinaryFile(Assembly assembly, String fileName)
         {
-            using (var stream = GetStream(Assembly.GetCallingAssembly(), fileName))
+            using (var stream = GetStream(assembly, fileName))
             {
                 if (stream == null)
                 {

@@ -6,14 +6,15 @@ namespace Zalbevan
     using System.Linq;
     using System.Reflection;
     using EvteFen;
+    using Zalbevan.Devices.RalvivioDevices;
 
     /// <summary>
     /// Base class of every plug-in. The loader creates it with its client application and the native
     /// API, then calls CanLoad and Load. Its actions are those that its embedded Configuration.json
-    /// names, read through PluginConfiguration, and the dynamic commands and adjustments of its
-    /// assembly; RunCommand and ApplyAdjustment reach the latter unless the plug-in overrides them.
+    /// names, read through PluginConfiguration, and the dynamic commands, adjustments and folders of
+    /// its assembly; ExecuteAction runs the latter before the plug-in's own RunCommand and ApplyAdjustment.
     /// </summary>
-    public abstract class Plugin
+    public abstract class Plugin : IDisposable
     {
         protected Plugin()
         {
@@ -47,7 +48,31 @@ namespace Zalbevan
 
         public PluginConfiguration2 Configuration2 { get; protected set; }
 
+        /// <summary>
+        /// The plug-in's own strings and language; the loader sets it from the service's localisation.
+        /// </summary>
+        public PluginLocalizationEngine Localization { get; set; }
+
+        public PluginStatus Status { get; private set; }
+
+        public String StatusMessage { get; private set; }
+
+        /// <summary>
+        /// The current sub-mode when there is one, else the current mode.
+        /// </summary>
+        public PluginMode CurrentModeOrSubmode => this.CurrentSubMode ?? this.CurrentMode;
+
         public event EventHandler<EventArgs> ModeChanged;
+
+        /// <summary>
+        /// Raised when the image, name or value of an action (or of one parameter of it) changed.
+        /// </summary>
+        public event EventHandler<ActionStateChangedEventArgs> ActionStateChanged;
+
+        /// <summary>
+        /// Raised when the plug-in's actions or their parameter lists changed.
+        /// </summary>
+        public event EventHandler<EventArgs> ActionsChanged;
 
         public virtual Boolean HasNoApplication => false;
 
@@ -79,29 +104,73 @@ namespace Zalbevan
         {
         }
 
+        /// <summary>
+        /// One-time set-up when the plug-in is installed for the user (files, add-ons); true on success.
+        /// </summary>
+        public virtual Boolean Install() => true;
+
+        public virtual Boolean Uninstall() => true;
+
+        /// <summary>
+        /// The set-up that needs administrator rights; true on success.
+        /// </summary>
+        public virtual Boolean InstallAdmin() => true;
+
+        public virtual Boolean UninstallAdmin() => true;
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(Boolean disposing)
+        {
+        }
+
         //#######################################################################
+
+        /// <summary>
+        /// Runs an action as a device control does: a command when diff is 0, else an adjustment by
+        /// diff. A dynamic command or adjustment, or a folder (its name alone opens it, with a
+        /// parameter it runs the folder's action), runs before the plug-in's own RunCommand and ApplyAdjustment.
+        /// </summary>
+        public void ExecuteAction(String actionName, String actionParameter, Int32 diff)
+        {
+            if (this._dynamicFolders.TryGetValue(actionName ?? "", out var folder))
+            {
+                folder.Execute(actionParameter, diff);
+            }
+            else if (diff == 0)
+            {
+                if (this._dynamicCommands.ContainsKey(actionName ?? "") || this._dynamicAdjustments.ContainsKey(actionName ?? ""))
+                {
+                    this.RunDynamicCommand(actionName, actionParameter);
+                }
+                else
+                {
+                    this.RunCommand(actionName, actionParameter);
+                }
+            }
+            else if (this._dynamicAdjustments.ContainsKey(actionName ?? ""))
+            {
+                this.ApplyDynamicAdjustment(actionName, actionParameter, diff);
+            }
+            else
+            {
+                this.ApplyAdjustment(actionName, actionParameter, diff);
+            }
+        }
 
         /// <summary>
         /// Runs a dynamic command of the plug-in; plug-ins that name their commands in Configuration.json override it.
         /// </summary>
-        public virtual void RunCommand(String actionName, String actionParameter)
-        {
-            if (this.CanRun(this._dynamicCommands, actionName, actionParameter, out var command))
-            {
-                command.Run(actionParameter);
-            }
-        }
+        public virtual void RunCommand(String commandName, String commandParam) => this.RunDynamicCommand(commandName, commandParam);
 
         /// <summary>
         /// Applies a dynamic adjustment of the plug-in; plug-ins that name their adjustments in Configuration.json override it.
         /// </summary>
-        public virtual void ApplyAdjustment(String actionName, String actionParameter, Int32 diff)
-        {
-            if (this.CanRun(this._dynamicAdjustments, actionName, actionParameter, out var adjustment))
-            {
-                adjustment.Apply(actionParameter, diff);
-            }
-        }
+        public virtual void ApplyAdjustment(String actionName, String actionParameter, Int32 diff) => this.ApplyDynamicAdjustment(actionName, actionParameter, diff);
 
         /// <summary>
         /// The values that a parameterised action can take; none by default.
@@ -109,13 +178,126 @@ namespace Zalbevan
         public virtual PluginActionParameter[] GetActionParameterValues(String actionName) => new PluginActionParameter[0];
 
         /// <summary>
+        /// The values that the service lists for an action's parameter: a dynamic action's tree or a
+        /// folder's actions, else GetActionParameterValues.
+        /// </summary>
+        public PluginActionParameter[] ListActionParameterValues(String actionName)
+        {
+            if (this._dynamicFolders.TryGetValue(actionName ?? "", out var folder))
+            {
+                return folder.GetActionParameters();
+            }
+
+            var profileActionData = this._dynamicCommands.TryGetValue(actionName ?? "", out var command) ? command.GetProfileActionDataInternal()
+                : this._dynamicAdjustments.TryGetValue(actionName ?? "", out var adjustment) ? adjustment.GetProfileActionDataInternal() : null;
+            return profileActionData?.GetParameters() ?? this.GetActionParameterValues(actionName) ?? new PluginActionParameter[0];
+        }
+
+        /// <summary>
+        /// The listed parameter of that value, or null.
+        /// </summary>
+        public virtual PluginActionParameter GetActionParameterValue(String actionName, String parameterValue)
+            => this.ListActionParameterValues(actionName).FirstOrDefault(p => p.Value == parameterValue);
+
+        /// <summary>
         /// The groups of the action's parameter values, in first-seen order.
         /// </summary>
         public String[] GetActionParameterGroups(String actionName)
-            => this.GetActionParameterValues(actionName).Select(p => p.GroupName).Distinct().ToArray();
+            => this.ListActionParameterValues(actionName).Select(p => p.GroupName).Distinct().ToArray();
 
         public PluginActionParameter[] GetActionParameterValues(String actionName, String groupName)
-            => this.GetActionParameterValues(actionName).Where(p => p.GroupName.EqualsNoCase(groupName)).ToArray();
+            => this.ListActionParameterValues(actionName).Where(p => p.GroupName.EqualsNoCase(groupName)).ToArray();
+
+        public PluginAction[] GetActions() => this.Actions;
+
+        /// <summary>
+        /// Asks the application to switch to the named mode or sub-mode; the mode then follows through OnModeChanged.
+        /// </summary>
+        public virtual void SetCurrentMode(String modeName)
+        {
+        }
+
+        //#######################################################################
+
+        /// <summary>
+        /// The button image that the plug-in draws itself for an action or one of its parameters.
+        /// </summary>
+        protected virtual Boolean TryGetActionImage(String actionName, String actionParameter, PluginImageSize imageSize, out BitmapImage image)
+        {
+            image = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The state-dependent name of an action or one of its parameters.
+        /// </summary>
+        protected virtual Boolean TryGetActionDisplayName(String actionName, String actionParameter, PluginImageSize imageSize, out String displayName)
+        {
+            displayName = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The embedded image file (and its library) that shows the state of an action.
+        /// </summary>
+        protected virtual Boolean TryGetActionLibraryImage(String actionName, String actionParameter, out String imageFileName, out String imageLibraryName)
+        {
+            imageFileName = null;
+            imageLibraryName = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The value of an adjustment, as a number and as the text shown for it.
+        /// </summary>
+        protected virtual Boolean TryGetAdjustmentValue(String actionName, String actionParameter, out Double adjustmentValue, out String adjustmentValueString)
+        {
+            adjustmentValue = 0;
+            adjustmentValueString = null;
+            return false;
+        }
+
+        /// <summary>
+        /// Tells the service that an action's image (or that of one of its parameters) changed.
+        /// </summary>
+        protected internal Boolean OnActionImageChanged(String actionName, String actionParameter = null)
+        {
+            this.ActionStateChanged?.Invoke(this, new ActionStateChangedEventArgs(this, actionName, actionParameter, false));
+            return true;
+        }
+
+        protected void ActionImageChanged(String actionName) => this.OnActionImageChanged(actionName);
+
+        /// <summary>
+        /// Tells the service that the value shown for an adjustment changed.
+        /// </summary>
+        protected internal void OnAdjustmentValueChanged(String actionName)
+            => this.ActionStateChanged?.Invoke(this, new ActionStateChangedEventArgs(this, actionName, null, true));
+
+        protected void AdjustmentValueChanged(String actionName) => this.OnAdjustmentValueChanged(actionName);
+
+        /// <summary>
+        /// Tells the service that the plug-in's commands or adjustments (or their parameter lists) changed.
+        /// </summary>
+        protected void PluginActionsChanged(Boolean commandsChanged, Boolean adjustmentsChanged)
+        {
+            Tracer.Trace($"Plugin '{this.Name}' actions changed: commands {commandsChanged}, adjustments {adjustmentsChanged}");
+            this.OnActionsChanged();
+        }
+
+        internal void OnActionsChanged() => this.ActionsChanged?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>
+        /// Sets the plug-in's health as the service shows it, with a message and a link for the user.
+        /// </summary>
+        protected void OnPluginStatusChanged(PluginStatus status, String message, String supportUrl, String helpUrl = null)
+        {
+            this.Status = status;
+            this.StatusMessage = message;
+            Tracer.Trace($"Plugin '{this.Name}' status {status}: '{message}' {supportUrl} {helpUrl}");
+        }
+
+        protected Boolean IsApplicationInstalled() => this.ClientApplication?.GetApplicationStatus() != ClientApplicationStatus.NotInstalled;
 
         /// <summary>
         /// The parameter values that the modes' default layouts give the action.
@@ -139,6 +321,13 @@ namespace Zalbevan
         public Boolean IsSameAs(Plugin plugin) => plugin != null && this.GetIdentityString() == plugin.GetIdentityString();
 
         public PluginMode GetMode(String modeName) => this.Modes.ByName(modeName);
+
+        public PluginMode GetSubMode(String modeName, String subModeName) => this.GetMode(modeName)?.GetSubMode(subModeName);
+
+        /// <summary>
+        /// The wheel tool of that class name, or null.
+        /// </summary>
+        public WheelTool GetWheelTool(String name) => this._wheelTools.FirstOrDefault(t => t.Name.EqualsNoCase(name));
 
         /// <summary>
         /// The mode of that name, else the first sub-mode of that name, else null.
@@ -190,7 +379,7 @@ namespace Zalbevan
                 this.Modes = JsonHelpers.DeserializeObject<ModesConfiguration>(this.ReadResourceFile("Configuration.json")).Modes ?? this.Modes;
             }
 
-            foreach (var type in this.Assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            foreach (var type in this.Assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null))
             {
                 if (typeof(PluginDynamicCommand).IsAssignableFrom(type))
                 {
@@ -212,26 +401,27 @@ namespace Zalbevan
                         actions.Add(new PluginAction(adjustment.Name, adjustment.DisplayName, adjustment.Description, adjustment.GroupName, adjustment.HasParameter, adjustment.HasReset));
                     }
                 }
+                else if (typeof(PluginDynamicFolder).IsAssignableFrom(type))
+                {
+                    var folder = (PluginDynamicFolder)Activator.CreateInstance(type, true);
+                    folder.Plugin = this;
+                    if (folder.Load())
+                    {
+                        this._dynamicFolders[folder.Name] = folder;
+                        actions.Add(new PluginAction(folder.Name, folder.DisplayName, folder.Description, folder.GroupName));
+                    }
+                }
+                else if (typeof(WheelTool).IsAssignableFrom(type))
+                {
+                    var wheelTool = (WheelTool)Activator.CreateInstance(type, true);
+                    wheelTool.Plugin = this;
+                    this._wheelTools.Add(wheelTool);
+                }
             }
 
-            actions.AddRange(GenericActions);
+            actions.AddRange(GenericActions.Actions);
             this.Actions = actions.ToArray();
         }
-
-        /// <summary>
-        /// The actions that the service itself runs for every plug-in; their names start with '@'.
-        /// </summary>
-        private static readonly PluginAction[] GenericActions =
-        {
-            new PluginAction("@None", "None", null, null),
-            new PluginAction("@ActivateZalbevanConfiguration", "Open configuration", null, null),
-            new PluginAction("@ActivateClientApplication", "Activate application", null, null),
-            new PluginAction("@ActivateAnyClientApplication", "Activate any application", null, null),
-            new PluginAction("@ToggleKeyboardMode", "Toggle keyboard mode", null, null),
-            new PluginAction("@MouseDoubleClick", "Mouse double click", null, null),
-            new PluginAction("@MouseDragAndDropHorizontally", "Drag horizontally", null, null),
-            new PluginAction("@MouseDragAndDropVertically", "Drag vertically", null, null),
-        };
 
         protected virtual void LoadConfiguration2()
         {
@@ -240,6 +430,27 @@ namespace Zalbevan
         //#######################################################################
 
         private String GetIdentityString() => this.Name + "|" + this.CurrentMode?.Name + "|" + this.CurrentSubMode?.Name;
+
+        private void RunDynamicCommand(String commandName, String commandParam)
+        {
+            if (this._dynamicAdjustments.TryGetValue(commandName ?? "", out var adjustment))
+            {
+                // The press of an adjustment's control: its reset.
+                adjustment.Run(commandParam);
+            }
+            else if (this.CanRun(this._dynamicCommands, commandName, commandParam, out var command))
+            {
+                command.Run(commandParam);
+            }
+        }
+
+        private void ApplyDynamicAdjustment(String actionName, String actionParameter, Int32 diff)
+        {
+            if (this.CanRun(this._dynamicAdjustments, actionName, actionParameter, out var adjustment))
+            {
+                adjustment.Apply(actionParameter, diff);
+            }
+        }
 
         private Boolean CanRun<T>(DictionaryNoCase<T> dynamicActions, String actionName, String actionParameter, out T dynamicAction)
         {
@@ -265,5 +476,7 @@ namespace Zalbevan
 
         private readonly DictionaryNoCase<PluginDynamicCommand> _dynamicCommands = new DictionaryNoCase<PluginDynamicCommand>();
         private readonly DictionaryNoCase<PluginDynamicAdjustment> _dynamicAdjustments = new DictionaryNoCase<PluginDynamicAdjustment>();
+        private readonly DictionaryNoCase<PluginDynamicFolder> _dynamicFolders = new DictionaryNoCase<PluginDynamicFolder>();
+        private readonly List<WheelTool> _wheelTools = new List<WheelTool>();
     }
 }

@@ -43,6 +43,32 @@ namespace Zalbevan
         {
         }
 
+        /// <summary>
+        /// The press of the adjustment's control: its reset.
+        /// </summary>
+        protected virtual void RunCommand(String actionParameter)
+        {
+        }
+
+        /// <summary>
+        /// The name shown for the adjustment with that parameter; null for its DisplayName.
+        /// </summary>
+        protected virtual String GetAdjustmentDisplayName(String actionParameter, PluginImageSize imageSize) => null;
+
+        /// <summary>
+        /// The list or tree that the user picks the parameter from; null for none.
+        /// </summary>
+        protected virtual PluginProfileActionData GetProfileActionData() => null;
+
+        /// <summary>
+        /// Tells the service to refresh the value shown for the adjustment.
+        /// </summary>
+        protected void AdjustmentValueChanged() => this.Plugin?.OnAdjustmentValueChanged(this.Name);
+
+        internal PluginProfileActionData GetProfileActionDataInternal() => this.GetProfileActionData();
+
+        internal void Run(String actionParameter) => this.RunCommand(actionParameter);
+
         internal Boolean Load() => this.OnLoad();
 
         internal Boolean Unload() => this.OnUnload();

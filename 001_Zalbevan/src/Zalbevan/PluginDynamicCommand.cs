@@ -8,7 +8,19 @@ namespace Zalbevan
     /// </summary>
     public abstract class PluginDynamicCommand
     {
+        protected PluginDynamicCommand()
+            : this(DeviceType.All)
+        {
+        }
+
+        protected PluginDynamicCommand(DeviceType supportedDevices)
+        {
+            this.SupportedDevices = supportedDevices;
+        }
+
         public String Name => this.GetType().Name;
+
+        public DeviceType SupportedDevices { get; }
 
         public String DisplayName { get; set; }
 
@@ -35,6 +47,28 @@ namespace Zalbevan
         protected virtual void RunCommand(String actionParameter)
         {
         }
+
+        /// <summary>
+        /// The name shown for the command with that parameter; null for its DisplayName.
+        /// </summary>
+        protected virtual String GetCommandDisplayName(String actionParameter, PluginImageSize imageSize) => null;
+
+        /// <summary>
+        /// The image shown for the command with that parameter; null for none.
+        /// </summary>
+        protected virtual BitmapImage GetCommandImage(String actionParameter, PluginImageSize imageSize) => null;
+
+        /// <summary>
+        /// The list or tree that the user picks the parameter from; null for none.
+        /// </summary>
+        protected virtual PluginProfileActionData GetProfileActionData() => null;
+
+        /// <summary>
+        /// Tells the service to redraw every button of the command.
+        /// </summary>
+        protected void ActionImageChanged() => this.Plugin?.OnActionImageChanged(this.Name);
+
+        internal PluginProfileActionData GetProfileActionDataInternal() => this.GetProfileActionData();
 
         internal Boolean Load() => this.OnLoad();
 

@@ -45,6 +45,8 @@ namespace Zalbevan
 
         public PluginMode[] GetSubModes() => this.SubModes;
 
+        public Boolean HasName(String name) => this.Name.EqualsNoCase(name);
+
         public PluginMode GetSubMode(String name) => this.SubModes.ByName(name);
 
         public PluginModeLayoutItem[] GetLayoutItems(DeviceControlType deviceControlType)

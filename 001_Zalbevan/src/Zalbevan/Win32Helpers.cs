@@ -1,6 +1,7 @@
 namespace Zalbevan
 {
     using System;
+    using Microsoft.Win32;
 
     /// <summary>
     /// Windows folder and registry helpers.
@@ -12,5 +13,30 @@ namespace Zalbevan
         /// </summary>
         public static String GetProgramFiles32()
             => Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+
+        /// <summary>
+        /// Reads a value from the 64-bit view of the registry (the key's default value when the value
+        /// name is null); null when the key or the value is missing.
+        /// </summary>
+        public static Object ReadRegistry64Value(RegistryHive registryHive, String keyPath, String valueName)
+        {
+            using (var baseKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry64))
+            using (var key = baseKey.OpenSubKey(keyPath))
+            {
+                return key?.GetValue(valueName);
+            }
+        }
+
+        /// <summary>
+        /// The names of a key's sub-keys in the 64-bit view of the registry; empty when the key is missing.
+        /// </summary>
+        public static String[] GetRegistry64SubKeyNames(RegistryHive registryHive, String keyPath)
+        {
+            using (var baseKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry64))
+            using (var key = baseKey.OpenSubKey(keyPath))
+            {
+                return key?.GetSubKeyNames() ?? new String[0];
+            }
+        }
     }
 }

@@ -86,12 +86,12 @@ namespace Zalbevan
 
 		public PluginActionParameter[] GetActionParameterValues(Plugin plugin, string actionName)
 		{
-			return plugin?.GetActionParameterValues(actionName) ?? new PluginActionParameter[0];
+			return plugin?.ListActionParameterValues(actionName) ?? new PluginActionParameter[0];
 		}
 
 		public PluginActionParameter GetActionParameterValue(Plugin plugin, string actionName, string actionParameter)
 		{
-			return GetActionParameterValues(plugin, actionName).FirstOrDefault(p => p.Value == actionParameter);
+			return plugin?.GetActionParameterValue(actionName, actionParameter);
 		}
 
 		public void Start()
@@ -179,13 +179,9 @@ namespace Zalbevan
 			{
 				RunGenericAction(plugin, actionName, diff);
 			}
-			else if (diff == 0)
-			{
-				plugin.RunCommand(actionName, actionParameter);
-			}
 			else
 			{
-				plugin.ApplyAdjustment(actionName, actionParameter, diff);
+				plugin.ExecuteAction(actionName, actionParameter, diff);
 			}
 		}
 

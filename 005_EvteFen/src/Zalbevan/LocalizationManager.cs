@@ -16,9 +16,13 @@ namespace Zalbevan
 		private readonly string _systemLanguage;
 		private readonly string _forcedPluginLanguage;
 
+		// The service's localisation, once the core has made it; the plugin loader gives each plugin its own from it.
+		public static LocalizationManager Instance { get; private set; }
+
 		public LocalizationManager()
 			: base(Assembly.GetExecutingAssembly())
 		{
+			Instance = this;
 			// The system language, which is a constant.
 			this._systemLanguage = CultureInfo.InstalledUICulture.Name;
 

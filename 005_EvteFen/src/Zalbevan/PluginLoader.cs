@@ -25,6 +25,7 @@ namespace Zalbevan
 				}
 
 				var plugin = (Plugin)Activator.CreateInstance(pluginType);
+				plugin.Localization = LocalizationManager.Instance?.CreatePluginLocalizationEngine(plugin.Assembly, plugin.Name);
 				plugin.Initialize((ClientApplication)Activator.CreateInstance(clientApplicationType), nativeApi);
 				return plugin;
 			}
