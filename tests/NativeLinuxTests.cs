@@ -97,16 +97,15 @@ namespace Zalbevan.Tests
                 new NativeLinuxTestPlugin().Initialize(application, nativeApi);
                 nativeApi.Start();
 
-                using (var process = Process.Start(new ProcessStartInfo(programPath, "30") { UseShellExecute = false }))
-                {
-                    Assert.True(events.TryTake(out var started, 5000));
-                    Assert.Equal("started, running True", started);
-                    Assert.Equal(process.Id, nativeApi.GetNativeMethods().GetProcessId(ApplicationName));
+                // The process, not a child of this one, is first seen as the shell that forks it, and
+                // takes the application's name when it runs it.
+                Process.Start(new ProcessStartInfo("sh", $"-c \"(sleep 2; exec '{programPath}' 30) > /dev/null &\"") { UseShellExecute = false }).WaitForExit();
+                Assert.True(events.TryTake(out var started, 5000));
+                Assert.Equal("started, running True", started);
 
-                    process.Kill();
-                    Assert.True(events.TryTake(out var stopped, 5000));
-                    Assert.Equal("stopped, running False", stopped);
-                }
+                Process.GetProcessById(nativeApi.GetNativeMethods().GetProcessId(ApplicationName)).Kill();
+                Assert.True(events.TryTake(out var stopped, 5000));
+                Assert.Equal("stopped, running False", stopped);
             }
         }
     }

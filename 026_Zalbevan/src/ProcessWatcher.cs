@@ -289,6 +289,14 @@ namespace Zalbevan
                         }
                     }
 
+                    // A process seen between its fork and its exec had its parent's name: once it
+                    // runs its own program, it ends under the old name and starts under the new one.
+                    foreach (var process in updatedProcesses.Where(p => _processes.TryGetValue(p.Key, out var name) && name != p.Value).ToList())
+                    {
+                        ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(process.Key, _processes[process.Key]));
+                        _processes.Remove(process.Key);
+                    }
+
                     foreach (var process in updatedProcesses.Where(p => !_processes.ContainsKey(p.Key)))
                     {
                         _processes[process.Key] = process.Value;
