@@ -282,10 +282,9 @@ namespace Zalbevan.EvleRa
             }
             catch (Exception ex)
             {
-                this.Error(-1, ex.Message);
+                return this.Error(-1, ex.Message);
             }
 
-            // This line is reached on the exception path as well.
             return 0;
         }
 
@@ -333,10 +332,9 @@ namespace Zalbevan.EvleRa
                     this.WriteLine("Verifying plugin metadata...");
                     if (!LibraryPackageMetadata.TryReadFromDirectory<PluginLibraryPackageMetadata>(temporaryDirectory.DirectoryPath, out var metadata))
                     {
-                        this.Error(2, "Plugin package metadata is missing or invalid");
+                        return this.Error(2, "Plugin package metadata is missing or invalid");
                     }
 
-                    // This line is reached even when the metadata read above failed.
                     pluginName = metadata.Name;
                     if (metadata.GetPackageType() != LibraryPackageType.Plugin)
                     {
@@ -470,7 +468,7 @@ namespace Zalbevan.EvleRa
                 this.WriteLine("Verifying plugin metadata...");
                 if (!LibraryPackageMetadata.TryReadFromDirectory<PluginLibraryPackageMetadata>(pluginDirectoryPath, out var metadata))
                 {
-                    this.Error(2, "Plugin package metadata is missing or invalid");
+                    return this.Error(2, "Plugin package metadata is missing or invalid");
                 }
 
                 if (metadata.GetPackageType() != LibraryPackageType.Plugin)
@@ -494,13 +492,18 @@ namespace Zalbevan.EvleRa
                 // The hook runs in a child EvleRa started with "u2", and only a zero exit code
                 // lets deletion proceed.
                 var arguments = $"\"{this.ExecutableFilePath}\" u2 -path=\"{pluginDirectoryPath}\"";
+                // Off Windows the .exe runs under Mono, as Helpers.StartZalbevanExecutable starts it.
+                if (!Helpers.IsWindows() && (Type.GetType("Mono.Runtime") != null))
+                {
+                    arguments = "mono " + arguments;
+                }
 
                 try
                 {
                     var exitCode = api.GetNativeMethods().ShellExecute(arguments, out var output, out _);
                     if (exitCode < 0)
                     {
-                        this.Error(2, "Cannot start EvleRa");
+                        return this.Error(2, "Cannot start EvleRa");
                     }
 
                     this.WriteLine(output);
@@ -512,7 +515,7 @@ namespace Zalbevan.EvleRa
                 }
                 catch (Exception ex)
                 {
-                    this.Error(2, "Cannot start EvleRa", ex);
+                    return this.Error(2, "Cannot start EvleRa", ex);
                 }
 
                 this.WriteLine("OK");
@@ -580,11 +583,10 @@ namespace Zalbevan.EvleRa
 
         private INativeApi GetNativeApi()
         {
-            // Callers use the returned value after this line even when the load failed.
             var api = NativeApiLoader.Load(null);
             if (api == null)
             {
-                this.Error(2, "Cannot initialize native API");
+                this.Halt(this.Error(2, "Cannot initialize native API"));
             }
 
             return api;

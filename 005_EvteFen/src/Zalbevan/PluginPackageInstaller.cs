@@ -4,11 +4,21 @@ namespace Zalbevan.PluginInstaller
     using System.IO;
 
     /// <summary>
-    /// A plug-in package unpacked or installed in a folder: its metadata, checked, and the folder
-    /// of the data directory's Zalbevan/Plugins that it is installed in.
+    /// A plug-in package unpacked or installed in a folder: its metadata, checked, the folder of the
+    /// data directory's Zalbevan/Plugins that it is installed in, and its plug-in's install hooks.
     /// </summary>
     public class PluginPackageInstaller
     {
+        private readonly INativeApi _nativeApi;
+
+        /// <summary>
+        /// The native layer is given to the plug-in that the install and uninstall calls load.
+        /// </summary>
+        public PluginPackageInstaller(INativeApi nativeApi = null)
+        {
+            this._nativeApi = nativeApi;
+        }
+
         public PluginLibraryPackageMetadata Metadata { get; private set; }
 
         public String PluginName { get; private set; }
@@ -50,5 +60,50 @@ namespace Zalbevan.PluginInstaller
         }
 
         public Boolean DeletePluginDirectory() => IoHelpers.DeleteDirectory(this.PluginDirectoryPath);
+
+        /// <summary>
+        /// Loads the package's plug-in and calls its Install(); false when it cannot be loaded or fails.
+        /// </summary>
+        public Boolean CallInstallMethod() => this.CallPluginMethod(nameof(Plugin.Install), plugin => plugin.Install());
+
+        /// <summary>
+        /// Loads the package's plug-in and calls its Uninstall(); false when it cannot be loaded or fails.
+        /// </summary>
+        public Boolean CallUninstallMethod() => this.CallPluginMethod(nameof(Plugin.Uninstall), plugin => plugin.Uninstall());
+
+        /// <summary>
+        /// The processes to close before the plug-in is installed: no plug-in names any.
+        /// </summary>
+        public String[] CallGetProcessNamesToCloseBeforeInstallMethod() => new String[0];
+
+        /// <summary>
+        /// The processes to close before the plug-in is uninstalled: no plug-in names any.
+        /// </summary>
+        public String[] CallGetProcessNamesToCloseBeforeUninstallMethod() => new String[0];
+
+        private Boolean CallPluginMethod(String methodName, Func<Plugin, Boolean> method)
+        {
+            var plugin = PluginLoader.Load(this.Metadata?.GetPluginFilePath(this.PluginDirectoryPath), this._nativeApi);
+            if (plugin == null)
+            {
+                Tracer.Error($"Cannot load the plugin of package '{this.PluginDirectoryPath}' to call {methodName}");
+                return false;
+            }
+
+            try
+            {
+                Tracer.Trace($"Calling {methodName} of plugin '{this.PluginName}'");
+                return method(plugin);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Error(ex, $"{methodName} of plugin '{this.PluginName}' failed");
+                return false;
+            }
+            finally
+            {
+                plugin.Dispose();
+            }
+        }
     }
 }
