@@ -632,7 +632,7 @@ namespace Zalbevan
                     {
                         this.SendCommand(VirtualKeyCode.VK_6, ModifierKey.Shift);
                     }
-                    Helpers.FlagFlip(this._colorFilter, orange);
+                    this._colorFilter = Helpers.FlagFlip(this._colorFilter, orange);
                     break;
 
                 case "ToggleColorPink":
@@ -645,7 +645,7 @@ namespace Zalbevan
                     {
                         this.SendCommand(VirtualKeyCode.VK_7, ModifierKey.Shift);
                     }
-                    Helpers.FlagFlip(this._colorFilter, pink);
+                    this._colorFilter = Helpers.FlagFlip(this._colorFilter, pink);
                     break;
 
                 case "ToggleRating1Start":
@@ -665,7 +665,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_1, ModifierKey.AltShift);
                         }
-                        Helpers.FlagFlip(this._startFilter, star1);
+                        this._startFilter = Helpers.FlagFlip(this._startFilter, star1);
                     }
                     else
                     {
@@ -678,7 +678,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_1, ModifierKey.ControlAlt);
                         }
-                        Helpers.FlagFlip(this._colorFilter, red);
+                        this._colorFilter = Helpers.FlagFlip(this._colorFilter, red);
                     }
                     break;
 
@@ -694,7 +694,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_2, ModifierKey.AltShift);
                         }
-                        Helpers.FlagFlip(this._startFilter, star2);
+                        this._startFilter = Helpers.FlagFlip(this._startFilter, star2);
                     }
                     else
                     {
@@ -707,7 +707,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_2, ModifierKey.ControlAlt);
                         }
-                        Helpers.FlagFlip(this._colorFilter, yellow);
+                        this._colorFilter = Helpers.FlagFlip(this._colorFilter, yellow);
                     }
                     break;
 
@@ -724,7 +724,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_3, ModifierKey.AltShift);
                         }
-                        Helpers.FlagFlip(this._startFilter, star3);
+                        this._startFilter = Helpers.FlagFlip(this._startFilter, star3);
                     }
                     else
                     {
@@ -737,7 +737,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_3, ModifierKey.ControlAlt);
                         }
-                        Helpers.FlagFlip(this._colorFilter, green);
+                        this._colorFilter = Helpers.FlagFlip(this._colorFilter, green);
                     }
                     break;
 
@@ -754,7 +754,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_4, ModifierKey.AltShift);
                         }
-                        Helpers.FlagFlip(this._startFilter, star4);
+                        this._startFilter = Helpers.FlagFlip(this._startFilter, star4);
                     }
                     else
                     {
@@ -767,7 +767,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_4, ModifierKey.ControlAlt);
                         }
-                        Helpers.FlagFlip(this._colorFilter, blue);
+                        this._colorFilter = Helpers.FlagFlip(this._colorFilter, blue);
                     }
                     break;
 
@@ -784,7 +784,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_5, ModifierKey.AltShift);
                         }
-                        Helpers.FlagFlip(this._startFilter, star5);
+                        this._startFilter = Helpers.FlagFlip(this._startFilter, star5);
                     }
                     else
                     {
@@ -797,7 +797,7 @@ namespace Zalbevan
                         {
                             this.SendCommand(VirtualKeyCode.VK_5, ModifierKey.ControlAlt);
                         }
-                        Helpers.FlagFlip(this._colorFilter, purple);
+                        this._colorFilter = Helpers.FlagFlip(this._colorFilter, purple);
                     }
                     break;
 
