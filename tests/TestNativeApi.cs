@@ -4,11 +4,13 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and knows no processes.
+    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows no processes.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
+
+        public readonly List<(VirtualKeyCode, ModifierKey)> Keys = new List<(VirtualKeyCode, ModifierKey)>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -27,8 +29,7 @@ namespace Zalbevan.Tests
         }
 
         public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
-        {
-        }
+            => this.Keys.Add((virtualKeyCode, modifierKeys));
 
         public void Start()
         {
