@@ -80,7 +80,7 @@ namespace Zalbevan.ObsStudioPlugin.Utilities
             List<PluginActionParameter> arrItems = new List<PluginActionParameter>();
 
             //actual obs
-            List<String> arrOBSItems = new List<String>(itemsIdNamesBefore?.Values);
+            List<String> arrOBSItems = itemsIdNamesBefore?.Values.ToList() ?? new List<String>();
 
 
             // IF WE REMOVE THE NEW SCENES FROM OBS STUDIO WE HAVE TO REMOVE SCENES FROM ZALBEVAN AS WELL
@@ -123,7 +123,7 @@ namespace Zalbevan.ObsStudioPlugin.Utilities
 
             // KeyValuePair equality compares both key and value, so a renamed id counts as a
             // change even when the count matches.
-            areEqual = itemsIdNamesBefore.Count == itemsIdNamesAfter.Count && !itemsIdNamesBefore.Except(itemsIdNamesAfter).Any();
+            areEqual = itemsIdNamesBefore != null && itemsIdNamesBefore.Count == itemsIdNamesAfter.Count && !itemsIdNamesBefore.Except(itemsIdNamesAfter).Any();
 
             return arrItems.ToArray();
         }
@@ -302,6 +302,11 @@ namespace Zalbevan.ObsStudioPlugin.Utilities
 
             return ret;
         }
+
+        /// <summary>
+        /// OBS Studio counts as installed once it has written its global.ini.
+        /// </summary>
+        public static Boolean IsObsStudioInstalled() => File.Exists(GetPathTo_global_ini());
 
         public static Boolean IsAuthRequired()
         {
