@@ -148,6 +148,11 @@ namespace Zalbevan
             {
                 SetForegroundWindow(mainWindowHandle);
             }
+            else
+            {
+                // Always so off Windows, where the runtime knows no windows.
+                Tracer.Trace($"Process {processId} has no main window to activate");
+            }
         }
 
         public void SendKeyboardShortcut(char c, ModifierKey modifierKeys = 0x00)

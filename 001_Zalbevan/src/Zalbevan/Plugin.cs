@@ -419,7 +419,8 @@ namespace Zalbevan
                 }
             }
 
-            actions.AddRange(GenericActions.Actions);
+            // Copies, so that what a plug-in sets on them (e.g. SuperGroupName) stays its own.
+            actions.AddRange(GenericActions.Actions.Select(a => new PluginAction(a.Name, a.DisplayName, a.Description, a.GroupName)));
             this.Actions = actions.ToArray();
         }
 

@@ -146,9 +146,12 @@ namespace Zalbevan
 
         //#######################################################################
 
-        public String CreateCommandName(String actionParameter) => new ActionString(this.Plugin?.Name, this.Name, actionParameter).ToString();
+        /// <summary>
+        /// The name of the folder's action of that parameter; null (an empty place) for no parameter.
+        /// </summary>
+        public String CreateCommandName(String actionParameter) => actionParameter == null ? null : new ActionString(this.Plugin?.Name, this.Name, actionParameter).ToString();
 
-        public String CreateAdjustmentName(String actionParameter) => new ActionString(this.Plugin?.Name, this.Name, actionParameter).ToString();
+        public String CreateAdjustmentName(String actionParameter) => actionParameter == null ? null : new ActionString(this.Plugin?.Name, this.Name, actionParameter).ToString();
 
         /// <summary>
         /// Tells the service to read the button lists again.

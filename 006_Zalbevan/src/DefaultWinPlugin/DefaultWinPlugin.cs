@@ -2,6 +2,7 @@ namespace Zalbevan.DefaultWinPlugin
 {
 	using System;
 	using System.Threading;
+	using Zalnenor;
 
 	public class DefaultWinPlugin : Plugin
 	{

@@ -103,7 +103,7 @@ namespace Zalbevan.DefaultWinPlugin
         {
             this.ButtonActionNamesChanged();
             this.EncoderActionNamesChanged();
-            _ = this.GetEncoderPressActionNames();
+            _ = this.GetEncoderPressActionNames(DeviceType.All);
         }
 
         /// <summary>
@@ -206,13 +206,10 @@ namespace Zalbevan.DefaultWinPlugin
                     items.Add(null);
                 }
 
-                // Moves the default device from slot 0 to slot 4 and back-fills slot 4 from slots
-                // 21 and 22.
+                // Moves the default device from slot 0 to slot 4.
                 if (items.Count <= 20)
                 {
                     items.Swap(0, 4);
-                    items.Swap(21, 4);
-                    items.Swap(22, 4);
                 }
             }
 

@@ -76,7 +76,7 @@ namespace Zalbevan.DefaultWinPlugin
 
 					// A line starting with ';' names the category used by the lines that follow
 					// it.
-					if (line.StartsWith(';'))
+					if (line.StartsWith(";"))
 					{
 						lastCategoryName = line.Substring(1).Trim();
 						continue;

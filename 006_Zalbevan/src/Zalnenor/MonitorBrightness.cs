@@ -37,7 +37,7 @@ namespace Zalnenor
 		public static void ChangeBrightness(Int32 brightnessDelta)
 		{
 			var scope = new ManagementScope(@"root\WMI");
-			var query = new ObjectQuery("SELECT * FROM WmiMonitorBrightness");
+			var query = new ObjectQuery("SELECT * FROM WmiMonitorBrightnessMethods");
 			using (var searcher = new ManagementObjectSearcher(scope, query))
 			{
 				using (var objectCollection = searcher.Get())
