@@ -4,9 +4,10 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and knows no processes.
+    /// Test helper: a native layer that records balloon tips, knows no processes and reports the
+    /// power changes that a test raises through SystemPowerModeChanged.
     /// </summary>
-    internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
+    internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
 
@@ -40,7 +41,17 @@ namespace Zalbevan.Tests
 
         public INativeUsbEvents GetNativeUsbEvents() => null;
 
-        public INativeSystemEvents GetNativeSystemEvents() => null;
+        public INativeSystemEvents GetNativeSystemEvents() => this;
+
+        public NativeEventsPowerModeEventHandler SystemPowerModeChanged { get; set; }
+
+        public void StartListening()
+        {
+        }
+
+        public void StopListening()
+        {
+        }
 
         public Midi.IZalbevanMidiDevices GetZalbevanMidiDevices() => null;
 
