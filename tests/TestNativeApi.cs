@@ -5,8 +5,10 @@ namespace Zalbevan.Tests
 
     /// <summary>
     /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows only the processes it is told of.
+    /// Test helper: a native layer that records balloon tips, knows no processes and reports the
+    /// power changes that a test raises through SystemPowerModeChanged.
     /// </summary>
-    internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
+    internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
 
@@ -59,7 +61,17 @@ namespace Zalbevan.Tests
 
         public INativeUsbEvents GetNativeUsbEvents() => null;
 
-        public INativeSystemEvents GetNativeSystemEvents() => null;
+        public INativeSystemEvents GetNativeSystemEvents() => this;
+
+        public NativeEventsPowerModeEventHandler SystemPowerModeChanged { get; set; }
+
+        public void StartListening()
+        {
+        }
+
+        public void StopListening()
+        {
+        }
 
         public Midi.IZalbevanMidiDevices GetZalbevanMidiDevices() => null;
 
