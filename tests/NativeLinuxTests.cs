@@ -14,8 +14,9 @@ namespace Zalbevan.Tests
     /// </summary>
     public class NativeLinuxTests
     {
-        // Longer than the 15 characters of the kernel's process name, and with spaces.
-        private const String ApplicationName = "Zalbevan Test Application";
+        // Longer than the 15 characters of the kernel's process name, and with spaces; the test run's
+        // id keeps it apart from other runs on the machine.
+        private static readonly String ApplicationName = "Zalbevan Test Application " + Process.GetCurrentProcess().Id;
 
         public class NativeLinuxTestPlugin : Plugin
         {

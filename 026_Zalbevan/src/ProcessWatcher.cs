@@ -280,7 +280,8 @@ namespace Zalbevan
                         {
                             try
                             {
-                                updatedProcesses[(UInt32)process.Id] = process.ProcessName;
+                                // Around its exec Mono may give the program's path.
+                                updatedProcesses[(UInt32)process.Id] = System.IO.Path.GetFileName(process.ProcessName);
                             }
                             catch (InvalidOperationException)
                             {
@@ -291,7 +292,8 @@ namespace Zalbevan
 
                     // A process seen between its fork and its exec had its parent's name: once it
                     // runs its own program, it ends under the old name and starts under the new one.
-                    foreach (var process in updatedProcesses.Where(p => _processes.TryGetValue(p.Key, out var name) && name != p.Value).ToList())
+                    // An ending process shows the kernel's shortened name, the start of its own.
+                    foreach (var process in updatedProcesses.Where(p => _processes.TryGetValue(p.Key, out var name) && name != p.Value && !name.StartsWith(p.Value, StringComparison.Ordinal)).ToList())
                     {
                         ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(process.Key, _processes[process.Key]));
                         _processes.Remove(process.Key);
