@@ -11,8 +11,10 @@ internal class DataAccess
     public static int ReadInt(int index)
     {
         // The tables are filled once, when ResourceLoader is first used; an index outside the
-        // table throws IndexOutOfRangeException.
-        return ResourceLoader.Instance.Ints[index];
+        // table throws IndexOutOfRangeException. Without the hidden resource there is no table and
+        // every number reads as 0.
+        var ints = ResourceLoader.Instance.Ints;
+        return ints != null ? ints[index] : 0;
     }
 
     public static long ReadLong(int index)
@@ -86,7 +88,10 @@ internal class DataAccess
             // The manifest resource is inflated before reading, so the whole table block sits
             // inside the compressed stream.
             var stream = StreamUtil.GetInflatedStream(Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName()));
-            ProcessStreamData(stream);
+            if (stream != null)
+            {
+                ProcessStreamData(stream);
+            }
         }
 
         #endregion

@@ -250,12 +250,12 @@ internal sealed class Inflater
 
 			literals = new CodeSymbol[literalCount];
 			for (int i = _.ReadInt(0); i < literalCount; i += _.ReadInt(1))
-				literals[i].of = lengths[i];
+				literals[i].Length = lengths[i];
 			DeflateEncoder.AssignCodes(literals);
 
 			distances = new CodeSymbol[distanceCount];
 			for (int i = _.ReadInt(0); i < distanceCount; i += _.ReadInt(1))
-				distances[i].of = lengths[i + literalCount];
+				distances[i].Length = lengths[i + literalCount];
 			DeflateEncoder.AssignCodes(distances);
 		}
 

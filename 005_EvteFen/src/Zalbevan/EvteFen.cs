@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using EvteFen;
 using EvteFen.Devices;
@@ -44,14 +43,14 @@ namespace Zalbevan
 		// The control bus port.
 		public int WebSocketPort => _controlBusServer?.Port ?? 0;
 
-		// The licence validation: at start the licence server (setting Cloud/BaseUrl) is asked for the
-		// licences; the service is validated only when it grants them.
+		// The licence validation: at start the cloud (setting Cloud/BaseUrl) is asked, through the cloud
+		// manager, for the plug-in licences of the device; the service is validated only when it grants them.
 		public bool IsValidated2() => Validator1 != null;
 
-		// The date on which the licence server granted the licences.
+		// The date on which the cloud granted the licences.
 		public string Validator1 { get; private set; }
 
-		// When the licence server last answered.
+		// When the licences were last asked for.
 		public DateTime? Validator2 { get; private set; }
 
 		// This service hosts plugins of both API generations.
@@ -100,6 +99,8 @@ namespace Zalbevan
 
 			LocalizationManager = new LocalizationManager();
 
+			CloudManager.Start();
+
 			PluginManager = new PluginManager(_nativeApi);
 			PluginManager.LoadPlugins();
 
@@ -140,28 +141,22 @@ namespace Zalbevan
 			DeviceManager?.Dispose();
 			_deviceEventQueue.Dispose();
 			PluginManager?.UnloadPlugins();
+			CloudManager.Stop();
 			Tracer.Trace("Zalbevan core stopped");
 		}
 
 		private void Validate()
 		{
-			try
+			var deviceType = DeviceManager.GetZalbevan1ConnectedDevice()?.Type ?? DeviceType.Zalbevan1;
+			var result = CloudManager.GetLicensedPluginsForDevice(deviceType, out _);
+			Validator2 = DateTime.Now;
+			if (result == ZalbevanErrorCodes.NoError)
 			{
-				using (var client = new WebClient())
-				{
-					client.DownloadString(new Uri(new Uri(ZalbevanSettings.Instance.Get("BaseUrl", null, "Cloud")), "api/licenses"));
-					Validator1 = client.ResponseHeaders[HttpResponseHeader.Date] ?? "";
-				}
-				Validator2 = DateTime.Now;
+				Validator1 = DateTime.UtcNow.ToString("R");
 			}
-			catch (WebException ex) when (ex.Response != null)
+			else
 			{
-				Validator2 = DateTime.Now;
-				Tracer.Warning($"The licence server refused the licences: {ex.Message}");
-			}
-			catch (Exception ex)
-			{
-				Tracer.Warning(ex, "The licence server cannot be reached (setting Cloud/BaseUrl)");
+				Tracer.Warning($"The cloud refused the licences of {deviceType}: {result}");
 			}
 		}
 

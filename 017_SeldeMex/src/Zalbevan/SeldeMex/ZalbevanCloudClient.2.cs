@@ -11,7 +11,7 @@ namespace Zalbevan.SeldeMex
     using Newtonsoft.Json;
     using System.Net.Http.Headers;
     using Zalbevan.SeldeMex.POCOs;
-    using Zalbevan.SeldeMex.CustomExceptions;
+    using Zalbevan.SeldeMex.Exceptions;
     using Zalbevan.SeldeMex.Lics;
 
     /// <summary>
@@ -34,13 +34,8 @@ namespace Zalbevan.SeldeMex
                 return ZalbevanErrorCodes.EmailNotAvaialble;
             }
 
-            // The returned error code comes from ExecuteCloudOperation; accountType and timestamp
-            // are not sent with this request.
-            return this.ExecuteCloudOperation(() =>
-            {
-                var linkedContent = new StringContent(linkedAccountsJson, Encoding.UTF8, "application/json");
-                return this.HttpClient.PutAsync($"api/linkedAccounts", linkedContent);
-            });
+            // The returned error code comes from ExecuteCloudOperation.
+            return this.ExecuteCloudOperation(() => this.SaveLinkedAccounts(accountType, timestamp, linkedAccountsJson));
         }
 
         /// <summary>
@@ -101,7 +96,10 @@ namespace Zalbevan.SeldeMex
 
             var requestResult = new List<UnclaimedLicenesPerSerialNumber>();
 
-            zalbevanErrorCodes = this.ExecuteCloudOperation(() => this.GetRequest($"/api/linkedplugins/GetNumberOfUnclaimedPluginLicenses", serialNumbers));
+            zalbevanErrorCodes = this.ExecuteCloudOperation(() => this.GetRequest($"/api/linkedplugins/GetNumberOfUnclaimedPluginLicenses", serialNumbers), async httpResponseMessage =>
+            {
+                requestResult = JsonConvert.DeserializeObject<List<UnclaimedLicenesPerSerialNumber>>(await httpResponseMessage.Content.ReadAsStringAsync());
+            });
 
             // The dictionary is always created, so callers receive a non-null, possibly empty,
             // result even when the request fails.

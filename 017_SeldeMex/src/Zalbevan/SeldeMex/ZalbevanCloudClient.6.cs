@@ -12,6 +12,7 @@ namespace Zalbevan.SeldeMex
     using System.Linq;
 
     using Service;
+    using EvteFen;
     using System.IO;
 
     public partial class ZalbevanCloudClient : ZalbevanCloudClientBase, IZalbevanCloud

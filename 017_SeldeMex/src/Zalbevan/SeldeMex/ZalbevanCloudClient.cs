@@ -11,20 +11,18 @@ namespace Zalbevan.SeldeMex
     using System.Net.Http.Headers;
     using System.Text;
 
-    using Zalbevan.SeldeMex.Constants;
-    using Zalbevan.SeldeMex.Credentials.Common;
+    using Zalbevan.SeldeMex.Infrastructure;
     using Zalbevan.SeldeMex.Interfaces;
     using Zalbevan.SeldeMex.Local;
     using Zalbevan.SeldeMex.Lics;
     using Zalbevan.SeldeMex.POCOs;
-    using Zalbevan.SeldeMex.ProfilePath;
     using Zalbevan.SeldeMex.Responses;
 
     using Microsoft.IdentityModel.Tokens;
 
     using Newtonsoft.Json;
 
-    public class ZalbevanCloudClient : ZalbevanCloudClientBase, IZalbevanCloud
+    public partial class ZalbevanCloudClient : ZalbevanCloudClientBase, IZalbevanCloud
     {
         public ZalbevanCloudClient(HttpMessageHandler httpMessageHandler = null)
             : base(httpMessageHandler)
@@ -63,11 +61,12 @@ namespace Zalbevan.SeldeMex
             }, async httpResponseMessage => {
                 String responseContent = await httpResponseMessage.Content.ReadAsStringAsync();
                 Tracer.Trace($"Response: {responseContent}");
+                this.SetData(Statics.UserInfoFileName, responseContent);
             }, true);
 
             Tracer.Trace($"{resultFromCloud}");
 
-            // The profile comes from the locally stored user info, not from the response above, so
+            // The profile comes from the locally stored user info, which the response above renews, so
             // data can be returned even when the cloud call failed; the cloud result only sets the
             // online flag passed to UserDataResult.
             String responseFromServer = this.GetData(Statics.UserInfoFileName);
@@ -80,9 +79,7 @@ namespace Zalbevan.SeldeMex
                 return ZalbevanErrorCodes.NoContent;
             }
 
-            // The stored file is read a second time here; it could differ from responseFromServer
-            // if it changed in between.
-            userDataResult = new UserDataResult(this.GetData(Statics.UserInfoFileName), deserializedResponse.FirstName, deserializedResponse.LastName, deserializedResponse.DisplayName, resultFromCloud == ZalbevanErrorCodes.Success, deserializedResponse.HasDeveloperProfile);
+            userDataResult = new UserDataResult(deserializedResponse.Email, deserializedResponse.FirstName, deserializedResponse.LastName, deserializedResponse.DisplayName, resultFromCloud == ZalbevanErrorCodes.Success, deserializedResponse.HasDeveloperProfile);
             return ZalbevanErrorCodes.Success;
         }
 
@@ -193,21 +190,13 @@ namespace Zalbevan.SeldeMex
 
             Int64 savedTimestampTemp = default(long);
 
-            // Always zero; no value from the response is written back to savedTimestamp.
+            // The cloud answers the ticks that the profile was saved with.
+            ZalbevanErrorCodes resultFromCloud = this.ExecuteCloudOperation(() => this.UploadUserProfileStream(uploadUserProfileStream, userProfileName), async httpResponseMessage => {
+                Int64.TryParse(await httpResponseMessage.Content.ReadAsStringAsync(), out savedTimestampTemp);
+            }, true);
+
             savedTimestamp = savedTimestampTemp;
-            return this.ExecuteCloudOperation(async () => {
-                // userProfileName is appended to the URL as given, without escaping.
-                var request = new HttpRequestMessage(HttpMethod.Put, _path + Statics.ZalbevanUserProfileObjectsMidUrl + userProfileName);
-                this.AttachAuthorizationHeaders(request, shouldUseActiveToken: true);
-
-                // ToArray copies the whole stream regardless of its current Position, so callers
-                // need not rewind it.
-                var data = new ByteArrayContent(uploadUserProfileStream.ToArray());
-                data.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-
-                request.Content = data;
-                return await this._httpClient.SendAsync(request);
-            }, null, true);
+            return resultFromCloud;
         }
 
         public ZalbevanErrorCodes DeleteUserProfile(string userEmail, string userProfile)
@@ -240,13 +229,8 @@ namespace Zalbevan.SeldeMex
                 return ZalbevanErrorCodes.WebException;
             }
 
-            return this.ExecuteCloudOperation(async () => {
-                // savedTameTicks defaults to zero when the caller gives no timestamp.
-                var request = new HttpRequestMessage(HttpMethod.Get, _path + Statics.ZalbevanUserProfileObjectsMidUrl + userProfileName + Statics.ZalbevanUserProfileObjectsUrlDateParams + savedTameTicks);
-                this.AttachAuthorizationHeaders(request, shouldUseActiveToken: true);
-
-                return await this._httpClient.SendAsync(request);
-            }, null, true);
+            // savedTameTicks defaults to zero when the caller gives no timestamp.
+            return this.ExecuteCloudOperation(() => this.DownloadUserProfileStream(downloadUserProfileStream, userProfileName, savedTameTicks), null, true);
         }
 
         public ZalbevanErrorCodes GetSavedUserProfileNames(string userEmail, out Dictionary<string, long> savedUserProfiles)
@@ -303,7 +287,7 @@ namespace Zalbevan.SeldeMex
             Tuple<List<ZalbevanDeviceWithLicenses>, Int32> deserializedResponse = new Tuple<List<ZalbevanDeviceWithLicenses>, int>(new List<ZalbevanDeviceWithLicenses>(), 0);
 
             ZalbevanErrorCodes resultFromCloud = this.ExecuteCloudOperation(async () => {
-                var request = new HttpRequestMessage(HttpMethod.Get, _path);
+                var request = new HttpRequestMessage(HttpMethod.Get, "/api/1.0/device/licences/info?page=0");
                 this.AttachAuthorizationHeaders(request);
 
                 return await this._httpClient.SendAsync(request);
@@ -333,12 +317,10 @@ namespace Zalbevan.SeldeMex
         {
             Tracer.Trace("Start");
 
-            return this.ExecuteCloudOperation(async () => {
-                var request = new HttpRequestMessage(HttpMethod.Get, _path);
-                this.AttachAuthorizationHeaders(request);
-
-                return await this._httpClient.SendAsync(request);
-            }, null, true);
+            return this.ExecuteCloudOperation(() => this.GetSetting(settingsFileName), async httpResponseMessage => {
+                Byte[] settings = await httpResponseMessage.Content.ReadAsByteArrayAsync();
+                memoryStream.Write(settings, 0, settings.Length);
+            }, true);
         }
 
         public ZalbevanErrorCodes UploadUserPluginSettings(string userEmail, string settingsFileName, System.IO.MemoryStream memoryStream)
@@ -351,7 +333,7 @@ namespace Zalbevan.SeldeMex
             }
 
             return this.ExecuteCloudOperation(async () => {
-                var request = new HttpRequestMessage(HttpMethod.Post, _path + SettingsFolderName);
+                var request = new HttpRequestMessage(HttpMethod.Post, _path + SettingsFolderName + settingsFileName);
                 this.AttachAuthorizationHeaders(request);
 
                 var data = new ByteArrayContent(memoryStream.ToArray());
@@ -371,12 +353,10 @@ namespace Zalbevan.SeldeMex
                 return ZalbevanErrorCodes.WebException;
             }
 
-            return this.ExecuteCloudOperation(async () => {
-                var request = new HttpRequestMessage(HttpMethod.Get, _path);
-                this.AttachAuthorizationHeaders(request);
-
-                return await this._httpClient.SendAsync(request);
-            }, null, true);
+            return this.ExecuteCloudOperation(() => this.GetSetting(settingsFileName), async httpResponseMessage => {
+                Byte[] settings = await httpResponseMessage.Content.ReadAsByteArrayAsync();
+                memoryStream.Write(settings, 0, settings.Length);
+            }, true);
         }
 
         public ZalbevanErrorCodes DownloadLinkedAccounts(string userEmail, out string linkedAccountsJson, String accountType, DateTime timestamp)
@@ -389,17 +369,11 @@ namespace Zalbevan.SeldeMex
                 return ZalbevanErrorCodes.WebException;
             }
 
-            String accountsResult = String.Empty;
+            ZalbevanErrorCodes resultFromCloud = this.ExecuteCloudOperation(() => this.GetAccounts(accountType, timestamp), null, true);
 
-            // Always an empty string; the response body is never read into linkedAccountsJson.
-            linkedAccountsJson = accountsResult;
-
-            return this.ExecuteCloudOperation(async () => {
-                var request = new HttpRequestMessage(HttpMethod.Get, _path);
-                this.AttachAuthorizationHeaders(request);
-
-                return await this._httpClient.SendAsync(request);
-            }, null, true);
+            // GetAccounts keeps what it read, or null when the cloud did not answer them.
+            linkedAccountsJson = this.accountsResult ?? String.Empty;
+            return resultFromCloud;
         }
 
     }

@@ -3,7 +3,7 @@ namespace Zalbevan.SeldeMex.POCOs
     /// <summary>
     /// Used for Anonymous Identity flow - to get the number of licenses per a serial number
     /// </summary>
-    internal class UnclaimedLicenesPerSerialNumber
+    public class UnclaimedLicenesPerSerialNumber
     {
         public string SerialNumber { get; set; }
          
