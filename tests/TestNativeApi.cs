@@ -4,11 +4,16 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and knows no processes.
+    /// Test helper: a native layer that records balloon tips and knows only the processes it is given.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
+
+        /// <summary>
+        /// The names of the processes that run (each with id 1).
+        /// </summary>
+        public readonly List<String> Processes = new List<String>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -18,7 +23,7 @@ namespace Zalbevan.Tests
 
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
-        public Int32 GetProcessId(String processName) => -1;
+        public Int32 GetProcessId(String processName) => this.Processes.Contains(processName) ? 1 : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 

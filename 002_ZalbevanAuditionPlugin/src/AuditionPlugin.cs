@@ -277,6 +277,7 @@ commands;
             {
                 case "CepCommands": ExecuteCepCommand(parameter); break;
                 case "ToggleChannelState": _mixerChannels.ToggleChannelState(parameter); break;
+                case "ToggleTrackProperty": ToggleTrackProperty(parameter); break;
                 case "ResetChangeChannelFaderValue": _mixerChannels.ResetChannelFaderValue(parameter); break;
                 default: base.RunCommand(commandName, parameter); break;
             }
@@ -299,6 +300,7 @@ commands;
             {
                 case "CepCommands": return GetCepCommandsParameters();
                 case "ToggleChannelState": return _mixerChannels.GetToggleChannelStateParameters();
+                case "ToggleTrackProperty": return GetToggleTrackPropertyParameters();
                 case "ChangeChannelFaderValue": return _mixerChannels.GetChangeChannelFaderValueParameters();
                 default: return base.GetActionParameterValues(actionName);
             }

@@ -79,10 +79,10 @@ namespace Zalbevan.AuditionPlugin
 
                 var items = line.SplitCsv('|');
 
-                // items[0] to items[7] are read before the length check, so a line with fewer than
-                // eight fields throws an index exception. That aborts the whole update, and the
-                // exception surfaces through ProcessControlSurfaceEvents.
+                // A line with fewer than eight fields, or with another number of meter values than
+                // its meter count, is invalid and skipped.
                 if (false
+                    || items.Length < 8
                     || !Int32.TryParse(items[0], out var channelIndex)
                     || !Int32.TryParse(items[1], out var id)
                     || !items[4].TryParseDouble(out var volume)
