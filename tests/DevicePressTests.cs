@@ -26,6 +26,8 @@ namespace Zalbevan.Tests
             ZalbevanSettings.Instance.Set("AlsaCardsDirectory", this._device.AsoundDirectory, "Native");
             ZalbevanSettings.Instance.Set("AlsaDevicesDirectory", this._device.DevDirectory, "Native");
             this._editor.Start();
+            // Other plug-ins are built beside Aurora: it is made the last current one, which the core picks.
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._evteFen = new EvteFen(new NativeApi(new TestNativeApi()));
             this._evteFen.Start();
         }

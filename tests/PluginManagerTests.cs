@@ -20,6 +20,8 @@ namespace Zalbevan.Tests
         public PluginManagerTests()
         {
             this._editor.Start();
+            // Other plug-ins are built beside Aurora: it is made the last current one, which the manager picks.
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._pluginManager = new PluginManager(this._nativeApi);
         }
 

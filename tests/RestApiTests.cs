@@ -16,6 +16,8 @@ namespace Zalbevan.Tests
 
         public RunningCore()
         {
+            // Other plug-ins are built beside Aurora: it is made the last current one, which the core picks.
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this.EvteFen.Start();
             for (var i = 0; i < 100 && this.EvteFen.RestApiPort == 0; i++)
             {
