@@ -109,37 +109,37 @@ namespace Zalbevan
 
         private void checkBoxEnableTracing_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("tracing_disable", this.checkBoxEnableTracing.Checked);
+            this.SetFileOption("tracing", this.checkBoxEnableTracing.Checked);
         }
 
         private void checkBoxEnableLogging_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("logging_disable", this.checkBoxEnableLogging.Checked);
+            this.SetFileOption("logging", this.checkBoxEnableLogging.Checked);
         }
 
         private void checkBoxEnableVerbose_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("verbose_disable", this.checkBoxEnableVerbose.Checked);
+            this.SetFileOption("verbose", this.checkBoxEnableVerbose.Checked);
         }
 
         private void checkBoxEnableWsLogs_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("wslogs_disable", this.checkBoxEnableWsMessages.Checked);
+            this.SetFileOption("wslogs", this.checkBoxEnableWsMessages.Checked);
         }
 
         private void checkBoxEnableDeviceMessages_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("devicemessages_disable", this.checkBoxEnableDeviceMessages.Checked);
+            this.SetFileOption("devicemessages", this.checkBoxEnableDeviceMessages.Checked);
         }
 
         private void checkBoxEnableTelemetryMessages_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("telemetrymessages_disable", this.checkBoxEnableTelemetryMessages.Checked);
+            this.SetFileOption("telemetrymessages", this.checkBoxEnableTelemetryMessages.Checked);
         }
 
         private void checkBoxSaveDeviceImages_CheckedChanged(Object sender, EventArgs e)
         {
-            this.SetFileOption("imagesavedevicerandom_disable", this.checkBoxSaveDeviceImages.Checked);
+            this.SetFileOption("imagesavedevicerandom", this.checkBoxSaveDeviceImages.Checked);
         }
 
         private String GetFileOptionPath(String fileOption)

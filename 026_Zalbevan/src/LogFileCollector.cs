@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security;
@@ -71,17 +72,34 @@ namespace Zalbevan
                 content = content + line + Environment.NewLine;
             }
 
+            // A lookup that fails, or that only Windows offers, gives its line as not available,
+            // and the lines after it are still written.
+            void AddLinesOrNotAvailable(string name, Action addLines)
+            {
+                try
+                {
+                    addLines();
+                }
+                catch (Exception e)
+                {
+                    AddLine(name + ": not available: " + e.Message);
+                }
+            }
+
             // Operating system
             AddLine("--- Operating system");
 
             // This SystemInformation is a different type from
             // System.Windows.Forms.SystemInformation, which is named in full where it is used.
-            var windowsVersion = SystemInformation.GetWindowsVersion();
-            AddLine("Windows version: " + windowsVersion.Version);
-            AddLine("Service pack: " + windowsVersion.ServicePackVersion + " '" + windowsVersion.ServicePackString + "'");
-            AddLine($"Platform ID: {windowsVersion.PlatformId}");
-            AddLine($"Suite mask: 0x{windowsVersion.SuiteMask:X4}");
-            AddLine($"Product type: {windowsVersion.ProductType}");
+            AddLinesOrNotAvailable("Windows version", () =>
+            {
+                var windowsVersion = SystemInformation.GetWindowsVersion() ?? throw new InvalidOperationException("GetVersionEx failed");
+                AddLine("Windows version: " + windowsVersion.Version);
+                AddLine("Service pack: " + windowsVersion.ServicePackVersion + " '" + windowsVersion.ServicePackString + "'");
+                AddLine($"Platform ID: {windowsVersion.PlatformId}");
+                AddLine($"Suite mask: 0x{windowsVersion.SuiteMask:X4}");
+                AddLine($"Product type: {windowsVersion.ProductType}");
+            });
             AddLine(Environment.Is64BitOperatingSystem ? "64 bit" : "32 bit");
             AddLine(System.Windows.Forms.SystemInformation.DebugOS ? "Debug" : "Not debug");
             AddLine($"CLR:  {Environment.Version}");
@@ -95,16 +113,18 @@ namespace Zalbevan
             // Hardware
             AddLine("--- Hardware");
 
-            var memoryStatus = SystemInformation.GetMemoryStatus();
-
             AddLine("Processor architecture:  " + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE"));
             AddLine("Processor identifier:  " + Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
             AddLine("Processor level:  " + Environment.GetEnvironmentVariable("PROCESSOR_LEVEL"));
             AddLine("Processor revision:  " + Environment.GetEnvironmentVariable("PROCESSOR_REVISION"));
             AddLine("Number of processors:  " + Environment.GetEnvironmentVariable("NUMBER_OF_PROCESSORS"));
-            AddLine($"Memory load:  {memoryStatus.MemoryLoad}%");
-            AddLine($"Total physical memory:  {memoryStatus.TotalPhysicalMemory:N0}");
-            AddLine($"Available physical memory:  {memoryStatus.AvailablePhysicalMemory:N0}");
+            AddLinesOrNotAvailable("Memory", () =>
+            {
+                var memoryStatus = SystemInformation.GetMemoryStatus() ?? throw new Win32Exception();
+                AddLine($"Memory load:  {memoryStatus.MemoryLoad}%");
+                AddLine($"Total physical memory:  {memoryStatus.TotalPhysicalMemory:N0}");
+                AddLine($"Available physical memory:  {memoryStatus.AvailablePhysicalMemory:N0}");
+            });
             AddLine($"Monitor count:  {System.Windows.Forms.SystemInformation.MonitorCount}");
             // A drive that is not ready throws on DriveFormat or its sizes, which also ends the
             // listing for all later drives.
@@ -133,12 +153,13 @@ namespace Zalbevan
             AddLine("--- Zalbevan console");
 
 
-            var midiDevices = new Midi.ZalbevanMidiDevices();
+            // The platform's MIDI lookup, as the native layer takes it.
+            Midi.IZalbevanMidiDevices midiDevices = Helpers.IsWindows() ? new Midi.ZalbevanMidiDevices() : new Midi.AlsaMidiDevices();
 
-            AddLine($"Zalbevan1: {ManagementDeviceHelpers.IsZalbevan1DevicePresent()}");
-            AddLine($"Atmel: {ManagementDeviceHelpers.IsAtmelDevicePresent()}");
-            AddLine($"MIDI 10: {midiDevices.IsLoupdeck10DevicePresent()}");
-            AddLine($"MIDI 15: {midiDevices.IsLoupdeck15DevicePresent()}");
+            AddLinesOrNotAvailable("Zalbevan1", () => AddLine($"Zalbevan1: {ManagementDeviceHelpers.IsZalbevan1DevicePresent()}"));
+            AddLinesOrNotAvailable("Atmel", () => AddLine($"Atmel: {ManagementDeviceHelpers.IsAtmelDevicePresent()}"));
+            AddLinesOrNotAvailable("MIDI 10", () => AddLine($"MIDI 10: {midiDevices.IsLoupdeck10DevicePresent()}"));
+            AddLinesOrNotAvailable("MIDI 15", () => AddLine($"MIDI 15: {midiDevices.IsLoupdeck15DevicePresent()}"));
             AddLine("");
 
 
