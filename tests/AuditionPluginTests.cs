@@ -20,7 +20,7 @@ namespace Zalbevan.Tests
         {
             this.Application.Start();
             var nativeApi = new TestNativeApi();
-            nativeApi.Processes.Add("Adobe Audition CC");
+            nativeApi.SetProcess("Adobe Audition CC", 1);
             this.Plugin = PluginLoader.Load(Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), "AuditionPlugin.dll"), nativeApi);
             this.Plugin.Load();
             this.WaitFor(() => this.MixerReads == 1, 200);

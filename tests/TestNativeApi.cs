@@ -4,10 +4,9 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows only the processes it is told of.
-    /// Test helper: a native layer that records balloon tips, knows no processes and reports the
-    /// power changes that a test raises through SystemPowerModeChanged.
-    /// Test helper: a native layer that records balloon tips and knows only the processes it is given.
+    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, knows
+    /// only the processes it is told of, and reports the power changes that a test raises through
+    /// SystemPowerModeChanged.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
@@ -32,10 +31,6 @@ namespace Zalbevan.Tests
                 this.ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(0, processName));
             }
         }
-        /// <summary>
-        /// The names of the processes that run (each with id 1).
-        /// </summary>
-        public readonly List<String> Processes = new List<String>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -46,7 +41,6 @@ namespace Zalbevan.Tests
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
         public Int32 GetProcessId(String processName) => this._processes.TryGetValue(processName, out var processId) ? processId : -1;
-        public Int32 GetProcessId(String processName) => this.Processes.Contains(processName) ? 1 : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 
