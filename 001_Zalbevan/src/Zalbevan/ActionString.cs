@@ -45,6 +45,11 @@ namespace Zalbevan
         }
 
         public override String ToString() => Prefix + this.PluginName + "." + CombinedString.Combine(this.ActionName, this.ActionParameter);
+
+        /// <summary>
+        /// The action of an empty slot in a folder's lists: the service's "@None", which runs nothing.
+        /// </summary>
+        public const String NoAction = "@None";
     }
 
     public static class ActionStringExtensions
