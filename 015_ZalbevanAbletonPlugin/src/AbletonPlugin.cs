@@ -168,7 +168,13 @@ namespace Zalbevan.AbletonPlugin
                     return;
                 default:
                     // Default case
-                    // Handle generic key presses, send to Ableton Live if applicable
+                    // Handle generic key presses, send to Ableton Live if applicable: the key
+                    // commands are named "AbletonLive.*", every other command goes to the command
+                    // manager below.
+                    if (!commandName.StartsWith("AbletonLive."))
+                    {
+                        break;
+                    }
 
                     var virtualKey = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), parameter);
 
@@ -400,7 +406,7 @@ namespace Zalbevan.AbletonPlugin
             try
             {
                 // Remove all plugin traces
-                foreach (var pluginPath in AbletonHelpers.GetAllPluginDirectories(true))
+                foreach (var pluginPath in AbletonHelpers.GetAllPluginDirectories())
                 {
                     // Locations that do not exist are skipped, so uninstalling twice succeeds.
                     if (!Directory.Exists(pluginPath))

@@ -21,7 +21,7 @@ namespace Zalbevan.AbletonPlugin
         public float MinValue { get; set; }
 
         [DataMember(Name = "state")]
-        public ParameterState State { get; set; }
+        public AbletonParameterState State { get; set; }
 
         [DataMember(Name = "is_quantized")]
         public bool IsQuantized { get; set; }

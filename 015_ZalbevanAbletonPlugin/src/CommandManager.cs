@@ -143,8 +143,11 @@ namespace Zalbevan.AbletonPlugin
                 }
                 default:
                 {
-                    Tracer.Warning($"Unrecognized adjustment to apply <{adjustmentName}>");
-                    return;
+                    // The folders' and wheel tools' adjustments go out with the parameters as Args
+                    // and the diff as the value.
+                    command.Args = parameters;
+                    command.Values = new[] { (Single)diff };
+                    break;
                 }
             }
             this._commandSender.Send(command);

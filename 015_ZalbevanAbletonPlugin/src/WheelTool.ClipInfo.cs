@@ -90,7 +90,7 @@ namespace Zalbevan.AbletonPlugin
                     base.ExecuteAction(
                         AbletonCommandName.IWS_CLIP_TOGGLE_PLAY_STOP,
                         String.Empty,
-                        "1");
+                        1);
                     break;
             }
         }
@@ -100,9 +100,9 @@ namespace Zalbevan.AbletonPlugin
             // An empty or missing payload leaves the name null, which is drawn as "(none)".
             if (abletonEvent.EventName == AbletonCommandName.IWS_SELECTED_CLIP_CHANGED)
             {
-                this._selectedClipName = String.IsNullOrEmpty(abletonEvent.Args["json"])
+                this._selectedClipName = String.IsNullOrEmpty(abletonEvent.Args[0])
                     ? null
-                    : JsonConvert.DeserializeObject<AbletonClip>(abletonEvent.Args["json"]).Name;
+                    : JsonConvert.DeserializeObject<AbletonClip>(abletonEvent.Args[0]).Name;
                 base.Draw();
             }
         }
@@ -142,7 +142,7 @@ namespace Zalbevan.AbletonPlugin
                 new AbletonCommand(AbletonCommandName.IWS_GET_SELECTED_CLIP_NAME),
                 timeoutMilliseconds: 1000);
 
-            this._selectedClipName = command?.Args["value"];
+            this._selectedClipName = command?.Args[0];
             this.Draw();
         }
     }

@@ -85,7 +85,7 @@ namespace Zalbevan.AbletonPlugin
 
             if (eventType == DeviceTouchEventType.Tap)
             {
-                this.ExecuteAction(AbletonCommandName.IWS_DEVICE_TOGGLE_ON_OFF, "", "1");
+                this.ExecuteAction(AbletonCommandName.IWS_DEVICE_TOGGLE_ON_OFF, "", 1);
             }
         }
 

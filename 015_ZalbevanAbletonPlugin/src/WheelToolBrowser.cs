@@ -5,8 +5,6 @@ namespace Zalbevan.AbletonPlugin
 {
     using System;
 
-    using CoKe.Logging;
-
     using DryIoc;
 
     using Zalbevan;

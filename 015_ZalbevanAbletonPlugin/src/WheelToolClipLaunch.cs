@@ -1,12 +1,9 @@
 namespace Zalbevan.AbletonPlugin
 {
-    using CoKe.Logging;
-
     using DryIoc;
 
     using Zalbevan.Devices.RalvivioDevices;
 
-    using Commands;
     using System;
 
     public class WheelToolClipLaunch : WheelTool

@@ -2,6 +2,8 @@ namespace Zalbevan.AbletonPlugin
 {
     using System;
 
+    using DryIoc;
+
     using Zalbevan.Devices.RalvivioDevices;
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace Zalbevan.AbletonPlugin.Implementations
     {
         private AbletonPlugin _plugin;
         private ClipInfo[] _clips;
-        private List<String> _buttonPressActions;
+        private List<String> _buttonPressActions = new List<String>();
 
         /// <summary>
         /// Entry order matters: GetAdjustmentActions inserts blanks and the track tool by index, so
@@ -45,7 +45,7 @@ namespace Zalbevan.AbletonPlugin.Implementations
 
         public override Boolean Load()
         {
-            // Subscribing in Load means button actions stay null until the first clip update
+            // Subscribing in Load means button actions stay empty until the first clip update
             // arrives.
             this._plugin = (AbletonPlugin)this.Plugin;
 
@@ -84,9 +84,9 @@ namespace Zalbevan.AbletonPlugin.Implementations
         public override String GetCommandDisplayName(String commandParameter, PluginImageSize imageSize) => GetCommand(commandParameter);
 
         /// <summary>
-        /// Throws for any parameter that is not a key of Adjustments.
+        /// A parameter that is not a key of Adjustments (the track info tool's slot) is its own name.
         /// </summary>
-        public override String GetAdjustmentDisplayName(String actionParameter, PluginImageSize imageSize) => Adjustments[actionParameter];
+        public override String GetAdjustmentDisplayName(String actionParameter, PluginImageSize imageSize) => Adjustments.TryGetValue(actionParameter, out var displayName) ? displayName : actionParameter;
 
         public override IEnumerable<String> GetWheelToolNames()
         {
@@ -122,8 +122,8 @@ namespace Zalbevan.AbletonPlugin.Implementations
                         return;
                 }
 
-                // Needs the parameter to contain the delimiter, otherwise data[1] is out of range.
-                this.Plugin.RunCommand(commandName: data[0], commandParam: data[1]);
+                // A parameter without the delimiter runs the command without a parameter.
+                this.Plugin.RunCommand(commandName: data[0], commandParam: data.ElementAtOrDefault(1));
                 return;
             }
 
@@ -149,12 +149,12 @@ namespace Zalbevan.AbletonPlugin.Implementations
                 case Constants.Actions.Parameters.NudgeTempo:
                     this.Plugin.RunCommand(diff > 0 ? Constants.Actions.Parameters.NudgeTempoUp : Constants.Actions.Parameters.NudgeTempoDown, null);
                     return;
-                case Constants.Actions.Parameters.SelectScene:
+                case Constants.Actions.Parameters.SelectedScene:
                     this.Plugin.RunCommand(Constants.Actions.Parameters.SelectScene, diff > 0 ? Constants.Actions.Parameters.Up : Constants.Actions.Parameters.Down);
                     return;
-                case Constants.Actions.Parameters.Tempo:
-                case Constants.Actions.Parameters.SwingAmount:
-                    this.Plugin.ApplyAdjustment(data[0], data[1], diff);
+                case Constants.Actions.Parameters.TempoEncoder:
+                case Constants.Actions.Parameters.SwingAmountEncoder:
+                    this.Plugin.ApplyAdjustment(data[0], data.ElementAtOrDefault(1), diff);
                     return;
                 default:
                     return;

@@ -94,9 +94,8 @@ namespace Zalbevan.AbletonPlugin.Implementations
         {
             var actionValue = GetCommandValue(commandParameter);
 
-            // Reset actions are named "encoderReset: name: value", so after splitting on ':' item
-            // 1 is the name with its leading space. The prefix check therefore only matches if the
-            // name itself starts with the prefix.
+            // Reset actions are named "name: encoderResetvalue", so after splitting on ':' item 1
+            // starts with the prefix.
             if (actionValue.StartsWith(ResetEncoderPrefix))
             {
                 this._plugin.RunCommand(this.ResetAudioOrMidiClipEncoder, actionValue.Remove(0, ResetEncoderPrefix.Length));
@@ -127,7 +126,7 @@ namespace Zalbevan.AbletonPlugin.Implementations
             foreach (var encoder in encoders)
             {
                 this._encoderRotateActions.Add(this.CreateAdjustmentName($"{encoder.DisplayName}: {encoder.Value}"));
-                this._encoderPressActions.Add(this.CreateCommandName($"{ResetEncoderPrefix}: {encoder.DisplayName}: {encoder.Value}"));
+                this._encoderPressActions.Add(this.CreateCommandName($"{encoder.DisplayName}: {ResetEncoderPrefix}{encoder.Value}"));
             }
 
             this.ButtonActionNamesChanged();
@@ -139,8 +138,9 @@ namespace Zalbevan.AbletonPlugin.Implementations
             // Empty entries are dropped, so "a::b" splits into two items, not three.
             var items = commandParameter.Split(new[] {":"}, StringSplitOptions.RemoveEmptyEntries);
 
-            // A single space is returned instead of an empty string when there is no ':'.
-            return items.Length > 1 ? items[1] : " ";
+            // A single space is returned instead of an empty string when there is no ':'; the space
+            // after the ':' is dropped.
+            return items.Length > 1 ? items[1].TrimStart() : " ";
         }
 
         private static String GetCommandName(String commandParameter)

@@ -50,18 +50,18 @@ namespace Zalbevan.AbletonPlugin.Implementations
 		{
 			// With no device, an empty list is returned instead of throwing.
 			return (from t in _device?.CurrentDeviceEncoders ?? new PluginActionParameter[0]
-				select t.DisplayName + " - " + t.Value).Select(base.CreateAdjustmentName).ToList();
+				select t.DisplayName + ": " + t.Value).Select(base.CreateAdjustmentName).ToList();
 		}
 
 		public override IEnumerable<string> GetEncoderPressActionNames()
 		{
 			return (from t in _device?.CurrentDeviceEncoders ?? new PluginActionParameter[0]
-				select "encoderReset: " + t.DisplayName + " - " + t.Value).Select(base.CreateCommandName).ToList();
+				select t.DisplayName + ": encoderReset" + t.Value).Select(base.CreateCommandName).ToList();
 		}
 
 		public override IEnumerable<string> GetButtonPressActionNames()
 		{
-			return (_device?.CurrentDeviceButtons ?? new PluginActionParameter[0]).Select((PluginActionParameter device) => base.CreateCommandName(device.DisplayName + " - " + device.Value)).ToArray();
+			return (_device?.CurrentDeviceButtons ?? new PluginActionParameter[0]).Select((PluginActionParameter device) => base.CreateCommandName(device.DisplayName + ": " + device.Value)).ToArray();
 		}
 
 		public override string GetCommandDisplayName(string actionParameter, PluginImageSize imageSize)
