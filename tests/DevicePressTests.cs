@@ -25,6 +25,7 @@ namespace Zalbevan.Tests
             ZalbevanSettings.Instance.Set("UsbDevicesDirectory", this._device.UsbDirectory, "Native");
             ZalbevanSettings.Instance.Set("AlsaCardsDirectory", this._device.AsoundDirectory, "Native");
             ZalbevanSettings.Instance.Set("AlsaDevicesDirectory", this._device.DevDirectory, "Native");
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._editor.Start();
             this._evteFen = new EvteFen(new NativeApi(new TestNativeApi()));
             this._evteFen.Start();

@@ -20,6 +20,8 @@ namespace Zalbevan.Tests
         public PluginManagerTests()
         {
             this._editor.Start();
+            // Aurora is the current plug-in, whichever plug-ins load beside it.
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._pluginManager = new PluginManager(this._nativeApi);
         }
 

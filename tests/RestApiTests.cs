@@ -16,6 +16,8 @@ namespace Zalbevan.Tests
 
         public RunningCore()
         {
+            // Aurora is the current plug-in, whichever plug-ins load beside it.
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this.EvteFen.Start();
             for (var i = 0; i < 100 && this.EvteFen.RestApiPort == 0; i++)
             {

@@ -4,11 +4,15 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and knows no processes.
+    /// Test helper: a native layer that records balloon tips and keys, and knows only the processes it is told run.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
+
+        public readonly List<String> RunningProcesses = new List<String>();
+
+        public readonly List<String> Keys = new List<String>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -18,7 +22,7 @@ namespace Zalbevan.Tests
 
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
-        public Int32 GetProcessId(String processName) => -1;
+        public Int32 GetProcessId(String processName) => this.RunningProcesses.Contains(processName) ? 1 : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 
@@ -26,9 +30,7 @@ namespace Zalbevan.Tests
         {
         }
 
-        public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
-        {
-        }
+        public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None) => this.Keys.Add(modifierKeys + "+" + virtualKeyCode);
 
         public void Start()
         {
