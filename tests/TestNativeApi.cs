@@ -7,6 +7,7 @@ namespace Zalbevan.Tests
     /// Test helper: a native layer that records balloon tips and the keys it is asked to send, knows
     /// only the processes it is told of, and reports the power changes that a test raises through
     /// SystemPowerModeChanged.
+    /// Test helper: a native layer that records balloon tips and keys, and knows only the processes it is told run.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
@@ -31,6 +32,9 @@ namespace Zalbevan.Tests
                 this.ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(0, processName));
             }
         }
+        public readonly List<String> RunningProcesses = new List<String>();
+
+        public readonly List<String> Keys = new List<String>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -41,6 +45,7 @@ namespace Zalbevan.Tests
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
         public Int32 GetProcessId(String processName) => this._processes.TryGetValue(processName, out var processId) ? processId : -1;
+        public Int32 GetProcessId(String processName) => this.RunningProcesses.Contains(processName) ? 1 : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 
@@ -50,6 +55,7 @@ namespace Zalbevan.Tests
 
         public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
             => this.Keys.Add((virtualKeyCode, modifierKeys));
+        public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None) => this.Keys.Add(modifierKeys + "+" + virtualKeyCode);
 
         public void Start()
         {
