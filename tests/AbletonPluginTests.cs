@@ -47,7 +47,7 @@ namespace Zalbevan.Tests
         private void LoadAndConnect()
         {
             _ = LocalizationManager.Instance ?? new LocalizationManager();
-            this._nativeApi.RunningProcesses.Add("Ableton Live 12.1");
+            this._nativeApi.SetProcess("Ableton Live 12.1", 1);
             this._plugin = (LivePlugin)PluginLoader.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AbletonPlugin.dll"), this._nativeApi);
             this._plugin.Load();
             this._live.Start();
@@ -80,11 +80,11 @@ namespace Zalbevan.Tests
                 "{\"Args\":[\"-1\",\"Seek cue\"],\"CommandName\":\"jump_to_next_cue\",\"Id\":null,\"Values\":null}",
                 "{\"Args\":[\"Volume\"],\"CommandName\":\"when_track_selected\",\"Id\":null,\"Values\":[3]}",
             }, this.Received(5));
-            Assert.Equal(new[] { (ModifierKey.Alt | ModifierKey.Shift) + "+" + VirtualKeyCode.VK_A }, this._nativeApi.Keys);
+            Assert.Equal(new[] { (VirtualKeyCode.VK_A, ModifierKey.Alt | ModifierKey.Shift) }, this._nativeApi.Keys);
             Assert.Equal(14, this._plugin.ListActionParameterValues("when_track_selected").Length);
 
             // Live quits: its script says disconnect, the link is not made again and commands are dropped.
-            this._nativeApi.RunningProcesses.Clear();
+            this._nativeApi.SetProcess("Ableton Live 12.1", 0);
             this._live.SendEvent("disconnect");
             Assert.True(WaitFor(() => !this.Connection.Connected));
             Assert.False(File.Exists(AbletonLiveStandIn.PortFilePath));
@@ -131,7 +131,7 @@ namespace Zalbevan.Tests
                 "{\"Args\":[\"Frequency-?2\"],\"CommandName\":\"ableton.adjust.parameter\",\"Id\":null,\"Values\":[-1]}",
                 "{\"Args\":[\"Frequency-?2\"],\"CommandName\":\"ableton.command.resetEncoder\",\"Id\":null,\"Values\":null}",
             }, this.Received(9));
-            Assert.Equal(new[] { ModifierKey.Control + "+" + VirtualKeyCode.VK_U }, this._nativeApi.Keys);
+            Assert.Equal(new[] { (VirtualKeyCode.VK_U, ModifierKey.Control) }, this._nativeApi.Keys);
         }
 
         [Fact]

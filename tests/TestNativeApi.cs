@@ -7,7 +7,6 @@ namespace Zalbevan.Tests
     /// Test helper: a native layer that records balloon tips and the keys it is asked to send, knows
     /// only the processes it is told of, and reports the power changes that a test raises through
     /// SystemPowerModeChanged.
-    /// Test helper: a native layer that records balloon tips and keys, and knows only the processes it is told run.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
@@ -32,9 +31,6 @@ namespace Zalbevan.Tests
                 this.ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(0, processName));
             }
         }
-        public readonly List<String> RunningProcesses = new List<String>();
-
-        public readonly List<String> Keys = new List<String>();
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -45,7 +41,6 @@ namespace Zalbevan.Tests
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
         public Int32 GetProcessId(String processName) => this._processes.TryGetValue(processName, out var processId) ? processId : -1;
-        public Int32 GetProcessId(String processName) => this.RunningProcesses.Contains(processName) ? 1 : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 
@@ -55,7 +50,6 @@ namespace Zalbevan.Tests
 
         public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)
             => this.Keys.Add((virtualKeyCode, modifierKeys));
-        public void SendKeyboardShortcut(VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None) => this.Keys.Add(modifierKeys + "+" + virtualKeyCode);
 
         public void Start()
         {
