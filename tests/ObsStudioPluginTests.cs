@@ -138,7 +138,7 @@ namespace Zalbevan.Tests
             Assert.False(this.IsConnected(plugin));
 
             this._nativeApi.SetProcess("obs64", 4243);
-            WaitFor(() => this.IsConnected(plugin));
+            WaitFor(() => this.IsConnected(plugin) && plugin.StatusMessage == null);
             Assert.Equal((PluginStatus.Normal, null), (plugin.Status, plugin.StatusMessage));
 
             this._nativeApi.SetProcess("obs64", 0);
