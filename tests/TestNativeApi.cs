@@ -65,6 +65,8 @@ namespace Zalbevan.Tests
 
         public Midi.IMidiDevice GetMidiDevice() => null;
 
+        public String GetCameraRawMainWindowClassName() => null;
+
         public void OpenConfigurationWindow()
         {
         }

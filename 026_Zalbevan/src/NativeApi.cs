@@ -92,5 +92,11 @@ namespace Zalbevan
         {
             Dispose(true);
         }
+
+        // No class of the raw editor's main window is known: the plug-in finds it as a standard dialog.
+        public string GetCameraRawMainWindowClassName()
+        {
+            return null;
+        }
     }
 }

@@ -1,5 +1,7 @@
 namespace Zalbevan
 {
+    using System;
+
     /// <summary>
     /// The native layer as the core and the plug-ins reach it.
     /// </summary>
@@ -25,5 +27,10 @@ namespace Zalbevan
         Midi.IZalbevanMidiDevices GetZalbevanMidiDevices();
 
         Midi.IMidiDevice GetMidiDevice();
+
+        /// <summary>
+        /// The window class of the raw photo editor's main window (Photoshop's Camera Raw); null when not known.
+        /// </summary>
+        String GetCameraRawMainWindowClassName();
     }
 }

@@ -11,8 +11,8 @@ namespace Zalbevan
     /// <summary>
     /// Base class of every plug-in. The loader creates it with its client application and the native
     /// API, then calls CanLoad and Load. Its actions are those that its embedded Configuration.json
-    /// names, read through PluginConfiguration, and the dynamic commands, adjustments and folders of
-    /// its assembly; ExecuteAction runs the latter before the plug-in's own RunCommand and ApplyAdjustment.
+    /// names, read through PluginConfiguration, and the dynamic commands, adjustments, folders and pages
+    /// of its assembly; ExecuteAction runs the latter before the plug-in's own RunCommand and ApplyAdjustment.
     /// </summary>
     public abstract class Plugin : IDisposable
     {
@@ -133,13 +133,18 @@ namespace Zalbevan
         /// <summary>
         /// Runs an action as a device control does: a command when diff is 0, else an adjustment by
         /// diff. A dynamic command or adjustment, or a folder (its name alone opens it, with a
-        /// parameter it runs the folder's action), runs before the plug-in's own RunCommand and ApplyAdjustment.
+        /// parameter it runs the folder's action) or a page (with a parameter it lists), runs before the
+        /// plug-in's own RunCommand and ApplyAdjustment.
         /// </summary>
         public void ExecuteAction(String actionName, String actionParameter, Int32 diff)
         {
             if (this._dynamicFolders.TryGetValue(actionName ?? "", out var folder))
             {
                 folder.Execute(actionParameter, diff);
+            }
+            else if (this._dynamicPages.TryGetValue(actionName ?? "", out var page))
+            {
+                page.Execute(actionParameter, diff);
             }
             else if (diff == 0)
             {
@@ -186,6 +191,11 @@ namespace Zalbevan
             if (this._dynamicFolders.TryGetValue(actionName ?? "", out var folder))
             {
                 return folder.GetActionParameters();
+            }
+
+            if (this._dynamicPages.TryGetValue(actionName ?? "", out var page))
+            {
+                return page.GetActionParameters();
             }
 
             var profileActionData = this._dynamicCommands.TryGetValue(actionName ?? "", out var command) ? command.GetProfileActionDataInternal()
@@ -411,6 +421,13 @@ namespace Zalbevan
                         actions.Add(new PluginAction(folder.Name, folder.DisplayName, folder.Description, folder.GroupName));
                     }
                 }
+                else if (typeof(PluginDynamicButtonPage).IsAssignableFrom(type))
+                {
+                    var page = (PluginDynamicButtonPage)Activator.CreateInstance(type, true);
+                    page.Plugin = this;
+                    this._dynamicPages[page.Name] = page;
+                    actions.Add(new PluginAction(page.Name, page.DisplayName, page.Description, null));
+                }
                 else if (typeof(WheelTool).IsAssignableFrom(type))
                 {
                     var wheelTool = (WheelTool)Activator.CreateInstance(type, true);
@@ -478,5 +495,32 @@ namespace Zalbevan
         private readonly DictionaryNoCase<PluginDynamicAdjustment> _dynamicAdjustments = new DictionaryNoCase<PluginDynamicAdjustment>();
         private readonly DictionaryNoCase<PluginDynamicFolder> _dynamicFolders = new DictionaryNoCase<PluginDynamicFolder>();
         private readonly List<WheelTool> _wheelTools = new List<WheelTool>();
+
+        //#######################################################################
+
+        /// <summary>
+        /// The dynamic page of that class that the plug-in found on load, or null.
+        /// </summary>
+        public T GetDynamicPage<T>() where T : PluginDynamicButtonPage => this._dynamicPages.Values.OfType<T>().FirstOrDefault();
+
+        /// <summary>
+        /// The name of the command that the plug-in's display names start with; none unless the plug-in sets it.
+        /// </summary>
+        public String OriginalCommandName { get; protected set; }
+
+        /// <summary>
+        /// Adds actions to the plug-in's; with raiseActionsChanged the service is told to read them
+        /// again (not needed in Load, before it reads them).
+        /// </summary>
+        protected void AddActions(IEnumerable<PluginAction> actions, Boolean raiseActionsChanged)
+        {
+            this.Actions = this.Actions.Concat(actions).ToArray();
+            if (raiseActionsChanged)
+            {
+                this.OnActionsChanged();
+            }
+        }
+
+        private readonly DictionaryNoCase<PluginDynamicButtonPage> _dynamicPages = new DictionaryNoCase<PluginDynamicButtonPage>();
     }
 }

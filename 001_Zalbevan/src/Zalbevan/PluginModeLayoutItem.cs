@@ -14,5 +14,17 @@ namespace Zalbevan
         public DeviceControl[] DefaultControls { get; set; } = new DeviceControl[0];
 
         public DeviceControl[] OtherControls { get; set; } = new DeviceControl[0];
+
+        public PluginModeLayoutItem()
+        {
+        }
+
+        public PluginModeLayoutItem(String actionName, String actionParameter, DeviceControl[] defaultControls, DeviceControl[] otherControls)
+        {
+            this.ActionName = actionName;
+            this.ActionParameter = actionParameter;
+            this.DefaultControls = defaultControls;
+            this.OtherControls = otherControls;
+        }
     }
 }
