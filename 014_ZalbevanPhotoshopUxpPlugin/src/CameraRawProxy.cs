@@ -21,7 +21,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
             {
                 // On Windows the implementation type is looked up in the executing assembly
                 // itself.
-                this._cameraRawImplementation = new ReflectionClass<object>(Assembly.GetExecutingAssembly(), "Zalbevan.PhotoshopPlugin.PhotoshopApi.CameraRaw.CameraRawImplementation", photoshopApplication, nativeApi);
+                this._cameraRawImplementation = new ReflectionClass<object>(Assembly.GetExecutingAssembly(), "Zalbevan.PhotoshopUxpPlugin.CameraRawWindows", photoshopApplication, nativeApi);
             }
             else
             {

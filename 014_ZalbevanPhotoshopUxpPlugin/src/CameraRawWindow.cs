@@ -133,10 +133,11 @@ namespace Zalbevan.PhotoshopUxpPlugin
 
         /// <summary>
         /// Asks the proxy directly, unlike GetItem, which relies on the state cached by the timer.
+        /// Without a proxy (Setup failed) the window counts as closed.
         /// </summary>
         public Boolean IsOpen()
         {
-            return this._cameraRaw.IsOpen();
+            return this._cameraRaw != null && this._cameraRaw.IsOpen();
         }
 
         public void Activate()
@@ -415,7 +416,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
                     }
 
                     var defaultValue = 0F;
-                    if (!csvItem[2].TryParseSingle(ref defaultValue))
+                    if (!csvItem[2].TryParseSingle(out defaultValue))
                     {
                         Tracer.Warning("Bad CSV item: " + line + ".");
                         continue;
@@ -428,21 +429,21 @@ namespace Zalbevan.PhotoshopUxpPlugin
                     }
 
                     var step = 0F;
-                    if (!csvItem[4].TryParseSingle(ref step))
+                    if (!csvItem[4].TryParseSingle(out step))
                     {
                         Tracer.Warning("Bad CSV item: " + line + ".");
                         continue;
                     }
 
                     var minValue = 0F;
-                    if (!csvItem[5].TryParseSingle(ref minValue))
+                    if (!csvItem[5].TryParseSingle(out minValue))
                     {
                         Tracer.Warning("Bad CSV item: " + line + ".");
                         continue;
                     }
 
                     var maxValue = 0F;
-                    if (!csvItem[6].TryParseSingle(ref maxValue))
+                    if (!csvItem[6].TryParseSingle(out maxValue))
                     {
                         Tracer.Warning("Bad CSV item: " + line + ".");
                         continue;

@@ -266,7 +266,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
             Tracer.Trace($"CameraRawWindows.GetValue() handle {handle.ToInt32()} returns '{text}'");
 
             var value = 0.0f;
-            if (StringExtensions.TryParseSingle(text, ref value))
+            if (StringExtensions.TryParseSingle(text, out value))
             {
                 return value;
             }

@@ -423,13 +423,13 @@ namespace Zalbevan.PhotoshopUxpPlugin
         }
 
         /// <summary>
-        /// Reads the editor's keyboard shortcuts, but only while the editor reports no open
-        /// document; in any other state the call returns and the arrays from the last successful
+        /// Reads the editor's keyboard shortcuts, but only while the editor runs; in any other
+        /// state the call returns and the arrays from the last successful
         /// read are kept. Before the first successful read they stay null.
         /// </summary>
         public void ReadShortcuts()
         {
-            if (this._photoshopApplication.GetApplicationStatus() != ApplicationStatus.NoDocument)
+            if (this._photoshopApplication.GetApplicationStatus() != ClientApplicationStatus.Running)
             {
                 return;
             }

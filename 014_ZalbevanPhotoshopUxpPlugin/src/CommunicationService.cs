@@ -100,7 +100,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
             public event EventHandler<Exception> OnClientError;
             public event EventHandler OnConnected;
 
-            public bool Connected => this.ConnectionState == WebSocketSharp.WebSocketState.Open;
+            public bool Connected => this.State == WebSocketSharp.WebSocketState.Open;
 
             public void Send(string message)
             {
@@ -109,7 +109,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
 
             public void Close()
             {
-                base.Close();
+                this.Context.WebSocket.Close();
             }
 
             protected override void OnOpen()

@@ -20,12 +20,12 @@ namespace Zalbevan.PhotoshopUxpPlugin
         public AdjustmentLayerType AdjustmentType { get; set; }
 
         /// <summary>
-        /// Both fields start at unknown, so a layer that was never described reads as unknown
-        /// rather than as the first enum member.
+        /// Both fields start at no layer (none) and unknown, so a layer that was never described reads
+        /// as no layer.
         /// </summary>
         public LayerData()
         {
-            Type = LayerType.unknown;
+            Type = LayerType.none;
             AdjustmentType = AdjustmentLayerType.unknown;
         }
 

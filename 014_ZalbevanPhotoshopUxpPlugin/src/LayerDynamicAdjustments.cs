@@ -7,7 +7,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
     public partial class LayerDynamicAdjustments : PluginDynamicEncoderPage
     {
         /// <summary>
-        /// Action names that start with this prefix carry a descriptor key after a newline, which
+        /// Action names that start with this prefix carry a descriptor key after it, which
         /// ParseActionParameter splits off.
         /// </summary>
         private const String HasParameterPrefix = "hasParameter";
@@ -63,8 +63,8 @@ namespace Zalbevan.PhotoshopUxpPlugin
         protected override void RunCommand(String actionParameter)
         {
             (String adjustmentName, String photoshopDescriptorKey) = ParseActionParameter(actionParameter);
-            // Only a name that is exactly the prefix with nothing after it takes this path. Longer
-            // prefixed names are sent as zero-step adjustments.
+            // A prefixed name, split into the prefix and its descriptor key, takes this path. Other
+            // names are sent as zero-step adjustments.
             if (adjustmentName == "hasParameter")
             {
                 Plugin.RunCommand("hasParameter", photoshopDescriptorKey);
@@ -468,15 +468,15 @@ namespace Zalbevan.PhotoshopUxpPlugin
         }
 
         /// <summary>
-        /// A prefixed parameter is expected as the action name, a newline, then the descriptor key.
-        /// Other parameters are returned unchanged with an empty key.
+        /// A prefixed parameter gives the prefix as the action name and the rest as the descriptor
+        /// key. Other parameters are returned unchanged with an empty key.
         /// </summary>
         private static (String, String) ParseActionParameter(String actionParameter)
         {
             var descriptorKey = String.Empty;
             if (actionParameter.StartsWith(HasParameterPrefix))
             {
-                var split = actionParameter.Split('\n');
+                var split = new[] { HasParameterPrefix, actionParameter.Substring(HasParameterPrefix.Length) };
                 descriptorKey = split[1];
                 actionParameter = split[0];
             }

@@ -13,6 +13,17 @@ namespace Zalbevan.PhotoshopUxpPlugin
 
         public CameraRawWindow CameraRawWindow { get; set; }
 
+        // The parts of the paths of the editor's keyboard shortcut files: the user's own file in the
+        // settings folder, else <installation>/Locales/<language>/Support Files/Shortcuts/<Mac|Win>/
+        // Default Keyboard Shortcuts.kys.
+        public const String HISTORY_KEY_SHORTCUTS_FILE = "Keyboard Shortcuts.psp";
+        public const String SETTINGS_PATH = "Locales";
+        public const String KEYBOARD_SETTINGS_FOLDER = "Support Files";
+        public const String SHORTCUTS_FOLDER = "Shortcuts";
+        public const String MAC_SHORTCUTS_FILE = "Mac";
+        public const String WIN_SHORTCUTS_FILE = "Win";
+        public const String DEFAULT_SHORTCUTS_FILE = "Default Keyboard Shortcuts.kys";
+
         public PhotoshopApplication()
             : base("com.adobe.photoshop")
         {
@@ -47,11 +58,11 @@ namespace Zalbevan.PhotoshopUxpPlugin
 
         public String GetSettingsDirectory()
         {
-            // A path is built only while the application is running; any other status gives an
-            // empty string.
+            // A path is built only while the application is running and its installed version is
+            // known; anything else gives an empty string.
             switch (this.GetApplicationStatus())
             {
-                case ClientApplicationStatus.Running:
+                case ClientApplicationStatus.Running when this.LatestInstalledVersion != null:
                     if (Helpers.IsMacintosh())
                     {
                         // Both paths use the display name of the latest installed version, so with

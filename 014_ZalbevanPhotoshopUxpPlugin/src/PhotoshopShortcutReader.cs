@@ -5,8 +5,6 @@ namespace Zalbevan.PhotoshopUxpPlugin
     using System.IO;
     using System.Linq;
     using System.Xml;
-    using Zalbevan.PhotoshopUxpPlugin.Adjustments;
-    using Zalbevan.PhotoshopUxpPlugin.OpenBitmap;
     using static Zalbevan.PhotoshopUxpPlugin.PhotoshopApplication;
 
     /// <summary>
