@@ -77,6 +77,8 @@ namespace Zalbevan.Tests
 
         public Midi.IMidiDevice GetMidiDevice() => null;
 
+        public String GetCameraRawMainWindowClassName() => null;
+
         public void OpenConfigurationWindow()
         {
         }
