@@ -16,11 +16,15 @@ namespace Zalbevan.VMixPlugin
 
         public override void RunCommand(string actionParameter)
         {
-            // Selecting an input or pressing "Inputs" is handled by the base; the selected input
+            // Selecting an input or pressing "Inputs" is handled by the base; a selected input
             // is then also put into preview.
             if (this.RunInputDynamicFolderCommand(actionParameter))
             {
-                this.Plugin.RunCommand("PreviewInput", this.SelectedInput.Key);
+                if (this.State == InputsDfState.InputCommands)
+                {
+                    this.Plugin.RunCommand("PreviewInput", this.SelectedInput.Key);
+                }
+
                 return;
             }
 

@@ -104,12 +104,13 @@ namespace Zalbevan.VMixPlugin
                 return this.InputsMap[actionParameter].ShortTitle;
             }
 
-            return this.InputCommandsNames[actionParameter];
+            // The blank padding places have no name of their own.
+            return string.IsNullOrEmpty(actionParameter) ? string.Empty : this.InputCommandsNames[actionParameter];
         }
 
         public override string GetAdjustmentDisplayName(string actionParameter, PluginImageSize imageSize)
         {
-            return this.InputAdjustmentNames[actionParameter];
+            return string.IsNullOrEmpty(actionParameter) ? string.Empty : this.InputAdjustmentNames[actionParameter];
         }
 
         protected bool RunInputDynamicFolderCommand(string actionParameter)
@@ -179,30 +180,30 @@ namespace Zalbevan.VMixPlugin
         {
         }
 
-        protected void AddInputCommand(string inputCommand, string displayName)
+        protected void AddInputCommand(string actionParameter, string displayName)
         {
-            this.InputCommands.Add(inputCommand);
+            this.InputCommands.Add(actionParameter);
 
             // Empty names are still added to the list, as layout gaps, but get no display name
             // entry.
-            if (string.IsNullOrEmpty(inputCommand))
+            if (string.IsNullOrEmpty(actionParameter))
             {
                 return;
             }
 
-            this.InputCommandsNames.Add(inputCommand, displayName);
+            this.InputCommandsNames.Add(actionParameter, displayName);
         }
 
-        protected void AddInputAdjustment(string inputAdjustment, string displayName)
+        protected void AddInputAdjustment(string actionParameter, string displayName)
         {
-            this.InputAdjustments.Add(inputAdjustment);
+            this.InputAdjustments.Add(actionParameter);
 
-            if (string.IsNullOrEmpty(inputAdjustment))
+            if (string.IsNullOrEmpty(actionParameter))
             {
                 return;
             }
 
-            this.InputAdjustmentNames.Add(inputAdjustment, displayName);
+            this.InputAdjustmentNames.Add(actionParameter, displayName);
         }
 
         protected void SwitchToInputsSelect()

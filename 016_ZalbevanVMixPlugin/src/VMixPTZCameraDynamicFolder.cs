@@ -216,7 +216,11 @@ namespace Zalbevan.VMixPlugin
                 // newer motion.
                 case DeviceTouchEventType.Release when _executingCommand[executingCommandType] == actionParameter:
                     _executingCommand[executingCommandType] = String.Empty;
-                    this.SendCameraCommand(stopCamercommand);
+                    if (stopCamercommand != String.Empty)
+                    {
+                        this.SendCameraCommand(stopCamercommand);
+                    }
+
                     break;
             }
 

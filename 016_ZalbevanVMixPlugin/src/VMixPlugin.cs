@@ -9,8 +9,6 @@ namespace Zalbevan.VMixPlugin
     using System.Timers;
     using System.Xml.Serialization;
 
-    using Zalbevan.VMixPlugin.Utils;
-
     using SimpleTcp;
 
     using Math = System.Math;
