@@ -13,6 +13,16 @@ namespace Zalbevan.Tests
         public readonly List<String> BalloonTips = new List<String>();
 
         public readonly List<(VirtualKeyCode, ModifierKey)> Keys = new List<(VirtualKeyCode, ModifierKey)>();
+
+        /// <summary>
+        /// The keys asked for by the character they give.
+        /// </summary>
+        public readonly List<(Char, ModifierKey)> CharKeys = new List<(Char, ModifierKey)>();
+
+        /// <summary>
+        /// How often the configuration window was asked to open.
+        /// </summary>
+        public Int32 ConfigurationWindowOpenings;
         private readonly Dictionary<String, Int32> _processes = new Dictionary<String, Int32>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -79,6 +89,7 @@ namespace Zalbevan.Tests
 
         public void OpenConfigurationWindow()
         {
+            this.ConfigurationWindowOpenings++;
         }
 
         public void CloseConfigurationWindow()
@@ -91,6 +102,10 @@ namespace Zalbevan.Tests
 
         public void SendKeyboardShortcut(Char c, ModifierKey modifierKeys = ModifierKey.None)
         {
+            lock (this.CharKeys)
+            {
+                this.CharKeys.Add((c, modifierKeys));
+            }
         }
 
         public void SendKeyboardEvent(Boolean isPressed, VirtualKeyCode virtualKeyCode, ModifierKey modifierKeys = ModifierKey.None)

@@ -18,6 +18,20 @@ namespace Zalbevan
         }
 
         /// <summary>
+        /// The process name the base class uses to tell whether the editor is running; the connect
+        /// loop waits on that check.
+        /// </summary>
+        protected override String GetProcessName()
+        {
+            return "Lightroom";
+        }
+
+        protected override String GetBundleName()
+        {
+            return "com.adobe.LightroomClassicCC7";
+        }
+
+        /// <summary>
         /// Gets the installed application version.
         /// </summary>
         /// <returns>Application version.</returns>

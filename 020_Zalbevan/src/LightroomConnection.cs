@@ -15,18 +15,27 @@ namespace Zalbevan
     {
         private Socket _serverSocket;
         private Socket _clientSocket;
-        private Timer _keepAliveTimer;
-        private ManualResetEvent _manualResetEvent;
+        private Timer _keepAliveTimer = new Timer();
+        private ManualResetEvent _manualResetEvent = new ManualResetEvent(true);
 
         public bool IsConnected { get; private set; }
         public int ClientPort { get; private set; }
         public int ServerPort { get; private set; }
 
-        public string LastErrorMessage { get; private set; }
+        public string LastErrorMessage { get; private set; } = "";
 
         public event EventHandler<EventArgs> Connected;
         public event EventHandler<EventArgs> Disconnected;
         public event EventHandler<LightroomErrorOccurredEventArgs> ErrorOccurred;
+
+        public LightroomConnection()
+        {
+            // Pings every 60 seconds; each send restarts the interval, so pings go out only after
+            // a quiet minute.
+            this._keepAliveTimer.AutoReset = true;
+            this._keepAliveTimer.Interval = 60000;
+            this._keepAliveTimer.Elapsed += this.KeepAliveTimerOnElapsed;
+        }
 
         protected virtual void OnConnected() {}
         protected virtual void OnMessageReceived(string name, string parameter) {}
@@ -67,13 +76,13 @@ namespace Zalbevan
         }
 
         private LightroomApplication application;
-        private ManualResetEvent _connectedResetEvent;
-        private ManualResetEvent _receivingLoopResetEvent;
+        private ManualResetEvent _connectedResetEvent = new ManualResetEvent(true);
+        private ManualResetEvent _receivingLoopResetEvent = new ManualResetEvent(true);
         private Boolean _isRunning;
 
-        private byte[] _serverMessageBuffer;
-        private readonly StringBuilder _serverMessage;
-        private readonly Dictionary<long, string> _responses;
+        private byte[] _serverMessageBuffer = new byte[32768];
+        private readonly StringBuilder _serverMessage = new StringBuilder();
+        private readonly Dictionary<long, string> _responses = new Dictionary<long, string>();
         private long _messageId;
 
         /// <summary>
@@ -98,7 +107,7 @@ namespace Zalbevan
             while (this._isRunning)
             {
                 // Wait until main Lightroom classic application Lua environment has created its server socket
-                while (true)
+                while (this._isRunning)
                 {
                     if (((ClientApplication)this.application).IsRunning())
                     {
@@ -116,6 +125,13 @@ namespace Zalbevan
 
                     Thread.Sleep(100);
                 }
+
+                // Disconnect ends the wait.
+                if (this._clientSocket == null)
+                {
+                    break;
+                }
+
                 Thread.Sleep(550);
                 
                 // Connect to the server socket through which the plugin sends messages

@@ -456,10 +456,9 @@ namespace Zalbevan
         internal Boolean TryGetMaskId(String maskName, out String maskId) => this.TryGetMaskId(maskName, this.Masks, out maskId);
 
         /// <summary>
-        /// This resolves through TryGetMaskId over Masks, so it matches against mask names, not the
-        /// tools inside them.
+        /// This searches the tools of the selected cached mask.
         /// </summary>
-        internal Boolean TryGetToolId(String toolName, out String toolId) => this.TryGetMaskId(toolName, this.Masks, out toolId);
+        internal Boolean TryGetToolId(String toolName, out String toolId) => this.TryGetToolId(toolName, this.GetCachedMask()?.Tools ?? new List<Tool>(), out toolId);
 
         /// <summary>
         /// Names are compared exactly with ordinal equality, and the first match wins. On failure

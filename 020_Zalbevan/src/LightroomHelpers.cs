@@ -105,7 +105,7 @@ namespace Zalbevan
                 // Workaround to determine where "Lightroom.exe" is installed
 
                 // Find it in the start menu
-                var programStartMenuEntry = (Registry64.ReadValue(Registry64Hive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Advanced.", null) as String);
+                var programStartMenuEntry = (Win32Helpers.ReadRegistry64Value(Microsoft.Win32.RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Advanced.", null) as String);
                 Tracer.Trace("programStartMenuEntry: " + programStartMenuEntry);
                 if (String.IsNullOrEmpty(programStartMenuEntry) == true)
                 {

@@ -7,10 +7,28 @@ namespace Zalbevan
 {
 	public class LightroomPlugin : Plugin
 	{
-		private LightroomController _lightroomController;
-		private LightroomLocalization _lightroomLocalization;
+		private LightroomController _lightroomController = new LightroomController();
+		private LightroomLocalization _lightroomLocalization = new LightroomLocalization();
 		private System.Timers.Timer _clippingTimer = null;
 		private string _lastCalledClippingAdjustment;
+
+		/// <summary>
+		/// The adjustments that the zoom wheel's encoder runs, by zoom steps and (with Fn) linearly.
+		/// </summary>
+		internal const String ActionZoomStep = "ZoomStep";
+		internal const String ActionZoomLinearStep = "ZoomLinearStep";
+
+		public LightroomPlugin()
+		{
+			_lightroomController.Connected += OnLightroomConnected;
+			_lightroomController.ModuleChanged += OnLightroomModuleChanged;
+			_lightroomController.DevelopToolChanged += OnLightroomDevelopToolChanged;
+			_lightroomController.EventRaised += OnLightroomControllerEventRaised;
+			_lightroomController.ActionBitmapChanged += OnActionBitmapChanged;
+			_lightroomController.OnMasksChanged += OnLightroomOnMasksChanged;
+			_lightroomController.OnSelectedMaskChanged += OnLightroomOnSelectedMaskChanged;
+			_lightroomController.OnSelectedMaskToolChanged += OnLightroomOnSelectedMaskToolChanged;
+		}
 
 		/// <summary>
 		/// Maps UI language codes to cultures for the localization engine. Only "zh-CN" is keyed
@@ -217,8 +235,6 @@ namespace Zalbevan
 				this._lightroomController.ClearCache();
 			};
 
-			// Depends on the controller having been set before Load; the field is never assigned
-			// in this class.
 			_lightroomController.InitExportPresetsWatcher();
 
 			this.Info.Icon16x16 = EmbeddedResources.ReadImage("Zalbevan.LightroomPlugin.Resources.zalbevan_lightroom_16.png");
@@ -361,11 +377,14 @@ namespace Zalbevan
 			return false;
 		}
 
+		public override void SetCurrentMode(String modeName) => this.SetCurrentMode(modeName, false);
+
 		/// <summary>
 		/// "crop" here selects the "histogram" tool and returns false if that is already current.
 		/// Other names switch modules first, then fall back to the tools under the crop mode.
+		/// fromPlugin is true where the plug-in's own mask commands ask, false where the service asks.
 		/// </summary>
-		public override Boolean SetCurrentMode(String modeName)
+		public Boolean SetCurrentMode(String modeName, Boolean fromPlugin)
 		{
 			// Lowercased before the module and tool lookups, so only lowercase names reach the
 			// controller.
@@ -464,7 +483,7 @@ namespace Zalbevan
 					break;
 				case "CreatePreset":
 					if (_lightroomController.IsDevelopModule())
-						SendLocalizedShortcut("create preset");
+						SendLocalizedShortcut("create preset:shift|command|n");
 					else
 					{
 						this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Comma, ModifierKey.None);
@@ -472,7 +491,7 @@ namespace Zalbevan
 					}
 					break;
 				case "CreateSnapshot":
-					SendLocalizedShortcut("create snapshot");
+					SendLocalizedShortcut("create snapshot:command|n");
 					break;
 				case "Export":
 					_lightroomController.ApplyExportPreset(parameter);
@@ -484,7 +503,7 @@ namespace Zalbevan
 					_lightroomController.FlagFilter(parameter);
 					break;
 				case "KeyboardSetting":
-					SendLocalizedShortcut("keyboard shortcut");
+					SendLocalizedShortcut("keyboard shortcut:command|/");
 					break;
 				case "PreviousImage":
 					this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.LeftArrow, ModifierKey.None);
@@ -782,7 +801,7 @@ namespace Zalbevan
 					this._lightroomController.SetColorMode(LightroomColorMode.Profiles, true);
 					break;
 				case "DevelopKeyboardAssignmentAddition":
-					SendLocalizedShortcut("show shortcut");
+					SendLocalizedShortcut("show shortcut:command|/");
 					break;
 				case "DevelopToggleBeforeAfter":
 					this._lightroomController.ToggleBeforeAfter();
@@ -914,7 +933,7 @@ namespace Zalbevan
 					this._lightroomController.ResetLocalizedAdjustmentValue(commandName.Substring(15));
 					break;
 				case "ToggleShadowHightlight":
-					SendLocalizedShortcut("show shadow highlight");
+					SendLocalizedShortcut("show shadow highlight:j");
 					break;
 				case "ToggleSplitToningLegacy":
 					this._lightroomController.ToggleSplitToning();
@@ -1283,11 +1302,11 @@ namespace Zalbevan
 				case "BrushSize":
 				case "BrushSizeErase":
 				case "MaskBrushSize":
-					SendLocalizedShortcut(diff < 0 ? "decrease brush size" : "increase brush size");
+					SendLocalizedShortcut(diff < 0 ? "decrease brush size:[" : "increase brush size:]");
 					break;
 				case "BrushFeather":
 				case "MaskBrushFeather":
-					SendLocalizedShortcut(diff < 0 ? "decrease brush feather" : "increase brush feather");
+					SendLocalizedShortcut(diff < 0 ? "decrease brush feather:shift|[" : "increase brush feather:shift|]");
 					break;
 				case "ImageBrowse":
 					this.ClientApplication.SendKeyboardShortcut(diff < 0 ? VirtualKeyCode.LeftArrow : VirtualKeyCode.RightArrow, ModifierKey.None);
@@ -1471,7 +1490,7 @@ namespace Zalbevan
 		}
 
 		/// <summary>
-		/// Exposes the controller, which may be null; it is the same object as the field.
+		/// Exposes the controller; it is the same object as the field.
 		/// </summary>
 		internal LightroomController Controller => this._lightroomController;
 

@@ -9,6 +9,9 @@ namespace Zalbevan
         Hue,
         Saturation,
         Luminance,
-        BlackAndWhite
+        BlackAndWhite,
+        Bw,
+        Color,
+        Profiles
     }
 }

@@ -51,13 +51,13 @@ namespace Zalbevan.CommandFolders
             // current dictionary is ignored.
             if (this.LightroomPlugin().Controller.GetLocalizedMaskToolsNames().TryGetValue(actionParameter, out var toolId))
             {
-                this.Plugin.RunCommand("CreateNewMaskAndSelectMaskingTool", toolId);
+                this.Plugin.RunCommand("MaskAdd", toolId);
             }
         }
 
         public override IEnumerable<String> GetWheelToolNames()
         {
-            return new[] { "Add Tool" };
+            return new[] { "WheelToolMasking" };
         }
 
 

@@ -41,6 +41,6 @@ namespace Zalbevan.CommandFolders
         /// </summary>
         public override String GetCommandDisplayName(String commandParameter, PluginImageSize imageSize) => commandParameter.FirstCharToUpper();
 
-        public override void RunCommand(String commandParameter) => this.Plugin.RunCommand("MaskingToolCommand", commandParameter);
+        public override void RunCommand(String commandParameter) => this.Plugin.RunCommand("SetColorGradingView", commandParameter);
     }
 }

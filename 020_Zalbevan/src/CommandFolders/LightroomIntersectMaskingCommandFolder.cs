@@ -55,13 +55,13 @@ namespace Zalbevan.CommandFolders
 			// nothing.
 			if (LightroomPlugin().Controller.GetLocalizedMaskToolsNames().TryGetValue(actionParameter, out maskButtonTag))
 			{
-				this.Plugin.RunCommand(LightroomController.EVENT_SELECT_MASK_AND_TOOL, maskButtonTag);
+				this.Plugin.RunCommand("MaskIntersect", maskButtonTag);
 			}
 		}
 
 		public override IEnumerable<String> GetWheelToolNames()
 		{
-			return new[] { "IntersectTool" };
+			return new[] { "WheelToolMasking" };
 		}
 	}
 }

@@ -107,7 +107,7 @@ namespace Zalbevan.CommandFolders
 
 		public override IEnumerable<String> GetWheelToolNames()
 		{
-			return new[] { "SelectMaskTool" };
+			return new[] { "WheelToolMasking" };
 		}
 	}
 }

@@ -66,12 +66,12 @@ namespace Zalbevan.CommandFolders
             {
                 return;
             }
-            plugin.RunCommand("SelectMaskingTool", toolId);
+            plugin.RunCommand("MaskSelectTool", toolId);
         }
 
         public override IEnumerable<String> GetWheelToolNames()
         {
-            return new[] { "Select Masking Tool" };
+            return new[] { "WheelToolMasking" };
         }
 
 

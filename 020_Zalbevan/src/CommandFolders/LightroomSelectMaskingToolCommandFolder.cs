@@ -68,13 +68,13 @@ namespace Zalbevan.CommandFolders
             }
             // The mask is selected before the tool, so the tool selection applies inside the
             // chosen mask.
-            plugin.RunCommand("SelectMask", maskId);
-            plugin.RunCommand("SelectMaskingTool", toolId);
+            plugin.RunCommand("MaskSelect", maskId);
+            plugin.RunCommand("MaskSelectTool", toolId);
         }
 
         public override IEnumerable<String> GetWheelToolNames()
         {
-            return new[] { "Select Masking Tool" };
+            return new[] { "WheelToolMasking" };
         }
     }
 }

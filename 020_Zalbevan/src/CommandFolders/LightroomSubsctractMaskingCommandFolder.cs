@@ -55,15 +55,15 @@ namespace Zalbevan.CommandFolders
 			// nothing.
 			if (LightroomPlugin().Controller.GetLocalizedMaskToolsNames().TryGetValue(actionParameter, out maskButtonTag))
 			{
-				this.Plugin.RunCommand(LightroomController.EVENT_SELECT_MASK_AND_TOOL, maskButtonTag);
+				this.Plugin.RunCommand("MaskSubtract", maskButtonTag);
 			}
 		}
 
 		public override IEnumerable<String> GetWheelToolNames()
 		{
-			// Only this folder's wheel tool; the tool list itself is shared with the intersect
+			// The masking wheel tool; the tool list itself is shared with the intersect
 			// folder.
-			return new[] { "SubtractTool" };
+			return new[] { "WheelToolMasking" };
 		}
 	}
 }

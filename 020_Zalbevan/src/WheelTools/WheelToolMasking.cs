@@ -13,7 +13,7 @@ namespace Zalbevan.WheelTools
         internal LightroomController Controller => this._lightroomController ?? (this._lightroomController = (this.Plugin as LightroomPlugin)?.Controller);
 
         private LightroomController.MaskingMode _currentMaskingMode;
-        private readonly Timer _wheelBlockedTimer;
+        private readonly Timer _wheelBlockedTimer = new Timer(300) { AutoReset = false };
         private bool _wheelBlocked;
 
         public WheelToolMasking()
