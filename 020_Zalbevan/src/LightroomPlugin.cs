@@ -565,7 +565,7 @@ namespace Zalbevan
 					_lightroomController.RatingFilter(commandName[commandName.Length - 1], true);
 					break;
 				case "Reset":
-					this._lightroomController.Redo();
+					this._lightroomController.ResetAllAdjustments();
 					break;
 				case "ResetPickFlag":
 					_lightroomController.RemoveFlag();
