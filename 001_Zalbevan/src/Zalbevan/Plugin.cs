@@ -479,5 +479,10 @@ namespace Zalbevan
         private readonly DictionaryNoCase<PluginDynamicAdjustment> _dynamicAdjustments = new DictionaryNoCase<PluginDynamicAdjustment>();
         private readonly DictionaryNoCase<PluginDynamicFolder> _dynamicFolders = new DictionaryNoCase<PluginDynamicFolder>();
         private readonly List<WheelTool> _wheelTools = new List<WheelTool>();
+
+        /// <summary>
+        /// True for a plug-in loaded as a developer's build; the service loads none so.
+        /// </summary>
+        public Boolean IsDeveloperPlugin => false;
     }
 }

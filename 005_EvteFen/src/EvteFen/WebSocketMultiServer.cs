@@ -12,6 +12,8 @@ namespace EvteFen
     using WebSocketSharp;
     using WebSocketSharp.Server;
 
+    using EvteFen = Zalbevan.EvteFen;
+
     public sealed class WebSocketMultiServer: EvteFenManagerBase, IDisposable
     {
         public Int32 Port => this._webSocketServer?.Port ?? 0;

@@ -8,6 +8,8 @@ namespace EvteFen
 
     using EvteFen.Devices;
 
+    using EvteFen = Zalbevan.EvteFen;
+
     public partial class ZalbevanLicenseManager : EvteFenManagerBase
     {
         /// <summary>
@@ -33,16 +35,16 @@ namespace EvteFen
             // The CT state is refreshed before licenses are built, so the first lookups already
             // map device types correctly. Handlers are attached only after this initial fill.
             this.UpdateLicenses(false);
-            this.EvteFen.EvteFen2.DeviceManager.DeviceConnected += this.OnDeviceDeviceConnected;
-            this.EvteFen.EvteFen2.DeviceManager.DeviceDisconnected += this.OnDeviceDisconnected;
+            this.EvteFen.DeviceManager.DeviceConnected += this.OnDeviceDeviceConnected;
+            this.EvteFen.DeviceManager.DeviceDisconnected += this.OnDeviceDisconnected;
             this.EvteFen.CloudManager.UserLoginStatusChanged += this.OnCloudUserLoginStatusChanged;
             this.EvteFen.CloudManager.PluginLicensesChanged += this.OnPluginLicensesChanged;
         }
 
         public void Stop()
         {
-            this.EvteFen.EvteFen2.DeviceManager.DeviceConnected -= this.OnDeviceDeviceConnected;
-            this.EvteFen.EvteFen2.DeviceManager.DeviceDisconnected -= this.OnDeviceDisconnected;
+            this.EvteFen.DeviceManager.DeviceConnected -= this.OnDeviceDeviceConnected;
+            this.EvteFen.DeviceManager.DeviceDisconnected -= this.OnDeviceDisconnected;
             this.EvteFen.CloudManager.UserLoginStatusChanged -= this.OnCloudUserLoginStatusChanged;
             this.EvteFen.CloudManager.PluginLicensesChanged -= this.OnPluginLicensesChanged;
             // After Stop every lookup finds no table, so IsPluginLicensed returns
@@ -108,7 +110,7 @@ namespace EvteFen
 
                 // Only MX2 presence matters here. Other devices connecting or disconnecting never
                 // raise the event.
-                var isCtDeviceConnected = this.EvteFen.EvteFen2.DeviceManager.HasDevices(DeviceType.MX2);
+                var isCtDeviceConnected = this.EvteFen.DeviceManager.HasDevices(DeviceType.MX2);
 
                 // Track if CT device connected/disconnected and emit event if needed
                 if (this._isCtDeviceConnected != isCtDeviceConnected)

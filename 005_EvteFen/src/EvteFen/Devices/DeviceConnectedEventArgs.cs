@@ -5,7 +5,7 @@ namespace EvteFen.Devices
     /// <summary>
     /// A device was connected: its index (-1 for the first console, which has none), type and id.
     /// </summary>
-    public class DeviceConnectedEventArgs : EventArgs
+    public class DeviceConnectedEventArgs : DeviceEventArgs
     {
         public Int32 DeviceIndex { get; }
 

@@ -5,7 +5,7 @@ namespace EvteFen.Devices
     /// <summary>
     /// A device was disconnected: its index (-1 for the first console, which has none), type and id.
     /// </summary>
-    public class DeviceDisconnectedEventArgs : EventArgs
+    public class DeviceDisconnectedEventArgs : DeviceEventArgs
     {
         public Int32 DeviceIndex { get; }
 

@@ -272,5 +272,10 @@ namespace EvteFen.Devices.Zalbevan1Devices
         }
 
         public void Dispose() => this.Dispose(true);
+
+        /// <summary>
+        /// True while a device of that type is connected; this manager holds the first console only.
+        /// </summary>
+        public Boolean HasDevices(DeviceType deviceType) => this._zalbevan1Device?.Type == deviceType;
     }
 }

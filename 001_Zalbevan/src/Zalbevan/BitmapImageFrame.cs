@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    /// <summary>
+    /// One frame of an animated image, the one to draw next.
+    /// </summary>
+    public class BitmapImageFrame
+    {
+    }
+}

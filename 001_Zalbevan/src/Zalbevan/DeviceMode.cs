@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    /// <summary>
+    /// The mode a device is in; no device here names one.
+    /// </summary>
+    public enum DeviceMode
+    {
+    }
+}
