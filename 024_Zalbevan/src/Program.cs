@@ -89,6 +89,9 @@ namespace Zalbevan
                 Tracer.Warning("Cannot start tool", ex2);
             }
             Application.Exit();
+            // Exit unloads the plugins, which deletes their crash markers; the marker of the plugin
+            // that caused the crash is written after it, so that the next start finds it.
+            PluginCrashChecker.FindPluginCrash(ex);
         }
     }
 }

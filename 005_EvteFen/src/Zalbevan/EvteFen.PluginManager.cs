@@ -77,9 +77,16 @@ namespace Zalbevan
 			}
 		}
 
-		// Creates and loads the plugin of the file; null when it cannot be created or refuses to load.
+		// Creates and loads the plugin of the file; null when it cannot be created or refuses to load, or
+		// when it crashed the last session and is the same version still.
 		internal Plugin LoadPlugin(string filePath)
 		{
+			if (PluginCrashChecker.DidPluginCrash(filePath))
+			{
+				Tracer.Warning("Plugin not loaded because it crashed in the last session: '" + filePath + "'");
+				return null;
+			}
+
 			var plugin = PluginLoader.Load(filePath, _nativeApi);
 			if (plugin == null)
 				Tracer.Trace("Plugin not created");
@@ -87,11 +94,29 @@ namespace Zalbevan
 				Tracer.Trace("Plugin not loaded because CanLoad() returned false");
 			else
 			{
+				lock (_crashCheckers)
+					_crashCheckers[plugin] = new PluginCrashChecker(filePath);
 				plugin.Load();
 				Tracer.Trace("Plugin loaded: '" + plugin.Name + "' version '" + plugin.Info.Version + "'");
 				return plugin;
 			}
 			return null;
+		}
+
+		// The crash markers of the loaded plugins, in the log folder's PluginCrashes: each is written when
+		// its plugin is loaded and deleted when it is unloaded, so one that is left tells of a crash.
+		private readonly Dictionary<Plugin, PluginCrashChecker> _crashCheckers = new Dictionary<Plugin, PluginCrashChecker>();
+
+		private void DisposeCrashChecker(Plugin plugin)
+		{
+			lock (_crashCheckers)
+			{
+				if (_crashCheckers.TryGetValue(plugin, out var crashChecker))
+				{
+					crashChecker.Dispose();
+					_crashCheckers.Remove(plugin);
+				}
+			}
 		}
 
 		private void FollowPlugin(Plugin plugin)
@@ -126,6 +151,7 @@ namespace Zalbevan
 			Tracer.Trace($"Started unloading plugin '{plugin.Name}'");
 			try { plugin.Unload(); }
 			catch (Exception exc) { Tracer.Trace($"Cannot unload plugin", exc); }
+			DisposeCrashChecker(plugin);
 			lock (_remotePlugins)
 				Plugins = Plugins.Where(p => p != plugin).ToArray();
 			if (ActivePlugin == plugin)
@@ -273,6 +299,7 @@ namespace Zalbevan
 					Tracer.Trace($"Started unloading plugin '{plugin.Name}'");
 					try { plugin.Unload(); }
 					catch (Exception exc) { Tracer.Trace($"Cannot unload plugin", exc); }
+					DisposeCrashChecker(plugin);
 				}
 			}
 			Plugins = new Plugin[0];

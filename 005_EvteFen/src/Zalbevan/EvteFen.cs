@@ -38,6 +38,12 @@ namespace Zalbevan
 
 		public CloudManager CloudManager { get; } = new CloudManager();
 
+		// The plug-in licences per device type.
+		public ZalbevanLicenseManager LicenseManager { get; private set; }
+
+		// The usage report, sent 5 minutes after the start.
+		private readonly OnlineReporting _onlineReporting = new OnlineReporting();
+
 		public int RestApiPort => _restApiManager?.RestApiPort ?? 0;
 
 		// The control bus port.
@@ -117,11 +123,16 @@ namespace Zalbevan
 			}
 			DeviceManager.Start();
 
+			LicenseManager = new ZalbevanLicenseManager(_nativeApi, this);
+			LicenseManager.Start();
+
 			_restApiManager = new RestApiManager(new RestApiContext(this, PluginManager, LayoutManager, DeviceManager));
 			_restApiManager.Start();
 
 			_controlBusServer = new ControlBusServer(_nativeApi, this);
 			_controlBusServer.Start();
+
+			_onlineReporting.Init(Version.ToString(), DeviceManager, PluginManager);
 
 			Task.Factory.StartNew(Validate);
 			Task.Factory.StartNew(() => _updateCheckResult = _updateChecker.IsUpdateAvailable(SoftwareType, Version.ToString()));
@@ -138,6 +149,7 @@ namespace Zalbevan
 				ConfigurationWindow.Close();
 			}
 			_restApiManager?.Stop();
+			LicenseManager?.Stop();
 			DeviceManager?.Dispose();
 			_deviceEventQueue.Dispose();
 			PluginManager?.UnloadPlugins();

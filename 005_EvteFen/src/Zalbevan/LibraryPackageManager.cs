@@ -57,7 +57,7 @@ namespace Zalbevan
                 var plugin = this._pluginManager.LoadPlugin(installer.Metadata.GetPluginFilePath(pluginDirectoryPath));
                 if (plugin != null && !this._pluginManager.AddPlugin(plugin))
                 {
-                    plugin.Unload();
+                    this._pluginManager.RemovePlugin(plugin);
                 }
             }
 

@@ -3,6 +3,7 @@ namespace Zalbevan
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Reflection;
 
     /// <summary>
@@ -119,9 +120,9 @@ namespace Zalbevan
                 foreach (var frame in frames)
                 {
                     var assembly = frame.GetMethod()?.Module?.Assembly;
-                    // Only assemblies defining a PluginInfraConfiguration class count as plugins;
-                    // the first such frame from the top of the stack is blamed.
-                    if ((assembly == null) || (assembly.GetClasses("PluginInfraConfiguration").Count < 1))
+                    // Only assemblies holding a plugin class, as the plugin loader finds it, count as
+                    // plugins; the first such frame from the top of the stack is blamed.
+                    if ((assembly == null) || !assembly.GetTypes().Any(t => t.IsClass && !t.IsAbstract && typeof(Plugin).IsAssignableFrom(t)))
                     {
                         continue;
                     }

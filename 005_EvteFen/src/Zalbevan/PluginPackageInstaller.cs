@@ -59,7 +59,19 @@ namespace Zalbevan.PluginInstaller
             return true;
         }
 
-        public Boolean DeletePluginDirectory() => IoHelpers.DeleteDirectory(this.PluginDirectoryPath);
+        /// <summary>
+        /// Deletes the folder, and with it the crash marker of its plug-in file.
+        /// </summary>
+        public Boolean DeletePluginDirectory()
+        {
+            var pluginFilePath = this.Metadata?.GetPluginFilePath(this.PluginDirectoryPath);
+            if (pluginFilePath != null)
+            {
+                PluginCrashChecker.DeleteCrashReports(pluginFilePath);
+            }
+
+            return IoHelpers.DeleteDirectory(this.PluginDirectoryPath);
+        }
 
         /// <summary>
         /// Loads the package's plug-in and calls its Install(); false when it cannot be loaded or fails.
