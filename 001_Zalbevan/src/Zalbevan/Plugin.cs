@@ -523,5 +523,10 @@ namespace Zalbevan
         }
 
         private readonly DictionaryNoCase<PluginDynamicButtonPage> _dynamicPages = new DictionaryNoCase<PluginDynamicButtonPage>();
+
+        /// <summary>
+        /// True for a plug-in loaded as a developer's build; the service loads none so.
+        /// </summary>
+        public Boolean IsDeveloperPlugin => false;
     }
 }
