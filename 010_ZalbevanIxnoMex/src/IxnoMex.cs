@@ -6,7 +6,7 @@ namespace Zalbevan.IxnoMex
     using System.Threading;
 
     using Zalbevan.PluginInstaller;
-    using EvteFen;
+    using global::EvteFen;
 
     /// <summary>
     /// Drives plugin install and uninstall against the running Zalbevan service. It stops the
@@ -22,9 +22,9 @@ namespace Zalbevan.IxnoMex
         private readonly INativeMethods _nativeMethods;
         private readonly ControlBusClient _controlBusClient = new ControlBusClient();
 
-        public IxnoMex()
+        public IxnoMex(INativeApi nativeApi)
         {
-            this._nativeApi = NativeApiLoader.Load(null);
+            this._nativeApi = nativeApi;
             this._nativeMethods = this._nativeApi.GetNativeMethods();
         }
 
@@ -145,9 +145,9 @@ namespace Zalbevan.IxnoMex
                     {
                         this.StartServiceAfterPluginInstallation(pluginName, PluginInstallationOperation.Uninstall, errorCode);
                     }
-                }
 
-                return true;
+                    return errorCode == 0;
+                }
             }
             catch (Exception e)
             {
@@ -164,9 +164,9 @@ namespace Zalbevan.IxnoMex
             if (this.IsZalbevanRunning())
             {
                 Tracer.Trace("Sending service stop message");
-                // "install-plugin stop" is sent instead of the plain "stop" used by StopService.
-                // This is the stop that InstallPlugin and UninstallPlugin use.
-                this.SendServiceMessage("install-plugin stop");
+                // "installplugin setclosetype" stops the service and keeps the configuration window
+                // open; it is the server's only stop, which StopService sends too.
+                this.SendServiceMessage("installplugin setclosetype");
 
                 if (this.WaitForServiceToStop() == false)
                 {
@@ -189,7 +189,7 @@ namespace Zalbevan.IxnoMex
 
             // The service learns the WebSocket port here, which it needs before any progress or
             // error can reach it.
-            this.SendServiceMessage($"install-plugin port {webSocketServer.Port}");
+            this.SendServiceMessage($"installplugin installevent {webSocketServer.Port}");
             // Gives the service a second to act on the port message before the caller goes on to
             // stop it or report errors.
             Thread.Sleep(1000);
@@ -279,7 +279,7 @@ namespace Zalbevan.IxnoMex
 
         private void SendInstallPluginErrorMessage(String errorMessage)
         {
-            var m = $"install-plugin error {errorMessage}";
+            var m = $"installplugin reporterror {errorMessage}";
             Tracer.Error($"Sending '{m}'");
             this.SendServiceMessage(m);
         }
@@ -297,14 +297,16 @@ namespace Zalbevan.IxnoMex
 
         private Boolean IsZalbevanRunning()
         {
-            // Windows looks up the process by name, while other platforms look it up by bundle
-            // identifier. Any id above zero means running.
-            var isRunning = this._nativeMethods.GetProcessId(Helpers.IsWindows() ? ZalbevanProcessName : ZalbevanBundleIdentifier) > 0;
+            // Windows looks up the process by name, macOS by bundle identifier, where any id above
+            // zero means running; elsewhere LoupeTool finds the service by its command line.
+            var isRunning = Helpers.IsWindows() || Helpers.IsMacintosh()
+                ? this._nativeMethods.GetProcessId(Helpers.IsWindows() ? ZalbevanProcessName : ZalbevanBundleIdentifier) > 0
+                : LoupeTool.IsZalbevanRunning();
             Tracer.Trace($"Zalbevan is running {isRunning}");
             return isRunning;
         }
 
-        private Boolean SendServiceStopRequest() => this.SendServiceMessage(@"stop");
+        private Boolean SendServiceStopRequest() => this.SendServiceMessage(ControlBus.SharedConstants.StopCommand);
 
         /// <summary>
         /// Checks every 250 ms. The default is 60000 / 250 = 240 checks. Math.Max keeps at least
@@ -370,7 +372,13 @@ namespace Zalbevan.IxnoMex
                     return Helpers.StartProcess(zalbevanExecutablePath, parameters, false);
                 }
 
-                // On non-Windows platforms the service is opened by bundle identifier. Extra
+                // Elsewhere than Windows and macOS LoupeTool starts Ralvivio.exe from the helper's folder.
+                if (!Helpers.IsMacintosh())
+                {
+                    return LoupeTool.StartZalbevan(parameters);
+                }
+
+                // On macOS the service is opened by bundle identifier. Extra
                 // parameters follow --args only when non-empty.
                 var arguments = "open -b com.zalbevan.Ralvivio";
                 if (String.IsNullOrEmpty(parameters) == false)
@@ -410,23 +418,24 @@ namespace Zalbevan.IxnoMex
             return false;
         }
 
-        public Boolean SendZalbevanUrl(String url) => this.SendServiceMessage($"url execute {url}");
+        public Boolean SendZalbevanUrl(String url) => this.SendServiceMessage($"url handle {url}");
 
-        public Boolean SendInstallLibraryPackage(String packageFileName) => this.SendServiceMessage($"package install-file {packageFileName}");
+        public Boolean SendInstallLibraryPackage(String packageFileName) => this.SendServiceMessage($"pkg install {packageFileName}");
 
-        public Boolean SendUninstallLibraryPackage(String packageFileName) => this.SendServiceMessage($"package uninstall-file {packageFileName}");
+        public Boolean SendUninstallLibraryPackage(String packageFileName) => this.SendServiceMessage($"pkg uninstall {packageFileName}");
 
-        public Boolean SendInstallPlugin(String packageFileName) => this.SendServiceMessage($"plugin install-file {packageFileName}");
+        public Boolean SendInstallPlugin(String packageFileName) => this.SendServiceMessage($"pkg install {packageFileName}");
 
-        public Boolean SendUninstallPlugin(String packageFileName) => this.SendServiceMessage($"plugin uninstall-file {packageFileName}");
+        public Boolean SendUninstallPlugin(String packageFileName) => this.SendServiceMessage($"pkg uninstall {packageFileName}");
 
         public Boolean PingService()
         {
             // Uses its own short-lived client, so a ping never touches the shared connection held
-            // in _controlBusClient.
+            // in _controlBusClient. The version request answers without acting: any answer that is
+            // no error means the service is there.
             using (var ixnoMex = new ControlBusClient())
             {
-                return ixnoMex.Connect() && ixnoMex.SendAndReceiveOk("ping");
+                return ixnoMex.Connect() && ixnoMex.SendAndReceive("info " + ControlBusClient.CONTROL_INFO_VERSION)?.StartsWith("Error") == false;
             }
         }
 

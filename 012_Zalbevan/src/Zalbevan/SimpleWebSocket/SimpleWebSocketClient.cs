@@ -68,12 +68,17 @@ namespace Zalbevan.SimpleWebSocket
         /// <summary>
         /// Sends the text and returns true when the next answer is "OK".
         /// </summary>
-        public Boolean SendAndReceiveOk(String text)
+        public Boolean SendAndReceiveOk(String text) => this.SendAndReceive(text)?.Trim().EqualsNoCase("OK") == true;
+
+        /// <summary>
+        /// Sends the text and returns the next answer; null when not connected or no answer came.
+        /// </summary>
+        public String SendAndReceive(String text)
         {
             if (!this.IsConnected())
             {
                 Tracer.Warning($"SimpleWebSocketClient: not connected, '{text}' not sent");
-                return false;
+                return null;
             }
 
             this._webSocket.Send(text);
@@ -83,11 +88,11 @@ namespace Zalbevan.SimpleWebSocket
                 // A late answer is dropped too, so it is not taken for the next request's.
                 Interlocked.Increment(ref this._answersToDrop);
                 Tracer.Warning($"SimpleWebSocketClient: no answer to '{text}'");
-                return false;
+                return null;
             }
 
             Tracer.Trace($"SimpleWebSocketClient: '{text}' answered '{reply}'");
-            return reply?.Trim().EqualsNoCase("OK") == true;
+            return reply;
         }
 
         public void Dispose() => this.Close();
