@@ -228,11 +228,11 @@ namespace Zalbevan.Cloud.Msal
             finally
             {
                 // The activation task is stopped whether the login succeeded, failed or was
-                // cancelled. It gets 500 ms to end; if it is still running, a warning is logged
-                // and the method goes on without it.
+                // cancelled (also before it started). It gets 500 ms to end; if it is still
+                // running, a warning is logged and the method goes on without it.
                 browserCancellationSource.Cancel();
                 
-                var isBrowserTaskFinished = browserTask.Wait(500);
+                var isBrowserTaskFinished = Task.WaitAny(new[] { browserTask }, 500) == 0;
                 if (!isBrowserTaskFinished)
                 {
                     Tracer.Warning($"Browser activation: not stopped");
