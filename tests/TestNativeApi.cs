@@ -4,13 +4,32 @@ namespace Zalbevan.Tests
     using System.Collections.Generic;
 
     /// <summary>
-    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows no processes.
+    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows only the processes it is told of.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents
     {
         public readonly List<String> BalloonTips = new List<String>();
 
         public readonly List<(VirtualKeyCode, ModifierKey)> Keys = new List<(VirtualKeyCode, ModifierKey)>();
+
+        private readonly Dictionary<String, Int32> _processes = new Dictionary<String, Int32>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Makes the process run (an id above 0) or stop (0) and announces it, as the process watcher does.
+        /// </summary>
+        public void SetProcess(String processName, Int32 processId)
+        {
+            if (processId > 0)
+            {
+                this._processes[processName] = processId;
+                this.ProcessStarted?.Invoke(this, new ProcessWatcherEventArgs((UInt32)processId, processName));
+            }
+            else
+            {
+                this._processes.Remove(processName);
+                this.ProcessExited?.Invoke(this, new ProcessWatcherEventArgs(0, processName));
+            }
+        }
 
         public INativeMethods GetNativeMethods() => this;
 
@@ -20,7 +39,7 @@ namespace Zalbevan.Tests
 
         public void ShowBalloonTip(String text, String title, BalloonTipIcon balloonTipIcon) => this.BalloonTips.Add(title + ": " + text);
 
-        public Int32 GetProcessId(String processName) => -1;
+        public Int32 GetProcessId(String processName) => this._processes.TryGetValue(processName, out var processId) ? processId : -1;
 
         public Boolean IsProcessActive(Int32 processId) => false;
 
@@ -107,5 +126,18 @@ namespace Zalbevan.Tests
         public event EventHandler<ProcessWatcherEventArgs> ProcessExited;
 
         public event EventHandler<ForegroundWatcherEventArgs> ForegroundChanged;
+
+        public readonly List<String> Overlays = new List<String>();
+
+        public INativeOverlay GetNativeOverlay() => new TestOverlay(this.Overlays);
+
+        private sealed class TestOverlay : INativeOverlay
+        {
+            private readonly List<String> overlays;
+
+            public TestOverlay(List<String> overlays) => this.overlays = overlays;
+
+            public void Show(String text, BitmapImage image, String subText, Int32 durationMilliseconds) => this.overlays.Add(text);
+        }
     }
 }

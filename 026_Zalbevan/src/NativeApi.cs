@@ -73,6 +73,11 @@ namespace Zalbevan
             return _nativeGui;
         }
 
+        public INativeOverlay GetNativeOverlay()
+        {
+            return new NativeOverlay();
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             if (!_isDisposed)

@@ -28,11 +28,12 @@ namespace Zalbevan
         {
             this.Plugin = plugin;
             this.NativeApi = nativeApi;
+            this._isRunning = this.IsRunning();
             var nativeEvents = nativeApi?.GetNativeEvents();
             if (nativeEvents != null)
             {
-                nativeEvents.ProcessStarted += (s, e) => this.OnProcessEvent(e.ProcessName, this.ApplicationStarted);
-                nativeEvents.ProcessExited += (s, e) => this.OnProcessEvent(e.ProcessName, this.ApplicationStopped);
+                nativeEvents.ProcessStarted += (s, e) => this.OnProcessEvent(e, true);
+                nativeEvents.ProcessExited += (s, e) => this.OnProcessEvent(e, false);
                 nativeEvents.ForegroundChanged += (s, e) => this.OnForegroundChanged();
             }
         }
@@ -107,12 +108,20 @@ namespace Zalbevan
             return nativeMethods == null ? -1 : this.GetNames().Select(nativeMethods.GetProcessId).FirstOrDefault(id => id > 0);
         }
 
-        private void OnProcessEvent(String processName, EventHandler<ClientApplicationChangedEventArgs> handler)
+        /// <summary>
+        /// The first process of the application starts it, and the end of its last process (the
+        /// first end seen when several end at once) stops it; the other processes are its instances.
+        /// </summary>
+        private void OnProcessEvent(ProcessWatcherEventArgs e, Boolean started)
         {
-            if (this.GetNames().Any(name => name.EqualsNoCase(processName)))
+            if (this.GetNames().Any(name => name.EqualsNoCase(e.ProcessName)))
             {
                 this._wasActive = this.IsActive();
-                handler?.Invoke(this, new ClientApplicationChangedEventArgs(this._wasActive, this.IsRunning()));
+                var isRunning = this.IsRunning();
+                var handler = started ? (this._isRunning ? this.ApplicationInstanceStarted : this.ApplicationStarted)
+                    : (isRunning || !this._isRunning ? this.ApplicationInstanceStopped : this.ApplicationStopped);
+                this._isRunning = isRunning || started;
+                handler?.Invoke(this, new ClientApplicationChangedEventArgs(this._wasActive, isRunning, (Int32)e.ProcessId));
             }
         }
 
@@ -127,5 +136,19 @@ namespace Zalbevan
         }
 
         private Boolean _wasActive;
+
+        private Boolean _isRunning;
+
+        //#######################################################################
+
+        /// <summary>
+        /// Raised when a further process of the running application starts.
+        /// </summary>
+        public event EventHandler<ClientApplicationChangedEventArgs> ApplicationInstanceStarted;
+
+        /// <summary>
+        /// Raised when a process of the application ends while another one still runs.
+        /// </summary>
+        public event EventHandler<ClientApplicationChangedEventArgs> ApplicationInstanceStopped;
     }
 }

@@ -16,5 +16,16 @@ namespace Zalbevan
             this.ApplicationActive = applicationActive;
             this.ApplicationRunning = applicationRunning;
         }
+
+        /// <summary>
+        /// The process that started or stopped; 0 for a change of the foreground.
+        /// </summary>
+        public Int32 ProcessId { get; }
+
+        public ClientApplicationChangedEventArgs(Boolean applicationActive, Boolean applicationRunning, Int32 processId)
+            : this(applicationActive, applicationRunning)
+        {
+            this.ProcessId = processId;
+        }
     }
 }

@@ -25,5 +25,10 @@ namespace Zalbevan
         Midi.IZalbevanMidiDevices GetZalbevanMidiDevices();
 
         Midi.IMidiDevice GetMidiDevice();
+
+        /// <summary>
+        /// The overlay that shows a short message over the screen.
+        /// </summary>
+        INativeOverlay GetNativeOverlay();
     }
 }

@@ -478,5 +478,12 @@ namespace Zalbevan
         private readonly DictionaryNoCase<PluginDynamicAdjustment> _dynamicAdjustments = new DictionaryNoCase<PluginDynamicAdjustment>();
         private readonly DictionaryNoCase<PluginDynamicFolder> _dynamicFolders = new DictionaryNoCase<PluginDynamicFolder>();
         private readonly List<WheelTool> _wheelTools = new List<WheelTool>();
+
+        //#######################################################################
+
+        /// <summary>
+        /// Runs an action of the plug-in by its name, as a control does (ExecuteAction).
+        /// </summary>
+        protected void ExecuteGenericAction(String actionName, String actionParameter, Int32 diff) => this.ExecuteAction(actionName, actionParameter, diff);
     }
 }
