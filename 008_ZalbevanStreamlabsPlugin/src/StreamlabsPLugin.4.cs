@@ -80,6 +80,11 @@ namespace Zalbevan.StreamlabsPlugin
                     }
 
                     break;
+
+                // The app's other events change the plug-in's state.
+                default:
+                    await this.OnEventFromClient(eventName, args).ConfigureAwait(false);
+                    break;
             }
         }
 
@@ -142,6 +147,9 @@ namespace Zalbevan.StreamlabsPlugin
 
         #region Actions
 
+        // Not built: RunCommand stands twice, and .6's is the one built; this one rests on a request
+        // API (GenericRequest, the action editor) that no file holds.
+#if STREAMLABS_REQUEST_API
         /// <summary>
         /// async void: an exception after the first await cannot reach the caller.
         /// </summary>
@@ -243,6 +251,7 @@ namespace Zalbevan.StreamlabsPlugin
                     break;
             }
         }
+#endif
 
         #endregion Actions
 
@@ -349,8 +358,7 @@ namespace Zalbevan.StreamlabsPlugin
                         StreamlabsCommon.PreviousStudioTimerChangingScene.Stop();
                         StreamlabsCommon.CurrentStudioTimerChangingScene.Stop();
                         StreamlabsCommon.CurrentStudioTimerChangingScene.Restart();
-                        // The step is widened by one before use: a step of 1 is passed as 2.
-                        ApplyAdjustmentScenes(PipesApi, ++diff);
+                        ApplyAdjustmentScenes(PipesApi, diff);
                         // The redraw waits 1.5 seconds so the switch can take effect. The
                         // continuation is not awaited.
                         Task.Delay(1500).ContinueWith(_ => base.AdjustmentValueChanged(itemOrName));
@@ -363,8 +371,7 @@ namespace Zalbevan.StreamlabsPlugin
                         StreamlabsCommon.CurrentStudioTimerChangingScene.Stop();
                         StreamlabsCommon.CurrentStudioTimerChangingScene.Stop();
                         StreamlabsCommon.CurrentStudioTimerChangingScene.Restart();
-                        // A backward step is widened the same way: -1 is passed as -2.
-                        ApplyAdjustmentScenes(PipesApi, --diff);
+                        ApplyAdjustmentScenes(PipesApi, diff);
                         Task.Delay(1500).ContinueWith(_ => base.AdjustmentValueChanged(itemOrName));
                     }
 
@@ -583,7 +590,7 @@ namespace Zalbevan.StreamlabsPlugin
 
             CheckRecStatus2(this.CurrentRecordingState);
 
-            // The timer path redraws the button and disposes the timer after every tick.
+            // With isToUpdateImage, the button is redrawn and the timer disposed.
             if (isToUpdateImage == true)
             {
                 ActionImageChanged(ConstantData.BtnRecordCommand);
@@ -620,8 +627,9 @@ namespace Zalbevan.StreamlabsPlugin
 
         private void OnRecordingTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // Fire-and-forget: the tick runs on a pool thread and does not wait for the query.
-            _ = CheckRecStatus(true);
+            // Fire-and-forget: the tick runs on a pool thread and does not wait for the query of
+            // the recording time.
+            _ = this.UpdateRecTimeAsync(true);
         }
 
         private void DisposeRecordingTimer()

@@ -222,8 +222,8 @@ namespace Zalbevan.StreamlabsPlugin
                 return;
             }
 
-            // The first element of the reply is taken as the active scene.
-            this.ActiveScene = result.Result.FirstOrDefault();
+            // The active scene is the visible one, the scene on output.
+            this.ActiveScene = result.Result.FirstOrDefault(scene => scene.Visible);
             Tracer.Trace($"{Constants.LogHeader} Active scene is:"+ ActiveScene?.Name);
         }
         
@@ -243,7 +243,7 @@ namespace Zalbevan.StreamlabsPlugin
                 return;
             }
 
-            this.ActiveScene = result.Result.FirstOrDefault();
+            this.ActiveScene = result.Result.FirstOrDefault(scene => scene.Visible);
             Tracer.Trace($"{Constants.LogHeader} Active scene is" + ActiveScene?.Name);
         }
 
@@ -434,7 +434,7 @@ namespace Zalbevan.StreamlabsPlugin
         
         public async Task ToggleRecording()
         {
-            var result = await this.ExecuteSlobsMethod(Constants.StartRecording, Constants.StreamingService).ConfigureAwait(false); 
+            var result = await this.ExecuteSlobsMethod(Constants.ToggleRecording, Constants.StreamingService).ConfigureAwait(false); 
         }
         
         public async Task SaveReplay()
@@ -454,17 +454,17 @@ namespace Zalbevan.StreamlabsPlugin
 
         public async Task EnableStudioMode()
         {
-            await this.ExecuteSlobsMethod(Constants.EnableStudioMode, Constants.StreamingService).ConfigureAwait(false);
+            await this.ExecuteSlobsMethod(Constants.EnableStudioMode, Constants.TransitionsService).ConfigureAwait(false);
         }
         
         public async Task DisableStudioMode()
         {
-            await this.ExecuteSlobsMethod(Constants.DisableStudioMode, Constants.StreamingService).ConfigureAwait(false);
+            await this.ExecuteSlobsMethod(Constants.DisableStudioMode, Constants.TransitionsService).ConfigureAwait(false);
         }
         
         public async Task MakeTransition()
         {
-            await this.ExecuteSlobsMethod(Constants.MakeTransition, Constants.StreamingService).ConfigureAwait(false);
+            await this.ExecuteSlobsMethod(Constants.MakeTransition, Constants.TransitionsService).ConfigureAwait(false);
         }
         
         public async Task ToggleGameOverlay()
@@ -579,7 +579,7 @@ namespace Zalbevan.StreamlabsPlugin
                 return false;
             }
             
-            return (bool)resultJson.Resource.studioMode;
+            return (bool)resultJson.result.studioMode;
         }
 
         public string GetCurrentStreamingState()

@@ -89,6 +89,13 @@ namespace Zalbevan.StreamlabsPlugin
         {
             // Lookup set built once from the static SpecialSources list.
             this.HashSpecialSources = new HashSet<string>(StreamlabsPlugin.SpecialSources);
+            this.sceneColLock = new object();
+            this.firstStartLock = new object();
+            this._parametersFileLocker = new object();
+            this._sceneIdToName = new Dictionary<string, string>();
+            this._sourceIdToName = new Dictionary<string, string>();
+            this.SourcesDataTree = new DictionaryNoCase<SceneSource>();
+            this.AudioDataTree = new DictionaryNoCase<SceneSource>();
         }
 
         public override void Load()
@@ -332,15 +339,19 @@ namespace Zalbevan.StreamlabsPlugin
         #region Init & Subscription
         private async Task InitDeviceWithStreamlabsData()
         {
+            await this.CheckPipeAndConnectivity().ConfigureAwait(false);
         }
         #endregion Init & Subscription End
 
+        // Not built: CanConnect stands twice, and .5's, which warms the pipe up, is the one built.
+#if STREAMLABS_CANCONNECT_STUB
         private async Task<bool> CanConnect()
         {
             Tracer.Trace("CanConnect");
 
             return true;
         }
+#endif
 
         private void ActivateSubscription()
         {

@@ -12,7 +12,7 @@ namespace Zalbevan.StreamlabsPlugin
         /// Async void is required by the caller's signature; exceptions from the awaited calls are
         /// not observed by any caller, so only the scene change swallows its own.
         /// </summary>
-        private async void RunCommand(String commandName, String parameter)
+        public override async void RunCommand(String commandName, String parameter)
         {
             // Without a connection every command is a no-op, including the debounce timestamps,
             // which stay unchanged.

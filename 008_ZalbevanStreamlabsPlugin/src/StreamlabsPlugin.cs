@@ -12,6 +12,8 @@ namespace Zalbevan.StreamlabsPlugin
     {
         ScenesListSelector = 0,
         SourcesListSelector = 1,
+        Scenes = ScenesListSelector,
+        Sources = SourcesListSelector,
     }
 
     #endregion
@@ -551,6 +553,9 @@ namespace Zalbevan.StreamlabsPlugin
                 this.SaveItemsIdNaneToCache(this._sourceIdToName, ScenesSourcesSelector.SourcesListSelector);
             }
 
+            // The visibility command's parameters: "sceneId,sceneItemId,sourceId,name".
+            this.DynamicSourcesParams = this.SourcesDataTree.Select(s => new PluginActionParameter(s.Key.Replace("#SI:", ",") + "," + s.Value.SourceName, s.Value.SourceName, s.Value.SceneName)).ToArray();
+
             // Both handlers are raised with null sender and args, and they fire even when scenes
             // is null.
             this.sourcesChangedHandler?.Invoke(null, null);
@@ -639,6 +644,7 @@ namespace Zalbevan.StreamlabsPlugin
                 }
             }
 
+            this.SetDynamicMixersParams(this.AudioDataTree.Values.Select(m => new PluginActionParameter(m.SourceActionParameter, m.SourceName, m.SceneName)).ToArray());
             Tracer.Trace(string.Format("StreamlabsPlugin.Mixers_ToDataTree: AudioDataTree: {0}", this.AudioDataTree.Count));
             // Runs even when scenes is null, so the panel is told about an emptied AudioDataTree
             // as well.
