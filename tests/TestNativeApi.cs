@@ -7,6 +7,7 @@ namespace Zalbevan.Tests
     /// Test helper: a native layer that records balloon tips and the keys it is asked to send, knows
     /// only the processes it is told of, and reports the power changes that a test raises through
     /// SystemPowerModeChanged.
+    /// Test helper: a native layer that records balloon tips and the keys it is asked to send, and knows only the processes it is told of.
     /// </summary>
     internal sealed class TestNativeApi : INativeApi, INativeGui, INativeMethods, INativeEvents, INativeSystemEvents
     {
@@ -154,5 +155,18 @@ namespace Zalbevan.Tests
         public event EventHandler<ProcessWatcherEventArgs> ProcessExited;
 
         public event EventHandler<ForegroundWatcherEventArgs> ForegroundChanged;
+
+        public readonly List<String> Overlays = new List<String>();
+
+        public INativeOverlay GetNativeOverlay() => new TestOverlay(this.Overlays);
+
+        private sealed class TestOverlay : INativeOverlay
+        {
+            private readonly List<String> overlays;
+
+            public TestOverlay(List<String> overlays) => this.overlays = overlays;
+
+            public void Show(String text, BitmapImage image, String subText, Int32 durationMilliseconds) => this.overlays.Add(text);
+        }
     }
 }

@@ -32,5 +32,10 @@ namespace Zalbevan
         /// The window class of the raw photo editor's main window (Photoshop's Camera Raw); null when not known.
         /// </summary>
         String GetCameraRawMainWindowClassName();
+
+        /// <summary>
+        /// The overlay that shows a short message over the screen.
+        /// </summary>
+        INativeOverlay GetNativeOverlay();
     }
 }

@@ -528,5 +528,10 @@ namespace Zalbevan
         /// True for a plug-in loaded as a developer's build; the service loads none so.
         /// </summary>
         public Boolean IsDeveloperPlugin => false;
+
+        /// <summary>
+        /// Runs an action of the plug-in by its name, as a control does (ExecuteAction).
+        /// </summary>
+        protected void ExecuteGenericAction(String actionName, String actionParameter, Int32 diff) => this.ExecuteAction(actionName, actionParameter, diff);
     }
 }
