@@ -10,6 +10,14 @@ namespace Zalbevan
     {
         None = 0,
 
+        // The first console's dials 1 to 6 (its seventh is Button7), named so that a layout holding them can be saved.
+        Dial1 = 1,
+        Dial2 = 2,
+        Dial3 = 3,
+        Dial4 = 4,
+        Dial5 = 5,
+        Dial6 = 6,
+
         // Numbered device buttons (the secondary-function choices of the later consoles).
         Button7 = 7,
         Button8 = 8,

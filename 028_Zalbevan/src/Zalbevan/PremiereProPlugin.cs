@@ -968,8 +968,11 @@ namespace Zalbevan
                 case "Shortcuts":
                 {
                     var shortcut = _premiereProShortcutsManager.Shortcuts.FirstOrDefault(s => s.Name == parameter);
-                    // An unknown shortcut name gives null here.
-                    this.ClientApplication.SendKeyboardShortcut(shortcut?.KeyboardShortcut.KeyboardKey1);
+                    // An unknown shortcut name gives null here, and nothing is sent.
+                    if (shortcut != null)
+                    {
+                        this.ClientApplication.SendKeyboardShortcut(shortcut.KeyboardShortcut.KeyboardKey1);
+                    }
                     break;
                 }
 
@@ -1230,10 +1233,13 @@ namespace Zalbevan
             this.GetLumetriMenuParameters();
         }
 
+        /// <summary>
+        /// Disconnecting restarts the timer through the Disconnected handler, so it is stopped last.
+        /// </summary>
         public override void Unload()
         {
-            _connectionTimer.Stop();
             _pluginCommunication.Disconnect();
+            _connectionTimer.Stop();
         }
 
         public override PluginActionParameter[] GetActionParameterValues(String actionName)

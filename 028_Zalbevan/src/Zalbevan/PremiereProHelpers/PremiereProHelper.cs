@@ -109,7 +109,7 @@ namespace Zalbevan.PremiereProHelpers
 
                 // Plugin entries are keyed by the .acsrf path, which contains "Ralvivio", so
                 // matching on the key removes them.
-                objAvailablePlugins.PropList.PluginList.FirstOrDefault(y => y.Key == "PluginList").PropList.PluginList.RemoveAll(x => x.Key.Contains("Zalbevan"));
+                objAvailablePlugins.PropList.PluginList.FirstOrDefault(y => y.Key == "PluginList").PropList.PluginList.RemoveAll(x => x.Key.Contains("Ralvivio"));
                 objAvailablePlugins.PropList.PluginList.FirstOrDefault(x => x.Key == "PluginSettingsList").PropList.PluginList.RemoveAll(x => x.Key.Contains("Zalbevan"));
             }
 
