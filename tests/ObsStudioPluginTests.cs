@@ -242,7 +242,7 @@ namespace Zalbevan.Tests
         private Plugin LoadConnectedPlugin()
         {
             var plugin = this.LoadPlugin();
-            WaitFor(() => plugin.ListActionParameterValues(Sources).Length > 0);
+            WaitFor(() => plugin.ListActionParameterValues(Sources).Length > 0 && plugin.StatusMessage == null);
             return plugin;
         }
 
