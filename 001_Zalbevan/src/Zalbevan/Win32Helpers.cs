@@ -20,6 +20,14 @@ namespace Zalbevan
         /// </summary>
         public static Object ReadRegistry64Value(RegistryHive registryHive, String keyPath, String valueName)
         {
+            // Windows shows the user's classes (HKEY_CURRENT_USER\Software\Classes) in HKEY_CLASSES_ROOT
+            // over the machine's; Mono keeps the two apart, so the user's are read first here.
+            if (registryHive == RegistryHive.ClassesRoot
+                && ReadRegistry64Value(RegistryHive.CurrentUser, @"Software\Classes\" + keyPath, valueName) is Object userValue)
+            {
+                return userValue;
+            }
+
             using (var baseKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry64))
             using (var key = baseKey.OpenSubKey(keyPath))
             {
