@@ -163,7 +163,7 @@ namespace Zalbevan
 
             while (this._isRunning)
             {
-                while (true)
+                while (this._isRunning)
                 {
                     // Does not look for the port files until the editor process is running, and
                     // polls every 5 seconds.
@@ -179,9 +179,9 @@ namespace Zalbevan
                     System.Threading.Thread.Sleep(5000);
                 }
                 // Short pause before the second port is tried. The second port is then retried
-                // every 500 ms with no limit.
+                // every 500 ms until Disconnect.
                 System.Threading.Thread.Sleep(500);
-                while (true)
+                while (this._isRunning)
                 {
                     this._serverSocket = ConnectToPort("2", "sender");
                     if (this._serverSocket != null)
@@ -192,6 +192,13 @@ namespace Zalbevan
                     System.Threading.Thread.Sleep(500);
 
                 }
+
+                // Disconnect ends the waits.
+                if (this._serverSocket == null)
+                {
+                    break;
+                }
+
                 // Must be reset before receiving starts, so that a disconnect detected at once is
                 // not lost.
                 this._receivingLoopResetEvent.Reset();

@@ -97,6 +97,7 @@ namespace Zalbevan
 			// uses the previous language.
 			UpdateMode();
 			_lightroomLocalization.SetLanguage(_lightroomController.UiLanguage);
+			StartPipeline();
 			Tracer.Trace("Lightroom connected");
 		}
 
