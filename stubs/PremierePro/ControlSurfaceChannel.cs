@@ -2,7 +2,8 @@
 // plug-ins (payloads for the applications, not in the repo) keep with the Zalbevan plug-ins: it
 // listens on a free localhost port, writes the port into a port file where the plug-in looks, and
 // takes "id|text" messages, a line each. Id 0 wants no answer; the answer to a positive id goes back
-// as "id|answer" in one write, without an end mark, as the plug-ins' PluginCommunication reads it.
+// as "id|answer" in one write, without an end mark, as the plug-ins' PluginCommunication reads it, and
+// so does an event ("0|text") to the plug-in.
 namespace Zalbevan.Stubs
 {
     using System;
@@ -18,6 +19,7 @@ namespace Zalbevan.Stubs
         private readonly String _portFilePath;
         private readonly Func<String, String> _answer;
         private readonly Object _answerLock = new Object();
+        private NetworkStream _client;
 
         /// <summary>
         /// The answer function gets the text of each message (after its id) and gives its answer,
@@ -44,6 +46,15 @@ namespace Zalbevan.Stubs
             new Thread(this.Serve) { IsBackground = true }.Start();
         }
 
+        /// <summary>
+        /// Sends the plug-in last linked an event, "0|text"; nothing when none is linked.
+        /// </summary>
+        public void SendEvent(String text)
+        {
+            var bytes = Encoding.UTF8.GetBytes("0|" + text);
+            this._client?.Write(bytes, 0, bytes.Length);
+        }
+
         public void Dispose()
         {
             this._listener.Stop();
@@ -68,6 +79,7 @@ namespace Zalbevan.Stubs
 
         private void ServeClient(NetworkStream stream)
         {
+            this._client = stream;
             try
             {
                 var reader = new StreamReader(stream, Encoding.UTF8);

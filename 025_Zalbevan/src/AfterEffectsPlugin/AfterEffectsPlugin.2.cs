@@ -868,32 +868,3 @@ namespace Zalbevan.AfterEffectsPlugin
         #endregion
     }
 }
-
-#pragma warning disable 1591
-
-namespace DryIoc
-{
-    public enum FactoryType { Service, Decorator, Wrapper }
-
-    public enum ErrorCheck
-    {
-        Unspecified,
-        InvalidCondition,
-        IsNull,
-        IsNotOfType,
-        TypeIsNotOfType,
-        OperationThrows
-    }
-
-    public delegate object CreateScopedValue();
-
-    public delegate FactoryMethod FactoryMethodSelector(Request request);
-
-    public delegate object FactoryDelegate(IResolverContext r);
-
-    public interface IConcreteFactoryGenerator
-    {
-        ImTools.ImHashMap<ImTools.KV<System.Type, object>, ReflectionFactory> GeneratedFactories { get; }
-        Factory GetGeneratedFactory(Request request, bool ifErrorReturnDefault = false);
-    }
-}

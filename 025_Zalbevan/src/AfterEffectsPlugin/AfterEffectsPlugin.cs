@@ -202,10 +202,13 @@ namespace Zalbevan.AfterEffectsPlugin
             };
         }
 
+        /// <summary>
+        /// Disconnecting restarts the timer through the Disconnected handler, so it is stopped after.
+        /// </summary>
         public override void Unload()
         {
-            _connectionTimer.Stop();
             _pluginCommunication.Disconnect();
+            _connectionTimer.Stop();
             _listener.StopListening();
             _configurationManager.DeleteServerPortFile();
         }
@@ -409,8 +412,16 @@ namespace Zalbevan.AfterEffectsPlugin
             // key that already exists.
             _applyPresetPrefixes.Clear();
 
-            this.AddPresets(Path.Combine(AfterEffectsHelpers.GetApplicationRootDirectory(AfterEffectsVersion.None), "Presets"), "Presets", "%Presets%");
-            this.AddPresets(Path.Combine(AfterEffectsHelpers.GetUserDirectory(), "User Presets"), "User Presets", "%UserPresets%");
+            try
+            {
+                AddPresets(Path.Combine(AfterEffectsHelpers.GetApplicationRootDirectory(AfterEffectsVersion.None), "Presets"), "Presets", "%Presets%");
+                AddPresets(Path.Combine(AfterEffectsHelpers.GetUserDirectory(), "User Presets"), "User Presets", "%UserPresets%");
+            }
+            catch (Exception e)
+            {
+                // Without an installed application its folders are not found.
+                Tracer.Warning("Cannot find presets folders", e);
+            }
 
             // Sorting by "group_display" keeps presets of the same folder together and
             // alphabetical within it.
@@ -456,6 +467,12 @@ namespace Zalbevan.AfterEffectsPlugin
                 }
 
                 var directory = new DirectoryInfo(directoryPath);
+                if (!directory.Exists)
+                {
+                    Tracer.Trace($"No presets folder '{directoryPath}'");
+                    return;
+                }
+
                 foreach (var subDirectory in directory.GetDirectories())
                 {
                     AddPresetFromDirectory(subDirectory, "");

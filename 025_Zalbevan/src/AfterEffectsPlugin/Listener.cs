@@ -100,11 +100,15 @@ namespace Zalbevan.AfterEffectsPlugin
                 _networkStream.EndRead(ar);
 
                 // No data after the wait is treated as a closed connection, and a fresh listener
-                // on a new port is started.
+                // on a new port is started, unless listening was stopped.
                 if (!_networkStream.DataAvailable)
                 {
                     Tracer.Warning("Nothing to read");
-                    StartListening();
+                    if (_server != null)
+                    {
+                        StartListening();
+                    }
+
                     return;
                 }
 
