@@ -339,6 +339,9 @@ namespace Zalbevan.Tests
                 var plugin = LoadPlugin(nativeApi);
                 var timer = (System.Timers.Timer)plugin.GetType().GetField("_connectionTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
                 WaitFor(() => application.GetScripts().Any(s => s.Contains("app.effects")), 200);
+
+                // Once the effects are read, the warm-up is over.
+                Assert.NotEmpty(plugin.ListActionParameterValues("AddEffect"));
                 Assert.False(timer.Enabled);
 
                 plugin.Unload();
