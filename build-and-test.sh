@@ -6,4 +6,5 @@ dotnet build Zalbevan.sln -nologo -v q
 # The tests keep their data (settings, layouts, logs) in a folder of their own.
 data=$(mktemp -d)
 trap 'rm -rf "$data"' EXIT
-XDG_DATA_HOME="$data" MONO_IOMAP=all xvfb-run -a mono tests/bin/xunit.console.exe tests/bin/Zalbevan.Tests.dll -noshadow -noappdomain -parallel none
+# Every service core that the tests start keeps pool threads of its plug-ins waiting, so the pool starts larger.
+XDG_DATA_HOME="$data" MONO_IOMAP=all MONO_THREADS_PER_CPU=16 xvfb-run -a mono tests/bin/xunit.console.exe tests/bin/Zalbevan.Tests.dll -noshadow -noappdomain -parallel none

@@ -273,7 +273,18 @@ namespace Zalbevan.Tests
             };
 
             // 0 while the file is written again.
-            Int32 ReadPort() => File.Exists(portFilePath) && Int32.TryParse(File.ReadAllText(portFilePath).Trim(), out var value) ? value : 0;
+            Int32 ReadPort()
+            {
+                try
+                {
+                    return Int32.TryParse(File.ReadAllText(portFilePath).Trim(), out var value) ? value : 0;
+                }
+                catch (IOException)
+                {
+                    return 0;
+                }
+            }
+
             void Send(TcpClient client, String text)
             {
                 var bytes = Encoding.UTF8.GetBytes(text);
@@ -294,7 +305,7 @@ namespace Zalbevan.Tests
                     Send(client, "4|Next");
                 }
 
-                WaitFor(() => ReadPort() > 0 && ReadPort() != port);
+                WaitFor(() => ReadPort() > 0 && ReadPort() != port, 100);
                 Assert.NotEqual(port, ReadPort());
                 port = ReadPort();
                 using (var client = new TcpClient())
@@ -303,7 +314,7 @@ namespace Zalbevan.Tests
                     Send(client, "4|Next");
                 }
 
-                WaitFor(() => ReadPort() > 0 && ReadPort() != port);
+                WaitFor(() => ReadPort() > 0 && ReadPort() != port, 100);
 
                 lock (events)
                 {

@@ -126,7 +126,7 @@ namespace Zalbevan.Tests
             // The same layer again changes nothing.
             this._panel.SendLayer("{\"layerKind\":1,\"hasUserMask\":true}");
             this._panel.SendLayer("{\"layerKind\":\"Text\"}");
-            WaitFor(() => ListParameters(plugin, LayerCommands, "Buttons").Length == 5);
+            WaitFor(() => changes == 4);
             Assert.Equal(new[] { "free_transform", "transform_again", "rename", "hasParameterduplicate~0", "hasParameterduplicate~1" }, ListParameters(plugin, LayerCommands, "Buttons").Select(p => p.Split(':')[0]));
             Assert.Equal(4, changes);
             Assert.Contains("hasParameterTextSize:Size", ListParameters(plugin, LayerAdjustments, "Encoders"));

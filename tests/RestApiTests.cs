@@ -19,9 +19,25 @@ namespace Zalbevan.Tests
             // Other plug-ins are built beside Aurora: it is made the last current one, which the core picks.
             ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this.EvteFen.Start();
-            for (var i = 0; i < 100 && this.EvteFen.RestApiPort == 0; i++)
+            // The port is chosen before the host starts listening on it.
+            for (var i = 0; i < 200 && !this.Answers(); i++)
             {
                 Thread.Sleep(50);
+            }
+        }
+
+        private Boolean Answers()
+        {
+            try
+            {
+                using (new System.Net.Sockets.TcpClient("localhost", this.EvteFen.RestApiPort))
+                {
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
