@@ -132,48 +132,17 @@ namespace Zalbevan.Tests
         /// <summary>
         /// The trace lines written while the action runs, and a moment after.
         /// </summary>
-        public List<String> TraceOf(Action action)
+        public List<String> TraceOf(Action action) => LineTraceListener.TraceOf(() =>
         {
-            var lines = new List<String>();
-            var listener = new LineTraceListener(lines);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                action();
-                Thread.Sleep(300);
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-
-            return lines;
-        }
+            action();
+            Thread.Sleep(300);
+        });
 
         public void Dispose()
         {
             this.Plugin.Unload();
             this.Application.Dispose();
             this.Installation.Dispose();
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
         }
     }
 

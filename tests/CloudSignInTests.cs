@@ -221,24 +221,5 @@ namespace Zalbevan.Tests
                 }
             }
         }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
-        }
     }
 }

@@ -111,25 +111,6 @@ namespace Zalbevan.Tests
             Assert.Contains(lines, l => l.EndsWith("Key Control+Shift+VK_Z"));
         }
 
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
-        }
-
         [Fact]
         public void UnknownCommandsAndInvalidActionsAnswerErrors()
         {
@@ -137,6 +118,48 @@ namespace Zalbevan.Tests
             Assert.Equal("Error: Unknown command nothing.", this._core.Send("info nothing"));
             Assert.Equal("Invalid action format", this._core.Send("exec Aurora.Undo"));
             Assert.Equal("Invalid action format", this._core.Send("exec Zalbevan.Plugins.Aurora"));
+        }
+    }
+
+    /// <summary>
+    /// Collects the lines traced while it is among the trace listeners.
+    /// </summary>
+    internal sealed class LineTraceListener : TraceListener
+    {
+        private readonly List<String> _lines;
+
+        public LineTraceListener(List<String> lines) => this._lines = lines;
+
+        /// <summary>
+        /// The trace lines written while the action runs.
+        /// </summary>
+        public static List<String> TraceOf(Action action)
+        {
+            var lines = new List<String>();
+            var listener = new LineTraceListener(lines);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            return lines;
+        }
+
+        public override void Write(String message)
+        {
+        }
+
+        public override void WriteLine(String message)
+        {
+            lock (this._lines)
+            {
+                this._lines.Add(message);
+            }
         }
     }
 }

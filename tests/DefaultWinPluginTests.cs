@@ -32,7 +32,7 @@ namespace Zalbevan.Tests
         public void LoadsItsActionsUnderTheDesktopSuperGroupWithItsIcons()
         {
             var aurora = PluginLoader.Load(Path.Combine(BinDirectory, "AuroraPlugin.dll"), new TestNativeApi());
-            var lines = Traced(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 var plugin = LoadPlugin(new TestNativeApi());
                 Assert.Equal("DefaultWin", plugin.Name);
@@ -54,7 +54,7 @@ namespace Zalbevan.Tests
         public void MediaKeysAndTheMenuBarTapGoThroughTheNativeLayer()
         {
             var plugin = LoadPlugin(new NativeApi(new TestNativeApi()));
-            var lines = Traced(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 foreach (var actionName in new[] { "Windows.PlayPause", "Windows.Stop", "Windows.NextTrack", "Windows.PreviousTrack", "Windows.ActivateMenuBar" })
                 {
@@ -96,7 +96,7 @@ namespace Zalbevan.Tests
 
             // The dial, the buttons and the mute toggle reach the endpoint volume, which is not here.
             ReportVolume(device, 0.426f, false);
-            var lines = Traced(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 plugin.ExecuteAction("Windows.SystemVolume", null, 5);
                 plugin.ExecuteAction("Windows.SystemVolume.VolumeUp", null, 0);
@@ -197,7 +197,7 @@ namespace Zalbevan.Tests
             {
                 AddSessions(false, "A1");
                 Assert.Equal(new[] { "Buttons|out", "Buttons|A1", "Encoders|out", "Encoders|A1" }, plugin.ListActionParameterValues("VolumeMixerOutputDynamicFolder").Select(p => p.GroupName + "|" + p.Value));
-                var lines = Traced(() =>
+                var lines = LineTraceListener.TraceOf(() =>
                 {
                     plugin.ExecuteAction("VolumeMixerOutputDynamicFolder", "A1", 0);
                     plugin.ExecuteAction("VolumeMixerOutputDynamicFolder", "A1", 3);
@@ -225,7 +225,7 @@ namespace Zalbevan.Tests
         {
             var nativeApi = new TestNativeApi();
             var plugin = LoadPlugin(nativeApi);
-            var lines = Traced(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 nativeApi.SystemPowerModeChanged(false);
                 nativeApi.SystemPowerModeChanged(true);
@@ -249,7 +249,7 @@ namespace Zalbevan.Tests
                 Assert.Contains("MonitorBrightness.ChangeBrightness", Assert.ThrowsAny<Exception>(() => plugin.ExecuteAction("Windows.Brightness", null, -10)).StackTrace);
                 Assert.Contains("WindowsSettingsApplicationDynamicCommand.RunCommand", Assert.ThrowsAny<Exception>(() => plugin.ExecuteAction("WindowsSettingsApplicationDynamicCommand", "ms-settings:display", 0)).StackTrace);
 
-                var lines = Traced(() =>
+                var lines = LineTraceListener.TraceOf(() =>
                 {
                     plugin.ExecuteAction("Windows.Nothing", null, 0);
                     plugin.ExecuteAction("Windows.Nothing", null, 2);
@@ -282,7 +282,7 @@ namespace Zalbevan.Tests
         {
             var plugin = LoadPlugin(new TestNativeApi());
             var processId = Process.GetCurrentProcess().Id.ToString();
-            var lines = Traced(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 plugin.ExecuteAction("TaskSwitcherDynamicFolder", null, 0);
                 plugin.ExecuteAction("TaskSwitcherDynamicFolder", "0", 0);
@@ -299,23 +299,6 @@ namespace Zalbevan.Tests
         }
 
         //#######################################################################
-
-        private static List<String> Traced(Action action)
-        {
-            var lines = new List<String>();
-            var listener = new LineTraceListener(lines);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-
-            return lines;
-        }
 
         private static Object GetField(Object target, String name)
             => target.GetType().BaseType.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(target)
@@ -460,25 +443,6 @@ namespace Zalbevan.Tests
             protected override void SetVolumeInternal(Single volume) => this.Calls.Add("volume " + volume.ToString("0.00", CultureInfo.InvariantCulture));
 
             protected override void SetMuteInternal(Boolean mute) => this.Calls.Add($"mute {mute}");
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
         }
     }
 }

@@ -118,25 +118,6 @@ namespace Zalbevan.Tests
             Assert.DoesNotContain(lines, l => l.Contains("OnMessage installplugin setclosetype"));
             Assert.False(File.Exists(DataPath(Path.Combine("SystemCore", "PluginInstallationResult.json"))));
         }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
-        }
     }
 
     /// <summary>

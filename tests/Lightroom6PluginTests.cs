@@ -107,7 +107,7 @@ namespace Zalbevan.Tests
         {
             var before = this.Application.GetReceivedMessages().Length;
             action();
-            LightroomSession.Wait(() => this.Application.GetReceivedMessages().Length >= before + count);
+            ControlBusCore.WaitFor(() => this.Application.GetReceivedMessages().Length >= before + count);
             if (count == 0)
             {
                 Thread.Sleep(200);
@@ -126,7 +126,7 @@ namespace Zalbevan.Tests
         {
             this.Application.SendEvent("modulechanged", module);
             this.Application.SendEvent("developtoolchanged", tool);
-            LightroomSession.Wait(() => this.Plugin.CurrentMode?.Name == module && (module != "develop" || this.Plugin.CurrentSubMode?.Name == tool));
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentMode?.Name == module && (module != "develop" || this.Plugin.CurrentSubMode?.Name == tool));
             Assert.Equal(module, this.Plugin.CurrentMode?.Name);
         }
 
@@ -152,7 +152,7 @@ namespace Zalbevan.Tests
         public void ReconnectsWhenTheEditorDropsTheLink()
         {
             var lines = this.Sent(this.Application.Drop, 4);
-            LightroomSession.Wait(() => this.Application.GetReceivedMessages().Count(m => m.EndsWith("return getDevelopPresets('Toning')")) == 2);
+            ControlBusCore.WaitFor(() => this.Application.GetReceivedMessages().Count(m => m.EndsWith("return getDevelopPresets('Toning')")) == 2);
 
             Assert.Contains(lines, l => Regex.IsMatch(l, @"^\d+\|handshake\|$"));
             Assert.Contains(this.Application.GetReceivedMessages().Skip(1), m => m.EndsWith("getCurrentModuleName()"));
@@ -219,7 +219,7 @@ namespace Zalbevan.Tests
             }
 
             Assert.EndsWith("\\nsetRating(3)", this.Run("Rating3").Single());
-            LightroomSession.Wait(() => this.Application.Rating == 3);
+            ControlBusCore.WaitFor(() => this.Application.Rating == 3);
             Assert.Equal(3, this.Application.Rating);
         }
 
@@ -251,17 +251,17 @@ namespace Zalbevan.Tests
         {
             this.Show("library", "loupe");
             Assert.Equal(new[] { "0|runscript|import 'LrApplicationView'.switchToModule('develop')" }, this.Run("ToggleDevelopLibraryModules"));
-            LightroomSession.Wait(() => this.Plugin.CurrentMode.Name == "develop");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentMode.Name == "develop");
             Assert.Equal("develop", this.Plugin.CurrentMode.Name);
             Assert.EndsWith("switchToModule('print')", this.Run("ToggleDevelopPrintModules").Single());
-            LightroomSession.Wait(() => this.Plugin.CurrentMode.Name == "print");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentMode.Name == "print");
             this.Show("library", "loupe");
 
             // Before/after from the library switches to develop, and turning it off goes back.
             var lines = this.Run("ToggleBeforeAfter", count: 2);
             Assert.EndsWith("switchToModule('develop')", lines[0]);
             Assert.Contains("showView('develop_before_after_horiz')", lines[1]);
-            LightroomSession.Wait(() => this.Plugin.CurrentMode.Name == "develop");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentMode.Name == "develop");
             Assert.EndsWith("switchToModule('library')", this.Run("ToggleBeforeAfter").Single());
         }
 
@@ -287,18 +287,18 @@ namespace Zalbevan.Tests
         {
             this.Show("library", "loupe");
             Assert.EndsWith("switchToModule('print')", this.Sent(() => this.Plugin.SetCurrentMode("print")).Single());
-            LightroomSession.Wait(() => this.Plugin.CurrentMode.Name == "print");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentMode.Name == "print");
             this.Show("library", "loupe");
 
             // A tool switches to develop first; the tool that is on already goes back to the loupe.
             // (The editor's events that follow may bring a bezel.)
             var lines = this.Sent(() => this.Plugin.SetCurrentMode("crop"), 2);
             Assert.Equal(new[] { "0|runscript|import 'LrApplicationView'.switchToModule('develop')", "0|runscript|import 'LrDevelopController'.selectTool('crop')" }, lines.Take(2));
-            LightroomSession.Wait(() => this.Plugin.CurrentSubMode?.Name == "crop");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentSubMode?.Name == "crop");
             Assert.Equal("0|runscript|import 'LrDevelopController'.selectTool('loupe')", this.Sent(() => this.Plugin.SetCurrentMode("crop"))[0]);
-            LightroomSession.Wait(() => this.Plugin.CurrentSubMode?.Name == "loupe");
+            ControlBusCore.WaitFor(() => this.Plugin.CurrentSubMode?.Name == "loupe");
 
-            var trace = LightroomSession.TraceOf(() => Assert.Empty(this.Sent(() => this.Plugin.SetCurrentMode("darkroom"), 0)));
+            var trace = LineTraceListener.TraceOf(() => Assert.Empty(this.Sent(() => this.Plugin.SetCurrentMode("darkroom"), 0)));
             Assert.Contains(trace, l => l.EndsWith("Unsupported mode 'darkroom'"));
         }
 
@@ -334,10 +334,10 @@ namespace Zalbevan.Tests
         {
             var uuid = this.Application.Presets["It's|Mine"].Single().Value;
             Assert.EndsWith($"applyDevelopPreset('{uuid}')", this.Run("ApplyDevelopPreset", "It's|Mine|Warm|Soft").Single());
-            LightroomSession.Wait(() => this.Application.AppliedPresets.Contains("Warm|Soft"));
+            ControlBusCore.WaitFor(() => this.Application.AppliedPresets.Contains("Warm|Soft"));
             Assert.Contains("Warm|Soft", this.Application.AppliedPresets);
 
-            var trace = LightroomSession.TraceOf(() => Assert.Empty(this.Run("ApplyDevelopPreset", "Toning|Gone", count: 0)));
+            var trace = LineTraceListener.TraceOf(() => Assert.Empty(this.Run("ApplyDevelopPreset", "Toning|Gone", count: 0)));
             Assert.Contains(trace, l => l.EndsWith("Unknown develop preset: 'Toning|Gone'"));
 
             var exportPresets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Adobe", "Lightroom", "Export Presets", "Mine");
@@ -346,7 +346,7 @@ namespace Zalbevan.Tests
             var script = this.Run("ExportWithPreset", "Mine/Print.lrtemplate").Single();
             Assert.Contains("format = \"TIFF\",", script);
             Assert.EndsWith("applyExportPreset('" + Path.Combine(Path.GetDirectoryName(exportPresets), "Mine", "Print.lrtemplate") + "', 'Print')", script);
-            trace = LightroomSession.TraceOf(() => Assert.Empty(this.Run("ExportWithPreset", "Mine/Gone.lrtemplate", count: 0)));
+            trace = LineTraceListener.TraceOf(() => Assert.Empty(this.Run("ExportWithPreset", "Mine/Gone.lrtemplate", count: 0)));
             Assert.Contains(trace, l => l.Contains("Preset file not found"));
         }
 
@@ -357,7 +357,7 @@ namespace Zalbevan.Tests
             Assert.EndsWith("setCropAspectRatio(1.78)", this.Run("SetCropAspectRatio", "16:9").Single());
             foreach (var parameter in new[] { "x", "3:0", "3:2:1", "a:b" })
             {
-                var trace = LightroomSession.TraceOf(() => Assert.Empty(this.Run("SetCropAspectRatio", parameter, count: 0)));
+                var trace = LineTraceListener.TraceOf(() => Assert.Empty(this.Run("SetCropAspectRatio", parameter, count: 0)));
                 Assert.Contains(trace, l => l.EndsWith($"Unknown format of aspect ratio: '{parameter}'"));
             }
         }
@@ -385,7 +385,7 @@ namespace Zalbevan.Tests
             var openings = this.NativeApi.ConfigurationWindowOpenings;
             this.Application.SendEvent("configurezalbevan");
             this.Application.SendEvent("ConfigureZalbevan");
-            LightroomSession.Wait(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
+            ControlBusCore.WaitFor(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
             Assert.Equal(openings + 2, this.NativeApi.ConfigurationWindowOpenings);
 
             this.Application.AddPreset("Toning", "Noir");
@@ -394,7 +394,7 @@ namespace Zalbevan.Tests
             Func<Int32> lastFolderQueries = () => this.Application.GetReceivedMessages().Count(m => m.EndsWith("return getDevelopPresets('It@#&!&#@s|Mine')"));
             var queries = lastFolderQueries();
             this.Application.SendEvent("cleardeveloppresets");
-            LightroomSession.Wait(() => lastFolderQueries() > queries);
+            ControlBusCore.WaitFor(() => lastFolderQueries() > queries);
             Thread.Sleep(100);
             Assert.Contains(this.Plugin.ListActionParameterValues("ApplyDevelopPreset"), p => p.Value == "Toning|Noir");
         }
@@ -403,12 +403,12 @@ namespace Zalbevan.Tests
         public void ReceivedLinesAreSplitAndOnlyWellFormedOnesHandled()
         {
             var openings = this.NativeApi.ConfigurationWindowOpenings;
-            var trace = LightroomSession.TraceOf(() =>
+            var trace = LineTraceListener.TraceOf(() =>
             {
                 // One write: no id, an id that is no number, an event with no name, an error reply
                 // and an event.
                 this.Application.SendLine("junk\nx|y\n0|noname\n-42|no such photo\n\n0|configurezalbevan|");
-                LightroomSession.Wait(() => this.NativeApi.ConfigurationWindowOpenings == openings + 1);
+                ControlBusCore.WaitFor(() => this.NativeApi.ConfigurationWindowOpenings == openings + 1);
                 Thread.Sleep(100);
             });
 
@@ -435,7 +435,7 @@ namespace Zalbevan.Tests
             var standIn = new Lightroom6StandIn(Lightroom6Session.Folder);
             try
             {
-                var trace = LightroomSession.TraceOf(() => Assert.False(plugin.CanLoad()));
+                var trace = LineTraceListener.TraceOf(() => Assert.False(plugin.CanLoad()));
                 Assert.Contains(trace, l => l.EndsWith("Not loading LR6 plugin as LR6 is not installed"));
 
                 standIn.Register();
@@ -448,7 +448,7 @@ namespace Zalbevan.Tests
                     key.SetValue(null, $"\"{Path.Combine(classic, "Lightroom.exe")}\" \"%1\"");
                 }
 
-                trace = LightroomSession.TraceOf(() => Assert.False(plugin.CanLoad()));
+                trace = LineTraceListener.TraceOf(() => Assert.False(plugin.CanLoad()));
                 Assert.Contains(trace, l => l.EndsWith("Not loading LR6 plugin as LR is installed"));
             }
             finally

@@ -26,63 +26,16 @@ namespace Zalbevan.Tests
             this.NativeApi.SetProcess("Lightroom", 1);
             this.Plugin = LoadPlugin(this.NativeApi);
             this.Plugin.Load();
-            Wait(() => this.Application.GetReceivedMessages().Any(m => m.EndsWith("|handshake|")) && this.Application.IsConnected);
+            ControlBusCore.WaitFor(() => this.Application.GetReceivedMessages().Any(m => m.EndsWith("|handshake|")) && this.Application.IsConnected);
         }
 
         public static Plugin LoadPlugin(INativeApi nativeApi)
             => PluginLoader.Load(Path.Combine(Path.GetDirectoryName(typeof(LightroomSession).Assembly.Location), "LightroomPlugin.dll"), nativeApi);
 
-        public static void Wait(Func<Boolean> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
-        /// <summary>
-        /// The trace lines written while the action runs.
-        /// </summary>
-        public static List<String> TraceOf(Action action)
-        {
-            var lines = new List<String>();
-            var listener = new LineTraceListener(lines);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-
-            return lines;
-        }
-
         public void Dispose()
         {
             this.Plugin.Unload();
             this.Application.Dispose();
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
         }
     }
 
@@ -165,7 +118,7 @@ namespace Zalbevan.Tests
         {
             foreach (var parameter in new[] { "x", "3:0", "3:2:1" })
             {
-                var lines = LightroomSession.TraceOf(() => this.Plugin.ExecuteAction("CropAspectRatios", parameter, 0));
+                var lines = LineTraceListener.TraceOf(() => this.Plugin.ExecuteAction("CropAspectRatios", parameter, 0));
                 Assert.Contains(lines, l => l.EndsWith($"CropAspectRatio {parameter} is not correct!"));
             }
 
@@ -176,13 +129,13 @@ namespace Zalbevan.Tests
         [Fact]
         public void ModesSwitchModulesAndToolsThroughScriptsAndUnknownNamesAreTraced()
         {
-            var lines = LightroomSession.TraceOf(() => this.Plugin.SetCurrentMode("Darkroom"));
+            var lines = LineTraceListener.TraceOf(() => this.Plugin.SetCurrentMode("Darkroom"));
             Assert.Contains(lines, l => l.EndsWith("modeName 'darkroom' was not handled"));
 
             Assert.Throws<ArgumentException>(() => this.Plugin.SetCurrentMode("Develop"));
-            lines = LightroomSession.TraceOf(() => Assert.Throws<ArgumentException>(() => this.Plugin.SetCurrentMode("transform")));
+            lines = LineTraceListener.TraceOf(() => Assert.Throws<ArgumentException>(() => this.Plugin.SetCurrentMode("transform")));
             Assert.Contains(lines, l => l.EndsWith("Selecting tool 'transform'"));
-            lines = LightroomSession.TraceOf(() => Assert.Throws<ArgumentException>(() => this.Plugin.SetCurrentMode("crop")));
+            lines = LineTraceListener.TraceOf(() => Assert.Throws<ArgumentException>(() => this.Plugin.SetCurrentMode("crop")));
             Assert.Contains(lines, l => l.EndsWith("Selecting tool 'histogram'"));
         }
 
@@ -197,7 +150,7 @@ namespace Zalbevan.Tests
             {
                 this._session.Application.SendEvent("configure");
                 this._session.Application.SendEvent("refreshaction");
-                LightroomSession.Wait(() => changes > 0 && this.NativeApi.ConfigurationWindowOpenings > openings);
+                ControlBusCore.WaitFor(() => changes > 0 && this.NativeApi.ConfigurationWindowOpenings > openings);
             }
             finally
             {
@@ -212,12 +165,12 @@ namespace Zalbevan.Tests
         public void ReceivedLinesAreSplitAndOnlyWellFormedOnesHandled()
         {
             var openings = this.NativeApi.ConfigurationWindowOpenings;
-            var lines = LightroomSession.TraceOf(() =>
+            var lines = LineTraceListener.TraceOf(() =>
             {
                 // One write: a line with no separator, one with no number, an error reply and two
                 // events, whose names are matched in any case.
                 this._session.Application.SendLine("junk\nx|y\n-7|no such photo\n0|configure|\n0|CONFIGURE|");
-                LightroomSession.Wait(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
+                ControlBusCore.WaitFor(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
                 Thread.Sleep(100);
             });
 
@@ -255,7 +208,7 @@ namespace Zalbevan.Tests
 
             // The view is set by script: the folder reached the plug-in's command.
             Assert.Throws<ArgumentException>(() => this.Plugin.ExecuteAction(folder, "Shadows", 0));
-            var lines = LightroomSession.TraceOf(() => this.Plugin.ExecuteAction(folder, "Sideways", 0));
+            var lines = LineTraceListener.TraceOf(() => this.Plugin.ExecuteAction(folder, "Sideways", 0));
             Assert.Contains(lines, l => l.EndsWith($"Folder '{folder}' has no action 'Sideways'"));
 
             var maskFolders = this.Plugin.Assembly.GetTypes().Where(t => typeof(PluginDynamicFolder).IsAssignableFrom(t) && t.Name.Contains("Mask")).ToArray();
@@ -274,7 +227,7 @@ namespace Zalbevan.Tests
             wheel.Start();
             try
             {
-                var lines = LightroomSession.TraceOf(() => Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(2))));
+                var lines = LineTraceListener.TraceOf(() => Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(2))));
                 Assert.DoesNotContain(lines, l => l.Contains("was not handled"));
                 Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(-1, isFnPressed: true)));
             }

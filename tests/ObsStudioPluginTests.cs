@@ -60,7 +60,7 @@ namespace Zalbevan.Tests
 
             // A new item in OBS comes into the trees.
             this._obs.AddItem("Guitar", "Break", "wasapi_input_capture");
-            WaitFor(() => plugin.ListActionParameterValues(Volume).Length == 3);
+            ControlBusCore.WaitFor(() => plugin.ListActionParameterValues(Volume).Length == 3);
             Assert.Equal("2|Guitar|Break", plugin.ListActionParameterValues(Volume).Last().Value);
         }
 
@@ -83,12 +83,12 @@ namespace Zalbevan.Tests
             plugin.ExecuteAction(Sources, "1|Logo|Main", 0);
             Assert.Equal(false, this._obs.IsVisible("Logo", "Main"));
             Assert.StartsWith("{\"scene-name\":\"Main\",\"source\":\"Logo\",\"render\":false,\"request-type\":\"SetSceneItemRender\"", this._obs.GetRequests().Last());
-            WaitFor(() => GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray().SequenceEqual(SourceImage(false)));
+            ControlBusCore.WaitFor(() => GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray().SequenceEqual(SourceImage(false)));
             Assert.Equal(SourceImage(false), GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray());
 
             // Shown in OBS itself.
             this._obs.RunLine("show Logo Main");
-            WaitFor(() => GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray().SequenceEqual(SourceImage(true)));
+            ControlBusCore.WaitFor(() => GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray().SequenceEqual(SourceImage(true)));
             Assert.Equal(SourceImage(true), GetCommandImage(plugin, Sources, "1|Logo|Main").ToArray());
             Assert.Contains(Sources, imageChanges);
         }
@@ -100,7 +100,7 @@ namespace Zalbevan.Tests
             Assert.Equal(MuteImage(false, "Mic Mute"), GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray());
 
             plugin.ExecuteAction(Mute, "2|Mic|Main", 0);
-            WaitFor(() => GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray().SequenceEqual(MuteImage(true, "Mic Mute")));
+            ControlBusCore.WaitFor(() => GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray().SequenceEqual(MuteImage(true, "Mic Mute")));
             Assert.Equal(true, this._obs.IsMuted("Mic"));
             Assert.Equal(MuteImage(true, "Mic Mute"), GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray());
 
@@ -110,7 +110,7 @@ namespace Zalbevan.Tests
 
             // Muted in OBS itself; a source that is no longer in the tree is not available.
             this._obs.RunLine("mute Mic");
-            WaitFor(() => GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray().SequenceEqual(MuteImage(true, "Mic Mute")));
+            ControlBusCore.WaitFor(() => GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray().SequenceEqual(MuteImage(true, "Mic Mute")));
             Assert.Equal(MuteImage(true, "Mic Mute"), GetCommandImage(plugin, Mute, "2|Mic|Main").ToArray());
             Assert.Equal(MuteImage(true, "not available"), GetCommandImage(plugin, Mute, "7|Mic|Main").ToArray());
         }
@@ -138,7 +138,7 @@ namespace Zalbevan.Tests
             Assert.False(this.IsConnected(plugin));
 
             this._nativeApi.SetProcess("obs64", 4243);
-            WaitFor(() => this.IsConnected(plugin) && plugin.StatusMessage == null);
+            ControlBusCore.WaitFor(() => this.IsConnected(plugin) && plugin.StatusMessage == null);
             Assert.Equal((PluginStatus.Normal, null), (plugin.Status, plugin.StatusMessage));
 
             this._nativeApi.SetProcess("obs64", 0);
@@ -214,7 +214,7 @@ namespace Zalbevan.Tests
             obs.Configure();
 
             var plugin = this.LoadPlugin();
-            WaitFor(() => plugin.Status == PluginStatus.Error);
+            ControlBusCore.WaitFor(() => plugin.Status == PluginStatus.Error);
 
             Assert.Equal((PluginStatus.Error, "Connection error please restart OBS Studio"), (plugin.Status, plugin.StatusMessage));
             Assert.False(this.IsConnected(plugin));
@@ -242,7 +242,7 @@ namespace Zalbevan.Tests
         private Plugin LoadConnectedPlugin()
         {
             var plugin = this.LoadPlugin();
-            WaitFor(() => plugin.ListActionParameterValues(Sources).Length > 0 && plugin.StatusMessage == null);
+            ControlBusCore.WaitFor(() => plugin.ListActionParameterValues(Sources).Length > 0 && plugin.StatusMessage == null);
             return plugin;
         }
 
@@ -260,33 +260,6 @@ namespace Zalbevan.Tests
             var commands = (IDictionary)typeof(Plugin).GetField("_dynamicCommands", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
             return (BitmapImage)typeof(PluginDynamicCommand).GetMethod("GetCommandImage", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(commands[commandName], new Object[] { actionParameter, PluginImageSize.Width90 });
-        }
-
-        private static void WaitFor(Func<Boolean> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
         }
     }
 }

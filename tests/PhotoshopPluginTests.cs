@@ -43,12 +43,12 @@ namespace Zalbevan.Tests
 
             // The panel's session: on connect the plug-in asks it for two things (hidden names).
             Assert.True(this._panel.TryConnect(port));
-            WaitFor(() => this._panel.GetCommands().Length == 2);
+            ControlBusCore.WaitFor(() => this._panel.GetCommands().Length == 2);
             Assert.Equal(new[] { "", "" }, this._panel.GetCommands());
             Assert.Equal(PluginStatus.Normal, plugin.Status);
 
             this._panel.Dispose();
-            WaitFor(() => plugin.Status == PluginStatus.Error);
+            ControlBusCore.WaitFor(() => plugin.Status == PluginStatus.Error);
             Assert.Equal(PluginStatus.Error, plugin.Status);
 
             // The editor stops: the server goes, and a stopped editor is no error.
@@ -117,7 +117,7 @@ namespace Zalbevan.Tests
             plugin.ActionsChanged += (s, e) => changes++;
 
             this._panel.SendLayer("{\"layerKind\":\"Pixel\",\"hasUserMask\":true}");
-            WaitFor(() => changes == 2);
+            ControlBusCore.WaitFor(() => changes == 2);
             Assert.Equal(new[] { "free_transform:Free Transform", "transform_again:Transform Again", "rename:Rename", "duplicate:Duplicate" }, ListParameters(plugin, LayerCommands, "Buttons"));
             Assert.Equal(
                 new[] { "strokeWidth", "opacity", "color", "hue", "saturation", "lightness", "hasParameterUserMaskAlmostBlackAmount", "hasParameterUserMaskMaxTransparency" },
@@ -126,14 +126,14 @@ namespace Zalbevan.Tests
             // The same layer again changes nothing.
             this._panel.SendLayer("{\"layerKind\":1,\"hasUserMask\":true}");
             this._panel.SendLayer("{\"layerKind\":\"Text\"}");
-            WaitFor(() => changes == 4);
+            ControlBusCore.WaitFor(() => changes == 4);
             Assert.Equal(new[] { "free_transform", "transform_again", "rename", "hasParameterduplicate~0", "hasParameterduplicate~1" }, ListParameters(plugin, LayerCommands, "Buttons").Select(p => p.Split(':')[0]));
             Assert.Equal(4, changes);
             Assert.Contains("hasParameterTextSize:Size", ListParameters(plugin, LayerAdjustments, "Encoders"));
 
             // Adjustment layers by their adjustment: hue/saturation gives the green and blue ranges.
             this._panel.SendLayer("{\"layerKind\":\"Adjustment\",\"adjustment\":{\"name\":\"hueSaturation\"}}");
-            WaitFor(() => changes == 6);
+            ControlBusCore.WaitFor(() => changes == 6);
             Assert.Equal(new[] { "hueSaturationSaturationMinus:Desaturate", "hueSaturationSaturationPlus:Saturate" }, ListParameters(plugin, LayerCommands, "Buttons"));
             Assert.Equal(
                 new[] { "greenHue", "greenSaturation", "greenLightness", "blueHue", "blueSaturation", "blueLightness" },
@@ -141,7 +141,7 @@ namespace Zalbevan.Tests
 
             // No layer empties both.
             this._panel.SendLayer("");
-            WaitFor(() => changes == 8);
+            ControlBusCore.WaitFor(() => changes == 8);
             Assert.Empty(plugin.ListActionParameterValues(LayerCommands));
             Assert.Empty(plugin.ListActionParameterValues(LayerAdjustments));
         }
@@ -153,7 +153,7 @@ namespace Zalbevan.Tests
             var details = "[{\"channel\":\"composite\",\"curves\":[{\"input\":0,\"output\":0},{\"input\":128,\"output\":140},{\"input\":255,\"output\":255}]},{\"channel\":\"Rd\",\"curves\":[]}]";
 
             this._panel.SendLayer(Newtonsoft.Json.JsonConvert.SerializeObject(new { layerKind = "Adjustment", adjustment = new { name = "curves", details } }));
-            WaitFor(() => plugin.ListActionParameterValues(LayerCommands).Length > 0);
+            ControlBusCore.WaitFor(() => plugin.ListActionParameterValues(LayerCommands).Length > 0);
 
             Assert.Equal(
                 new[]
@@ -170,7 +170,7 @@ namespace Zalbevan.Tests
         {
             var plugin = this.LoadConnectedPlugin();
             this._panel.SendLayer("{\"layerKind\":\"Text\"}");
-            WaitFor(() => plugin.ListActionParameterValues(LayerAdjustments).Length > 0);
+            ControlBusCore.WaitFor(() => plugin.ListActionParameterValues(LayerAdjustments).Length > 0);
             var lines = new List<String>();
 
             WithTrace(lines, () =>
@@ -207,7 +207,7 @@ namespace Zalbevan.Tests
             // Another message type (its hidden name is not "") is not a layer.
             this.SendMessage("activeLayer", "{\"layerKind\":\"Text\"}");
             this._panel.SendLayer("{\"layerKind\":\"Pixel\"}");
-            WaitFor(() => ListParameters(plugin, LayerCommands, "Buttons").Length == 4);
+            ControlBusCore.WaitFor(() => ListParameters(plugin, LayerCommands, "Buttons").Length == 4);
             Assert.Equal(2, changes);
 
             // No icons, no status text, no default actions, and no parameters for the hidden action names.
@@ -215,7 +215,7 @@ namespace Zalbevan.Tests
             Assert.Equal(new[] { LayerAdjustments, LayerCommands }, plugin.Actions.Select(a => a.Name).Where(n => !n.StartsWith("@")).OrderBy(n => n));
             Assert.Empty(plugin.GetActionParameterValues(""));
             this._panel.Dispose();
-            WaitFor(() => plugin.Status == PluginStatus.Error);
+            ControlBusCore.WaitFor(() => plugin.Status == PluginStatus.Error);
             Assert.Equal((PluginStatus.Error, ""), (plugin.Status, plugin.StatusMessage));
         }
 
@@ -246,13 +246,13 @@ namespace Zalbevan.Tests
         private void ConnectPanel(Plugin plugin)
         {
             Assert.True(this._panel.TryConnect(GetServerPort(plugin)));
-            WaitFor(() => plugin.Status == PluginStatus.Normal && this._panel.GetCommands().Length == 2);
+            ControlBusCore.WaitFor(() => plugin.Status == PluginStatus.Normal && this._panel.GetCommands().Length == 2);
         }
 
         // The commands after the two that the plug-in sends on connect.
         private String[] WaitForCommands(Int32 count)
         {
-            WaitFor(() => this._panel.GetCommands().Length >= 2 + count);
+            ControlBusCore.WaitFor(() => this._panel.GetCommands().Length >= 2 + count);
             return this._panel.GetCommands().Skip(2).ToArray();
         }
 
@@ -284,33 +284,6 @@ namespace Zalbevan.Tests
             finally
             {
                 Trace.Listeners.Remove(listener);
-            }
-        }
-
-        private static void WaitFor(Func<Boolean> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
             }
         }
     }

@@ -73,14 +73,6 @@ namespace Zalbevan.Tests
             Assert.Equal("ConnectionReady", this._plugin.StatusMessage);
         }
 
-        private static void WaitFor(Func<Boolean> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
         private void Exec(String actionName, String parameter = null, Int32 diff = 0) => this._plugin.ExecuteAction(actionName, parameter, diff);
 
         private String[] StandInLines(String text)
@@ -96,7 +88,7 @@ namespace Zalbevan.Tests
         /// </summary>
         private String WaitForLine(String text)
         {
-            WaitFor(() => this.StandInLines(text).Any());
+            ControlBusCore.WaitFor(() => this.StandInLines(text).Any());
             var lines = this.StandInLines(text);
             Assert.True(lines.Any(), $"The stand-in printed no '{text}'");
             return lines.Last();
@@ -171,7 +163,7 @@ namespace Zalbevan.Tests
             Assert.Single(this.StandInLines("Request toggleStreaming"));
 
             // The app's events bring its states to the plug-in.
-            WaitFor(() => (String)Get(this._plugin, "CurrentRecordingState") == "recording");
+            ControlBusCore.WaitFor(() => (String)Get(this._plugin, "CurrentRecordingState") == "recording");
             Assert.Equal("live", Get(this._plugin, "CurrentStreamingState"));
 
             Thread.Sleep(800);
@@ -185,12 +177,12 @@ namespace Zalbevan.Tests
             this.Connect();
             var offline = this.Image("ToggleRecordingCommand", null);
             this.Exec("ToggleRecordingCommand");
-            WaitFor(() => (String)Get(this._plugin, "CurrentRecordingState") == "recording");
+            ControlBusCore.WaitFor(() => (String)Get(this._plugin, "CurrentRecordingState") == "recording");
 
             // Drawing the recording image starts the timer that reads the recording time.
             var recording = this.Image("ToggleRecordingCommand", null);
             Assert.NotEqual(offline, recording);
-            WaitFor(() => ((String)Get(this._plugin, "RecTime"))?.StartsWith("00:00:0") == true);
+            ControlBusCore.WaitFor(() => ((String)Get(this._plugin, "RecTime"))?.StartsWith("00:00:0") == true);
             Assert.StartsWith("00:00:0", (String)Get(this._plugin, "RecTime"));
             Assert.NotEqual(recording, this.Image("ToggleRecordingCommand", null));
         }
@@ -213,7 +205,7 @@ namespace Zalbevan.Tests
             this.Connect();
             this.Exec("StudioModeToggleStudioModeCommand");
             this.WaitForLine("Studio mode True");
-            WaitFor(() => (Boolean)Get(this._plugin, "IsCurrentStudioModeOn"));
+            ControlBusCore.WaitFor(() => (Boolean)Get(this._plugin, "IsCurrentStudioModeOn"));
             this.Exec("StudioModeStudioModeTransitionCommand");
             this.WaitForLine("Transition made (1 made)");
             this.Exec("StudioModeToggleStudioModeCommand");
@@ -228,14 +220,14 @@ namespace Zalbevan.Tests
             var inactive = this.Image("SceneSchangeSceneCommand", "scene_chat");
             this.Exec("SceneSchangeSceneCommand", "scene_chat");
             this.WaitForLine("Active scene scene_chat 'Chatting'");
-            WaitFor(() => this.ActiveSceneId() == "scene_chat");
+            ControlBusCore.WaitFor(() => this.ActiveSceneId() == "scene_chat");
             Assert.Equal("scene_chat", this.ActiveSceneId());
             Assert.NotEqual(inactive, this.Image("SceneSchangeSceneCommand", "scene_chat"));
 
             // A switch of the studio mode reads the active scene from the app: the visible one.
             var reads = this.StandInLines("Request getModel ScenesService").Length;
             this.Type("event studio_mode_switched True");
-            WaitFor(() => this.StandInLines("Request getModel ScenesService").Length == reads + 2);
+            ControlBusCore.WaitFor(() => this.StandInLines("Request getModel ScenesService").Length == reads + 2);
             Thread.Sleep(200);
             Assert.Equal("scene_chat", this.ActiveSceneId());
         }
@@ -251,7 +243,7 @@ namespace Zalbevan.Tests
             Assert.Single(this.StandInLines("Request makeSceneActive"));
 
             Thread.Sleep(1300);
-            WaitFor(() => this.ActiveSceneId() == "scene_brb");
+            ControlBusCore.WaitFor(() => this.ActiveSceneId() == "scene_brb");
             this.Exec("ScenesAdjustment", null, 1);
             this.WaitForLine("Active scene scene_main");
             Thread.Sleep(1600);
@@ -265,7 +257,7 @@ namespace Zalbevan.Tests
             this.WaitForLine("Item item_1 (Camera) of scene_main visible False");
 
             // The app's event refreshes the scenes, so the next press shows the item again.
-            WaitFor(() => this.StandInLines("Request getModel ScenesService").Length > 2);
+            ControlBusCore.WaitFor(() => this.StandInLines("Request getModel ScenesService").Length > 2);
             Thread.Sleep(200);
             this.Exec("SceneStoggleSceneItemVisibilityCommand", "scene_main,item_1,camera,Camera");
             this.WaitForLine("Item item_1 (Camera) of scene_main visible True");
@@ -317,13 +309,13 @@ namespace Zalbevan.Tests
             this.Connect();
             var offline = this.Image("ToggleStreamingCommand", null);
             this.Type("event streaming_status_changed live");
-            WaitFor(() => (String)Get(this._plugin, "CurrentStreamingState") == "live");
+            ControlBusCore.WaitFor(() => (String)Get(this._plugin, "CurrentStreamingState") == "live");
             Assert.NotEqual(offline, this.Image("ToggleStreamingCommand", null));
 
             this.Type("event replay_buffer_status_changed running");
-            WaitFor(() => (Boolean)Get(this._plugin, "IsCurrentReplayBufferStarted"));
+            ControlBusCore.WaitFor(() => (Boolean)Get(this._plugin, "IsCurrentReplayBufferStarted"));
             this.Type("event scene_visibility_changed scene_brb Be Right Back");
-            WaitFor(() => this.ActiveSceneId() == "scene_brb");
+            ControlBusCore.WaitFor(() => this.ActiveSceneId() == "scene_brb");
             Assert.Equal("scene_brb", this.ActiveSceneId());
         }
 
@@ -383,7 +375,7 @@ namespace Zalbevan.Tests
             client.ExecuteSubscription("{\"jsonrpc\":\"2.0\",\"method\":\"subscribe\",\"params\":{\"resource\":\"ScenesService\"}},{\"jsonrpc\":\"2.0\",\"method\":\"subscribe\",\"params\":{\"resource\":\"StreamingService\"}}");
             this.WaitForLine("Request subscribe StreamingService");
             this.Type("event recording_status_changed recording");
-            WaitFor(() => received.Count > 0);
+            ControlBusCore.WaitFor(() => received.Count > 0);
             Assert.Contains("\"resource\":\"recording_status_changed\"", received.Single());
             client.DisposeSubscriptionPipe();
 

@@ -43,23 +43,6 @@ namespace Zalbevan.Tests
             return plugin;
         }
 
-        private static List<String> Traced(Action action)
-        {
-            var lines = new List<String>();
-            var listener = new LineTraceListener(lines);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-
-            return lines;
-        }
-
         [Fact]
         public void OneReadIsSplitIntoItsLinesPastTheXmlHeaderAndItsFlagsAreRead()
         {
@@ -107,7 +90,7 @@ namespace Zalbevan.Tests
         public void ABadLineIsOnlyLoggedAndTheNextOneIsRead()
         {
             var plugin = LoadWithState();
-            var lines = Traced(() => Receive(plugin, "ACTS OK MasterVolume\r\nACTS OK InputVolume 9 0.5\r\nACTS OK BusAVolume 0.0016\r\n"));
+            var lines = LineTraceListener.TraceOf(() => Receive(plugin, "ACTS OK MasterVolume\r\nACTS OK InputVolume 9 0.5\r\nACTS OK BusAVolume 0.0016\r\n"));
 
             Assert.Equal(2, lines.Count(l => l.Contains("Error processing VMix response")));
             Assert.Equal(100, plugin.VMixAppState.Audio.Master.Volume);
@@ -118,7 +101,7 @@ namespace Zalbevan.Tests
         public void TheStateIsAskedAgainOnlyWhenTheJoinedTitlesDiffer()
         {
             var plugin = Load();
-            String Request(String text) => Traced(() => Receive(plugin, text)).FirstOrDefault(l => l.Contains("send error"));
+            String Request(String text) => LineTraceListener.TraceOf(() => Receive(plugin, text)).FirstOrDefault(l => l.Contains("send error"));
 
             // Not linked here, so the request shows as a failed send.
             Assert.NotNull(Request("XMLTEXT OK Camera 1\r\n"));
@@ -131,7 +114,7 @@ namespace Zalbevan.Tests
         public void BalanceBeforeAnyStateIsOnlyLoggedAndOnlyItsStepIsClamped()
         {
             var plugin = Load();
-            Assert.Contains(Traced(() => plugin.ExecuteAction("InputBalance", null, 3)), l => l.Contains("VMix ApplyAdjustment error"));
+            Assert.Contains(LineTraceListener.TraceOf(() => plugin.ExecuteAction("InputBalance", null, 3)), l => l.Contains("VMix ApplyAdjustment error"));
             var arguments = new Object[] { "MasterVolume", null, PluginImageSize.Width90, null };
             Assert.False((Boolean)typeof(VMixPlugin).GetMethod("TryGetActionDisplayName", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, arguments));
 
@@ -155,7 +138,7 @@ namespace Zalbevan.Tests
 
             var service = new VMixCommunicationService(port);
             Assert.ThrowsAny<SocketException>(() => service.Connect());
-            Assert.Contains(Traced(() => Assert.ThrowsAny<IOException>(() => service.SendVMixCommand(CommandType.Function, "Fade"))), l => l.Contains("VMixPlugin send error"));
+            Assert.Contains(LineTraceListener.TraceOf(() => Assert.ThrowsAny<IOException>(() => service.SendVMixCommand(CommandType.Function, "Fade"))), l => l.Contains("VMixPlugin send error"));
 
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -181,25 +164,6 @@ namespace Zalbevan.Tests
             listener.Stop();
             VMixSession.WaitFor(() => events.Count == 2);
             Assert.Equal(new[] { "connected 127.0.0.1:" + port, "disconnected 127.0.0.1:" + port }, events);
-        }
-
-        private sealed class LineTraceListener : TraceListener
-        {
-            private readonly List<String> _lines;
-
-            public LineTraceListener(List<String> lines) => this._lines = lines;
-
-            public override void Write(String message)
-            {
-            }
-
-            public override void WriteLine(String message)
-            {
-                lock (this._lines)
-                {
-                    this._lines.Add(message);
-                }
-            }
         }
     }
 }
