@@ -109,13 +109,7 @@ namespace Zalbevan.Tests
             this.WaitFor(() => this.Application.GetScripts().Any(s => s.Contains("app.effects")), 300);
         }
 
-        public void WaitFor(Func<Boolean> condition, Int32 count = 40)
-        {
-            for (var i = 0; i < count && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        public void WaitFor(Func<Boolean> condition, Int32 count = 40) => ControlBusCore.WaitFor(condition, count);
 
         /// <summary>
         /// The scripts that the application got for the action.

@@ -31,13 +31,7 @@ namespace Zalbevan.Tests
             return plugin;
         }
 
-        private static void WaitFor(Func<Boolean> condition, Int32 count = 40)
-        {
-            for (var i = 0; i < count && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        private static void WaitFor(Func<Boolean> condition, Int32 count = 40) => ControlBusCore.WaitFor(condition, count);
 
         private static void WriteDictionary(AfterEffectsInstallation installation, params String[] lines)
             => AfterEffectsInstallation.WriteFile(Path.Combine(installation.ApplicationDirectory, "Dictionaries", "xx_XX", "after_effects_xx_XX.dat"), lines);

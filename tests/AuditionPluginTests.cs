@@ -29,13 +29,7 @@ namespace Zalbevan.Tests
 
         public Int32 MixerReads => this.Application.GetReceivedMessages().Count(m => m.EndsWith("|GetParameters|MixerChannels"));
 
-        public void WaitFor(Func<Boolean> condition, Int32 count = 100)
-        {
-            for (var i = 0; i < count && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        public void WaitFor(Func<Boolean> condition, Int32 count = 100) => ControlBusCore.WaitFor(condition, count);
 
         public void Dispose()
         {

@@ -44,9 +44,9 @@ namespace Zalbevan.Tests
             this._licenseServer.Dispose();
         }
 
-        public static void WaitFor(Func<Boolean> condition)
+        public static void WaitFor(Func<Boolean> condition, Int32 count = 100)
         {
-            for (var i = 0; i < 100 && !condition(); i++)
+            for (var i = 0; i < count && !condition(); i++)
             {
                 Thread.Sleep(50);
             }

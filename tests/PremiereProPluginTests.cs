@@ -27,13 +27,7 @@ namespace Zalbevan.Tests
             this.WaitFor(() => this.Application.GetReceivedMessages().Any(m => m.EndsWith("|GetParameters|LumetriMenu")), 200);
         }
 
-        public void WaitFor(Func<Boolean> condition, Int32 count = 40)
-        {
-            for (var i = 0; i < count && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        public void WaitFor(Func<Boolean> condition, Int32 count = 40) => ControlBusCore.WaitFor(condition, count);
 
         /// <summary>
         /// The commands that the editor ran after the action, once it got them.

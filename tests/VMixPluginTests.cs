@@ -32,13 +32,7 @@ namespace Zalbevan.Tests
             WaitFor(() => this.Plugin.VMixAppState != null, 200);
         }
 
-        public static void WaitFor(Func<Boolean> condition, Int32 count = 60)
-        {
-            for (var i = 0; i < count && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        public static void WaitFor(Func<Boolean> condition, Int32 count = 60) => ControlBusCore.WaitFor(condition, count);
 
         /// <summary>
         /// The lines that the action makes the plug-in send (at least count), less the polls, once the
