@@ -1,6 +1,8 @@
 namespace Zalbevan.Tests
 {
     using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -16,7 +18,7 @@ namespace Zalbevan.Tests
         private readonly String _directory = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
         private readonly AuroraHdrStandIn _editor = new AuroraHdrStandIn();
         private readonly DeviceStandIn _device;
-        private readonly EvteFen _evteFen;
+        private EvteFen _evteFen;
 
         public DevicePressTests()
         {
@@ -27,15 +29,25 @@ namespace Zalbevan.Tests
             ZalbevanSettings.Instance.Set("AlsaDevicesDirectory", this._device.DevDirectory, "Native");
             ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._editor.Start();
-            // Other plug-ins are built beside Aurora: it is made the last current one, which the core picks.
-            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
+        }
+
+        // Other plug-ins are built beside Aurora: the one named is made the last current one, which the core picks.
+        private void StartCore(String currentPlugin)
+        {
+            ZalbevanSettings.Instance.Set("LastCurrentPlugin", currentPlugin);
             this._evteFen = new EvteFen(new NativeApi(new TestNativeApi()));
             this._evteFen.Start();
         }
 
+        private void Plug()
+        {
+            this._device.Execute("plug");
+            WaitFor(() => this._evteFen.DeviceManager.IsZalbevan1DeviceReady());
+        }
+
         public void Dispose()
         {
-            this._evteFen.Stop();
+            this._evteFen?.Stop();
             this._device.Dispose();
             this._editor.Dispose();
             Directory.Delete(this._directory, true);
@@ -62,6 +74,7 @@ namespace Zalbevan.Tests
         [Fact]
         public void PressesAndTurnsRunTheActionsOfTheCurrentModesLayout()
         {
+            this.StartCore("Aurora");
             const DeviceControlCode Dial1 = (DeviceControlCode)1;
             this._evteFen.SecondaryFunctionButton = DeviceControlCode.Fn2;
             Assign(DeviceControlCode.Fn1, DeviceControlModifier.None, DeviceControlType.Button, "Edit", "Undo");
@@ -69,8 +82,7 @@ namespace Zalbevan.Tests
             Assign(Dial1, DeviceControlModifier.None, DeviceControlType.Encoder, "Edit", "Exposure");
             Assign(DeviceControlCode.Fn1, DeviceControlModifier.None, DeviceControlType.Button, "Layers", "Contrast");
 
-            this._device.Execute("plug");
-            WaitFor(() => this._evteFen.DeviceManager.IsZalbevan1DeviceReady());
+            this.Plug();
             Assert.Equal(DeviceType.Zalbevan1, this._evteFen.DeviceManager.GetZalbevan1ConnectedDevice().Type);
 
             // Fn1 alone, then with the secondary function button held; the turns arrive together
@@ -98,6 +110,29 @@ namespace Zalbevan.Tests
             this._device.Execute("unplug");
             WaitFor(() => this._evteFen.DeviceManager.GetZalbevan1ConnectedDevice() == null);
             Assert.Null(this._evteFen.DeviceManager.GetZalbevan1ConnectedDevice());
+        }
+
+        [Fact]
+        public void APressOnAPluginWithoutModesRunsTheActionOfItsDefaultModesLayout()
+        {
+            this.StartCore("RoutingTest");
+            Assert.Equal(new[] { "Default" }, this._evteFen.PluginManager.CurrentPlugin.Modes.Select(m => m.Name));
+            this._evteFen.LayoutManager.SetActionForControl(DeviceType.Zalbevan1, "RoutingTest", "Default", null, new DeviceControl(DeviceControlCode.Fn1, DeviceControlModifier.None, DeviceControlType.Button), "Keys", null);
+            this.Plug();
+
+            var lines = new List<String>();
+            var listener = new LineTraceListener(lines);
+            Trace.Listeners.Add(listener);
+            this._device.Execute("click Fn1");
+            WaitFor(() =>
+            {
+                lock (lines)
+                {
+                    return lines.Any(l => l.EndsWith("RoutingTest own command Keys"));
+                }
+            });
+            Trace.Listeners.Remove(listener);
+            Assert.Contains(lines, l => l.EndsWith("RoutingTest own command Keys"));
         }
     }
 }

@@ -65,6 +65,8 @@ namespace Zalbevan.Tests
             var plugin = WithTrace(lines, () => this.LoadPlugin());
 
             Assert.Contains(lines, l => l.Contains("ERROR PhotoshopCameraRawPlugin cannot be setup."));
+            // The raw editor's mode names are hidden, so the mode that the plug-in gets when it declares none stays.
+            Assert.Equal("Default", plugin.CurrentMode.Name);
             Assert.Equal(PluginStatus.Error, plugin.Status);
             this.ConnectPanel(plugin);
             Assert.Equal(PluginStatus.Normal, plugin.Status);

@@ -346,9 +346,16 @@ namespace Zalbevan
 
         /// <summary>
         /// Makes the mode (a sub-mode finds its mode) and sub-mode current and raises ModeChanged.
+        /// A mode that the plug-in does not have (null) leaves the current one.
         /// </summary>
         protected void OnModeChanged(PluginMode mode, PluginMode subMode)
         {
+            if (mode == null)
+            {
+                Tracer.Trace($"Plugin '{this.Name}' has no such mode, it stays in '{this.CurrentMode?.Name}'");
+                return;
+            }
+
             var parentMode = this.Modes.FirstOrDefault(m => m.GetSubModes().Contains(mode));
             this.CurrentMode = parentMode ?? mode;
             this.CurrentSubMode = parentMode != null ? mode : subMode;
@@ -387,6 +394,12 @@ namespace Zalbevan
                 this.Info.SupportedDevices = configuration.SupportedDevices;
                 actions.AddRange(configuration.Actions.Values.Select(a => new PluginAction(a.ActionName, a.DisplayName, a.Description, null)));
                 this.Modes = JsonHelpers.DeserializeObject<ModesConfiguration>(this.ReadResourceFile("Configuration.json")).Modes ?? this.Modes;
+            }
+
+            // A plug-in that declares no modes has one, as a remote plug-in has, so that it gets layouts.
+            if (this.Modes.Length == 0)
+            {
+                this.Modes = new[] { new PluginMode(CommonStrings.DefaultModeName, null) };
             }
 
             foreach (var type in this.Assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null))
