@@ -36,7 +36,14 @@ namespace Zalbevan.Examples
                     if (words.Length > 0)
                     {
                         Console.WriteLine("> " + line);
-                        Console.WriteLine(Run(cloud, words, ref email));
+                        try
+                        {
+                            Console.WriteLine(Run(cloud, words, ref email));
+                        }
+                        catch (Exception exception)
+                        {
+                            Console.WriteLine($"{exception.GetType().FullName}: {exception.Message}");
+                        }
                     }
                 }
             }
