@@ -1,8 +1,6 @@
 namespace Zalbevan.Tests
 {
     using System;
-    using System.Collections.Generic;
-    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -27,7 +25,6 @@ namespace Zalbevan.Tests
             ZalbevanSettings.Instance.Set("UsbDevicesDirectory", this._device.UsbDirectory, "Native");
             ZalbevanSettings.Instance.Set("AlsaCardsDirectory", this._device.AsoundDirectory, "Native");
             ZalbevanSettings.Instance.Set("AlsaDevicesDirectory", this._device.DevDirectory, "Native");
-            ZalbevanSettings.Instance.Set("LastCurrentPlugin", "Aurora");
             this._editor.Start();
         }
 
@@ -120,18 +117,7 @@ namespace Zalbevan.Tests
             this._evteFen.LayoutManager.SetActionForControl(DeviceType.Zalbevan1, "RoutingTest", "Default", null, new DeviceControl(DeviceControlCode.Fn1, DeviceControlModifier.None, DeviceControlType.Button), "Keys", null);
             this.Plug();
 
-            var lines = new List<String>();
-            var listener = new LineTraceListener(lines);
-            Trace.Listeners.Add(listener);
-            this._device.Execute("click Fn1");
-            WaitFor(() =>
-            {
-                lock (lines)
-                {
-                    return lines.Any(l => l.EndsWith("RoutingTest own command Keys"));
-                }
-            });
-            Trace.Listeners.Remove(listener);
+            var lines = LineTraceListener.TraceOf(() => Lightroom6Session.WaitForTrace("RoutingTest own command Keys", () => this._device.Execute("click Fn1")));
             Assert.Contains(lines, l => l.EndsWith("RoutingTest own command Keys"));
         }
     }
