@@ -208,9 +208,9 @@ namespace Zalbevan
                     // This is also why -1 serves as the "not found" value.
                     if (index > 0)
                     {
-                        // Adding 13 keeps the ".app" suffix: the substring ends just after ".app",
+                        // Adding 4 keeps the ".app" suffix: the substring ends just after ".app",
                         // so "/X/Foo.app/Contents/MacOS/Foo" becomes "/X/Foo.app".
-                        executable = executable.Substring(0, index + 13);
+                        executable = executable.Substring(0, index + 4);
                     }
 
                     // Strip Support Files
