@@ -82,10 +82,13 @@ namespace Zalbevan.Tests
         {
             this._session.Plugin.ExecuteAction("ToggleTrackProperty", "3_mute", 0);
             this._session.Plugin.ExecuteAction("ToggleTrackProperty", "0_solo", 0);
+            // The last of the document's eight tracks can be toggled too.
+            this._session.Plugin.ExecuteAction("ToggleTrackProperty", "8_mute", 0);
 
             Assert.True(this.Application.GetTrackProperty(3, "mute"));
             Assert.True(this.Application.GetTrackProperty(0, "solo"));
-            Assert.Equal(new[] { "3_mute", "0_solo" }, this.Application.GetTrackToggles().Skip(this.Application.GetTrackToggles().Length - 2));
+            Assert.True(this.Application.GetTrackProperty(8, "mute"));
+            Assert.Equal(new[] { "3_mute", "0_solo", "8_mute" }, this.Application.GetTrackToggles().Skip(this.Application.GetTrackToggles().Length - 3));
 
             // Anything but "<number>_<property>" is not sent.
             var sent = this.SentCount;

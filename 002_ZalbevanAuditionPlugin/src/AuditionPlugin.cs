@@ -55,7 +55,7 @@ namespace Zalbevan.AuditionPlugin
             }
 
             // The script leaves without changing anything when the document has no tracks, when
-            // the index is at or past length - 1, or when the track is missing.
+            // the index is at or past length, or when the track is missing.
             var script = @"
 function toggleTrackProperty(trackIndex, propertyName)
 {
@@ -63,7 +63,7 @@ function toggleTrackProperty(trackIndex, propertyName)
     if (!tracks)
         return;
 
-    if (trackIndex >= (tracks.length - 1))
+    if (trackIndex >= tracks.length)
         return;
     
     var track = trackIndex < 0 ? tracks.masterTrack : tracks[trackIndex];

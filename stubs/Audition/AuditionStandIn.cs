@@ -295,10 +295,12 @@ namespace Zalbevan.Stubs
             match = Regex.Match(script, @"toggleTrackProperty\((-?\d+) - 1, '((?:[^'\\]|\\.)*)'\);");
             if (match.Success)
             {
-                // As the script does: the master for index -1, nothing at or past length - 1.
+                // As the script does: the master for index -1, nothing at or past the bound it
+                // compares the index with (the number of tracks, less what it subtracts).
                 var trackIndex = Int32.Parse(match.Groups[1].Value) - 1;
                 var property = Unescape(match.Groups[2].Value);
-                if (trackIndex >= this._tracks.Count - 1)
+                var bound = Regex.Match(script, @"trackIndex >= \(?tracks\.length(?: - (\d+))?\)?");
+                if (trackIndex >= this._tracks.Count - (bound.Groups[1].Success ? Int32.Parse(bound.Groups[1].Value) : 0))
                 {
                     return "undefined";
                 }
