@@ -60,6 +60,12 @@ namespace Zalbevan.Tests
                     queue.EnqueueOrUpdate(new DeviceEncoderEventArgs((Int32)DeviceControlCode.Button9, 1), DeviceControlModifier.None);
 
                     Assert.Equal(new[] { (Dial2, DeviceControlModifier.None, 4), (DeviceControlCode.Button9, DeviceControlModifier.None, 2) }, Drain(queue));
+
+                    // Changing the encoder option alone makes the queue read the options again too.
+                    ZalbevanSettings.Instance.Set(ZalbevanSettingsKeys.EncoderAccelerationEnabled, true);
+                    queue.EnqueueOrUpdate(new DeviceEncoderEventArgs((Int32)DeviceControlCode.Button9, 1), DeviceControlModifier.None);
+                    queue.EnqueueOrUpdate(new DeviceEncoderEventArgs((Int32)DeviceControlCode.Button9, 1), DeviceControlModifier.None);
+                    Assert.Equal(new[] { (DeviceControlCode.Button9, DeviceControlModifier.None, 1 + 4) }, Drain(queue));
                 }
             }
             finally

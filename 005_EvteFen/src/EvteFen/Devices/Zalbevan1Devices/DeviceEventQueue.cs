@@ -38,9 +38,10 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
         private void OnSettingChanged(Object sender, ZalbevanSettingsChangedEventArgs e)
         {
-            // Only a change to the dial key triggers a reload, which also rereads the encoder and
-            // wheel flags.
-            if (e.Key.EndsWithNoCase(ZalbevanSettingsKeys.DialAccelerationEnabled))
+            // A change to the encoder, dial or wheel key triggers a reload of all three flags.
+            if (e.Key.EndsWithNoCase(ZalbevanSettingsKeys.EncoderAccelerationEnabled)
+                || e.Key.EndsWithNoCase(ZalbevanSettingsKeys.DialAccelerationEnabled)
+                || e.Key.EndsWithNoCase(ZalbevanSettingsKeys.WheelAccelerationEnabled))
             {
                 this.ReadOptions();
             }
