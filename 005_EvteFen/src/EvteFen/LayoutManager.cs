@@ -350,15 +350,15 @@ namespace EvteFen
 
                // Plugin names are compared ignoring case, matching how layouts are looked up
                // elsewhere.
-               if (pluginNamesToImport.FirstOrDefault(n => n.EqualsNoCase(pluginName)) == null)
+               if (deviceType != deviceTypeToImport || pluginNamesToImport.FirstOrDefault(n => n.EqualsNoCase(pluginName)) == null)
                {
                   return;
                }
                // Only layouts already created by Load can be imported; files for unknown plugins,
                // modes or submodes are skipped with a warning.
                var deviceLayout = this.GetDeviceLayout(deviceType, pluginName, pluginModeName, pluginSubModeName);
-               // The device type comes from each file name, not from deviceTypeToImport, so every
-               // device type in the archive is imported.
+               // The device type comes from each file name; files for a device type other than
+               // deviceTypeToImport were skipped above.
                if (deviceLayout == null || !deviceLayout.LoadFromFile(deviceLayoutFileInfo.FullName))
                {
                   Tracer.Warning($"Unable to import device layout {deviceLayoutFileInfo.Name}");
