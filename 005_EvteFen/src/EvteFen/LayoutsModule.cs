@@ -223,10 +223,12 @@ namespace EvteFen
                 if (deviceControlType == DeviceControlType.Encoder)
                 {
                     var plugin = restApiContext.GetPluginManager().GetPlugin(pluginId);
-                    // The lookup only goes through the plugin, so an action name that the plugin
-                    // does not resolve, or a plugin id with no plugin, fails the request after the
-                    // encoder entry has already been written above.
-                    var action = plugin?.GetAction(actionName);
+                    // Names with the generic prefix are looked up among the generic actions,
+                    // everything else on the plugin; an action name that does not resolve fails
+                    // the request after the encoder entry has already been written above.
+                    var action = actionName.StartsWith(GenericActions.Prefix)
+                        ? GenericActions.GetAction(actionName)
+                        : plugin?.GetAction(actionName);
 
                     if (action == null)
                     {
