@@ -103,17 +103,19 @@ namespace EvteFen
                         new Uri($"http://127.0.0.1:{RestApiPort}/"),
                         new Uri($"http://[::1]:{RestApiPort}/")
                         );
+                    _nancyHost.Start();
                 }
                 // fallback to simpler version
                 catch (Exception ex)
                 {
                     Tracer.Trace($"Failed to prepare the REST API host, fallback to simpler version", ex);
+                    _nancyHost?.Dispose();
                     _nancyHost = new NancyHost(new RestApiBootstrapper(_restApiContext), config,
                         new Uri($"http://localhost:{RestApiPort}/")
                         );
+                    _nancyHost.Start();
                 }
 
-                _nancyHost.Start();
                 Tracer.Trace($"REST API host started in {(DateTime.Now - startTime).TotalSeconds} seconds");
             }
             catch (Exception ex)
