@@ -82,6 +82,7 @@ namespace EvteFen
             catch (Exception exception)
             {
                 Tracer.Error("WebSocketMultiServer Host Start Failed", exception);
+                this._webSocketServer = null;
                 return false;
             }
         }
@@ -168,7 +169,7 @@ namespace EvteFen
                     Tracer.Warning("Failed to Remove Endpoint from WebSocketServices: Endpoint not found!");
                 }
 
-                if (String.IsNullOrEmpty(this._portFilePath) == false)
+                if (String.IsNullOrEmpty(this._portFilePath) == false && this._endpoints.Count == 0)
                 {
                     IoHelpers.DeleteFile(this._portFilePath);
                 }
