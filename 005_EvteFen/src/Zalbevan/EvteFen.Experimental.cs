@@ -69,7 +69,7 @@ namespace Zalbevan
 					html = template.Replace("{{body}}", html).Replace("{{title}}", title);
 					var filePath = directory.MakeFilePath("AllZalbevanActions.html");
 					File.WriteAllText(filePath, html);
-					Process.Start(filePath).WaitForInputIdle();
+					Process.Start(filePath)?.WaitForInputIdle();
 					Thread.Sleep(2000);
 				}
 
