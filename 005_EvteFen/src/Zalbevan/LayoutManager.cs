@@ -382,9 +382,9 @@ namespace Zalbevan
                 if (deviceLayout == null && pluginSubModeName == null)
                 {
                     PluginMode plugin = this._pluginManager.GetPluginMode(pluginName, pluginModeName);
-                    // GetPluginMode may return null for an unknown plugin or mode; this line
-                    // dereferences it without a check.
-                    deviceLayout = this._deviceLayouts.FirstOrDefault(l => l.IsSameAs(deviceType, pluginName, pluginModeName, plugin.GetSubModes().FirstOrDefault()?.Name));
+                    // GetPluginMode may return null for an unknown plugin or mode; then no
+                    // layout is found.
+                    deviceLayout = this._deviceLayouts.FirstOrDefault(l => l.IsSameAs(deviceType, pluginName, pluginModeName, plugin?.GetSubModes().FirstOrDefault()?.Name));
                 }
 
                 return deviceLayout;
