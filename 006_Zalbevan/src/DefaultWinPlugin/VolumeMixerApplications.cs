@@ -18,6 +18,7 @@ namespace Zalbevan.DefaultWinPlugin
         private VolumeMixerDevices _devices;
         private readonly Boolean _isInputDevice;
         private MMDevice _device;
+        private Boolean _switchCleared;
 
         public event EventHandler<EventArgs> ApplicationsChanged;
         public event EventHandler<VolumeMixerItemEventArgs> PropertiesChanged;
@@ -78,10 +79,15 @@ namespace Zalbevan.DefaultWinPlugin
                 }
 
                 // Clearing drops every application of the old device; with raiseEvent true the
-                // delayed rescan of the new device then raises one ApplicationsChanged for the
-                // switch.
+                // delayed rescan then raises one ApplicationsChanged for the switch, even when
+                // no device remains or the new device has no sessions.
+                _switchCleared |= raiseEvent && _applications.Keys.Any();
                 this.Clear();
                 _device = null;
+                if (raiseEvent)
+                {
+                    this.Update(true);
+                }
             }
 
             // Subscribe device events
@@ -170,9 +176,11 @@ namespace Zalbevan.DefaultWinPlugin
         private void UpdateDelayed()
         {
             _delayTimer.Enabled = false;
-            // ApplicationsChanged is raised only when the rescan added or removed at least one
-            // session, not on every timer tick.
-            if (this.Update())
+            // ApplicationsChanged is raised only when the rescan or a device switch added or
+            // removed at least one session, not on every timer tick.
+            var switchCleared = _switchCleared;
+            _switchCleared = false;
+            if (this.Update() | switchCleared)
             {
                 // The handler is copied to a local so an unsubscribe between the null check and
                 // the call cannot cause a null invoke.
