@@ -84,7 +84,7 @@ namespace Zalbevan.StreamlabsPlugin
                     var itemKey = responsePayload.result.data?.itemId?.Value as string;
                     var itemId = responsePayload.result.data?.id?.Value as string;
                     var itemState = responsePayload.result.data?.visible?.Value;
-                    ProcessKnownEvent(resource, itemScene + "|" + itemSource + "|" + itemKey, itemId, itemState.ToString());
+                    ProcessKnownEvent(resource, itemScene + "|" + itemSource + "|" + itemKey, itemId, Convert.ToString(itemState));
                     return;
                 }
 
