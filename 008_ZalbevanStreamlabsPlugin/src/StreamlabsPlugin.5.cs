@@ -192,10 +192,10 @@ namespace Zalbevan.StreamlabsPlugin
                     break;
 
                 case Utils.ClientEventNames.StreamingServiceStatus:
-                    // Fewer than four args ends the handler without touching visibility or
+                    // Fewer than three args ends the handler without touching visibility or
                     // LatestSourceName; args[1] and args[2] are read below, so three values is the
                     // minimum those reads need.
-                    if (args.Length < 4)
+                    if (args.Length < 3)
                     {
                         string message = $"OnEventFromClient: P -> '{eventName}' - args.Length = {args.Length} (!)," +
                                          $" args[0] = {args[0]}'" + Utils.StrCrLf +
