@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -289,11 +290,11 @@ namespace Zalbevan.PhotoshopUxpPlugin
             // Zero and negatives never get "+"; negatives keep the "-" from formatting.
             var text = (newValue > 0) & addPlusToPositive ? "+" : "";
             // Rounding to the requested decimals before formatting keeps the text identical to
-            // what "N" would display.
+            // what "F" would display.
             var value_D = Math.Round((double)newValue, numberOfDecimalPoints);
-            // "N" format uses the current culture and inserts group separators, e.g. 1234.5 with 1
-            // decimal gives "1,234.5" in en-US.
-            var valueText = value_D.ToString("N" + numberOfDecimalPoints);
+            // "F" format with the invariant culture has no group separators and a "." decimal,
+            // e.g. 1234.5 with 1 decimal gives "1234.5".
+            var valueText = value_D.ToString("F" + numberOfDecimalPoints, CultureInfo.InvariantCulture);
 
             // Send the text to Camera RAW window
             this.SetWindowText(handle, text + valueText);
