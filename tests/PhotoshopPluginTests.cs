@@ -138,7 +138,7 @@ namespace Zalbevan.Tests
             ControlBusCore.WaitFor(() => changes == 6);
             Assert.Equal(new[] { "hueSaturationSaturationMinus:Desaturate", "hueSaturationSaturationPlus:Saturate" }, ListParameters(plugin, LayerCommands, "Buttons"));
             Assert.Equal(
-                new[] { "greenHue", "greenSaturation", "greenLightness", "blueHue", "blueSaturation", "blueLightness" },
+                new[] { "red", "yellow", "green", "cyan", "blue", "magenta" }.SelectMany(c => new[] { c + "Hue", c + "Saturation", c + "Lightness" }),
                 ListParameters(plugin, LayerAdjustments, "Encoders").Select(p => p.Split(':')[1]));
 
             // No layer empties both.

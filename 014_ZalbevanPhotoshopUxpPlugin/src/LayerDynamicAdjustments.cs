@@ -237,9 +237,9 @@ namespace Zalbevan.PhotoshopUxpPlugin
                 case "hueSaturation":
                     var hueSaturationRanges = new[] { "red", "yellow", "green", "cyan", "blue", "magenta" };
                     var hueSaturationAdjustments = new Dictionary<String, String>();
-                    // With i = 2 and then 4, this takes the third and fifth ranges. For "green" it
-                    // produces the key "hasParametergreenHueAdjustment" with the label "greenHue".
-                    for (var i = 2; i <= 5; i += 2)
+                    // This takes every range in turn. For "green" it produces the key
+                    // "hasParametergreenHueAdjustment" with the label "greenHue".
+                    for (var i = 0; i < hueSaturationRanges.Length; i++)
                     {
                         var range = hueSaturationRanges[i];
                         var prefix = $"{HasParameterPrefix}{range}";
