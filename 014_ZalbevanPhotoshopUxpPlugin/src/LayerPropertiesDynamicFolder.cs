@@ -84,7 +84,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
             // because it needs the part after the prefix.
             if (commandName == Commands.Undo)
             {
-                this.Plugin.RunCommand(Commands.Redo, commandArgument);
+                this.Plugin.RunCommand(Commands.Undo, commandArgument);
             }
             else if (actionParameter.StartsWith(ResetEncoderPrefix))
             {
