@@ -79,7 +79,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
                         var panelText = node.InnerText;
                         // The path starts with "/", so it only matches when Key is the root
                         // element.
-                        var path = "/Key[@Value='Panl']/Data[@Value=" + panelName + "]";
+                        var path = "/Key[@Value='Panl']/Data[@Value='" + panelName + "']";
                         var selectNodes = doc.DocumentElement.SelectNodes(path);
                         // With no match panelKey stays null, and the action built from it then
                         // gets no shortcut.
@@ -133,7 +133,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
                         // "SaveCmd" becomes "Save".
                         var panelName = name.TrimEnd("Cmd".ToCharArray());
                         var panelKey = node.ChildNodes[0].InnerText;
-                        var path = "/Key[@Value='Panl']/Data[@Value=" + panelName + "]";
+                        var path = "/Key[@Value='Panl']/Data[@Value='" + panelName + "']";
                         var selectNodes = doc.DocumentElement.SelectNodes(path);
                         var commandKey = (selectNodes != null && selectNodes.Count > 0 ? selectNodes.Item(0) : null)?.ChildNodes[0].InnerText;
 
@@ -323,7 +323,7 @@ namespace Zalbevan.PhotoshopUxpPlugin
 
         /// <summary>
         /// A null or missing path loads the embedded default file. A load failure is logged, and
-        /// the document is returned as it stands.
+        /// a user file that fails to load falls back to the embedded default file.
         /// </summary>
         private static XmlDocument LoadShortcutsXmlDoc(string path)
         {
@@ -351,6 +351,15 @@ namespace Zalbevan.PhotoshopUxpPlugin
                 catch (System.Exception ex)
                 {
                     Tracer.Error(ex, "Error loading XMl, " + path + ", an default shortcut file will be loaded ");
+                    try
+                    {
+                        doc = new XmlDocument();
+                        doc.LoadXml(EmbeddedResources.ReadTextFile(@"Resources\Shortcut-Files@2022\Mac-Win\Dev-Settings\DevShortcuts.kys"));
+                    }
+                    catch (System.Exception defaultEx)
+                    {
+                        Tracer.Error(defaultEx, "Error loading default Shortcut file");
+                    }
                 }
             }
 
