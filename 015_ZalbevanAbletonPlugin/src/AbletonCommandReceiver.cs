@@ -3,6 +3,7 @@ namespace Zalbevan.AbletonPlugin
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Threading;
 
     /// <summary>
@@ -24,8 +25,8 @@ namespace Zalbevan.AbletonPlugin
         }
 
         /// <summary>
-        /// Returns null if no matching non-logger reply is found after one wait of up to timeout
-        /// milliseconds.
+        /// Returns null if no matching non-logger reply is found after waiting up to timeout
+        /// milliseconds in total.
         /// </summary>
         public AbletonCommand ReceiveCommand(Guid commandId, Int32 timeout)
         {
@@ -49,9 +50,9 @@ namespace Zalbevan.AbletonPlugin
             }
 
             // Start waiting for next message
-            this._messageReceived.WaitOne(timeout);
+            this.WaitForCommand(commandId, timeout);
 
-            // The event is set for a reply to any id, so after waking the id may still be absent
+            // If the timeout elapsed before a reply for this id arrived, the id is still absent
             // and the loop ends with null.
             while (true)
             {
@@ -82,6 +83,31 @@ namespace Zalbevan.AbletonPlugin
             }
 
             return null;
+        }
+
+        private void WaitForCommand(Guid commandId, Int32 timeout)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!this._receivedCommands.ContainsKey(commandId))
+            {
+                var remaining = timeout;
+                if (timeout != Timeout.Infinite)
+                {
+                    remaining = timeout - (Int32)Math.Min(stopwatch.ElapsedMilliseconds, timeout);
+                    if (remaining <= 0)
+                    {
+                        return;
+                    }
+                }
+
+                this._messageReceived.Reset();
+                if (this._receivedCommands.ContainsKey(commandId))
+                {
+                    return;
+                }
+
+                this._messageReceived.WaitOne(remaining);
+            }
         }
 
         public void WaitForAnyMessage(Int32 timeout)
