@@ -151,7 +151,10 @@ namespace Zalbevan.AbletonPlugin
                             aggregatedCommands.Add(
                                     commandWithTimeout.Command);
                             timeout = commandWithTimeout.Timeout;
-                            this._commandWithTimeoutSentSemaphore.Release();
+                            if (this._commandWithTimeoutSentSemaphore.CurrentCount == 0)
+                            {
+                                this._commandWithTimeoutSentSemaphore.Release();
+                            }
                         }
 
                         // An empty batch skips both the send and the reply wait.
@@ -226,7 +229,7 @@ namespace Zalbevan.AbletonPlugin
                 catch (Exception e)
                 {
                     Tracer.Error(e, "Failed sending command");
-                    throw;
+                    return false;
                 }
             }
 
@@ -237,9 +240,12 @@ namespace Zalbevan.AbletonPlugin
         {
             if (this._sender != null)
             {
-                // Shutdown throws on a socket that never connected, so Connect fails when the
-                // previous attempt failed.
-                this._sender.Shutdown(SocketShutdown.Both);
+                // Shutdown throws on a socket that never connected, so it is only called on a
+                // connected one.
+                if (this._sender.Connected)
+                {
+                    this._sender.Shutdown(SocketShutdown.Both);
+                }
                 this._sender.Close();
                 this._sender = null;
             }
