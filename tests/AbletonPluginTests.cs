@@ -264,7 +264,9 @@ namespace Zalbevan.Tests
         [Fact]
         public void UninstallRemovesTheScriptFolderThatInstallFills()
         {
-            var scripts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ableton Live 12 Test", "Contents", "App-Resources", "MIDI Remote Scripts", "Zalbevan");
+            // Off Windows, Live is looked for in the Applications folder, as on macOS.
+            var applicationsExisted = Directory.Exists("/Applications");
+            var scripts = Path.Combine("/Applications", "Ableton Live 12 Test", "Contents", "App-Resources", "MIDI Remote Scripts", "Zalbevan");
             Directory.CreateDirectory(Path.Combine(scripts, "Builtin", "MidiScripts"));
             try
             {
@@ -279,6 +281,10 @@ namespace Zalbevan.Tests
             finally
             {
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(scripts)))), true);
+                if (!applicationsExisted)
+                {
+                    Directory.Delete("/Applications");
+                }
             }
         }
     }

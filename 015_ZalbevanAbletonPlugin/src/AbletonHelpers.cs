@@ -97,13 +97,13 @@ namespace Zalbevan.AbletonPlugin
         }
 
         /// <summary>
-        /// Returns null when the application data folder cannot be listed.
+        /// Returns null when the Applications folder cannot be listed.
         /// </summary>
         public static List<String> GetAllAbletonAppDirsForMac()
         {
             var message = "GetAllAbletonAppDirsForMac";
             Tracer.Trace(message);
-            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var path = "/Applications";
             String[] array = null;
             try
             {
