@@ -126,7 +126,7 @@ namespace Zalbevan.AbletonPlugin
                     // Multiple values arrive joined by ';' and are split before reaching the
                     // command manager.
                     this._commandManager.RunCommand(commandName, parameter?.Split(';'));
-                    break;
+                    return;
                 case "UnfoldDevice_OnClip_Up":
                 case "UnfoldDevice_OnClip_Down":
                     // Outside the Session view this breaks to the command manager instead of
