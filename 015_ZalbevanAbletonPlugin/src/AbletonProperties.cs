@@ -41,7 +41,7 @@ namespace Zalbevan.AbletonPlugin
         /// </summary>
         public override string ToString() =>
             string.Format(
-                "{0};{1};{2};{3};{4};{5}",
+                "{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}",
                 this.Name.ToString(CultureInfo.InvariantCulture),
                 ';',
                 this.DefaultValue.ToString(CultureInfo.InvariantCulture),
