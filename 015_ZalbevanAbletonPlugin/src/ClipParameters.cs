@@ -96,16 +96,16 @@ namespace Zalbevan.AbletonPlugin
         {
             // The general entries come before the specific ones, so "Duplicate" is always at index
             // 0 of both button arrays.
-            audioClipButtons = Enumerable.Concat(GetGeneralButtons(MidiClipGroupName), GetAudioClipButtons())
+            audioClipButtons = Enumerable.Concat(GetGeneralButtons(AudioClipGroupName), GetAudioClipButtons())
                 .ToArray();
 
-            midiClipButtons = Enumerable.Concat(GetGeneralButtons(AudioClipGroupName), GetMidiClipButtons())
+            midiClipButtons = Enumerable.Concat(GetGeneralButtons(MidiClipGroupName), GetMidiClipButtons())
                 .ToArray();
 
             // MIDI clips get only the six general encoders, while audio clips get 6 + 3 = 9.
-            midiClipEncoders = GetGeneralEncoders(AudioClipGroupName);
+            midiClipEncoders = GetGeneralEncoders(MidiClipGroupName);
 
-            audioClipEncoders = Enumerable.Concat(GetGeneralEncoders(MidiClipGroupName), GetAudioClipEncoders())
+            audioClipEncoders = Enumerable.Concat(GetGeneralEncoders(AudioClipGroupName), GetAudioClipEncoders())
                                 .ToArray();
         }
     }
