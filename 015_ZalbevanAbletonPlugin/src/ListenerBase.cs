@@ -61,6 +61,10 @@ namespace Zalbevan.AbletonPlugin
                         // One accept at a time: the loop waits until the callback signals that a
                         // client was accepted before posting the next accept.
                         this.AllDone.Reset();
+                        if (this._listenerCancellationTokenSource.IsCancellationRequested)
+                        {
+                            break;
+                        }
                         this._listener.BeginAccept(AcceptCallback, _listener);
                         this.AllDone.WaitOne();
                     }
