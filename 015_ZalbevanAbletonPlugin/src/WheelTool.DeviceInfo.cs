@@ -57,9 +57,9 @@ namespace Zalbevan.AbletonPlugin
         protected override void OnEncoderEvent(DeviceEncoderEvent encoderEvent)
         {
             // No connection check here: this sends keystrokes rather than app commands. Only more
-            // than one click sends Ctrl+Minus; 1, 0 or any negative count sends Ctrl+Plus.
+            // than zero clicks backward sends Ctrl+Minus; 0 or any forward count sends Ctrl+Plus.
             this.NativeMethods.SendKeyboardShortcut(
-                        encoderEvent.Clicks > 1
+                        encoderEvent.Clicks < 0
                             ? VirtualKeyCode.Minus
                             : VirtualKeyCode.Plus,
                         ModifierKey.Control);
