@@ -171,8 +171,14 @@ namespace Zalbevan.Tests
                 "{\"Args\":[\"\"],\"CommandName\":\"IWS_CLIP_TOGGLE_PLAY_STOP\",\"Id\":null,\"Values\":[1]}",
                 "{\"Args\":[\"\"],\"CommandName\":\"launchStopButton\",\"Id\":null,\"Values\":[1]}",
                 "{\"Args\":[\"[\\\"user_library\\\"]\",\"0\"],\"CommandName\":\"LoadBrowserFolder\",\"Id\":null,\"Values\":null}",
-                "{\"Args\":[\"[\\\"user_library\\\",\\\"bass\\\"]\",\"0\"],\"CommandName\":\"LoadBrowserFolder\",\"Id\":null,\"Values\":null}",
+                "{\"Args\":[\"[\\\"user_library\\\",\\\"drums\\\"]\",\"0\"],\"CommandName\":\"LoadBrowserFolder\",\"Id\":null,\"Values\":null}",
             }.OrderBy(c => c), received.Select(c => c.Contains("IWS_GET_SELECTED_CLIP_NAME") ? "IWS_GET_SELECTED_CLIP_NAME" : c).OrderBy(c => c));
+
+            // In a subfolder, Fn turned backward asks for its parent.
+            this._live.SendEvent("FolderLoaded", "{\"children\":[{\"name\":\"Kick\",\"display_name\":\"Kick\",\"is_folder\":false,\"uri\":\"kick\"}],\"total_pages\":1,\"path\":[\"user_library\",\"drums\"],\"page\":0}");
+            Thread.Sleep(300);
+            browser.ProcessEncoderEvent(new DeviceEncoderEvent(-1, isFnPressed: true));
+            Assert.Equal("{\"Args\":[\"[\\\"user_library\\\"]\",\"0\"],\"CommandName\":\"LoadBrowserFolder\",\"Id\":null,\"Values\":null}", this.Received(9)[8]);
         }
 
         [Fact]

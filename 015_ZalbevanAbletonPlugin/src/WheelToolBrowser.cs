@@ -115,7 +115,7 @@ namespace Zalbevan.AbletonPlugin
             {
                 if (encoderEvent.Clicks > 0)
                 {
-                    if (this.SelectedItem.IsFolder)
+                    if (this.SelectedItem?.IsFolder == true)
                     {
                         this._abletonBrowserManager.LoadBrowserFolder(this.SelectedItemPath, 0);
                     }
@@ -144,9 +144,9 @@ namespace Zalbevan.AbletonPlugin
             switch (touchEvent.EventType)
             {
                 case DeviceTouchEventType.DragStart:
-                    // A drag starting with negative DeltaY passes zero, which leaves the selection
-                    // unchanged; any other drag moves up by one.
-                    this.ChangeSelection(touchEvent.DeltaY < 0 ? 0 : -1);
+                    // A drag starting with negative DeltaY moves down by one; any other drag moves
+                    // up by one.
+                    this.ChangeSelection(touchEvent.DeltaY < 0 ? 1 : -1);
                     break;
                 case DeviceTouchEventType.Tap:
                     if (!String.IsNullOrEmpty(selectedItem?.Uri))
@@ -199,7 +199,7 @@ namespace Zalbevan.AbletonPlugin
                     this.ChangeSelection(1);
                     break;
                 case "loadItem":
-                    if (selectedItem.IsFolder)
+                    if (selectedItem?.IsFolder == true)
                     {
                         this._abletonBrowserManager.LoadBrowserFolder(this.SelectedItemPath, 0);
                     }
@@ -216,7 +216,7 @@ namespace Zalbevan.AbletonPlugin
                     this._abletonBrowserManager.LoadBrowserFolder(this._rootPath, 0);
                     break;
                 case "preview":
-                    if (selectedItem.Loadable)
+                    if (selectedItem?.Loadable == true)
                     {
                         this._abletonBrowserManager.PreviewBrowserItem(this.SelectedItemPath);
                     }
@@ -226,7 +226,7 @@ namespace Zalbevan.AbletonPlugin
                     this._abletonBrowserManager.StopItemPreview();
                     break;
                 case "loadItemButton":
-                    if (selectedItem.Loadable)
+                    if (selectedItem?.Loadable == true)
                     {
                         this._abletonBrowserManager.LoadBrowserItem(this.SelectedItemPath);
                     }
@@ -331,13 +331,14 @@ namespace Zalbevan.AbletonPlugin
             if (folder.Page > 0)
             {
                 this._folder.Children.AddRange(folder.Children);
+                this._folder.Page = folder.Page;
             }
             else
             {
                 this._folder = folder;
                 // Index 1 is the item directly after the back entry that AddBackButton inserts at
-                // position 1.
-                this._selectedIndex = this.HasPrevFolder && this._folder.Children.Count > 0 ? 0 : 1;
+                // position 0.
+                this._selectedIndex = this.HasPrevFolder && this._folder.Children.Count > 0 ? 1 : 0;
 
                 if (this.HasPrevFolder)
                 {
@@ -353,7 +354,7 @@ namespace Zalbevan.AbletonPlugin
             if (abletonEvent.EventName == "currentSong")
             {
                 // A new song may change the library, so the browser returns to the root listing.
-                this._abletonBrowserManager.LoadBrowserFolder(_rootFolder.Path, 0);
+                this._abletonBrowserManager.LoadBrowserFolder(this._rootPath, 0);
             }
         }
 
@@ -369,9 +370,9 @@ namespace Zalbevan.AbletonPlugin
                 return this._rootPath;
             }
 
-            // Drops the first path element, so the parent path is the current path with its head
-            // removed; for example, [a, b, c] gives [b, c].
-            return new List<string>(this._folder.Path.GetRange(1, this._folder.Path.Count - 1));
+            // Drops the last path element, so the parent path is the current path with its tail
+            // removed; for example, [a, b, c] gives [a, b].
+            return new List<string>(this._folder.Path.GetRange(0, this._folder.Path.Count - 1));
         }
 
         private List<String> GetSelectedItemPath()
@@ -399,7 +400,7 @@ namespace Zalbevan.AbletonPlugin
             // element do.
             if ((folder.Path?.Count ?? 1) > 1)
             { // Add back button if not in root folder
-                folder.Children.Insert(1, new BrowserItem("<< Back", false, true, WheelToolBrowser.PrevFolderUri));
+                folder.Children.Insert(0, new BrowserItem("<< Back", false, true, WheelToolBrowser.PrevFolderUri));
             }
 
             return folder;
