@@ -40,7 +40,8 @@ namespace Zalbevan.VMixPlugin
         protected override void OnEncoderEvent(DeviceEncoderEvent encoderEvent)
         {
             // Each encoder click is passed as diff to the InputPositionByKey adjustment for the
-            // selected input's key. With no selection this throws a null reference.
+            // selected input's key. With no selection the turn is ignored.
+            if (this._selectedInput == null) { return; }
             this._plugin.ApplyAdjustment("InputPositionByKey", this._selectedInput.Key, encoderEvent.Clicks);
         }
 
