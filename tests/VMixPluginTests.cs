@@ -389,7 +389,7 @@ namespace Zalbevan.Tests
             Assert.Equal(new[] { "FUNCTION Cut Input=" + key }, this.Press(Folder, "Cut"));
             Assert.Equal(2, this.Application.Active);
             Assert.Equal(new[] { "FUNCTION SetVolume Value=%2b%3d-2&Input=" + key }, this.Turn(Folder, -2, "SetVolumeByKey"));
-            Assert.Equal(new[] { "FUNCTION Audio &Input=" + key }, this.Press(Folder, "SetVolumeByKey"));
+            Assert.Equal(new[] { "FUNCTION Audio Input=" + key }, this.Press(Folder, "SetVolumeByKey"));
 
             // Loop is set from the known state, then the state is asked again.
             var loop = this.Plugin.VMixAppState.Inputs[1].Loop;

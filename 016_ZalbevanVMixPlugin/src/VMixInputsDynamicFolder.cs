@@ -37,9 +37,9 @@ namespace Zalbevan.VMixPlugin
                     this.VMixPlugin.RequestAppState();
                     return;
                 case "SetVolumeByKey":
-                    // The "&" before Input makes this a separate query term after the function
-                    // name.
-                    this.Plugin.RunCommand("DynamicFolderCommand", "Audio" + " &Input=" + this.SelectedInput.Key);
+                    // Input follows the function name in the same form as the other input
+                    // commands.
+                    this.Plugin.RunCommand("DynamicFolderCommand", "Audio" + " Input=" + this.SelectedInput.Key);
                     return;
                 case "Transition1":
                 case "Transition2":
