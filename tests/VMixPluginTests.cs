@@ -349,15 +349,15 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void InputBalanceMovesThePreviewByHundredthsAndOnlyTheStepIsClamped()
+        public void InputBalanceMovesThePreviewByHundredthsAndIsClamped()
         {
             this.SetPreview(1);
             this.Press("ResetInputBalance");
             this.Plugin.VMixAppState.Inputs[0].Balance = 0;
             Assert.Equal(new[] { "FUNCTION SetBalance Value=0.03" }, this.Turn("InputBalance", 3));
             Assert.Equal(0.03, this.Application.GetInput(1).Balance);
-            Assert.Equal(new[] { "FUNCTION SetBalance Value=-0.97" }, this.Turn("InputBalance", -300));
-            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1.97" }, this.Turn("InputBalance", -300));
+            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1" }, this.Turn("InputBalance", -300));
+            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1" }, this.Turn("InputBalance", -300));
             Assert.Equal(-1, this.Application.GetInput(1).Balance);
         }
 

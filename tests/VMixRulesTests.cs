@@ -111,7 +111,7 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void BalanceBeforeAnyStateIsOnlyLoggedAndOnlyItsStepIsClamped()
+        public void BalanceBeforeAnyStateIsOnlyLoggedAndIsClamped()
         {
             var plugin = Load();
             Assert.Contains(LineTraceListener.TraceOf(() => plugin.ExecuteAction("InputBalance", null, 3)), l => l.Contains("VMix ApplyAdjustment error"));
@@ -123,9 +123,9 @@ namespace Zalbevan.Tests
             plugin.ExecuteAction("InputBalance", null, 300);
             Assert.Equal(1, input.Balance, 6);
             plugin.ExecuteAction("InputBalance", null, 5);
-            Assert.Equal(1.05, input.Balance, 6);
+            Assert.Equal(1, input.Balance, 6);
             plugin.ExecuteAction("InputBalance", null, -1000);
-            Assert.Equal(0.05, input.Balance, 6);
+            Assert.Equal(-1, input.Balance, 6);
         }
 
         [Fact]

@@ -114,10 +114,10 @@ namespace Zalbevan.VMixPlugin
                     // Preview is 1-based while Inputs is 0-based, so preview 1 maps to Inputs[0].
                     // A preview outside the list throws and is only logged.
                     var selectedInput = this.VMixAppState.Inputs[this.VMixAppState.Preview - 1];
-                    // Each click moves the balance by 0.01, and one call's step is clamped to the
-                    // range -1..1. For example, diff 5 gives +0.05 and diff 300 gives +1. Only the
-                    // step is clamped, not the accumulated balance.
-                    selectedInput.Balance += Math.Min(Math.Max(0.01 * diff, -1), 1);
+                    // Each click moves the balance by 0.01, and the resulting balance is clamped to
+                    // the range -1..1. For example, diff 5 gives +0.05 and diff 300 reaches at most
+                    // 1.
+                    selectedInput.Balance = Math.Min(Math.Max(selectedInput.Balance + 0.01 * diff, -1), 1);
 
                     // The invariant culture keeps the decimal separator a dot, so 0.25 is sent as
                     // "0.25" whatever the machine locale.
