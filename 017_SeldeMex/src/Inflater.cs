@@ -385,9 +385,16 @@ internal sealed class Inflater
 
 		internal void ReadBytes(byte[] buffer, int offset, int count)
 		{
-			int read = stream.Read(buffer, offset, count);
-			// position is kept in bits, so the byte count is scaled accordingly.
-			position += read << _.ReadInt(3);
+			int read;
+			while (count > _.ReadInt(0) && (read = stream.Read(buffer, offset, count)) > _.ReadInt(0))
+			{
+				// position is kept in bits, so the byte count is scaled accordingly.
+				position += read << _.ReadInt(3);
+				offset += read;
+				count -= read;
+			}
+			if (count > _.ReadInt(0))
+				throw new EndOfStreamException();
 		}
 
 		private uint bitBuffer;
