@@ -72,12 +72,12 @@ namespace Zalbevan.SeldeMex
             {
                 var response = await System.Threading.Tasks.Task.Run(async () => await this.HttpClient.GetAsync("/api/1.0/me").ConfigureAwait(false)).ConfigureAwait(false);
 
-                Action<HttpResponseMessage> readReturnedList = async httpResponseMessage =>
+                Func<HttpResponseMessage, Task> readReturnedList = async httpResponseMessage =>
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
                     returnedList = JsonConvert.DeserializeObject<Dictionary<string, long>>(content);
                 };
-                readReturnedList(response);
+                await readReturnedList(response).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -94,11 +94,11 @@ namespace Zalbevan.SeldeMex
             {
                 var response = await System.Threading.Tasks.Task.Run(async () => await this.HttpClient.GetAsync("/api/1.0/device/licences/info?page=0").ConfigureAwait(false)).ConfigureAwait(false);
 
-                Action<HttpResponseMessage> readDevices = async httpResponseMessage =>
+                Func<HttpResponseMessage, Task> readDevices = async httpResponseMessage =>
                 {
                     deserializedResponse = JsonConvert.DeserializeObject<Tuple<List<ZalbevanDeviceWithLicenses>, int>>(await httpResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false));
                 };
-                readDevices(response);
+                await readDevices(response).ConfigureAwait(false);
 
                 // Failures here are logged and rethrown, so the caller sees the exception rather
                 // than a default tuple.
