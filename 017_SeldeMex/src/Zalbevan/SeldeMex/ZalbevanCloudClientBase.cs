@@ -179,9 +179,9 @@ namespace Zalbevan.SeldeMex
                             Tracer.Trace("ZalbevanCloudClientBase.ExecuteSignIn() : About to call HttpClient.SendAsync");
                             return response;
                         },
-                        async (httpResponseMessage) =>
+                        (httpResponseMessage) =>
                         {
-                            var response = await httpResponseMessage.Content.ReadAsStringAsync();
+                            var response = httpResponseMessage.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                             var loginResponse = JsonConvert.DeserializeObject<SuccessfulAuthResponse>(response);
                             Tracer.Trace("ZalbevanCloudClientBase.ExecuteSignIn(): Received successful result from HttpClient.SendAsync");
                             // The token is stored and applied before the credentials are saved. If
