@@ -48,10 +48,13 @@ namespace Zalbevan
                     if (File.Exists(versionFile))
                     {
                         // ProductVersion comes from the file's version resource and can be null,
-                        // which is then returned as is.
+                        // in which case the installed-version record is used instead.
                         FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(versionFile);
                         Tracer.Trace(@"[LightroomApplication] GetInstalledApplicationVersion. File version: " + versionInfo.ProductVersion + ".");
-                        return versionInfo.ProductVersion;
+                        if (!String.IsNullOrEmpty(versionInfo.ProductVersion))
+                        {
+                            return versionInfo.ProductVersion;
+                        }
                     }
 
                     Tracer.Trace(@"[LightroomApplication] GetInstalledApplicationVersion. No version file.");
