@@ -116,9 +116,9 @@ namespace Zalbevan
                 }
                 else
                 {
-                    // Strips the "%ProgramData%" token and a trailing ",0" before checking the
-                    // path, so the token is removed rather than expanded to a real folder.
-                    programStartMenuEntry = programStartMenuEntry.Replace("%ProgramData%", "").Replace(",0", "").Trim();
+                    // Expands the "%ProgramData%" token to its real folder and strips a trailing
+                    // ",0" before checking the path.
+                    programStartMenuEntry = Environment.ExpandEnvironmentVariables(programStartMenuEntry).Replace(",0", "").Trim();
                 }
                 // An empty string means the entry was not found; later Path.Combine calls then
                 // give paths relative to the working directory.
