@@ -37,7 +37,7 @@ namespace Zalbevan
                     this.NativeMethods.SendKeyboardShortcut(deviceTouchEvent.DeltaX < 0 ? VirtualKeyCode.LeftArrow : VirtualKeyCode.RightArrow, ModifierKey.Control);
                     break;
                 case DeviceTouchEventType.SwipeRight:
-                    this.NativeMethods.SendKeyboardShortcut(deviceTouchEvent.DeltaY < 0 ? VirtualKeyCode.Up : VirtualKeyCode.Minus, ModifierKey.Control);
+                    this.NativeMethods.SendKeyboardShortcut(deviceTouchEvent.DeltaY < 0 ? VirtualKeyCode.Plus : VirtualKeyCode.Minus, ModifierKey.Control);
                     break;
                 // Touch events other than these two swipes send no shortcut.
                 default:
