@@ -44,6 +44,9 @@ namespace Zalbevan
         [DllImport("kernel32.dll")]
         private static extern uint SetThreadExecutionState(uint esFlags);
 
+        [DllImport("user32.dll")]
+        private static extern short GetKeyState(int nVirtKey);
+
         private const uint ES_CONTINUOUS = 0x80000000;
 
         private const uint ES_SYSTEM_REQUIRED = 0x00000001;
@@ -1625,8 +1628,8 @@ namespace Zalbevan
 
             void CheckKey(ModifierKey modifierKey, Keys windowsKey)
             {
-                // Every bit of windowsKey must be present in the current modifiers. Both Win keys
-                // map to Meta, and OR-ing makes a second match change nothing.
+                // Every bit of windowsKey must be present in the current modifiers. The Win keys
+                // are not modifier bits, so their key state is read separately for Meta.
                 if (windowsKey == (windowsKeys & windowsKey))
                 {
                     modifierKeys |= modifierKey;
@@ -1636,8 +1639,10 @@ namespace Zalbevan
             CheckKey(ModifierKey.Shift, Keys.Shift);
             CheckKey(ModifierKey.Control, Keys.Control);
             CheckKey(ModifierKey.Alt, Keys.Alt);
-            CheckKey(ModifierKey.Meta, Keys.LWin);
-            CheckKey(ModifierKey.Meta, Keys.RWin);
+            if (((GetKeyState((Int32)Keys.LWin) | GetKeyState((Int32)Keys.RWin)) & 0x8000) != 0)
+            {
+                modifierKeys |= ModifierKey.Meta;
+            }
 
             Tracer.Trace($"Modifier keys '{windowsKeys}'");
             Tracer.Trace($"Modifier keys '{modifierKeys}'");
