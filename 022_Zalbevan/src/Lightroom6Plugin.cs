@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Zalbevan;
 
@@ -1238,8 +1239,7 @@ namespace Zalbevan
 		/// <returns>Unescaped message</returns>
 		internal static String Unescape(String message)
 		{
-			message = message.Replace("\\n", "\n");
-			message = message.Replace("\\\\", "\\");
+			message = Regex.Replace(message, @"\\(\\|n)", m => m.Groups[1].Value == "n" ? "\n" : "\\");
 			return message;
 		}
 
