@@ -657,7 +657,7 @@ local function setCropAspectRatio(cropAspectRatio)
 
     else
     
-        if oldh < cropAspectRatio*oldh then 
+        if oldh < cropAspectRatio*oldw then 
             dif = (oldw-oldh/cropAspectRatio)/2 
             dir = -1
         else
