@@ -157,7 +157,7 @@ namespace Zalbevan
             while (this._isRunning)
             {
                 // Connect to the front end adapter
-                while (true)
+                while (this._isRunning)
                 {
                     // Reads the receiver port only while the editor is running, retrying every 5
                     // seconds until both hold.
@@ -177,7 +177,7 @@ namespace Zalbevan
                 // between attempts.
                 Thread.Sleep(500);
 
-                while (true)
+                while (this._isRunning)
                 {
                     this._serverSocket = ConnectToPort("2", "sender");
                     if (this._serverSocket != null)
@@ -186,6 +186,12 @@ namespace Zalbevan
                         break;
                     }
                     Thread.Sleep(500);
+                }
+
+                if (!this._isRunning)
+                {
+                    this.ReleaseSockets();
+                    break;
                 }
 
                 // Create a new wait handle
@@ -306,11 +312,14 @@ namespace Zalbevan
             }
 
             var bytesRead = 0;
+            var available = 0;
+            var socket = this._serverSocket;
             try
             {
                 // Call EndReceive
-                bytesRead = this._serverSocket?.EndReceive(asyncResult) ?? 0;
+                bytesRead = socket?.EndReceive(asyncResult) ?? 0;
                 Tracer.Trace($"Received {bytesRead} bytes");
+                available = socket?.Available ?? 0;
             }
             catch (Exception e)
             {
@@ -333,14 +342,17 @@ namespace Zalbevan
             this._serverMessage.Append(Encoding.UTF8.GetString(this._serverMessageBuffer, 0, bytesRead));
 
             // We may have all - or part - of the message
-            if (asyncResult.IsCompleted && this._serverSocket.Available == 0)
+            if (asyncResult.IsCompleted && available == 0)
             {
                 // A batch is handled only when no more bytes are pending, so messages split across
                 // reads are joined first; each line is one message.
-                var message = this._serverMessage.ToString().TrimEnd('\n');
+                var buffered = this._serverMessage.ToString();
+                var complete = buffered.LastIndexOf('\n') + 1;
+                var message = buffered.Substring(0, complete).TrimEnd('\n');
                 Tracer.Trace($"Received {this.GetExtract(message)}");
 
                 this._serverMessage.Clear();
+                this._serverMessage.Append(buffered.Substring(complete));
                 foreach (var response in message.Split('\n', StringSplitOptions.RemoveEmptyEntries))
                 {
                     try
@@ -357,7 +369,15 @@ namespace Zalbevan
             }
 
             // Loop
-            this._serverSocket.BeginReceive(this._serverMessageBuffer, 0, this._serverMessageBuffer.Length, SocketFlags.None, new AsyncCallback(this.ReceiveCallback), this);
+            try
+            {
+                socket.BeginReceive(this._serverMessageBuffer, 0, this._serverMessageBuffer.Length, SocketFlags.None, new AsyncCallback(this.ReceiveCallback), this);
+            }
+            catch (Exception e)
+            {
+                Tracer.Warning("Client disconnected abnormally: '" + e.Message + "'");
+                this._receivingLoopResetEvent.Set();
+            }
         }
 
         /// <summary>
