@@ -247,6 +247,8 @@ namespace Zalbevan
             var showDebugDialogs = Control.ModifierKeys == (Keys.Control | Keys.Shift);
 
             var logFileEnabled = Tracer.IsLogFileEnabled();
+            this.enableTracingToolStripMenuItem.Visible = !logFileEnabled;
+            this.disableTracingToolStripMenuItem.Visible = logFileEnabled;
             this.troubleshooterToolStripMenuItem.Visible = showDebugDialogs;
             this.experimentalToolStripMenuItem.Visible = showDebugDialogs;
         }
@@ -489,7 +491,6 @@ namespace Zalbevan
 
         public void SendKey(char keyChar, ModifierKey modifierKeys = ModifierKey.None)
         {
-            _nativeApi.GetNativeMethods().SendKeyboardShortcut(keyChar, modifierKeys);
             this.ExecuteThreadSafe(() =>
             {
                 _nativeApi.GetNativeMethods().SendKeyboardShortcut(keyChar, modifierKeys);
