@@ -25,34 +25,39 @@ namespace Zalbevan
                 thisApplication.Hide();
             }
 
-            // OrderBy is lazy and re-evaluated by each loop, and both loops see the same order.
-            var screens = Screen.AllScreens.OrderBy(s => s.Bounds.X);
-            Int32 width = 0, height = 0;
-            foreach (var screen in screens)
+            try
             {
-                width += screen.Bounds.Width;
-                height = Math.Max(height, screen.Bounds.Height);
-            }
-
-            using (var bmp = new Bitmap(width, height))
-            {
-                Int32 offset = 0;
+                // OrderBy is lazy and re-evaluated by each loop, and both loops see the same order.
+                var screens = Screen.AllScreens.OrderBy(s => s.Bounds.X);
+                Int32 width = 0, height = 0;
                 foreach (var screen in screens)
                 {
-                    using (var graphics = Graphics.FromImage(bmp))
-                    {
-                        graphics.CopyFromScreen(screen.Bounds.X, screen.Bounds.Y, offset, 0, bmp.Size, CopyPixelOperation.SourceCopy);
-                    }
-
-                    offset += screen.Bounds.Width;
+                    width += screen.Bounds.Width;
+                    height = Math.Max(height, screen.Bounds.Height);
                 }
 
-                bmp.Save(fileName, ImageFormat.Png);
-            }
+                using (var bmp = new Bitmap(width, height))
+                {
+                    Int32 offset = 0;
+                    foreach (var screen in screens)
+                    {
+                        using (var graphics = Graphics.FromImage(bmp))
+                        {
+                            graphics.CopyFromScreen(screen.Bounds.X, screen.Bounds.Y, offset, 0, bmp.Size, CopyPixelOperation.SourceCopy);
+                        }
 
-            if (hideThisApplication)
+                        offset += screen.Bounds.Width;
+                    }
+
+                    bmp.Save(fileName, ImageFormat.Png);
+                }
+            }
+            finally
             {
-                thisApplication.Show();
+                if (hideThisApplication)
+                {
+                    thisApplication.Show();
+                }
             }
         }
     }
