@@ -727,14 +727,16 @@ namespace Zalbevan
       /// </summary>
       private void UpdatePhotoshopActions(string actionRaw)
       {
-         var knownActions = new List<PluginAction>(this.Actions);
+         var knownActions = new List<PluginAction>(this.Actions.Where(a => !a.Name.Contains("action:")));
+         var previousNames = new HashSet<String>(this.Actions.Where(a => a.Name.Contains("action:")).Select(a => a.Name));
          var items = new List<PluginModeLayoutItem>();
 
          var actionsRaw = RawPSActionsToActions(actionRaw); ;
          foreach (var item in actionsRaw)
          {
             knownActions.Add(item);
-            items.Add(new PluginModeLayoutItem(item.Name, "", new DeviceControl[] { }, this._deviceControlsButtons));
+            if (!previousNames.Contains(item.Name))
+               items.Add(new PluginModeLayoutItem(item.Name, "", new DeviceControl[] { }, this._deviceControlsButtons));
          }
 
          this.Actions = knownActions.ToArray();
@@ -1496,8 +1498,8 @@ namespace Zalbevan
 
       /// <summary>
       /// Dial deltas are passed through unchanged for zoom, active layer and both blend modes. In
-      /// arrows state only the sign counts: one key per event, so diff -3 sends a single Up.
-      /// ArrowUpDown in ApplyAdjustment maps a negative diff to Down instead.
+      /// arrows state only the sign counts: one key per event, so diff -3 sends a single Left.
+      /// ArrowLeftRight in ApplyAdjustment maps the sign the same way.
       /// </summary>
       private void HandleControlDialAdjustment(Int32 diff)
       {
@@ -1508,9 +1510,9 @@ namespace Zalbevan
                break;
             case ControlDialState.arrows:
                if (diff < 0)
-                  this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Up);
+                  this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Left);
                else
-                  this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Down);
+                  this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Right);
                break;
             case ControlDialState.layerUpDown:
                this._photoshopConnection.PutDeltaMessage("activelayer", diff);
@@ -1564,8 +1566,8 @@ namespace Zalbevan
                break;
 
             case "ArrowUpDown":
-               // A negative diff sends Down here. The control dial's arrows state maps a negative
-               // diff to Up.
+               // A negative diff sends Down here. The control dial's arrows state sends Left and
+               // Right instead.
                if (diff < 0)
                   this.ClientApplication.SendKeyboardShortcut(VirtualKeyCode.Down);
                else
