@@ -38,7 +38,15 @@ namespace Zalbevan
             var text = File.ReadAllText(path);
             // The version value is discarded. The call matters only because it throws when the
             // root shortcuts tag is missing.
-            ReadVersion(text);
+            try
+            {
+                ReadVersion(text);
+            }
+            catch (XmlException e)
+            {
+                Tracer.Error($"file '{path}' loading failed: {e}");
+                return all;
+            }
 
             var data = ReadCommandsAndTools(path);
             commandActions.AddRange(data.Item1);
@@ -148,7 +156,7 @@ namespace Zalbevan
                     // same id, taken from the In command.
                     if (name.EndsWith(" In"))
                     {
-                        var baseName = name.TrimEnd(" In".ToCharArray());
+                        var baseName = name.Substring(0, name.Length - " In".Length);
 
                         var sourcePlus = node.ChildNodes[0].InnerText;
 
