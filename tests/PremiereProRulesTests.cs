@@ -43,7 +43,7 @@ namespace Zalbevan.Tests
                 "global|Any|cmd.clip.multicam.enable|Enable Multi-Camera",
                 "global|Any|cmd.clip.speed|Speed...",
                 "global|Any|app.quit|&Quit",
-                " panel|My Group|cmd.panel.show|uif.window.Color\r",
+                " panel|My Group|uif.window.Color|Color\r",
                 "bad|line",
                 "a|b|c|d|e"));
             var plugin = LoadPlugin();
@@ -56,7 +56,7 @@ namespace Zalbevan.Tests
                         ("global_cmd.clip.multicam.enable", "Enable Multi-Camera", "Clip / Multi-Camera"),
                         ("global_cmd.clip.speed", "Speed", "Clip"),
                         ("global_app.quit", "Quit", "Application"),
-                        ("panel_cmd.panel.show", "Lumetri Color", "My Group"),
+                        ("panel_uif.window.Color", "Lumetri Color", "My Group"),
                     },
                     plugin.ListActionParameterValues("Commands").Select(p => (p.Value, p.DisplayName, p.GroupName)));
             }

@@ -247,9 +247,9 @@ namespace Zalbevan
                 var displayName = words[3];
                 // Replaces the display name with the menu text from the EVE files when the id is
                 // known there.
-                if (nameDictionary.ContainsKey(displayName))
+                if (nameDictionary.ContainsKey(words[2]))
                 {
-                    displayName = nameDictionary[displayName];
+                    displayName = nameDictionary[words[2]];
                 }
 
                 // Global commands are grouped by their id prefix; others keep the group column
