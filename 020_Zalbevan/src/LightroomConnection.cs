@@ -135,7 +135,7 @@ namespace Zalbevan
                 Thread.Sleep(550);
                 
                 // Connect to the server socket through which the plugin sends messages
-                while (true)
+                while (this._isRunning)
                 {
                     this._serverSocket = CreateClientSocket(Constants.ClientPortFileName, Constants.ServerPortFileName);
 
@@ -146,6 +146,13 @@ namespace Zalbevan
                     }
 
                     Thread.Sleep(550);
+                }
+
+                // Disconnect ends this wait too.
+                if (this._serverSocket == null)
+                {
+                    this.ReleaseSockets();
+                    break;
                 }
 
                 // This must be reset before the first BeginReceive, because a set left over from
@@ -205,10 +212,13 @@ namespace Zalbevan
             }
 
             var numBytes = 0;
+            var available = 0;
+            var socket = this._serverSocket;
             try
             {
-                numBytes = this._serverSocket?.EndReceive(asyncResult) ?? 0;
+                numBytes = socket?.EndReceive(asyncResult) ?? 0;
                 Tracer.Trace($"Receive callback, received (bytes): {numBytes}");
+                available = socket?.Available ?? 0;
             }
             catch (Exception ex)
             {
@@ -231,9 +241,13 @@ namespace Zalbevan
             // Messages are parsed only once no further bytes are queued on the socket. A read that
             // ends in the middle of a message keeps its text in _serverMessage until a later
             // callback finds the socket drained.
-            if (asyncResult.IsCompleted && this._serverSocket.Available == 0)
+            if (asyncResult.IsCompleted && available == 0)
             {
-                var data = this._serverMessage.ToString().TrimEnd(Constants.NewLineChar);
+                // Text after the last newline is the start of a message still on its way, and
+                // stays in _serverMessage.
+                var buffered = this._serverMessage.ToString();
+                var complete = buffered.LastIndexOf(Constants.NewLineChar) + 1;
+                var data = buffered.Substring(0, complete).TrimEnd(Constants.NewLineChar);
                 Tracer.Trace($"Received: {StringExtensions.GetExtract(data, 512)}");
                 // One read can hold several newline-terminated messages. Empty entries are
                 // dropped, and each message is processed separately so that one bad message does
@@ -251,17 +265,26 @@ namespace Zalbevan
                     }
                 }
                 this._serverMessage.Clear();
+                this._serverMessage.Append(buffered.Substring(complete));
             }
 
             // Each callback re-arms the next receive, so exactly one receive is pending while
             // connected.
-            this._serverSocket.BeginReceive(
-                this._serverMessageBuffer,
-                0,
-                this._serverMessageBuffer.Length,
-                SocketFlags.None,
-                ReceiveCallback,
-                this);
+            try
+            {
+                socket.BeginReceive(
+                    this._serverMessageBuffer,
+                    0,
+                    this._serverMessageBuffer.Length,
+                    SocketFlags.None,
+                    ReceiveCallback,
+                    this);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, "Error reading data from plugin");
+                this._receivingLoopResetEvent.Set();
+            }
         }
 
         private void ProcessResponse(string response)
