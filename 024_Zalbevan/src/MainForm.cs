@@ -28,6 +28,8 @@ namespace Zalbevan
         const uint ES_DISPLAY_REQUIRED = 0x00000002;
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern uint SetThreadExecutionState(uint esFlags);
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern short GetKeyState(int nVirtKey);
 
         private bool _updateAvailable;
 
@@ -522,9 +524,11 @@ namespace Zalbevan
             CheckKey(ModifierKey.Shift, Keys.Shift);
             CheckKey(ModifierKey.Control, Keys.Control);
             CheckKey(ModifierKey.Alt, Keys.Alt);
-            // Both Windows keys map to the same Meta flag.
-            CheckKey(ModifierKey.Meta, Keys.LWin);
-            CheckKey(ModifierKey.Meta, Keys.RWin);
+            // The Windows keys are not modifier bits, so their key state is read for Meta.
+            if(((GetKeyState((Int32)Keys.LWin) | GetKeyState((Int32)Keys.RWin)) & 0x8000) != 0)
+            {
+                modifierKeys |= ModifierKey.Meta;
+            }
 
             Tracer.Trace($"Modifier keys '{windowsKeys}'");
             Tracer.Trace($"Modifier keys '{modifierKeys}'");
