@@ -3,6 +3,7 @@ namespace Zalbevan
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Text.RegularExpressions;
     using System.Threading.Tasks;
 
     public class LightroomPlugin : Plugin
@@ -628,8 +629,7 @@ namespace Zalbevan
 
         static internal String CommandUnescapeString(String message)
         {
-            message = message.Replace("\\n", "\n");
-            message = message.Replace("\\\\", "\\");
+            message = Regex.Replace(message, @"\\(\\|n)", m => m.Groups[1].Value == "n" ? "\n" : "\\");
 
             return message;
         }
