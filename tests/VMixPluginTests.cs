@@ -349,15 +349,15 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void InputBalanceMovesThePreviewByHundredthsAndOnlyTheStepIsClamped()
+        public void InputBalanceMovesThePreviewByHundredthsAndIsClamped()
         {
             this.SetPreview(1);
             this.Press("ResetInputBalance");
             this.Plugin.VMixAppState.Inputs[0].Balance = 0;
             Assert.Equal(new[] { "FUNCTION SetBalance Value=0.03" }, this.Turn("InputBalance", 3));
             Assert.Equal(0.03, this.Application.GetInput(1).Balance);
-            Assert.Equal(new[] { "FUNCTION SetBalance Value=-0.97" }, this.Turn("InputBalance", -300));
-            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1.97" }, this.Turn("InputBalance", -300));
+            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1" }, this.Turn("InputBalance", -300));
+            Assert.Equal(new[] { "FUNCTION SetBalance Value=-1" }, this.Turn("InputBalance", -300));
             Assert.Equal(-1, this.Application.GetInput(1).Balance);
         }
 
@@ -389,7 +389,7 @@ namespace Zalbevan.Tests
             Assert.Equal(new[] { "FUNCTION Cut Input=" + key }, this.Press(Folder, "Cut"));
             Assert.Equal(2, this.Application.Active);
             Assert.Equal(new[] { "FUNCTION SetVolume Value=%2b%3d-2&Input=" + key }, this.Turn(Folder, -2, "SetVolumeByKey"));
-            Assert.Equal(new[] { "FUNCTION Audio &Input=" + key }, this.Press(Folder, "SetVolumeByKey"));
+            Assert.Equal(new[] { "FUNCTION Audio Input=" + key }, this.Press(Folder, "SetVolumeByKey"));
 
             // Loop is set from the known state, then the state is asked again.
             var loop = this.Plugin.VMixAppState.Inputs[1].Loop;
