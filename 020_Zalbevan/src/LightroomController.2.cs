@@ -6,9 +6,9 @@ namespace Zalbevan
     using System.Linq;
 
     /// <summary>
-    /// The other half of the controller, which the first commit lacks: its constructor, the tool
-    /// selection, the module test, the before/after view, the cached mask lookups and the names of
-    /// the masking commands. Its scripts are hidden text like those of the first half.
+    /// The other half of the controller: its constructor, the tool selection, the module test, the
+    /// before/after view, the cached mask lookups and the names of the masking commands. Its
+    /// scripts are hidden text like those of the first half.
     /// </summary>
     public partial class LightroomController
     {
@@ -37,8 +37,8 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Selects a tool of the develop module; its script is hidden text that the first commit
-        /// lacks, so the empty script is sent, as the hidden scripts are.
+        /// Selects a tool of the develop module; its script is hidden text that is not here, so the
+        /// empty script is sent, as the hidden scripts are.
         /// </summary>
         public void SelectTool(String toolName)
         {

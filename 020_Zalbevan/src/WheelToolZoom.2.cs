@@ -3,8 +3,7 @@ namespace Zalbevan
     using System;
 
     /// <summary>
-    /// The other half of the zoom wheel tool, which the first commit lacks: its name, description
-    /// and image.
+    /// The other half of the zoom wheel tool: its name, description and image.
     /// </summary>
     public partial class WheelToolZoom
     {

@@ -5,7 +5,7 @@ namespace Zalbevan.WheelTools
     using Zalbevan.Devices.RalvivioDevices;
 
     /// <summary>
-    /// The other half of the masking wheel tool, which the first commit lacks.
+    /// The other half of the masking wheel tool.
     /// </summary>
     partial class WheelToolMasking
     {
