@@ -229,7 +229,7 @@ internal sealed class Inflater
 			int literalCount = reader.ReadBits(_.ReadInt(6)) + _.ReadInt(1432);
 			int distanceCount = reader.ReadBits(_.ReadInt(6)) + _.ReadInt(1);
 			int codeLengthCount = reader.ReadBits(_.ReadInt(4)) + _.ReadInt(4);
-			int[] order = DeflateEncoder.FixedLiteralLengths;
+			int[] order = DeflateEncoder.CodeLengthOrder;
 			int[] codeLengths = new int[_.ReadInt(1395)];
 
 			// Code-length code lengths are stored in the permutation given by order. Only the
