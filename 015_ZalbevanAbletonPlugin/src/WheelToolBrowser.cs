@@ -241,11 +241,6 @@ namespace Zalbevan.AbletonPlugin
 
         protected override BitmapImage CreateImage()
         {
-            if (this._folder.Children.Count == 1)
-            {
-                _ = this._folder.Children[0].Uri == WheelToolBrowser.PrevFolderUri;
-            }
-
             using (var bitmapBuilder = this.CreateBitmapBuilder())
             {
                 bitmapBuilder.Clear(BitmapColor.Black);
