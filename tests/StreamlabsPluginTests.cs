@@ -279,6 +279,12 @@ namespace Zalbevan.Tests
             this.WaitForLine("Source music deflection 56");
             this.Exec("MixerSliderMixerAdjustment", "AudioSource[music]", -1);
             this.WaitForLine("Source music deflection 54");
+
+            // A negative deflection is moved too.
+            this.Exec("MixerSliderMixerAdjustment", "AudioSource[music]", -28);
+            this.WaitForLine("Source music deflection -2");
+            this.Exec("MixerSliderMixerAdjustment", "AudioSource[music]", -1);
+            this.WaitForLine("Source music deflection -4");
         }
 
         [Fact]

@@ -357,9 +357,8 @@ namespace Zalbevan.StreamlabsPlugin
             if (string.IsNullOrEmpty(deflectionStr)) {
                 return;
             }
-            // AllowDecimalPoint does not allow a sign, so a negative value such as "-3.5" fails to
-            // parse and the change is skipped.
-            if (!double.TryParse(deflectionStr, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double deflection)) {
+            // A sign is allowed, so a negative value such as "-3.5" is changed too.
+            if (!double.TryParse(deflectionStr, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double deflection)) {
                 Tracer.Trace($"{Constants.LogHeader} Unable to parse: " + deflectionStr + " Values: " + resultCompact);
                 return;
             }
