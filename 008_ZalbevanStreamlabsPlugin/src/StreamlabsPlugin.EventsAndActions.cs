@@ -590,12 +590,15 @@ namespace Zalbevan.StreamlabsPlugin
 
             CheckRecStatus2(this.CurrentRecordingState);
 
-            // With isToUpdateImage, the button is redrawn and the timer disposed.
+            // With isToUpdateImage, the button is redrawn and the timer stopped until recording
+            // enables it again.
             if (isToUpdateImage == true)
             {
                 ActionImageChanged(ConstantData.BtnRecordCommand);
-                DisposeRecordingTimer();
-                timerRecording.Enabled = false;
+                if (timerRecording != null)
+                {
+                    timerRecording.Enabled = false;
+                }
             }
         }
 
