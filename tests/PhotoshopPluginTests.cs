@@ -89,7 +89,7 @@ namespace Zalbevan.Tests
                 return true;
             });
 
-            Assert.Equal(new[] { "LrLevels", "w-d-zoomin", "AM Undo", "sw-do-not-change-3d", "run-action [Zalbevan.X]" }, this.WaitForCommands(5));
+            Assert.Equal(new[] { "LrLevels", "w-d-zoomin", "AM Redo", "sw-do-not-change-3d", "run-action [Zalbevan.X]" }, this.WaitForCommands(5));
             Assert.Contains(lines, l => l.EndsWith("CommandsHandler: Unknown NoSuch command."));
         }
 

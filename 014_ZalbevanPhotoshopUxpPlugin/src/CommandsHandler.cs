@@ -110,13 +110,13 @@ namespace Zalbevan.PhotoshopUxpPlugin
                 case "View.ShowExtras":
                     command.Name = "AM Toggle Guides";
                     break;
-                // StepForward is sent as "AM Undo" and StepBackward as "AM Redo". Any change to
+                // StepForward is sent as "AM Redo" and StepBackward as "AM Undo". Any change to
                 // this pairing must keep the two cases consistent with each other.
                 case "History.Undo.StepForward":
-                    command.Name = "AM Undo";
+                    command.Name = "AM Redo";
                     break;
                 case "History.Undo.StepBackward":
-                    command.Name = "AM Redo";
+                    command.Name = "AM Undo";
                     break;
                 case "View.Zoom.100%":
                     command.Name = "w-d-zoom100";
