@@ -90,7 +90,7 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void LocalizedShortcutsTakeTheModifiersFromTheKeyAndTheKeyFromItsTranslation()
+        public void LocalizedShortcutsTakeTheModifiersAndTheKeyFromTheTranslation()
         {
             Assert.Equal(new[] { ('n', ModifierKey.Command) }, this.CharKeysOf(() => this.Plugin.ExecuteAction("CreateSnapshot", null, 0)));
             Assert.Equal(new[] { ('[', ModifierKey.Shift) }, this.CharKeysOf(() => this.Plugin.ExecuteAction("BrushFeather", null, -1)));
@@ -230,6 +230,11 @@ namespace Zalbevan.Tests
                 var lines = LineTraceListener.TraceOf(() => Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(2))));
                 Assert.DoesNotContain(lines, l => l.Contains("was not handled"));
                 Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(-1, isFnPressed: true)));
+
+                // The centre resets by script; the upper left corner is the top side.
+                Assert.Throws<ArgumentException>(() => wheel.ProcessTouchEvent(new DeviceTouchEvent(DeviceTouchEventType.Click, 314, 314)));
+                lines = LineTraceListener.TraceOf(() => wheel.ProcessTouchEvent(new DeviceTouchEvent(DeviceTouchEventType.Click, 0, 0)));
+                Assert.Contains(lines, l => l.EndsWith("RunCommand IncreaseWhiteBalance is not correct!"));
             }
             finally
             {

@@ -326,14 +326,14 @@ namespace Zalbevan
 		}
 
 		/// <summary>
-		/// Tool names that match a forbidden module name are ignored, so the current mode is kept.
+		/// Forbidden modules are ignored, so the current mode is kept.
 		/// Null names become empty strings so the comparisons with the current names still work.
 		/// </summary>
 		private void UpdateMode()
 		{
 			var moduleName = this._lightroomController.ModuleName ?? "";
 			var developToolName = this._lightroomController.DevelopToolName ?? "";
-			if (ModeIsForbidden(developToolName))
+			if (ModeIsForbidden(moduleName))
 			{
 				return;
 			}
@@ -1038,23 +1038,20 @@ namespace Zalbevan
 		}
 
 		/// <summary>
-		/// Builds a keystroke from a localized description. Modifier names come from the text after
-		/// the first ':' of the key, or the whole key when there is none, and only the tokens
-		/// before the last '|' count. The key itself is the last '|' token of the translation.
+		/// Builds a keystroke from a localized description. Modifier names are the '|' tokens of
+		/// the translation before the last one, and the key itself is its last token.
 		/// </summary>
 		private void SendLocalizedShortcut(String zString)
 		{
-			var modifierLookup = zString.Substring(zString.IndexOf(':') + 1);
-			var modifierTokens = modifierLookup.Split('|', StringSplitOptions.RemoveEmptyEntries);
 			var translation = this._lightroomLocalization.GetTranslation(zString, true);
 			var translationTokens = translation.Split('|', StringSplitOptions.RemoveEmptyEntries);
 
 			var modifiers = ModifierKey.None;
 			// The last token is skipped because it names the key, not a modifier; e.g.
 			// "shift|command|k" gives Shift and Command.
-			for (var i = 0; i < modifierTokens.Length - 1; i++)
+			for (var i = 0; i < translationTokens.Length - 1; i++)
 			{
-				var modifier = modifierTokens[i].Trim().ToLower();
+				var modifier = translationTokens[i].Trim().ToLower();
 				switch (modifier)
 				{
 					case "shift":
@@ -1070,7 +1067,7 @@ namespace Zalbevan
 			// last one then throws.
 			var buttons = translationTokens[translationTokens.Length - 1].Trim();
 			// A single character is sent lowercased, so case in the translation never adds Shift;
-			// the modifiers must come from the key text.
+			// the modifiers must be named in the translation.
 			if (buttons.Length == 1)
 			{
 				this.ClientApplication.SendKeyboardShortcut(Char.ToLower(buttons[0]), modifiers);

@@ -43,11 +43,11 @@ namespace Zalbevan.WheelTools
             var angle = Math.Atan2(x - 314, y - 314) * 180 / Math.PI;
             var clickedLeftEar = angle < -30;
 
-            // Angles below -30 are moved up by 430 so the bands below cover one continuous range.
-            // For example, -90 becomes 340, which is 318 or more and so returns Bottom.
+            // Angles below -30 are moved up by a full turn so the bands below cover one continuous
+            // range. For example, -90 becomes 270, which is between 228 and 318 and so returns Left.
             if (clickedLeftEar)
             {
-                var upAngle = angle + 430;
+                var upAngle = angle + 360;
                 angle = upAngle;
             }
 
@@ -88,10 +88,9 @@ namespace Zalbevan.WheelTools
                     // (314, 0) is 314 away and counts as a centre press.
                     if (this.ResetAllIsPressed(314, 314, deviceTouchEvent.X, deviceTouchEvent.Y, 370))
                     {
-                        // Running the increase command and then the decrease command sends both
-                        // commands in this order for a single press.
-                        this.Plugin.RunCommand("IncreaseWhiteBalance", null);
-                        this.Plugin.RunCommand("DecreaseWhiteBalance", null);
+                        // A single press resets both the temperature and the tint.
+                        this.Plugin.RunCommand("ResetTemperature", null);
+                        this.Plugin.RunCommand("ResetTint", null);
                     }
                     else
                     {
