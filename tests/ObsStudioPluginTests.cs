@@ -182,6 +182,10 @@ namespace Zalbevan.Tests
             Utils.ToPluginActionParamWithId(new List<String> { "Main", "Pause" }, "Scenes", ids, out areEqual, out var renamedIds);
             Assert.False(areEqual);
             Assert.Equal(ids.Keys.Last(), renamedIds.TryGetKeyByValueInDict("Pause"));
+
+            // Two new names where one went: the second gets an id of its own.
+            Utils.ToPluginActionParamWithId(new List<String> { "Main", "Pause", "Intro" }, "Scenes", ids, out areEqual, out var grownIds);
+            Assert.Equal(new[] { "Main", "Pause", "Intro" }, grownIds.Values);
         }
 
         [Fact]

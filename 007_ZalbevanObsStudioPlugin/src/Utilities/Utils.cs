@@ -64,7 +64,7 @@ namespace Zalbevan.ObsStudioPlugin.Utilities
             itemsIdNamesAfter = new Dictionary<String, String>();
 
             // Keeps ids stable across refreshes. A name seen before keeps its id, and a new name
-            // takes the id of the first vanished name, or a fresh GUID if none vanished. For
+            // takes the id of the next vanished name, or a fresh GUID if none is left. For
             // example, before {A:"s1", B:"s2"} and list ["s1","s3"] give {A:"s1", B:"s3"}, with
             // areEqual false.
             if (listCollection == null || listCollection.Count == 0)
@@ -99,6 +99,11 @@ namespace Zalbevan.ObsStudioPlugin.Utilities
                 if (r_Only_Louped_Items.Contains(itemSourceOrSceneName))
                 {
                     key = r_Only_OBSItems.Count > 0 ? itemsIdNamesBefore.TryGetKeyByValueInDict(r_Only_OBSItems[0]) : Guid.NewGuid().ToString();
+                    // Each vanished name gives its id once.
+                    if (r_Only_OBSItems.Count > 0)
+                    {
+                        r_Only_OBSItems.RemoveAt(0);
+                    }
                 }
                 else
                 {
