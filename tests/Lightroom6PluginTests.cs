@@ -5,6 +5,8 @@ namespace Zalbevan.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
+    using System.Text;
     using System.Text.RegularExpressions;
     using System.Threading;
     using Microsoft.Win32;
@@ -417,6 +419,15 @@ namespace Zalbevan.Tests
             Assert.Contains(trace, l => l.EndsWith("Event ID is not a string, ignoring"));
             Assert.Contains(trace, l => l.EndsWith("No event name, ignoring"));
             Assert.Contains(trace, l => l.EndsWith("Error occurred:\r\nno such photo"));
+
+            // A line that comes in two writes is handled once, whole.
+            var stream = (Stream)typeof(Lightroom6StandIn).GetField("_answerStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.Application);
+            var start = Encoding.UTF8.GetBytes("0|configurezal");
+            stream.Write(start, 0, start.Length);
+            Thread.Sleep(200);
+            this.Application.SendLine("bevan|");
+            ControlBusCore.WaitFor(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
+            Assert.Equal(openings + 2, this.NativeApi.ConfigurationWindowOpenings);
         }
     }
 

@@ -326,12 +326,16 @@ namespace Zalbevan
 
             this._serverMessage.Append(Encoding.UTF8.GetString(this._serverMessageBuffer, 0, received));
             // Parses only once a read returns less than a full buffer. Text is kept across reads
-            // until then, so one message split over several reads is parsed whole.
+            // until then, and text after the last newline, the start of a message still on its
+            // way, stays for the next read, so one message split over several reads is parsed whole.
             if (asyncResult.IsCompleted && received < this._serverMessageBuffer.Length)
             {
-                var message = this._serverMessage.ToString().TrimEnd('\n');
+                var buffered = this._serverMessage.ToString();
+                var complete = buffered.LastIndexOf('\n') + 1;
+                var message = buffered.Substring(0, complete).TrimEnd('\n');
                 Tracer.Trace($"Received '{message}'");
                 this._serverMessage.Clear();
+                this._serverMessage.Append(buffered.Substring(complete));
 
                 // Several newline-separated messages may arrive in one read. Empty lines are
                 // skipped.
