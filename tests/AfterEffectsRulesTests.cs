@@ -297,6 +297,10 @@ namespace Zalbevan.Tests
                     Send(client, "ActiveViewerChanged");
                     Send(client, "x|y");
                     Send(client, "4|Next");
+                    // Two messages in one write, and one message in two.
+                    Send(client, "4|Next4|Next");
+                    Send(client, "19|Active");
+                    Send(client, "ViewerChanged");
                 }
 
                 WaitFor(() => ReadPort() > 0 && ReadPort() != port, 100);
@@ -312,7 +316,7 @@ namespace Zalbevan.Tests
 
                 lock (events)
                 {
-                    Assert.Equal(new[] { "ActiveViewerChanged", "Next", "Next" }, events);
+                    Assert.Equal(new[] { "ActiveViewerChanged", "Next", "Next", "Next", "ActiveViewerChanged", "Next" }, events);
                 }
 
                 // Stopped, it stays stopped when the application leaves afterwards.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,6 +21,8 @@ namespace Zalbevan.AfterEffectsPlugin
         private TcpListener _server;
         private NetworkStream _networkStream;
         private readonly Byte[] _buffer;
+        // Bytes received and not yet handled: the start of a message still on its way.
+        private readonly List<Byte> _received = new List<Byte>();
 
         public Listener(IConfigurationManager configurationManager)
         {
@@ -104,6 +107,7 @@ namespace Zalbevan.AfterEffectsPlugin
                 if (!_networkStream.DataAvailable)
                 {
                     Tracer.Warning("Nothing to read");
+                    _received.Clear();
                     if (_server != null)
                     {
                         StartListening();
@@ -113,35 +117,42 @@ namespace Zalbevan.AfterEffectsPlugin
                 }
 
                 // Read all bytes
-                var sb = new StringBuilder(_buffer.Length);
                 var bytesTotal = 0;
-                // Reads while bytes are buffered, so one message sent in several packets may be
-                // split across callbacks.
+                // Reads while bytes are buffered; a message sent in several packets is kept
+                // until its last bytes arrive.
                 while (_networkStream.DataAvailable)
                 {
                     var length = _networkStream.Read(_buffer, 0, _buffer.Length);
                     Tracer.Trace($"Received from server: {length} bytes");
 
-                    // Decoding each chunk separately can split a multi-byte UTF-8 character at a
-                    // chunk boundary.
-                    sb.Append(Encoding.UTF8.GetString(_buffer, 0, length));
+                    _received.AddRange(new ArraySegment<Byte>(_buffer, 0, length));
                     bytesTotal += length;
                 }
                 Tracer.Trace($"All {bytesTotal} bytes received.");
 
-                // Message body format: length|message 
-                var message = sb.ToString();
-                var messageStartIndex = message.IndexOf('|');
-                // The message must start with a positive-length numeric prefix before '|'; the
-                // parsed length is not compared with the received text.
-                if (messageStartIndex <= 0 || !Int32.TryParse(message.Substring(0, messageStartIndex), out var expectedLength))
+                // Message body format: length|message, the length in UTF-8 bytes. One read can
+                // hold several messages.
+                while (_received.Count > 0)
                 {
-                    Tracer.Warning("Invalid message format");
-                }
-                else
-                {
-                    // Handle event
-                    EventReceived?.Invoke(this, new MessageEventArgs(message.Substring(messageStartIndex + 1)));
+                    var message = _received.ToArray();
+                    var messageStartIndex = Array.IndexOf(message, (Byte)'|');
+                    // The message must start with a numeric prefix before '|'; an invalid one
+                    // drops what was received.
+                    if (messageStartIndex <= 0 || !Int32.TryParse(Encoding.UTF8.GetString(message, 0, messageStartIndex), out var expectedLength) || expectedLength < 0)
+                    {
+                        Tracer.Warning("Invalid message format");
+                        _received.Clear();
+                    }
+                    else if (message.Length - messageStartIndex - 1 < expectedLength)
+                    {
+                        break;
+                    }
+                    else
+                    {
+                        // Handle event
+                        EventReceived?.Invoke(this, new MessageEventArgs(Encoding.UTF8.GetString(message, messageStartIndex + 1, expectedLength)));
+                        _received.RemoveRange(0, messageStartIndex + 1 + expectedLength);
+                    }
                 }
 
                 // Re-arms the wait for the next message whether or not this one was valid.
