@@ -23,8 +23,6 @@ namespace Zalnenor
 						// detached display.
 						if (!(bool)mObj.GetPropertyValue("Active"))
 							continue;
-					
-						var supportedBrightness = mObj["Brightness"];
 
 						// The first argument is the timeout passed to WmiSetBrightness and the
 						// second the target level.
