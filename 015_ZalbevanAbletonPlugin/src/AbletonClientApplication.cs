@@ -90,7 +90,7 @@ namespace Zalbevan.AbletonPlugin
                 if (!string.IsNullOrEmpty(eP))
                 {
                     var applicationName = Path.GetFileName(eP);
-                    var executablePath = Path.Combine(eP, "Contents", "MacOS" + applicationName + "Live");
+                    var executablePath = Path.Combine(eP, "Program", "Ableton " + applicationName + ".exe");
                     if (File.Exists(executablePath))
                     {
                         return executablePath;
