@@ -423,7 +423,10 @@ namespace Zalbevan.Tests
             // A line that comes in two writes is handled once, whole.
             var stream = (Stream)typeof(Lightroom6StandIn).GetField("_answerStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.Application);
             var start = Encoding.UTF8.GetBytes("0|configurezal");
-            stream.Write(start, 0, start.Length);
+            lock (stream)
+            {
+                stream.Write(start, 0, start.Length);
+            }
             Thread.Sleep(200);
             this.Application.SendLine("bevan|");
             ControlBusCore.WaitFor(() => this.NativeApi.ConfigurationWindowOpenings == openings + 2);
