@@ -109,7 +109,7 @@ namespace Zalbevan.Tests
         {
             var before = this.Application.GetReceivedMessages().Length;
             action();
-            ControlBusCore.WaitFor(() => this.Application.GetReceivedMessages().Length >= before + count);
+            ControlBusCore.WaitFor(() => this.Application.GetReceivedMessages().Skip(before).Count(m => m != "0|ping|") >= count);
             if (count == 0)
             {
                 Thread.Sleep(200);

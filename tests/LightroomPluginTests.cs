@@ -103,14 +103,16 @@ namespace Zalbevan.Tests
         [Fact]
         public void ScriptCommandsFailOnTheHiddenTextBeforeSending()
         {
-            var sent = this._session.Application.GetReceivedMessages().Length;
+            // The keep-alive ping goes out after a quiet minute and may land in between.
+            Int32 Sent() => this._session.Application.GetReceivedMessages().Count(m => m != "0|ping|");
+            var sent = Sent();
 
             Assert.Throws<ArgumentException>(() => this.Plugin.ExecuteAction("SetRating3", null, 0));
             Assert.Throws<ArgumentException>(() => this.Plugin.ExecuteAction("Exposure", null, 1));
             Assert.Throws<ArgumentException>(() => this.Plugin.ExecuteAction("ThreeState_Exposure", null, 1));
 
             Thread.Sleep(200);
-            Assert.Equal(sent, this._session.Application.GetReceivedMessages().Length);
+            Assert.Equal(sent, Sent());
         }
 
         [Fact]
