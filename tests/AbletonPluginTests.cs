@@ -98,13 +98,13 @@ namespace Zalbevan.Tests
         {
             this.LoadAndConnect();
 
-            this._live.SendEvent("CurrentAbletonTrackChanged", "{\"name\":\"Bass\",\"type\":\"midi\"}");
+            this._live.SendEvent("CurrentAbletonTrackChanged", "{\"name\":\"Bäss\",\"type\":\"midi\"}");
             this._live.SendEvent("CurrentAbletonTrackClipSlotsInfo", "[{\"name\":\"Drums\",\"scene_index\":2,\"clip_slot_index\":1},{\"name\":\"\",\"scene_index\":3,\"clip_slot_index\":1}]");
             this._live.SendEvent("CurrentAbletonClipSlotChanged", "{\"name\":\"Drums\",\"type\":1}");
             this._live.SendEvent("CurrentAbletonDeviceChanged", "{\"name\":\"Auto Filter\",\"parameters\":[{\"name\":\"Frequency\",\"display_name\":\"Freq\",\"min_value\":0,\"max_value\":100,\"is_quantized\":false,\"state\":0},{\"name\":\"Filter Type\",\"display_name\":\"Type\",\"is_quantized\":true,\"state\":0}]}");
             this._live.SendEvent("current view changed", "NotesAndSession");
             Assert.True(WaitFor(() => this._plugin.SelectedDevice != null && this._plugin.Container.Resolve<IAbletonViewControl>().FocusedView == AbletonView.NotesAndSession));
-            Assert.Equal("Bass", this._plugin.SelectedTrack.Name);
+            Assert.Equal("Bäss", this._plugin.SelectedTrack.Name);
 
             // Session view: a clip, an unnamed (empty) slot, the tempo dial and the scene dial.
             Assert.Equal(new[] { "0|Drums" }, this._plugin.ListActionParameterValues("ClipLaunchDynamicFolder").Where(p => p.GroupName == "Buttons").Select(p => p.Value));
@@ -126,10 +126,10 @@ namespace Zalbevan.Tests
                 "{\"Args\":[\"Down\"],\"CommandName\":\"SelectScene\",\"Id\":null,\"Values\":null}",
                 "{\"Args\":null,\"CommandName\":\"Overdub\",\"Id\":null,\"Values\":null}",
                 "{\"Args\":[\"Quantize\"],\"CommandName\":\"AudioClipButton\",\"Id\":null,\"Values\":null}",
-                "{\"Args\":[\"? Gain\"],\"CommandName\":\"ResetAudioClipEncoder\",\"Id\":null,\"Values\":null}",
+                "{\"Args\":[\"\uEA0C Gain\"],\"CommandName\":\"ResetAudioClipEncoder\",\"Id\":null,\"Values\":null}",
                 "{\"Args\":[\"Filter Type\"],\"CommandName\":\"ableton.command.parameter\",\"Id\":null,\"Values\":null}",
-                "{\"Args\":[\"Frequency-?2\"],\"CommandName\":\"ableton.adjust.parameter\",\"Id\":null,\"Values\":[-1]}",
-                "{\"Args\":[\"Frequency-?2\"],\"CommandName\":\"ableton.command.resetEncoder\",\"Id\":null,\"Values\":null}",
+                "{\"Args\":[\"Frequency-±2\"],\"CommandName\":\"ableton.adjust.parameter\",\"Id\":null,\"Values\":[-1]}",
+                "{\"Args\":[\"Frequency-±2\"],\"CommandName\":\"ableton.command.resetEncoder\",\"Id\":null,\"Values\":null}",
             }, this.Received(9));
             Assert.Equal(new[] { (VirtualKeyCode.VK_U, ModifierKey.Control) }, this._nativeApi.Keys);
         }

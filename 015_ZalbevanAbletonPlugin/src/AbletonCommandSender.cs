@@ -219,8 +219,7 @@ namespace Zalbevan.AbletonPlugin
             {
                 try
                 {
-                    // ASCII turns non-ASCII characters in the JSON into '?'.
-                    var bytesToSend = Encoding.ASCII.GetBytes(json);
+                    var bytesToSend = Encoding.UTF8.GetBytes(json);
                     // Frame is a 4-byte length in machine byte order followed by the body, for
                     // example 10 bytes of JSON go out as 14 bytes.
                     var bytesToSendWithHeader = BitConverter.GetBytes(bytesToSend.Length).Append(bytesToSend);

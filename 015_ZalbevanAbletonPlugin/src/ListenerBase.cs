@@ -9,7 +9,7 @@ namespace Zalbevan.AbletonPlugin
     using System.Threading.Tasks;
 
     /// <summary>
-    /// Accepts local TCP clients and reads length-prefixed ASCII messages, handing each to
+    /// Accepts local TCP clients and reads length-prefixed UTF-8 messages, handing each to
     /// ProcessMessage.
     /// </summary>
     public abstract class ListenerBase
@@ -172,7 +172,7 @@ namespace Zalbevan.AbletonPlugin
 
                             // GetBuffer can be longer than the data, so only the first read bytes
                             // are decoded.
-                            var request = Encoding.ASCII.GetString(message.GetBuffer(), 0, read);
+                            var request = Encoding.UTF8.GetString(message.GetBuffer(), 0, read);
                             ProcessMessage(request);
                         }
                     }

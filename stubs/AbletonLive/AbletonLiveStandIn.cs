@@ -1,7 +1,7 @@
 // Stand-in for Ableton Live and its remote script, which are not here: it speaks the script's side of
 // the protocol of 015. It reads the two ports that the plug-in writes to its port file, connects to its
 // event and reply listeners and sends "echo" with a port of its own, on which the plug-in sends its
-// commands. Every message is ASCII JSON after a 4-byte length in machine byte order: an event
+// commands. Every message is UTF-8 JSON after a 4-byte length in machine byte order: an event
 // {"EventName","Args"}, or an array of commands {"Id","CommandName","Args","Values"}. It records each
 // command, answers the commands that carry an Id (the selected clip's name from the clip events it
 // sent) and acknowledges the other batches with an empty message.
@@ -126,7 +126,7 @@ namespace Zalbevan.Stubs
                 while ((message = Read(stream)) != null)
                 {
                     var replies = new JArray();
-                    foreach (var command in JArray.Parse(Encoding.ASCII.GetString(message)).OfType<JObject>())
+                    foreach (var command in JArray.Parse(Encoding.UTF8.GetString(message)).OfType<JObject>())
                     {
                         var line = command.ToString(Formatting.None);
                         lock (this._received)
@@ -187,7 +187,7 @@ namespace Zalbevan.Stubs
 
         private static void Send(TcpClient client, String json)
         {
-            var body = Encoding.ASCII.GetBytes(json);
+            var body = Encoding.UTF8.GetBytes(json);
             var stream = client.GetStream();
             lock (client)
             {
