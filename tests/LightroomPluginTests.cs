@@ -233,9 +233,12 @@ namespace Zalbevan.Tests
                 Assert.DoesNotContain(lines, l => l.Contains("was not handled"));
                 Assert.Throws<ArgumentException>(() => wheel.ProcessEncoderEvent(new DeviceEncoderEvent(-1, isFnPressed: true)));
 
-                // The centre resets by script; the upper left corner is the top side.
+                // The centre resets by script; the upper left corner is the top side, the upper right
+                // corner the right side, and both raise the white balance.
                 Assert.Throws<ArgumentException>(() => wheel.ProcessTouchEvent(new DeviceTouchEvent(DeviceTouchEventType.Click, 314, 314)));
                 lines = LineTraceListener.TraceOf(() => wheel.ProcessTouchEvent(new DeviceTouchEvent(DeviceTouchEventType.Click, 0, 0)));
+                Assert.Contains(lines, l => l.EndsWith("RunCommand IncreaseWhiteBalance is not correct!"));
+                lines = LineTraceListener.TraceOf(() => wheel.ProcessTouchEvent(new DeviceTouchEvent(DeviceTouchEventType.Click, 628, 0)));
                 Assert.Contains(lines, l => l.EndsWith("RunCommand IncreaseWhiteBalance is not correct!"));
             }
             finally

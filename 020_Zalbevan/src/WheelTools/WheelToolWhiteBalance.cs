@@ -53,7 +53,7 @@ namespace Zalbevan.WheelTools
 
             if (angle < 48)
             {
-                return WheelToolWhiteBalance.CrossWheelSide.Left;
+                return WheelToolWhiteBalance.CrossWheelSide.Bottom;
             }
 
             if (angle < 138)
@@ -98,11 +98,11 @@ namespace Zalbevan.WheelTools
                         switch (side)
                         {
                             case WheelToolWhiteBalance.CrossWheelSide.Left:
-                            case WheelToolWhiteBalance.CrossWheelSide.Right:
+                            case WheelToolWhiteBalance.CrossWheelSide.Bottom:
                                 this.Plugin.RunCommand("DecreaseWhiteBalance", null);
                                 break;
                             case WheelToolWhiteBalance.CrossWheelSide.Top:
-                            case WheelToolWhiteBalance.CrossWheelSide.Bottom:
+                            case WheelToolWhiteBalance.CrossWheelSide.Right:
                                 this.Plugin.RunCommand("IncreaseWhiteBalance", null);
                                 break;
                         }
