@@ -276,7 +276,7 @@ namespace Zalbevan
 			LocalizeMasking(this.Localization);
 
 			// The timer is created here, not in Load, so ThreeState adjustments before the first
-			// connect find _clippingTimer still null.
+			// connect start no re-check.
 			InitClippingTimer();
 		}
 
@@ -1370,12 +1370,12 @@ namespace Zalbevan
 						// Stopping and restarting makes the timer a debounce: each dial tick
 						// pushes the re-check out by the full interval, so it fires once the dial
 						// has been still that long, e.g. 800 ms after the last turn.
-						if (_clippingTimer.Enabled)
+						if (_clippingTimer?.Enabled == true)
 						{
 							_clippingTimer.Stop();
 						}
 
-						_clippingTimer.Start();
+						_clippingTimer?.Start();
 
 						break;
 					}
