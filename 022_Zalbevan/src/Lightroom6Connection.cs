@@ -346,7 +346,16 @@ namespace Zalbevan
 
             }
 
-            this._serverSocket.BeginReceive(this._serverMessageBuffer, 0, this._serverMessageBuffer.Length, SocketFlags.None, this.ReceiveCallback, this);
+            // Disconnect may have released the socket meanwhile; the receive loop then ends.
+            try
+            {
+                this._serverSocket.BeginReceive(this._serverMessageBuffer, 0, this._serverMessageBuffer.Length, SocketFlags.None, this.ReceiveCallback, this);
+            }
+            catch (Exception e)
+            {
+                Tracer.Trace("Client disconnected abnormally: " + e.Message);
+                this._receivingLoopResetEvent.Set();
+            }
 
 
         }
